@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MinoVel.OPC.Registrator
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace MinoVel.Core.Bus.Tree.TreeProtocol
+{
+    public class NodeTmplByFbTmpl : TreeRequestItemBase
+    {
+        /// <summary>
+        /// Keyed by a task template id.
+        /// </summary>
+        public NodeTmplByFbTmpl(Guid taskTmplId, string id = null) : base(id)
+        {
+            TaskTmplId = taskTmplId;
+        }
+
+        public Guid TaskTmplId { get; private set; }
+    }
+}

@@ -1,0 +1,15 @@
+namespace MinoVel.Entities.Common
+{
+    /// <summary>
+    /// Bit flags; Full = 0xF is all four content kinds combined.
+    /// </summary>
+    public enum EEventContent
+    {
+        None = 0,
+        PropertyValues = 1,
+        Nodes = 2,
+        Auth = 4,
+        Ack = 8,
+        Full = 0xF
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace MinoVel.Entities.Common
+{
+    [AttributeUsage(AttributeTargets.Property, AllowMultiple = false)]
+    public class NotMappedAttribute : Attribute
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace MinoVel.Entities.Common
+{
+    /// <summary>
+    /// Marker attribute with no members; its meaning comes from code that reads it.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Property, AllowMultiple = false)]
+    public class PrimaryKeyAttribute : Attribute
+    {
+    }
+}

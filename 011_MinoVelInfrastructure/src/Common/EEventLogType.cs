@@ -1,0 +1,53 @@
+namespace MinoVel.Infrastructure.Common
+{
+    /// <summary>
+    /// Enumeration of eventLogger event type
+    /// </summary>
+    public enum EEventLogType
+    {
+        /// <summary>
+        /// Not defined type
+        /// </summary>
+        None = 0,
+        /// <summary>
+        /// User login success event type
+        /// </summary>
+        LoginSuccess = 1,
+        /// <summary>
+        /// User login failed event type
+        /// </summary>
+        LoginFailed = 2,
+        /// <summary>
+        /// User logoff event type
+        /// </summary>
+        Logout = 3,
+        /// <summary>
+        /// Property value change event type
+        /// </summary>
+        PropertyValueChanged = 4,
+        /// <summary>
+        /// Node created event type
+        /// </summary>
+        NodeCreated = 5,
+        /// <summary>
+        /// Node edited event type
+        /// </summary>
+        NodeEdited = 6,
+        /// <summary>
+        /// Node deleted event type
+        /// </summary>
+        NodeDeleted = 7,
+        /// <summary>
+        /// Node parent changed event type
+        /// </summary>
+        NodeParentChanged = 8,
+        /// <summary>
+        /// Node replaced event type
+        /// </summary>
+        NodeReplaced = 9,
+        /// <summary>
+        /// Alarm acknowledged event type
+        /// </summary>
+        AlarmAck = 10
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace MinoVel.Agent.Pipes
+{
+    public class ComponentInfoLight
+    {
+        public Guid componentId;
+        public string componentName;
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace MinoVel.Agent.Pipes
+{
+    internal class ComponentsTransmissionUnit
+    {
+        public Guid componentId;
+
+        public ComponentInfoLight[] componentsList;
+    }
+}

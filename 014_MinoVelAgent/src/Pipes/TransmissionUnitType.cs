@@ -1,0 +1,9 @@
+namespace MinoVel.Agent.Pipes
+{
+    public enum TransmissionUnitType
+    {
+        Log,
+        Settings,
+        ComponentsInfo
+    }
+}

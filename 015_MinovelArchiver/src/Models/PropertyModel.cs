@@ -1,0 +1,247 @@
+using MinoVel.Entities;
+using MinoVel.Entities.Common;
+using MinoVel.Entities.Main;
+using MinoVel.Infrastructure.Common;
+using MinoVel.Infrastructure.Tools;
+using System;
+
+namespace Minovel.Archiver.Models
+{
+    /// <summary>
+    /// модель Свойства (для фильтрации)
+    /// </summary>
+    internal class PropertyModel
+    {
+        private PropertyValue _lastPassedValue;
+        private PropertyValue _lastValue;
+        private EDataType _dataType;
+        private EArchFilter _filter;
+        private double _limit;
+        private int _defaultJitterTime;
+        private int? _jitterTime;
+
+
+        public PropertyModel(NodeProperty property)
+        {
+            NodeId = property.NodeId;
+            Id = property.Id;
+
+            Initialize(property);
+        }
+
+        public void Initialize(NodeProperty nodeProperty)
+        {
+            _dataType = nodeProperty.DataType;
+            // A missing filter type means Timeout, which passes a value only when its creation
+            // time differs from the last passed one.
+            _filter = nodeProperty.ArchFilterType ?? EArchFilter.Timeout;
+            _limit = nodeProperty.TubeLimit ?? 0;
+            _filter = NormalizeFilter(_filter, _dataType, _limit);
+            _jitterTime = nodeProperty.JitterDuration;
+            ArchPeriod = nodeProperty.ArchPeriod;
+
+            IsArchive = nodeProperty.IsArchive;
+            // Seeds the last values only on first setup, so a later Initialize keeps the filter
+            // state already gathered.
+            if ((nodeProperty.HasValue() && _lastPassedValue == null && _lastValue == null))
+            {
+                //если не было значения, то сохраняем
+                _lastPassedValue = nodeProperty.Value;
+                _lastValue = nodeProperty.Value;
+            }
+        }
+
+        /// <summary>
+        /// Нормализует выбранный тип архивного фильтра в зависимости от настроек свойства
+        /// </summary>
+        /// <param name="filter">исходный тип фильтра</param>
+        /// <param name="dataType">тип данных доступных для фильтрации</param>
+        /// <param name="limit">порог отсечения для числовых типов</param>
+        private static EArchFilter NormalizeFilter(EArchFilter filter, EDataType dataType, double limit)
+        {
+            // Deadband filters need a number and a nonzero limit; otherwise they fall back to
+            // plain value change.
+            if (filter == EArchFilter.AbsolutValueChanged || filter == EArchFilter.RelationsValueChanged)
+                if (!dataType.IsNumType() || limit == 0)
+                    return EArchFilter.DiscreteValueChanged;
+
+            // Jitter filtering is kept only for strings; any other type falls back to plain value
+            // change.
+            if (filter == EArchFilter.JitterValueChanged && dataType != EDataType.@String)
+                return EArchFilter.DiscreteValueChanged;
+
+            return filter;
+        }
+
+        public void SetDefaultJitterTime(int defaultTime)
+        {
+            _defaultJitterTime = defaultTime;
+        }
+
+        #region props
+
+        public Guid Id { get; private set; }
+        public Guid NodeId { get; private set; }
+        public bool IsArchive { get; private set; }
+        public PropertyValue LastPassedValue { get { return _lastPassedValue; } }
+        public int? ArchPeriod { get; private set; }
+
+        #endregion
+
+        /// <summary>
+        /// Имеется ли необходимость сохранягть данное значение в БД
+        /// </summary>
+        /// <param name="value">значение</param>
+        public bool CanSaveToDb(PropertyValue value)
+        {
+            if (value == null) return false;
+
+            bool result;
+            // если нету предыдущего значения или у нового значения изменилось качество то сохраняем его
+            if (_lastPassedValue == null || _lastPassedValue.Quality != value.Quality)
+            {
+                result = true;
+            }
+            else
+            {
+                result = Filter(value);
+            }
+
+            if (result)
+            {
+                _lastPassedValue = value;
+            }
+
+            // The last seen value is updated even when it is filtered out; the jitter check and
+            // the periodic snapshot both use it.
+            _lastValue = value;
+
+            //сохраняем новое значение как последнее возможно оно реже будет проходить фильтр
+            return result;
+        }
+
+        /// <summary>
+        /// Возвращает результат прохождения фильтра указанным значением
+        /// </summary>
+        /// <param name="value">значение</param>
+        /// <returns></returns>
+        private bool Filter(PropertyValue value)
+        {
+            switch (_filter)
+            {
+                case EArchFilter.Timeout:
+                    return !_lastPassedValue.CreationTimeEquals(value);
+                case EArchFilter.DiscreteValueChanged:
+                    return !_lastPassedValue.ValueEquals(value);
+                case EArchFilter.AbsolutValueChanged:
+                case EArchFilter.RelationsValueChanged:
+                    // A value that gives no double is dropped under deadband filters.
+                    if (!value.ValueContainer.CanGetDouble())
+                        return false;
+
+                    var newVal = value.ValueContainer.GetDouble();
+
+                    if (_lastPassedValue != null && _lastPassedValue.ValueContainer.CanGetDouble())
+                    {
+                        double upper = 0;
+                        double lower = 0;
+                        var oldVal = _lastPassedValue.ValueContainer.GetDouble();
+
+                        //равные значения отсекаем сразу
+                        if (oldVal.Equals(newVal))
+                            return false;
+
+                        if (_filter == EArchFilter.AbsolutValueChanged)
+                        {
+                            upper = oldVal + _limit;
+                            lower = oldVal - _limit;
+                        }
+                        else if (_filter == EArchFilter.RelationsValueChanged)
+                        {
+                            // Relative band scales with the old value: old 50, limit 0.1 gives
+                            // bounds 45 and 55. With old 0 the band is zero wide, so any change
+                            // passes.
+                            upper = oldVal + Math.Abs(oldVal) * _limit;
+                            lower = oldVal - Math.Abs(oldVal) * _limit;
+                        }
+
+                        // Reaching a bound exactly counts as a pass: old 10, limit 2 passes 12 and
+                        // 8.
+                        return newVal >= upper || newVal <= lower;
+                    }
+                    return true;
+                case EArchFilter.JitterValueChanged:
+                    // A per-property jitter time overrides the default set by
+                    // SetDefaultJitterTime.
+                    var jitterTime = _jitterTime != null ? _jitterTime.Value : _defaultJitterTime;
+
+                    if (_lastValue != null)
+                        return (value.CreationTime - _lastValue.CreationTime).TotalMilliseconds > jitterTime;
+
+                    return true;
+            }
+            return false;
+        }
+
+
+        internal bool GetPeriodEnds(DateTime currentTime)
+        {
+            // A null or zero period turns snapshots off.
+            if (_lastPassedValue == null || ArchPeriod == null || ArchPeriod == 0) return false;
+            // Текущее время - последнее время
+            var timeDelta = currentTime.Subtract(_lastPassedValue.CreationTime).TotalSeconds;
+
+            // Проверка проходит заснапшещный период?
+            if (timeDelta >= ArchPeriod)
+            {
+                // Генерируем значение
+                var val = _lastValue ?? _lastPassedValue;
+                // The snapshot takes the latest seen value but stamps it with the current time, so
+                // the next period counts from now.
+                _lastPassedValue = PropertyValue.Create(Id, val.ValueContainer,
+                    currentTime, val.Quality, currentTime);
+                _lastValue = _lastPassedValue;
+                // Был ли фильтр по времени
+                return true;
+            }
+
+            return false;
+        }
+
+        public void UpdateOptionForAttribute(AttributeItem ai)
+        {
+            if (ai.Name == "ArchFilterType")
+            {
+                var isParseSucc = TypeHelper.TryParseEnum<EArchFilter>(ai.StringVal, out var arcFilterTypeVal);
+                // An unparsable filter name falls back to Timeout, then is normalized like at
+                // setup.
+                _filter = isParseSucc ? arcFilterTypeVal : EArchFilter.Timeout;
+                _filter = NormalizeFilter(_filter, _dataType, _limit);
+            }
+            
+            if (ai.Name == "TubeLimit")
+            {
+                var isParseSucc = TypeHelper.TryParseFromString<double>(ai.StringVal, out var tubeLimitVal);
+                _limit = isParseSucc ? tubeLimitVal : 0;
+                // Changing the limit renormalizes the current filter; a limit of 0 turns a
+                // deadband filter into plain value change.
+                _filter = NormalizeFilter(_filter, _dataType, _limit);
+            }
+            
+            if (ai.Name == "JitterDuration")
+            {
+                TypeHelper.TryParseFromString<int>(ai.StringVal, out var result);
+                // A failed parse leaves result at 0, which sets a jitter time of 0 rather than
+                // falling back to the default.
+                _jitterTime = result;
+            }
+            
+            if (ai.Name == "ArchPeriod")
+            {
+                TypeHelper.TryParseFromString<int>(ai.StringVal, out var result);
+                // A failed parse gives 0, which turns snapshots off.
+                ArchPeriod = result;
+            }
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Common.Converters
+{
+    public interface IConverter
+    {
+        byte[] Serialize(object obj);
+        object Deserialize(byte[] data);
+    }
+}

@@ -1,0 +1,8 @@
+namespace Common.Interfaces
+{
+    public interface IChannelStat
+    {
+        double SendedBytes { get; }
+        double ReceivedBytes { get; }
+    }
+}

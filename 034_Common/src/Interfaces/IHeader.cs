@@ -1,0 +1,8 @@
+namespace Common.Interfaces
+{
+    public interface IHeader
+    {
+        string Name { get; }
+        string Version { get; }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Common.Interfaces
+{
+    public interface IMessageQueueObject
+    {
+        object Object { get; }
+        DateTime AddedTime { get; }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Common.Interfaces
+{
+    public interface INativeMessageQueueObject
+    {
+        byte[] Data { get; }
+        DateTime AddedTime { get; }
+    }
+}
