@@ -17,7 +17,7 @@ namespace MinoVel.Entities
     /// <summary>
     /// Помощник для типов-сущностей
     /// </summary>
-    public static class EntityHelper
+    public static partial class EntityHelper
     {
         /// <summary>
         /// Возвращает запрашиваемое свойство или null, если свойство отсутствует
@@ -182,7 +182,7 @@ namespace MinoVel.Entities
 
             // Any earlier value is replaced by a new one marked Good quality, whatever the input
             // was.
-            source.Value = PropertyValue.Create(source.Id, ValueContainer.Parse(value), quality: Quality.Good);
+            source.Value = PropertyValue.Create(source.Id, ValueContainer.Parse(value), quality: Quality.GOOD);
         }
 
         /// <summary>

@@ -18,7 +18,7 @@ using MinoVel.Entities.Common;
 using MinoVel.Entities.Main;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Interfaces;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Minovel.Archiver
 {

@@ -3,7 +3,7 @@ namespace MinoVel.Bus
 	using MinoVel.Core.Bus.Common;
 	using MinoVel.Infrastructure.Common;
 	using MinoVel.Infrastructure.Interfaces;
-	using Microsoft.Practices.Unity;
+	using Unity;
 
 	/// <summary>
 	/// Registers one BusManager per container, so every resolve of IBusManager shares the same

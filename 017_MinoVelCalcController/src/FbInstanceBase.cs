@@ -308,7 +308,7 @@ namespace MinoVel.CalcController
         {
             // Returns the lowest quality among inputs that are not Good; with no such input, Min
             // on the empty sequence throws, so call this only when some input is not Good.
-            return Inputs.Where(i => i.Quality != Quality.Good).Min(i => i.Quality);           
+            return Inputs.Where(i => i.Quality != Quality.GOOD).Min(i => i.Quality);           
         }
     }
 }

@@ -84,7 +84,7 @@ namespace MinoVel.CalcController
         {
             // Each of these setters marks the leg dirty, so a new leg starts dirty unless the
             // derived class resets it.
-            Quality = Quality.Good;
+            Quality = Quality.GOOD;
             CreationTime = DateTime.MinValue;
             UpdateTime = DateTime.MinValue;
         }
@@ -141,7 +141,7 @@ namespace MinoVel.CalcController
 
         internal void SetError()
         {
-            Quality = Quality.Bad;
+            Quality = Quality.BAD;
         }
     }
 
@@ -195,7 +195,7 @@ namespace MinoVel.CalcController
                 // When the copy fails, the value is reset to default and the quality set to
                 // Uncertain, while the source timestamps are still taken.
                 Value = default(T);
-                Quality = Quality.Uncertain;
+                Quality = Quality.UNCERTAIN;
             }
             // These assignments run after Quality, so they override the times that the Quality
             // setter wrote.
@@ -214,7 +214,7 @@ namespace MinoVel.CalcController
                 Quality = val.Quality;
             }
             else
-                Quality = Quality.Uncertain;
+                Quality = Quality.UNCERTAIN;
 
             CreationTime = val.CreationTime;
             UpdateTime = val.UpdateTime;

@@ -12,7 +12,7 @@ using MinoVel.Entities.Main;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Interfaces;
 using MinoVel.Infrastructure.Managers;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace MinoVel.ChannelHost
 {

@@ -11,7 +11,7 @@ using MinoVel.Entities;
 using MinoVel.Entities.Common;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Hierarchy;
-using Microsoft.Practices.Unity;
+using Unity;
 using log4net;
 using MinoVel.Core.Common;
 using MinoVel.Core.Driver;
@@ -220,7 +220,7 @@ namespace MinoVel.ChannelHost
             // Fetches the whole branch under the current hierarchy path and rebuilds the hierarchy
             // rooted at this channel. Because the method is async void, an exception thrown here
             // is not observed by NodesChanged.
-            var hier = NodeHierarchy.CreateHierarchy((await _treeClient.RequestEntities(new TreeRequestItemBase[] { new NodeBranch(_hierarchyPath, ENodeContent.All, null) })).GetNodes(), ChannelId);
+            var hier = NodeHierarchy.CreateHierarchy((await _treeClient.RequestEntities(new TreeRequestItemBase[] { new NodeBranch(_hierarchyPath, ENodeContent.FullNode, null) })).GetNodes(), ChannelId);
             SetStruct(hier);
         }
 

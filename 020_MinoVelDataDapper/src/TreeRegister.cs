@@ -1,4 +1,4 @@
-using Microsoft.Practices.Unity;
+using Unity;
 using MinoVel.Core.Data;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Interfaces;

@@ -10,7 +10,7 @@ using Microsoft.Practices.ObjectBuilder2;
 using MinoVel.Core.Bus.Tree.TreeProtocol;
 using MinoVel.Core.Data;
 using MinoVel.Data.Dapper.Infrastructure;
-using Microsoft.Practices.Unity;
+using Unity;
 using MinoVel.Entities.Common;
 using MinoVel.Entities.Interfaces;
 using MinoVel.Entities.Main;

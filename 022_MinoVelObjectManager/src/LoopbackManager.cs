@@ -11,7 +11,7 @@ using MinoVel.Entities.Main;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Interfaces;
 using Beldeno.Tools;
-using Microsoft.Practices.Unity;
+using Unity;
 using log4net;
 
 namespace MinoVel.ObjectManager

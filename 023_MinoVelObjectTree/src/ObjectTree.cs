@@ -15,7 +15,7 @@ using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Interfaces;
 using MinoVel.ObjectTree.ManagerDataGenerator;
 using MinoVel.ObjectTree.Tasks;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace MinoVel.ObjectTree
 {

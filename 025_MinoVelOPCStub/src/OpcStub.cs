@@ -16,7 +16,7 @@ using MinoVel.Infrastructure.Communication;
 using MinoVel.Infrastructure.Interfaces;
 using MinoVel.Infrastructure.Security;
 using MinoVel.OPC.Infrastructure;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace MinoVel.OPC.Stub
 {

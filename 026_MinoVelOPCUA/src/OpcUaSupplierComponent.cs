@@ -10,7 +10,7 @@ using MinoVel.Core.Cache;
 using MinoVel.Core.Common;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Interfaces;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace MinoVel.OPCUA
 {

@@ -22,7 +22,7 @@ using MinoVel.Core.Protocol;
 
 using MinoVel.Entities.Common;
 
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace MinoVel.OuterServer
 {

@@ -6,7 +6,7 @@ using System.Text;
 using System.Timers;
 using log4net;
 using log4net.Config;
-using Microsoft.Practices.Unity;
+using Unity;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Interfaces;
 

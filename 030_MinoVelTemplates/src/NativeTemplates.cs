@@ -12,7 +12,7 @@ using MinoVel.Infrastructure.FbObjectModel;
 using MinoVel.Infrastructure.Interfaces;
 using MinoVel.Infrastructure.Value;
 using MinoVel.Templates.Fb;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace MinoVel.Templates
 {

@@ -5,7 +5,7 @@ using System.Linq.Expressions;
 using System.Threading;
 using Beldeno.Tools;
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 using MinoVel.Core.Common;
 using MinoVel.Core.TemplateTools;
 using MinoVel.Entities;

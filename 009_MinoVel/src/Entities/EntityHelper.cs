@@ -277,6 +277,20 @@ namespace MinoVel.Entities
         #region set attr value
 
         /// <summary>
+        /// Задаёт значение атрибута, создавая его при отсутствии. Возвращает операцию добавления или
+        /// изменения атрибута, либо null, если значение не изменилось.
+        /// </summary>
+        public static DomainOperation SetAttrValue(this IHasAttributes source, string name, object value)
+        {
+            var exists = source.GetAttribute(name) != null;
+            if (!source.SetAttributeValue(name, value))
+                return null;
+
+            var attr = source.GetAttribute(name);
+            return exists ? DomainOperation.CreateForEdit(attr) : DomainOperation.CreateForAdd(attr);
+        }
+
+        /// <summary>
         /// True only when SetAttrValue returns a non-null result.
         /// </summary>
         public static bool SetValue(this IHasAttributes source, string name, object value)

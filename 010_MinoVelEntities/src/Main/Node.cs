@@ -28,7 +28,7 @@ namespace MinoVel.Entities.Main
     /// <summary>
     /// Иконка узла.
     /// </summary>
-    [TemplatedProp(TargetProperty = nameof(TemplatedIconContent))]
+    [TemplatedProp(TargetProperty = nameof(Templates.NodeTemplate.TemplatedIconContent))]
     public string IconContent { get; set; }
 
     public System.Guid? ParentId { get; set; }

@@ -25,7 +25,7 @@ namespace MinoVel.Entities.Main
 
     public Guid? TemplateId { get; set; }
 
-    [TemplatedProp(TargetProperty = nameof(PropertyDataType))]
+    [TemplatedProp(TargetProperty = nameof(Templates.NodePropertyTemplate.PropertyDataType))]
     public EDataType DataType { get; set; }
 
     [ParentLink]
@@ -197,6 +197,21 @@ namespace MinoVel.Entities.Main
     public override string ToString()
     {
       return DisplayName;
+    }
+
+    /// <summary>
+    /// Имя свойства: его первый тег без ведущего "$" ("$Login" - "Login")
+    /// </summary>
+    [NotMapped]
+    [Json.JsonIgnore]
+    public string Name => Tags?.Select(t => t.Name.TrimStart('$')).FirstOrDefault();
+
+    /// <summary>
+    /// Есть ли у свойства тег с таким именем
+    /// </summary>
+    public bool MatchTag(string tag)
+    {
+      return this.HasTag(tag);
     }
 
     [DomainEntity]

@@ -9,7 +9,7 @@ namespace MinoVel.Entities.Main
   /// <summary>
   /// Задача (функциональный блок) узла.
   /// </summary>
-  public class NodeTask : BaseEntity, IHasAttributes, IHasOriginalTemplateId
+  public class NodeTask : BaseEntity, IHasAttributes, IHasOriginalTemplateId, IHasTemplateId
   {
     /// <summary>
     /// Отображаемое имя.

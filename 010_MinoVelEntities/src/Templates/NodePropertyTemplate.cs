@@ -11,7 +11,7 @@ namespace MinoVel.Entities.Templates
     /// A property template for a node that carries a templated value, its update mode and the
     /// access records copied to instances.
     /// </summary>
-    public class NodePropertyTemplate : BaseEntity, IHasAccessListTemplates, IHasValueTemplate, IHasValue, ITemplateElement
+    public class NodePropertyTemplate : BaseEntity, IHasAccessListTemplates, IHasValueTemplate, IHasValue, ITemplateElement, IHasAttributesTemplates, IHasAttributes, IHasTagTemplates
     {
         [TemplatedProp] public string DisplayName { get; set; }
         public Guid? TemplateId { get; set; }

@@ -46,6 +46,19 @@ namespace MinoVel.Infrastructure.Common
 
         GOOD_WRITTEN_NOT_READ_YET = GOOD | (1 << 2),
         GOOD_QUEUED = GOOD | (1 << 2) | (1 << 3),
+        /// <summary>
+        /// Лучшее качество: выше любого другого GOOD, поэтому не снижает минимум качеств.
+        /// </summary>
+        Best = GOOD | (1 << 2) | (1 << 3) | (1 << 4) | (1 << 5),
+
+        /// <summary>
+        /// Ожидание первого значения (BAD, подстатус 8).
+        /// </summary>
+        WaitingForInitialData = BAD | (1 << 5),
+        /// <summary>
+        /// Значение по умолчанию, заданное шаблоном, а не прочитанное (UNCERTAIN, подстатус 8).
+        /// </summary>
+        Default = UNCERTAIN | (1 << 5),
 
         /// <summary>
         /// 255 sets every bit, so it matches all three masks.

@@ -1,6 +1,6 @@
 using System;
 using MinoVel.Infrastructure.Common;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace MinoVel.Infrastructure.Interfaces
 {

@@ -1,5 +1,5 @@
 using MinoVel.Infrastructure.Common;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace MinoVel.Infrastructure.Interfaces
 {

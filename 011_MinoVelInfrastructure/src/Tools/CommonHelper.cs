@@ -86,7 +86,7 @@ namespace MinoVel.Infrastructure.Tools
 		/// Uses Clone when the object implements ICloneable, which is a shallow copy for arrays;
 		/// otherwise it makes a JSON round trip, which keeps only serializable state.
 		/// </summary>
-		public static T CopyObject<T>(T obj) where T : class
+		public static T CopyObject<T>(this T obj) where T : class
 		{
 			if (obj == null)
 				return null;

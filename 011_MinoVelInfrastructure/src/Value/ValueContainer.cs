@@ -1345,6 +1345,14 @@ namespace MinoVel.Infrastructure.Value
         public abstract ValueContainer CreateCopy(bool changeable);
 
         /// <summary>
+        /// Возвращает неизменяемую копию текущего контейнера
+        /// </summary>
+        public ValueContainer CreateCopy()
+        {
+            return CreateCopy(false);
+        }
+
+        /// <summary>
         /// Кодирует значение в вид для передачи по сети
         /// </summary>
         public abstract byte[] ConvertValueToBytes();

@@ -1,7 +1,6 @@
 using Beldeno.Tools;
 using MinoVel.Core.Tools;
 using MinoVel.Infrastructure.Common;
-using MinoVel.Infrastructure.Managers;
 using MinoVel.Infrastructure.Tools;
 using System;
 using System.Text;

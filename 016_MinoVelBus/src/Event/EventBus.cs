@@ -111,14 +111,14 @@ namespace MinoVel.Bus.Event
 			var ids = message.GetArgs<IEnumerable<Guid>>();
 			var context = connector.SubscribeContext;
 			// A connector that never subscribed, or has fully unsubscribed, is left unchanged.
-			if (context.SubscribeType == EEventContent.Nothing)
+			if (context.SubscribeType == EEventContent.None)
 				return;
 			if (ids != null) {
 				foreach (var id in ids)
 					context.NodeIds.Remove(id);
 			} else {
 				context.NodeIds.Clear();
-				context.SubscribeType = EEventContent.Nothing;
+				context.SubscribeType = EEventContent.None;
 			}
 		}
 
@@ -211,7 +211,7 @@ namespace MinoVel.Bus.Event
 
 		private IEnumerable<EventDesc> GetSubscribedEvents(IEnumerable<EventDesc> events, EventConnector receiver)
 		{
-			if (receiver.SubscribeContext.SubscribeType == EEventContent.Nothing)
+			if (receiver.SubscribeContext.SubscribeType == EEventContent.None)
 				return null;
 
 			// An event must pass both the node filter and the type filter; for example, an alarm

@@ -19,7 +19,7 @@ namespace MinoVel.Bus.Event
 
 		public SubscribeContext()
 		{
-			this.SubscribeType = EEventContent.Nothing;
+			this.SubscribeType = EEventContent.None;
 			this.NodeIds = new Dictionary<Guid, byte>();
 		}
 
@@ -29,7 +29,7 @@ namespace MinoVel.Bus.Event
 			{
 				// An empty node set together with a type other than Nothing means every node is
 				// subscribed.
-				return this.SubscribeType != EEventContent.Nothing && this.NodeIds.Count == 0;
+				return this.SubscribeType != EEventContent.None && this.NodeIds.Count == 0;
 			}
 		}
 
@@ -46,7 +46,7 @@ namespace MinoVel.Bus.Event
 		{
 			var result = false;
             // All is checked first and accepts every type, whatever flag bits it holds.
-            if (this.SubscribeType == EEventContent.All)
+            if (this.SubscribeType == EEventContent.Full)
             {
                 result = true;
             }

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Reflection;
 using MinoVel.Core.Common;
 using MinoVel.CalcController;
-using Microsoft.Practices.Unity;
+using Unity;
 using Beldeno.Tools;
 using MinoVel.Entities.Common;
 #endregion

@@ -16,7 +16,7 @@ using MinoVel.Entities.Common;
 using MinoVel.Entities.Main;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Interfaces;
-using Microsoft.Practices.Unity;
+using Unity;
 using Timer = System.Timers.Timer;
 using Beldeno.Tools;
 using MinoVel.Entities.Interfaces;

@@ -8,7 +8,7 @@ using MinoVel.Core.Common;
 using MinoVel.EventLogging.Tasks;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Interfaces;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -27,7 +27,7 @@ using MinoVel.Service.Models.ViewModels.Markers;
 using MinoVel.Service.Tools;
 using MinoVel.Service.Tools.Save;
 using Microsoft.AspNet.SignalR.Hubs;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

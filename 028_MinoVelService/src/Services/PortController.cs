@@ -70,7 +70,7 @@ namespace MinoVel.Service.Services
       }
       else
       {
-        TreeResponse response = await WebService.TreeClient.RequestEntities(cancellationToken, (TreeRequestItemBase) new NodesById(ENodeContent.All, (IEnumerable<Guid>) hier.GetCollectionData<NodeCache, HierarchyItem<NodeCache>>().Select(s => s.Id).ToList()));
+        TreeResponse response = await WebService.TreeClient.RequestEntities(cancellationToken, (TreeRequestItemBase) new NodesById(ENodeContent.FullNode, (IEnumerable<Guid>) hier.GetCollectionData<NodeCache, HierarchyItem<NodeCache>>().Select(s => s.Id).ToList()));
         if (cancellationToken.IsCancellationRequested)
         {
           model = (ExportModel) null;
@@ -283,7 +283,7 @@ namespace MinoVel.Service.Services
       if (exportModel.Nodes == null)
         return (IEnumerable<NodeDomainOperation>) result;
       NodeHierarchy modelHiers = NodeHierarchy.CreateHierarchy(exportModel.Nodes, exportModel.RootId);
-      Dictionary<Guid, Node> exixted = (await WebService.TreeClient.RequestEntities((TreeRequestItemBase) new NodesById(ENodeContent.All, (IEnumerable<Guid>) modelHiers.GetCollectionData<Node, NodeHierarchy>().Select(n => n.Id).ToList<Guid>()))).GetNodes().ToDictionary<Node, Guid>((Func<Node, Guid>) (n => n.Id));
+      Dictionary<Guid, Node> exixted = (await WebService.TreeClient.RequestEntities((TreeRequestItemBase) new NodesById(ENodeContent.FullNode, (IEnumerable<Guid>) modelHiers.GetCollectionData<Node, NodeHierarchy>().Select(n => n.Id).ToList<Guid>()))).GetNodes().ToDictionary<Node, Guid>((Func<Node, Guid>) (n => n.Id));
       foreach (Node imported in modelHiers.GetCollectionData<Node, NodeHierarchy>())
       {
         if (exixted.ContainsKey(imported.Id))

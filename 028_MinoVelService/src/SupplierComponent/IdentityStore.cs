@@ -22,7 +22,7 @@ using MinoVel.Infrastructure.Security;
 using MinoVel.Infrastructure.Value;
 using MinoVel.Service.Interfaces;
 using MinoVel.Service.Services;
-using Microsoft.Practices.Unity;
+using Unity;
 using Timer = System.Timers.Timer;
 
 namespace MinoVel.Service.SupplierComponent

@@ -20,7 +20,7 @@ using MinoVel.Infrastructure.Interfaces;
 using MinoVel.Infrastructure.Security;
 using MinoVel.Service.Models.Cache;
 using MinoVel.Service.Tools;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace MinoVel.Service.SupplierComponent
 {

@@ -12,7 +12,7 @@ using MinoVel.Infrastructure.Security;
 using MinoVel.Service.Interfaces;
 using MinoVel.Service.Services;
 using Microsoft.Owin.Hosting;
-using Microsoft.Practices.Unity;
+using Unity;
 
 using WIN32 = Beldeno.Tools.WIN32;
 

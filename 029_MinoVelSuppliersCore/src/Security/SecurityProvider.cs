@@ -13,7 +13,7 @@ using MinoVel.Entities.Main;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Interfaces;
 using MinoVel.Infrastructure.Security;
-using Microsoft.Practices.Unity;
+using Unity;
 using Beldeno.Tools;
 using MinoVel.Core.Common;
 

@@ -55,7 +55,7 @@ namespace Beldeno.Tools
             return DateTime.FromBinary(BitConverter.ToInt64(bytes, 0));
         }
 
-        public static byte[] GetBytes(string val)
+        public static byte[] GetBytes(this string val)
         {
             // Null and "" both map to null, and ToString turns null or empty bytes back into null,
             // so an empty string does not survive a round trip.
@@ -79,14 +79,14 @@ namespace Beldeno.Tools
         /// <param name="array">The array of objects</param>
         /// <param name="bytesConverter">The delegate function converting object to the byte array</param>
         /// <returns>The byte array resulting</returns>
-        public static byte[] GetBytes<T>(T[] array, Func<T, byte[]> bytesConverter)
+        public static byte[] GetBytes<T>(this T[] array, Func<T, byte[]> bytesConverter)
         {
             // Results are joined with no separators, so every element must produce bytes of the
             // same length for ToArray to split them again.
             return array.SelectMany(bytesConverter).ToArray();
         }
 
-        public static T[] ToArray<T>(byte[] bytes, Func<byte[], T> bytesConverter, int valueLength)
+        public static T[] ToArray<T>(this byte[] bytes, Func<byte[], T> bytesConverter, int valueLength)
         {
             // Integer division leaves no room for a trailing partial block. If the length is not a
             // multiple of valueLength, the copy fails on the last chunk.
@@ -116,7 +116,7 @@ namespace Beldeno.Tools
         /// <param name="bytesConverter">The delegate function converting byte array to the array of objects</param>
         /// <param name="valueLength">Length of single object of type {T} content</param>
         /// <returns>The array of objects</returns>
-        public static T[] ToArray<T>(byte[] bytes, Func<byte[], int, T> bytesConverter, int valueLength)
+        public static T[] ToArray<T>(this byte[] bytes, Func<byte[], int, T> bytesConverter, int valueLength)
         {
             // The converter gets the whole array plus an offset, which fits BitConverter.ToInt32
             // and similar methods, and avoids copying each block.
@@ -140,7 +140,7 @@ namespace Beldeno.Tools
         /// Разбор логического значения: целое число больше нуля - true,
         /// иначе - стандартный разбор "true" / "false"
         /// </summary>
-        public static bool ParseBool(string s)
+        public static bool ParseBool(this string s)
         {
             int b;
             if(int.TryParse(s, out b))
@@ -152,7 +152,7 @@ namespace Beldeno.Tools
             return bool.Parse(s);
         }
 
-        public static bool TryParseBool(string s, out bool b)
+        public static bool TryParseBool(this string s, out bool b)
         {
             int temp;
             if (int.TryParse(s, out temp))

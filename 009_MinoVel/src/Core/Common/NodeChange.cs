@@ -72,7 +72,7 @@ namespace MinoVel.Core.Common
         /// <returns>Копия</returns>
         public object Clone()
         {
-            return CloneNodeChange(ENodeContent.All);
+            return CloneNodeChange(ENodeContent.FullNode);
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace MinoVel.Core.Common
         public NodeChange CloneNodeChange(ENodeContent subscribeType)
         {
             // The node is cloned at the requested content level and operations are deep-copied
-            // into a new list; null Operations stays null. Clone uses ENodeContent.All.
+            // into a new list; null Operations stays null. Clone uses ENodeContent.FullNode.
             return new NodeChange
             {
                 Node = Node.CloneNode(subscribeType),

@@ -286,9 +286,9 @@ namespace MinoVel.Core.Common
 
             foreach (var change in changes)
             {
-                if (change.NodeChangeType == MinoVel.Infrastructure.Common.EChangeType.Remove)
+                if (change.NodeChangeType == MinoVel.Infrastructure.Common.EChangeType.Delete)
                     removing.Add(change.NodeId);
-                else if (change.NodeChangeType != MinoVel.Infrastructure.Common.EChangeType.Remove && change.Node != null)
+                else if (change.NodeChangeType != MinoVel.Infrastructure.Common.EChangeType.Delete && change.Node != null)
                     adding.Add(change.Node);
             }
 
@@ -314,7 +314,7 @@ namespace MinoVel.Core.Common
             {
                 foreach (var kvp in _nodes)
                 {
-                    if (kvp.Value.NodeChangeType == MinoVel.Infrastructure.Common.EChangeType.Remove)
+                    if (kvp.Value.NodeChangeType == MinoVel.Infrastructure.Common.EChangeType.Delete)
                     {
                         if (withDeleted)
                             result.Add(kvp.Value.Node);
@@ -359,7 +359,7 @@ namespace MinoVel.Core.Common
 
         public Node[] GetLastRemoved()
         {
-            return GetLastEdited(MinoVel.Infrastructure.Common.EChangeType.Remove);
+            return GetLastEdited(MinoVel.Infrastructure.Common.EChangeType.Delete);
         }
 
         public Node[] GetLastEdited(MinoVel.Infrastructure.Common.EChangeType chaneType)
@@ -438,7 +438,7 @@ namespace MinoVel.Core.Common
                         // A removed node stays in the set, marked Remove, until the next merge, so
                         // GetLastRemoved and GetNodes(withDeleted) can still return it; unknown
                         // ids are ignored.
-                        _nodes[name].NodeChangeType = MinoVel.Infrastructure.Common.EChangeType.Remove;
+                        _nodes[name].NodeChangeType = MinoVel.Infrastructure.Common.EChangeType.Delete;
                         result = true;
                     }
                 }
@@ -608,7 +608,7 @@ namespace MinoVel.Core.Common
             {
                 foreach (var keyValuePair in _nodes.ToList())
                 {
-                    if (keyValuePair.Value.NodeChangeType == MinoVel.Infrastructure.Common.EChangeType.Remove)
+                    if (keyValuePair.Value.NodeChangeType == MinoVel.Infrastructure.Common.EChangeType.Delete)
                         _nodes.Remove(keyValuePair.Key);
                     else
                         keyValuePair.Value.NodeChangeType = null;

@@ -185,7 +185,7 @@ namespace MinoVel.Core.Common
                 var propId = item.ProertyId;
                 var valContainer = ValueContainer.Parse(value, false);
 
-                sendValue = PropertyValue.Create(propId, valContainer, null, Quality.ManualValueSetting
+                sendValue = PropertyValue.Create(propId, valContainer, null, Quality.GOOD_LOCAL_OVERRIDE
                     , null, userId ?? SecurityConstants.SystemUser);
             }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Beldeno.Tools;
 using MinoVel.Core.Common;
-using MinoVel.Core.Interfaces.SystemServices;
 using MinoVel.Entities.Common;
 using MinoVel.Entities.Interfaces;
 using MinoVel.Entities.Templates;
@@ -18,6 +17,18 @@ namespace MinoVel.Core.TemplateTools
     /// </summary>
     class FbUpdater : Updater<FbTemplate, FbTemplateInstance>
     {
+        /// <summary>
+        /// Copies the block, its aliases and inner blocks, then relinks the alias connections.
+        /// </summary>
+        protected override bool OnUpdate(FbTemplate template, FbTemplateInstance obj, bool newItem, Guid nodeId, INativeTemplateProvider templateProvider = null)
+        {
+            bool changed = UpdateEntity(template, obj, newItem, nodeId);
+            changed |= UpdateCollection(template.Aliases, obj, t => t.Aliases, newItem, nodeId, true, UpdateAlias);
+            changed |= UpdateCollection(template.InnerBlocks, obj, t => t.InnerBlocks, newItem, nodeId, true, UpdateInnerBlock);
+            UpdateConnections(template, obj, nodeId);
+            return changed;
+        }
+
         private bool UpdateInnerBlock(FbTemplateInstance template, FbTemplateInstance obj, bool newItem, Guid nodeId)
         {
             bool changed = UpdateEntity(template, obj, newItem, nodeId);

@@ -1,6 +1,5 @@
 using System;
 using MinoVel.Core.Common;
-using MinoVel.Core.Interfaces.SystemServices;
 using MinoVel.Core.Tools;
 using MinoVel.Entities.Common;
 using MinoVel.Entities.Templates;
@@ -16,7 +15,7 @@ namespace MinoVel.Core.TemplateTools
             // The listed fields are named separately here, and DllContent is then set from a fresh
             // compile instead of being copied.
             bool changed = UpdateEntity(template, obj, newItem, nodeId, nameof(template.DisplayName),
-                nameof(template.Description), nameof(template.AlwaysRun), nameof(template.DllContent),
+                nameof(template.Description), nameof(obj.AlwaysRun), nameof(obj.DllContent),
                 nameof(template.OriginalTemplateId));
 
             string dll = CompileHelper.GetDll(template, templateProvider);

@@ -5,7 +5,6 @@ using System.Linq.Expressions;
 using MinoVel.Entities.Interfaces;  
 using MinoVel.Entities.Common;  
 using MinoVel.Entities.Templates;  
-using MinoVel.Entities.Systemboot;  
 using MinoVel.Entities;
 using MinoVel.Core.Common;
 using MinoVel.Infrastructure.Hierarchy;
@@ -24,7 +23,7 @@ namespace MinoVel.Core.TemplateTools
         /// searching every node it contains. The first match wins, and the result is null when no
         /// node has that property.
         /// </summary>
-        private Guid? FindProperty(Guid templateId)
+        protected override Guid? FindProperty(Guid templateId)
         {
             foreach (var n in _templateInstance.GetCollection<INodeTemplate>())
             {
@@ -124,13 +123,13 @@ namespace MinoVel.Core.TemplateTools
         {
             var result = UpdateEntity(template, source, newItem, nodeId);
 
-            if (source.PropType == EPresPropType.StaticPropertyLink)
+            if (source.PropType == EPresPropType.Static)
                 result |= UpdateStatic(template, source, newItem);            
-            else if (source.PropType == EPresPropType.DynamicPresentationStaticView)
+            else if (source.PropType == EPresPropType.DynamicSinglePres)
                 result |= UpdateDynSinglePres(template, source, newItem);            
-            else if (source.PropType == EPresPropType.DynamicPropertyStaticView)
+            else if (source.PropType == EPresPropType.DynamicSingleProp)
                 result |= UpdateDynSingleProp(template, source, newItem);
-            else if (source.PropType == EPresPropType.PresentationLink)
+            else if (source.PropType == EPresPropType.SinglePresLink)
                 result |= UpdateSinglePresLink(template, source, newItem);
 
             return result;

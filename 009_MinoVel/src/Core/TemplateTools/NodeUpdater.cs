@@ -14,7 +14,7 @@ namespace MinoVel.Core.TemplateTools
     /// Second pass after the base update: re-links aliases and presentation fields to properties
     /// and presentations of the tree being updated, found by template id.
     /// </summary>
-    internal class NodeUpdater : Updater<INodeTemplate, NodeHierarchy>
+    internal partial class NodeUpdater : Updater<INodeTemplate, NodeHierarchy>
     {
         #region Private fields
         /// <summary>
@@ -29,7 +29,7 @@ namespace MinoVel.Core.TemplateTools
         /// Searches only the root's collection, so a link resolves to the first property anywhere
         /// in the tree whose TemplateId matches; null when none exists.
         /// </summary>
-        private Guid? FindProperty(Guid templateId)
+        protected override Guid? FindProperty(Guid templateId)
         {
             var lastNode = HierarchyHelper.GetCollectionData(_hierarchies[0]);
             foreach (Node n in lastNode)
@@ -112,11 +112,11 @@ namespace MinoVel.Core.TemplateTools
                 // Bitwise OR so every step runs and any single change marks the field as changed.
                 result |= UpdateStatic(template, source, newItem);
             }
-            else if (source.PropType == EPresPropType.DynamicSingle)
+            else if (source.PropType == EPresPropType.DynamicSinglePres)
             {
                 result |= UpdateDynSinglePres(template, source, newItem);
             }
-            else if (source.PropType == EPresPropType.DynPropSingle)
+            else if (source.PropType == EPresPropType.DynamicSingleProp)
             {
                 result |= UpdateDynSingleProp(template, source, newItem);
             }
@@ -329,9 +329,9 @@ namespace MinoVel.Core.TemplateTools
 
             // Create property value if necessary
             bool needCreateValue =
-                (npt.UpdateValueMode == EUpdateValueMode.Always) ||
-                (npt.UpdateValueMode == EUpdateValueMode.WhenDefaultQuality && (np.Value == null || np.Value.Quality == Infrastructure.Common.Quality.Default)) ||
-                (npt.UpdateValueMode == EUpdateValueMode.WhenNull && np.Value == null);
+                (npt.UpdateValueMode == EUpdateValueMode.Allways) ||
+                (npt.UpdateValueMode == EUpdateValueMode.IfNotOverride && (np.Value == null || np.Value.Quality == Infrastructure.Common.Quality.Default)) ||
+                (npt.UpdateValueMode == EUpdateValueMode.OneTime && np.Value == null);
 
             // A template with no ValueContainer never causes a reset, so the CreateDefault branch
             // below is not reached through this check.
@@ -339,7 +339,7 @@ namespace MinoVel.Core.TemplateTools
 
             if (needCreateValue && withCreateValue)
             {
-                // The value is recreated with Default quality, so a later WhenDefaultQuality run
+                // The value is recreated with Default quality, so a later IfNotOverride run
                 // may replace it again.
                 np.Value = Infrastructure.Common.PropertyValue.Create(np.Id,
                     npt.ValueContainer==null? 

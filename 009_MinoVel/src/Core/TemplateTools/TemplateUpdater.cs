@@ -290,7 +290,7 @@ namespace MinoVel.Core.TemplateTools
                 if (!exceptFields.Contains(objProp.Name))
                 {
                     var tplAttr = objProp.GetCustomAttribute<TemplatedPropAttribute>();
-                    if (tplAttr != null && (tplAttr.UpdateMode == EUpdateValueMode.Update || newItem))
+                    if (tplAttr != null && (tplAttr.UpdateMode == EUpdateValueMode.Allways || newItem))
                     {
                         var templPropName = tplAttr.TargetProperty ?? objProp.Name;
 

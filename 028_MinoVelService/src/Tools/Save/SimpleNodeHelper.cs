@@ -16,7 +16,7 @@ using MinoVel.Service.Interfaces;
 using MinoVel.Service.Models.ViewModels.Edit;
 
 using Microsoft.Practices.ObjectBuilder2;
-using Microsoft.Practices.Unity;
+using Unity;
 using Beldeno.Tools;
 
 namespace MinoVel.Service.Tools.Save;

@@ -19,7 +19,7 @@ namespace MinoVel.Core.Bus.Event
             SubscribeType = subscribeType;
         }
 
-        public EventsSubscribeArgs(EEventContent subscribeType = EEventContent.All)
+        public EventsSubscribeArgs(EEventContent subscribeType = EEventContent.Full)
         {
             SubscribeType = subscribeType;
         }

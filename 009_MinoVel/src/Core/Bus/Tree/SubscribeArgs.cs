@@ -16,13 +16,13 @@ namespace MinoVel.Core.Bus.Tree
 
         public ENodeContent SubscribeType { get; private set; }
 
-        public SubscribeArgs(IEnumerable<Guid> nodes, ENodeContent subscribeType = ENodeContent.All)
+        public SubscribeArgs(IEnumerable<Guid> nodes, ENodeContent subscribeType = ENodeContent.FullNode)
         {
             Nodes = nodes;
             SubscribeType = subscribeType;
         }
 
-        public SubscribeArgs(string hierarchyPath, ENodeContent subscribeType = ENodeContent.All)
+        public SubscribeArgs(string hierarchyPath, ENodeContent subscribeType = ENodeContent.FullNode)
         {
             HierarchyPath = hierarchyPath;
             SubscribeType = subscribeType;
@@ -31,7 +31,7 @@ namespace MinoVel.Core.Bus.Tree
         /// <summary>
         /// Leaves both Nodes and HierarchyPath null.
         /// </summary>
-        public SubscribeArgs(ENodeContent subscribeType = ENodeContent.All)
+        public SubscribeArgs(ENodeContent subscribeType = ENodeContent.FullNode)
         {
             SubscribeType = subscribeType;
         }

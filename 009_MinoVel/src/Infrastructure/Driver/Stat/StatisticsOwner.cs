@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Engine.Serialization.LCMPSerializer;
 
 namespace MinoVel.Infrastructure.Driver.Stat
 {

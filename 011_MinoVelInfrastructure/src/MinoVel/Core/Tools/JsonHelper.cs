@@ -6,7 +6,7 @@ namespace MinoVel.Core.Tools
 {
     public static class JsonHelper
     {
-        public static T DeserializeObject<T>(string json)
+        public static T DeserializeObject<T>(this string json)
         {
             if (string.IsNullOrEmpty(json))
                 return default(T);
@@ -75,6 +75,19 @@ namespace MinoVel.Core.Tools
             {
                 return default(T);
             }
+        }
+
+        /// <summary>
+        /// JSON без сведений о типах, с настройками по умолчанию
+        /// </summary>
+        public static string SerializeObjectDefault(object obj)
+        {
+            return JsonConvert.SerializeObject(obj);
+        }
+
+        public static T DeserializeAnonymousType<T>(string json, T definition)
+        {
+            return JsonConvert.DeserializeAnonymousType(json, definition);
         }
 
         public static string SerializeObject(object obj)

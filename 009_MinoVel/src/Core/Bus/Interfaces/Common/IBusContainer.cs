@@ -1,4 +1,4 @@
-using MinoVel.Infrastructure.Bus.Common;
+using MinoVel.Core.Bus.Common;
 
 
 namespace MinoVel.Core.Bus.Interfaces.Common

@@ -1,0 +1,61 @@
+using System;
+using System.Linq;
+using MinoVel.Core.TemplateTools;
+using MinoVel.Entities;
+using MinoVel.Entities.Common;
+using MinoVel.Entities.Templates;
+using MinoVel.Infrastructure.Common;
+using MinoVel.Infrastructure.Value;
+using Xunit;
+
+namespace MinoVel.Tests
+{
+    public class TemplateTests
+    {
+        [Fact]
+        public void NodeIsBuiltFromItsTemplateWithLinksInsideTheNewTree()
+        {
+            var pressureId = Guid.NewGuid();
+            var template = new NodeTemplate
+            {
+                Id = Guid.NewGuid(),
+                DisplayName = "Насос",
+                TagTemplates = new[] { new TagTemplate("$Pump") },
+                PropertyTemplates = new[]
+                {
+                    new NodePropertyTemplate
+                    {
+                        Id = pressureId, DisplayName = "Давление", PropertyDataType = EDataType.Double,
+                        ValueContainer = ValueContainer.Create(1.5), UpdateValueMode = EUpdateValueMode.Allways,
+                        TagTemplates = new[] { new TagTemplate("$Pressure") }
+                    }
+                },
+                TaskTemplates = new[]
+                {
+                    new NodeTaskTemplate
+                    {
+                        Id = Guid.NewGuid(), DisplayName = "Авария",
+                        AttributeTemplates = new[] { new AttributeTemplate { Id = Guid.NewGuid(), Name = "PropertyLink", StringVal = pressureId.ToString() } }
+                    }
+                },
+                Children = new[] { new NodeTemplateInstance { Id = Guid.NewGuid(), DisplayName = "Двигатель" } }
+            };
+
+            var tree = TemplateUpdater.CreateNodes(template);
+
+            var node = tree.Data;
+            Assert.Equal(template.Id, node.TemplateId);
+            Assert.Equal("Насос", node.DisplayName);
+            Assert.True(node.HasTag("$Pump"));
+            var pressure = Assert.Single(node.Properties);
+            Assert.NotEqual(pressureId, pressure.Id);
+            Assert.True(pressure.MatchTag("$Pressure"));
+            Assert.Equal(1.5, pressure.Value.ValueContainer.GetDouble());
+            Assert.Equal(Quality.Default, pressure.Value.Quality);
+            Assert.Equal(pressure.Id, Assert.Single(node.Tasks).GetAttrValue<Guid>("PropertyLink"));
+            var child = Assert.Single(tree.Children).Data;
+            Assert.Equal(node.Id, child.ParentId);
+            Assert.Equal("Двигатель", child.DisplayName);
+        }
+    }
+}
