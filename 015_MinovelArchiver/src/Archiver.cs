@@ -54,13 +54,13 @@ namespace Minovel.Archiver
         {
             var busManager = container.Resolve<IBusManager>();
 
-            _dataServer = busManager.CreateDataServer("Archiver", ConnectorHandleMessageStrategy.New);
+            _dataServer = busManager.CreateDataServer("Archiver", ConnectorHandleMessageStrategy.SeparateThread);
             _dataServer.ChangeValuesRequesting += OnChangeValuesRequesting;
             _dataServer.DataRequested += OnDataRequested;
             _dataServer.PublishAllProperties();
 
             // сервер принимает свойства для архивирования
-            _commanClient = busManager.CreateCommandClient("Archiver", ConnectorHandleMessageStrategy.New);
+            _commanClient = busManager.CreateCommandClient("Archiver", ConnectorHandleMessageStrategy.SeparateThread);
             _commanClient.ValuesChanged += OnChangeCommandValues;
             _commanClient.SubscribeAll();
 
@@ -88,7 +88,7 @@ namespace Minovel.Archiver
         {
             var busManager = container.Resolve<IBusManager>();
 
-            _treeClient = busManager.CreateTreeClient("Archiver", ConnectorHandleMessageStrategy.New);
+            _treeClient = busManager.CreateTreeClient("Archiver", ConnectorHandleMessageStrategy.SeparateThread);
             _treeClient.NodesChanged += OnNodesChanged;
 
             var nodes = (await _treeClient

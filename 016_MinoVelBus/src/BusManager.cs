@@ -29,14 +29,14 @@ namespace MinoVel.Bus
 		{
 			// Only the channel bus runs in Multi mode; the tree bus in Single mode routes change
 			// and data requests to the first publishing server alone.
-			_treeBus = new Common.Bus("Tree Bus", new TreeBus("Inner", EBusMode.Single));
-			_dataBus = new Common.Bus("Data Bus", new DataBus("Inner Data", EBusMode.Single, false));
+			_treeBus = new Common.Bus("Tree Bus", new TreeBus("Inner", EBusMode.SingleServer));
+			_dataBus = new Common.Bus("Data Bus", new DataBus("Inner Data", EBusMode.SingleServer, false));
 			// Channel, data, state and command buses all use DataBus; they differ only in mode and
 			// the boolean flag, and connectors created for one are never attached to another.
-			_channelBus = new Common.Bus("Channel Bus", new DataBus("Inner Channel Data", EBusMode.Multi, true));
-			_stateBus = new Common.Bus("State Bus", new DataBus("State", EBusMode.Single, false));
-			_commandBus = new Common.Bus("Command Bus", new DataBus("Command", EBusMode.Single, false));
-			_eventBus = new Common.Bus("Event Bus", new EventBus("Event", EBusMode.Single, true));
+			_channelBus = new Common.Bus("Channel Bus", new DataBus("Inner Channel Data", EBusMode.MultiServer, true));
+			_stateBus = new Common.Bus("State Bus", new DataBus("State", EBusMode.SingleServer, false));
+			_commandBus = new Common.Bus("Command Bus", new DataBus("Command", EBusMode.SingleServer, false));
+			_eventBus = new Common.Bus("Event Bus", new EventBus("Event", EBusMode.SingleServer, true));
 		}
 
 		/// <summary>
@@ -77,7 +77,7 @@ namespace MinoVel.Bus
 		}
 
 		/// <summary>
-		/// SeparateNewThread gives the connector its own ThreadPostman named after it, so the name
+		/// SeparateThread gives the connector its own ThreadPostman named after it, so the name
 		/// shows up per thread; any other strategy delivers through SimplePostman.
 		/// </summary>
 		private IPostman GetConnectionTransport(bool separateThread, string name)
@@ -89,31 +89,31 @@ namespace MinoVel.Bus
 		/// Every factory creates the connector and then attaches it to its bus; the returned object
 		/// is already live and cannot be moved to another bus.
 		/// </summary>
-		public ITreeClient CreateTreeClient(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateNewThread)
+		public ITreeClient CreateTreeClient(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateThread)
 		{
 			var treeClient = new TreeClient(name);
-			_treeBus.AddConnection(treeClient, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateNewThread, String.Format("TreeClient [{0}]", name)));
+			_treeBus.AddConnection(treeClient, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateThread, String.Format("TreeClient [{0}]", name)));
 			return treeClient;
 		}
 
-		public ITreeServer CreateTreeServer(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateNewThread)
+		public ITreeServer CreateTreeServer(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateThread)
 		{
 			var treeServer = new TreeServer(name, null);
-			_treeBus.AddConnection(treeServer, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateNewThread, String.Format("TreeServer [{0}]", name)));
+			_treeBus.AddConnection(treeServer, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateThread, String.Format("TreeServer [{0}]", name)));
 			return treeServer;
 		}
 
-		public IDataClient CreateDataClient(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateNewThread)
+		public IDataClient CreateDataClient(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateThread)
 		{
 			var dataClient = new DataClient(name);
-			_dataBus.AddConnection(dataClient, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateNewThread, String.Format("DataClient [{0}]", name)));
+			_dataBus.AddConnection(dataClient, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateThread, String.Format("DataClient [{0}]", name)));
 			return dataClient;
 		}
 
-		public IDataServer CreateDataServer(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateNewThread)
+		public IDataServer CreateDataServer(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateThread)
 		{
 			var dataServer = new DataServer(name);
-			_dataBus.AddConnection(dataServer, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateNewThread, String.Format("DataServer [{0}]", name)));
+			_dataBus.AddConnection(dataServer, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateThread, String.Format("DataServer [{0}]", name)));
 			return dataServer;
 		}
 
@@ -121,45 +121,45 @@ namespace MinoVel.Bus
 		/// Channel connectors reuse DataClient and DataServer types; only the bus they join makes
 		/// them channel traffic.
 		/// </summary>
-		public IDataClient CreateChannelClient(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateNewThread)
+		public IDataClient CreateChannelClient(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateThread)
 		{
 			var dataClient = new DataClient(name);
-			_channelBus.AddConnection(dataClient, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateNewThread, string.Format("ChannelClient [{0}]", name)));
+			_channelBus.AddConnection(dataClient, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateThread, string.Format("ChannelClient [{0}]", name)));
 			return dataClient;
 		}
 
-		public IDataServer CreateChannelServer(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateNewThread)
+		public IDataServer CreateChannelServer(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateThread)
 		{
 			var dataServer = new DataServer(name);
-			_channelBus.AddConnection(dataServer, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateNewThread, String.Format("ChannelServer [{0}]", name)));
+			_channelBus.AddConnection(dataServer, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateThread, String.Format("ChannelServer [{0}]", name)));
 			return dataServer;
 		}
 
-		public IDataClient CreateStateClient(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateNewThread)
+		public IDataClient CreateStateClient(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateThread)
 		{
 			var dataClient = new DataClient(name);
-			_stateBus.AddConnection(dataClient, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateNewThread, String.Format("StateClient [{0}]", name)));
+			_stateBus.AddConnection(dataClient, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateThread, String.Format("StateClient [{0}]", name)));
 			return dataClient;
 		}
 
-		public IDataServer CreateStateServer(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateNewThread)
+		public IDataServer CreateStateServer(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateThread)
 		{
 			var dataServer = new DataServer(name);
-			_stateBus.AddConnection(dataServer, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateNewThread, String.Format("StateServer [{0}]", name)));
+			_stateBus.AddConnection(dataServer, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateThread, String.Format("StateServer [{0}]", name)));
 			return dataServer;
 		}
 
-		public IDataClient CreateCommandClient(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateNewThread)
+		public IDataClient CreateCommandClient(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateThread)
 		{
 			var dataClient = new DataClient(name);
-			_commandBus.AddConnection(dataClient, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateNewThread, String.Format("CommandClient [{0}]", name)));
+			_commandBus.AddConnection(dataClient, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateThread, String.Format("CommandClient [{0}]", name)));
 			return dataClient;
 		}
 
-		public IDataServer CreateCommandServer(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateNewThread)
+		public IDataServer CreateCommandServer(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateThread)
 		{
 			var dataServer = new DataServer(name);
-			_commandBus.AddConnection(dataServer, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateNewThread, String.Format("CommandServer [{0}]", name)));
+			_commandBus.AddConnection(dataServer, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateThread, String.Format("CommandServer [{0}]", name)));
 			return dataServer;
 		}
 
@@ -167,17 +167,17 @@ namespace MinoVel.Bus
 		/// Event names are built by concatenation; a null name yields "EventServer []", the same as
 		/// String.Format would.
 		/// </summary>
-		public IEventServer CreateEventServer(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateNewThread)
+		public IEventServer CreateEventServer(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateThread)
 		{
 			var eventServer = new EventServer(name);
-			_eventBus.AddConnection(eventServer, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateNewThread, "EventServer [" + name + "]"));
+			_eventBus.AddConnection(eventServer, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateThread, "EventServer [" + name + "]"));
 			return eventServer;
 		}
 
-		public IEventClient CreateEventClient(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateNewThread)
+		public IEventClient CreateEventClient(string name, ConnectorHandleMessageStrategy threading = ConnectorHandleMessageStrategy.SeparateThread)
 		{
 			var eventClient = new EventClient(name);
-			_eventBus.AddConnection(eventClient, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateNewThread, "EventClient [" + name + "]"));
+			_eventBus.AddConnection(eventClient, GetConnectionTransport(threading == ConnectorHandleMessageStrategy.SeparateThread, "EventClient [" + name + "]"));
 			return eventClient;
 		}
 	}

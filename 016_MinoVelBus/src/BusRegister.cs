@@ -4,6 +4,7 @@ namespace MinoVel.Bus
 	using MinoVel.Infrastructure.Common;
 	using MinoVel.Infrastructure.Interfaces;
 	using Unity;
+	using Unity.Lifetime;
 
 	/// <summary>
 	/// Registers one BusManager per container, so every resolve of IBusManager shares the same

@@ -62,7 +62,7 @@ namespace MinoVel.ChannelHost
 			_unityContainer = container;
 			//получение клиента дерева данных от менеджера шины
 			var busManager = container.Resolve<IBusManager>();
-			_treeClient = busManager.CreateTreeClient(InternalName, ConnectorHandleMessageStrategy.Background);
+			_treeClient = busManager.CreateTreeClient(InternalName, ConnectorHandleMessageStrategy.SeparateThread);
 			_treeClient.NodesChanged += OnNodesChanged;
 			InitializeStruct(await _treeClient.RequestNodes(ENodeContent.FullWithAllTags, true, "$ChannelFolder"));
 		}

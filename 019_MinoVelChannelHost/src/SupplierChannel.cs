@@ -89,21 +89,21 @@ namespace MinoVel.ChannelHost
             _driver.ChannelChanged += OnChannelChanged;
 
             var busManager = unityContainer.Resolve<IBusManager>();
-            _channelServer = busManager.CreateChannelServer(DisplayName, ConnectorHandleMessageStrategy.ConnectedBus);
+            _channelServer = busManager.CreateChannelServer(DisplayName, ConnectorHandleMessageStrategy.BusThread);
             _channelServer.ChangeValuesRequesting += OnChangeValuesRequesting;
             _channelServer.DataRequested += DataRequested;
             _channelServer.PropertiesSubscribed += PropertiesSubscribed;
             _channelServer.PropertiesUnsubscribed += PropertiesUnsubscribed;
 
-            _dataClient = busManager.CreateDataClient(DisplayName, ConnectorHandleMessageStrategy.ConnectedBus);
+            _dataClient = busManager.CreateDataClient(DisplayName, ConnectorHandleMessageStrategy.BusThread);
             _dataClient.ValuesChanged += InnerValuesReceived;
 
-            _treeClient = busManager.CreateTreeClient(DisplayName, ConnectorHandleMessageStrategy.ConnectedBus);
+            _treeClient = busManager.CreateTreeClient(DisplayName, ConnectorHandleMessageStrategy.BusThread);
             _treeClient.NodesChanged += NodesChanged;
 
-            _stateServer = busManager.CreateStateServer(DisplayName, ConnectorHandleMessageStrategy.ConnectedBus);
+            _stateServer = busManager.CreateStateServer(DisplayName, ConnectorHandleMessageStrategy.BusThread);
 
-            _commandClient = busManager.CreateCommandClient(DisplayName, ConnectorHandleMessageStrategy.ConnectedBus);
+            _commandClient = busManager.CreateCommandClient(DisplayName, ConnectorHandleMessageStrategy.BusThread);
             _commandClient.ValuesChanged += InnerValuesReceived;
 
             // Every name registered here is a channel preference. PreferenceChanged acts only on

@@ -35,17 +35,17 @@ namespace MinoVel.ObjectManager
 			IBusManager busMgr = container.Resolve<IBusManager>();
 
 			_channelBusServer = busMgr.CreateChannelServer("LoopbackChannel",
-			                                               ConnectorHandleMessageStrategy.Asynchronous);
+			                                               ConnectorHandleMessageStrategy.SeparateThread);
 			_channelBusServer.ChangeValuesRequesting += ChannelBusChangeRequest;
 			_channelBusServer.DataRequested += DataRequested;
 			
-			_treeClient = busMgr.CreateTreeClient("LoopbackChannel", ConnectorHandleMessageStrategy.Asynchronous);
+			_treeClient = busMgr.CreateTreeClient("LoopbackChannel", ConnectorHandleMessageStrategy.SeparateThread);
 			_treeClient.NodesChanged += NodesChanged;
 
-			_dataClient = busMgr.CreateDataClient("LoopbackChannel", ConnectorHandleMessageStrategy.Asynchronous);
+			_dataClient = busMgr.CreateDataClient("LoopbackChannel", ConnectorHandleMessageStrategy.SeparateThread);
 			_dataClient.ValuesChanged += DataBusValuesReceived;
 			_dataClient.SubscribeAll();
-			_commandClient = busMgr.CreateCommandClient("LoopbackChannel", ConnectorHandleMessageStrategy.Asynchronous);
+			_commandClient = busMgr.CreateCommandClient("LoopbackChannel", ConnectorHandleMessageStrategy.SeparateThread);
 			// Command-bus values go through the same handler as data-bus values, so both keep the
 			// cache current.
 			_commandClient.ValuesChanged += DataBusValuesReceived;

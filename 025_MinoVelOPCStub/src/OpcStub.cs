@@ -88,7 +88,7 @@ namespace MinoVel.OPC.Stub
         {
             _supplierCache = container.Resolve<ICache>();
             var bus = container.Resolve<IBusManager>();
-            _dataClient = bus.CreateDataClient("WebCache", ConnectorHandleMessageStrategy.DirectWorker);
+            _dataClient = bus.CreateDataClient("WebCache", ConnectorHandleMessageStrategy.BusThread);
 
             _transport.Start(_currentPort);
 

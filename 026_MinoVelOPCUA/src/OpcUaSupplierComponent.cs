@@ -86,8 +86,8 @@ namespace MinoVel.OPCUA
         public void Initialize(DynamicData settings, IUnityContainer container)
         {
             var bus = container.Resolve<IBusManager>();
-            _dataClient = bus.CreateDataClient("OpcUaServer", ConnectorHandleMessageStrategy.ExecuteProperty);
-            _commandClient = bus.CreateCommandClient("OpcUaServer", ConnectorHandleMessageStrategy.ExecuteQueue);
+            _dataClient = bus.CreateDataClient("OpcUaServer", ConnectorHandleMessageStrategy.BusThread);
+            _commandClient = bus.CreateCommandClient("OpcUaServer", ConnectorHandleMessageStrategy.SeparateThread);
         }
 
         public void Dispose()

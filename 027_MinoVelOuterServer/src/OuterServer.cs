@@ -166,19 +166,19 @@ namespace MinoVel.OuterServer
 			var busManager = container.Resolve<IBusManager>();
 
 			// Создаем клиента базы данных реального времени, работающего только для получения сообщений об изменении значений
-			_dataClient = busManager.CreateDataClient(Name, ConnectorHandleMessageStrategy.Asynchronously);
+			_dataClient = busManager.CreateDataClient(Name, ConnectorHandleMessageStrategy.SeparateThread);
 			_dataClient.ValuesChanged += OnDataClientValueChanged;
 			_dataClient.SubscribeAll(); // Подписка на всё
 
 			// Создаем клиента базы данных реального времени, работающего только для отправки команд
-			_commandClient = busManager.CreateCommandClient(Name, ConnectorHandleMessageStrategy.Asynchronously);
+			_commandClient = busManager.CreateCommandClient(Name, ConnectorHandleMessageStrategy.SeparateThread);
 			// The command client feeds the same handler as the data client, so a change seen by
 			// both may reach a subscribed client twice.
 			_commandClient.ValuesChanged += OnDataClientValueChanged;
 			_commandClient.SubscribeAll(); // Подписка на всё
 
 			// Создаем клиента дерева узлов
-			_treeClient = busManager.CreateTreeClient(Name, ConnectorHandleMessageStrategy.Asynchronously);
+			_treeClient = busManager.CreateTreeClient(Name, ConnectorHandleMessageStrategy.SeparateThread);
 			_treeClient.NodesChanged += OnNodesChanged;
 			_treeClient.SubscribeAll(ENodeContent.Properties); // Подписка на всё
 

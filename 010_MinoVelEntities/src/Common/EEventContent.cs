@@ -10,6 +10,10 @@ namespace MinoVel.Entities.Common
         Nodes = 2,
         Auth = 4,
         Ack = 8,
-        Full = 0xF
+        Full = 0xF,
+        OnlyMessages = 0x10,
+        OnlyAlarms = 0x20,
+        OnlyMeasures = 0x40,
+        OnlyErrors = 0x80
     }
 }

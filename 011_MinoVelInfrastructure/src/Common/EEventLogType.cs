@@ -48,6 +48,38 @@ namespace MinoVel.Infrastructure.Common
         /// <summary>
         /// Alarm acknowledged event type
         /// </summary>
-        AlarmAck = 10
+        AlarmAck = 10,
+        /// <summary>
+        /// User message event type
+        /// </summary>
+        UserMessage = 11,
+        /// <summary>
+        /// Alarm begin event type
+        /// </summary>
+        AlarmBegin = 12,
+        /// <summary>
+        /// Alarm reminder (repeat) event type
+        /// </summary>
+        AlarmRappel = 13,
+        /// <summary>
+        /// Alarm end event type
+        /// </summary>
+        AlarmEnd = 14,
+        /// <summary>
+        /// Measurement created event type
+        /// </summary>
+        MeasurementCreated = 15,
+        /// <summary>
+        /// Computation error event type
+        /// </summary>
+        ComputationError = 16,
+        /// <summary>
+        /// Computation error end event type
+        /// </summary>
+        ComputationErrorEnd = 17,
+        /// <summary>
+        /// Alarm error event type
+        /// </summary>
+        AlarmError = 18
     }
 }

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using MinoVel.Core.Bus.Common;
 using MinoVel.Infrastructure.Communication;
-using JetBrains.Annotations;
+using MinoVel.Core.Annotations;
 
 namespace MinoVel.Bus.Common
 {
@@ -65,6 +67,17 @@ namespace MinoVel.Bus.Common
 			catch (Exception ex)
 			{
 			}
+		}
+
+		/// <summary>
+		///     Аргументы публикации из сообщения Publish/Unpublish: идентификаторы (null - все) и отправитель
+		/// </summary>
+		/// <param name="message">Сообщение</param>
+		/// <param name="sender">Отправитель</param>
+		protected static PublishArgs GetPublishArgs(Message message, IBusConnection sender)
+		{
+			var ids = message.GetArgs<IEnumerable<Guid>>();
+			return new PublishArgs { Ids = ids == null ? null : ids.ToArray(), Sender = sender.Id };
 		}
 
 		/// <summary>

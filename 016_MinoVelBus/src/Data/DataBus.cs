@@ -87,17 +87,17 @@ namespace MinoVel.Bus.Data
                 case "DataRequest":
                     // In Single mode, requests go straight to the last connector that published,
                     // with no splitting. If nothing has published yet, the target is null.
-                    result = _busMode == EBusMode.Single
+                    result = _busMode == EBusMode.SingleServer
                         ? new[] { new DeliveryRule(sender, _singleServer, message) }
                         : GetRequestDataRule(message, connections, sender);
                     break;
                 case "PropertiesValueChangedRequest":
-                    result = _busMode == EBusMode.Single
+                    result = _busMode == EBusMode.SingleServer
                         ? new[] { new DeliveryRule(sender, _singleServer, message) }
                         : GetChangeRequestRule(message, connections, sender);
                     break;
                 case "Publish":
-                    if (_busMode == EBusMode.Single)
+                    if (_busMode == EBusMode.SingleServer)
                     {
                         // In Single mode the newest publisher replaces the previous one. No
                         // publish list is kept, and no Publish message is broadcast.
@@ -109,7 +109,7 @@ namespace MinoVel.Bus.Data
                     }
                     break;
                 case "Unpublish":
-                    if (_busMode == EBusMode.Server)
+                    if (_busMode == EBusMode.MultiServer)
                     {
                         Guid[] ids;
                         if (RemoveFromPublishList(sender as DataConnector, message, out ids))
@@ -119,6 +119,9 @@ namespace MinoVel.Bus.Data
                     }
                     break;
                 case "GetPublishedRequest" :
+                    var request = message.GetArgs<TaskCompletionSource<IEnumerable<Guid>>>();
+                    if (request != null)
+                        request.TrySetResult(connections.OfType<DataConnector>().SelectMany(c => c.PublishedProps.Keys).Distinct().ToArray());
                     break;
             }
             return result;
@@ -262,7 +265,7 @@ namespace MinoVel.Bus.Data
             if (dataConnector == null || message == null)
                 return false;
 
-            var ids = message.GetArgs<PublishArgs>().Ids;
+            var ids = message.GetArgs<IEnumerable<Guid>>();
             if (ids != null)
             {
                 var removedIds = ids.Where(id => dataConnector.PublishedProps.Remove(id)).ToList();

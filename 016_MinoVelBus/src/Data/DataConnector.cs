@@ -1,10 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using MinoVel.Bus.Common;
 using MinoVel.Core.Bus.Data;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Communication;
-using JetBrains.Annotations;
+using MinoVel.Core.Annotations;
 using MinoVel.Core.Bus.Common;
 
 namespace MinoVel.Bus.Data
@@ -69,10 +70,10 @@ namespace MinoVel.Bus.Data
 					OnValuesChangeRequested(sender, message.GetArgs<IEnumerable<PropertyValue>>());
 					break;
 				case "Unpublish":
-					OnUnpublishProperties(message.GetArgs<PublishArgs>());
+					OnUnpublishProperties(GetPublishArgs(message, sender));
 					break;
 				case "Publish":
-					OnPublishProperties(message.GetArgs<PublishArgs>());
+					OnPublishProperties(GetPublishArgs(message, sender));
 					break;
 			}
 		}
@@ -111,5 +112,15 @@ namespace MinoVel.Bus.Data
 		}
 
 		public event EventHandler<PublishArgs> PropertiesUnpublished;
+
+		/// <summary>
+		/// Запрос списка опубликованных переменных; отвечает шина, которая ведёт списки публикации.
+		/// </summary>
+		public Task<IEnumerable<Guid>> GetPublishedProperties()
+		{
+			var request = new TaskCompletionSource<IEnumerable<Guid>>(TaskCreationOptions.RunContinuationsAsynchronously);
+			RaiseSendMessage(new Message<TaskCompletionSource<IEnumerable<Guid>>>("GetPublishedRequest", request));
+			return request.Task;
+		}
 	}
 }

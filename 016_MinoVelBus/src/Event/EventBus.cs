@@ -65,7 +65,7 @@ namespace MinoVel.Bus.Event
 					}
 					break;
 				case "EventsRegisterRequest":
-					if (_busMode == EBusMode.SingleProducer) {
+					if (_busMode == EBusMode.SingleServer) {
 						// In single-producer mode requests go only to the first connector that
 						// published; if none has published yet, the target is null.
 						return new[] { new DeliveryRule(sender, _singleServer, message) };
@@ -74,7 +74,7 @@ namespace MinoVel.Bus.Event
 						throw new NotSupportedException();
 					}
 				case "EventsRequest":
-					if (_busMode == EBusMode.SingleProducer) {
+					if (_busMode == EBusMode.SingleServer) {
 						return new[] { new DeliveryRule(sender, _singleServer, message) };
 					} else {
 						throw new NotSupportedException();
@@ -132,7 +132,7 @@ namespace MinoVel.Bus.Event
 			var publishedNodes = message.GetArgs<IEnumerable<Guid>>();
 			// In multi-producer mode every node is tracked per connector. Duplicates are skipped,
 			// so publishing the same ids twice broadcasts only the first time.
-			if (publishedNodes != null && _busMode == EBusMode.MultipleProducers) {
+			if (publishedNodes != null && _busMode == EBusMode.MultiServer) {
 				lock (connector.PublishLocker) {
 					var list = new List<Guid>();
 					foreach (var guid in publishedNodes) {
@@ -147,7 +147,7 @@ namespace MinoVel.Bus.Event
 			} else {
 				// In single-producer mode the first connector to publish becomes the only server;
 				// later publishers are ignored and get no broadcast.
-				if (_busMode == EBusMode.SingleProducer && _singleServer == null) {
+				if (_busMode == EBusMode.SingleServer && _singleServer == null) {
 					_singleServer = connector;
 					result = true;
 				}

@@ -62,10 +62,10 @@ namespace MinoVel.Bus.Event
 						this.OnEventsUnsubscribed(sender, unsubscribe);
 					break;
 				case "Publish":
-					this.OnPublishEvents(sender, message.GetArgs<PublishArgs>());
+					this.OnPublishEvents(sender, GetPublishArgs(message, sender));
 					break;
 				case "Unpublish":
-					this.OnUnpublishEvents(sender, message.GetArgs<PublishArgs>());
+					this.OnUnpublishEvents(sender, GetPublishArgs(message, sender));
 					break;
 				case "EventsOccurred":
 					this.OnEventsOccurred(sender, message.GetArgs<IEnumerable<EventDesc>>());

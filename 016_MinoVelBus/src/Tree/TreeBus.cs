@@ -56,7 +56,7 @@ namespace MinoVel.Bus.Tree
 					// Если текущий режим работы - сингл, то имеем единственный сервер 
 					// и единственный клиент. Рассылаем сообщение серверу.
 
-					if (_busMode == EBusMode.Single)
+					if (_busMode == EBusMode.SingleServer)
 					{
 						deliveryRules = new[]
 						{
@@ -74,7 +74,7 @@ namespace MinoVel.Bus.Tree
 					break;
 
 				case "DataRequest":
-					if (_busMode == EBusMode.Single)
+					if (_busMode == EBusMode.SingleServer)
 					{
 						deliveryRules = new[]
 						{
@@ -219,7 +219,7 @@ namespace MinoVel.Bus.Tree
 			// В режиме single только первый открывший компонент будет 
 			// сервером, и работа с ним будет осуществляться особым способом (для single).
 			// общий список tree не формируется.
-			if (nodes != null && _busMode == EBusMode.Multi)
+			if (nodes != null && _busMode == EBusMode.MultiServer)
 			{
 				lock (treeConnector.PublishNodesLocker)
 				{
@@ -238,7 +238,7 @@ namespace MinoVel.Bus.Tree
 					nodesForPublish = newNodes.ToArray();
 				}
 			}
-			else if (_busMode == EBusMode.Single && _singleServer == null)
+			else if (_busMode == EBusMode.SingleServer && _singleServer == null)
 			{
 				// single режиме оставляем только верхний сервер.
 				_singleServer = treeConnector;

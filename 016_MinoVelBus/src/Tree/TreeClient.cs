@@ -43,7 +43,7 @@ namespace MinoVel.Bus.Tree
 		/// </summary>
 		public Task<TreeResponse> RequestEntities(params TreeRequestItemBase[] reqItems)
 		{
-			var args = new TreeRequestArgs(reqItems, SetResponseStrategy.AllTreeResponses);
+			var args = new TreeRequestArgs(reqItems, SetResponseStrategy.ThreadPool);
 			var message = new Message<TreeRequestArgs>("DataRequest", args);
 
 			RaiseSendMessage(message);
@@ -58,7 +58,7 @@ namespace MinoVel.Bus.Tree
 
 		public Task<TreeResponse> RequestEntities(CancellationToken token, params TreeRequestItemBase[] reqItems)
 		{
-			var args = new TreeRequestArgs(reqItems, token, SetResponseStrategy.AllTreeResponses);
+			var args = new TreeRequestArgs(reqItems, token, SetResponseStrategy.ThreadPool);
 			var message = new Message<TreeRequestArgs>("DataRequest", args);
 
 			RaiseSendMessage(message);
@@ -116,18 +116,17 @@ namespace MinoVel.Bus.Tree
 		}
 
 		/// <summary>
-		/// Ids are sent as a bare id list while the bus reads SubscribeArgs from unsubscribe
-		/// messages.
+		/// The bus reads SubscribeArgs from unsubscribe messages; args without ids mean all.
 		/// </summary>
 		public virtual void Unsubscribe(Guid[] nodes)
 		{
-			var unsubscribe = new Message<IEnumerable<Guid>>("Unsubscribe", nodes);
+			var unsubscribe = new Message<SubscribeArgs>("Unsubscribe", new SubscribeArgs(nodes));
 			RaiseSendMessage(unsubscribe);
 		}
 
 		public virtual void UnsubscribeAll()
 		{
-			var unsubscribe = new Message("Unsubscribe");
+			var unsubscribe = new Message<SubscribeArgs>("Unsubscribe", new SubscribeArgs());
 			RaiseSendMessage(unsubscribe);
 		}
 	}

@@ -3,6 +3,7 @@ using MinoVel.Core.Bus.Tree;
 using MinoVel.Infrastructure.Communication;
 using System;
 using System.Collections.Generic;
+using TreeProtocol = MinoVel.Core.Bus.Tree.TreeProtocol;
 using System.Linq;
 
 namespace MinoVel.Bus.Tree

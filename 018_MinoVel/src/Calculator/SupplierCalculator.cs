@@ -653,16 +653,16 @@ namespace MinoVel.Calculator
             _safeMode = settings.GetBoolOrFalse("safemode");
 
             var bm = container.Resolve<IBusManager>();
-            _channelBusClient = bm.CreateChannelClient("SupplierCalculator", ConnectorHandleMessageStrategy.FromMemory);
+            _channelBusClient = bm.CreateChannelClient("SupplierCalculator", ConnectorHandleMessageStrategy.BusThread);
             _channelBusClient.ValuesChanged +=ChannelBusInternal_ValuesReceived;
 
-            _treeClient = bm.CreateTreeClient("SupplierCalculator", ConnectorHandleMessageStrategy.FromNetwork);
+            _treeClient = bm.CreateTreeClient("SupplierCalculator", ConnectorHandleMessageStrategy.SeparateThread);
             _treeClient.NodesChanged += TreeClientOnNodesChanged;
 
-            _dataClient = bm.CreateDataClient("SupplierCalculator", ConnectorHandleMessageStrategy.FromNetwork);
+            _dataClient = bm.CreateDataClient("SupplierCalculator", ConnectorHandleMessageStrategy.SeparateThread);
             _dataClient.ValuesChanged += DataClientOnValuesChanged;
 
-            _commandClient = bm.CreateCommandClient("SupplierCalculator", ConnectorHandleMessageStrategy.FromMemory);
+            _commandClient = bm.CreateCommandClient("SupplierCalculator", ConnectorHandleMessageStrategy.BusThread);
             _commandClient.ValuesChanged += DataClientOnValuesChanged;
             _commandClient.SubscribeAll();
 

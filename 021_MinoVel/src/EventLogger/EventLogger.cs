@@ -143,19 +143,19 @@ namespace MinoVel.EventLogger
         {
             var busManager = container.Resolve<IBusManager>();
 
-            _commandClient = busManager.CreateCommandClient(Name, ConnectorHandleMessageStrategy.ExecutedOnSenderThread);
+            _commandClient = busManager.CreateCommandClient(Name, ConnectorHandleMessageStrategy.BusThread);
             // Both clients share this handler. Command messages run on the sender thread and data
             // messages on the receiver thread, which is why the property maps are guarded by
             // _propLocker.
             _commandClient.ValuesChanged += OnValuesChanged;
             _commandClient.SubscribeAll();
 
-            _dataClient = busManager.CreateDataClient(Name, ConnectorHandleMessageStrategy.ExecutedOnReceiverThread);
+            _dataClient = busManager.CreateDataClient(Name, ConnectorHandleMessageStrategy.SeparateThread);
             _dataClient.ValuesChanged += OnValuesChanged;
             _dataClient.SubscribeAll();
 
             //EventServer
-            _eventServer = busManager.CreateEventServer(Name, ConnectorHandleMessageStrategy.ExecutedOnSenderThread);
+            _eventServer = busManager.CreateEventServer(Name, ConnectorHandleMessageStrategy.BusThread);
             _eventServer.EventsRegisterRequesting += OnEventRegister;
             _eventServer.EventsRequested += OnEventsRequested;
             _eventServer.PublishAllNodeEvents();
@@ -199,7 +199,7 @@ namespace MinoVel.EventLogger
             var busManager = container.Resolve<IBusManager>();
 
             //TreeConnector
-            _treeClient = busManager.CreateTreeClient(Name, ConnectorHandleMessageStrategy.ExecutedOnReceiverThread);
+            _treeClient = busManager.CreateTreeClient(Name, ConnectorHandleMessageStrategy.SeparateThread);
             // The property-to-node map is filled before NodesChanged is subscribed and before the
             // worker threads start. Values that arrive earlier find no entry and are not logged.
             await InitPropDictionary();

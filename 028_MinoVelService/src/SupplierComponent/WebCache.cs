@@ -83,19 +83,19 @@ namespace MinoVel.Service.SupplierComponent
         {
             var bManager = container.Resolve<IBusManager>();
             var tClient = bManager.CreateTreeClient(InternalName,
-                ConnectorHandleMessageStrategy.QueueDispatchAndFilterNotifications);
+                ConnectorHandleMessageStrategy.SeparateThread);
             _treeClient = tClient;
            
             var dClient = bManager.CreateDataClient(InternalName,
-                ConnectorHandleMessageStrategy.QueueDispatchAndFilterNotifications);
+                ConnectorHandleMessageStrategy.SeparateThread);
             _dataClient = dClient;
          
             var cClient = bManager.CreateCommandClient(InternalName,
-                ConnectorHandleMessageStrategy.DispatchQueuedNotifications);
+                ConnectorHandleMessageStrategy.SeparateThread);
             _commandClient = cClient;
 
             var sClient = bManager.CreateStateClient(InternalName,
-                ConnectorHandleMessageStrategy.DispatchQueuedNotifications);
+                ConnectorHandleMessageStrategy.SeparateThread);
             _stateClient = sClient;
 
 

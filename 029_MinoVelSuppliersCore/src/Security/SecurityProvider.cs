@@ -126,10 +126,10 @@ namespace MinoVel.Suppliers.Core.Security
 
 			// Both clients subscribe to events before the initial load, so change events can
 			// arrive while loading is still in progress.
-			_dataClient = busManager.CreateDataClient("SecurityProvider", ConnectorHandleMessageStrategy.OnDiffServer);
+			_dataClient = busManager.CreateDataClient("SecurityProvider", ConnectorHandleMessageStrategy.SeparateThread);
 			_dataClient.ValuesChanged += OnValuesChanged;
 
-			_treeClient = busManager.CreateTreeClient("SecurityProvider", ConnectorHandleMessageStrategy.OnDiffServer);
+			_treeClient = busManager.CreateTreeClient("SecurityProvider", ConnectorHandleMessageStrategy.SeparateThread);
 			_treeClient.NodesChanged += OnNodesChanged;
 
 			var answer = (await _treeClient.RequestEntities(

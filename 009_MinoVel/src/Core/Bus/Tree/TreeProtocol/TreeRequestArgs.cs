@@ -16,6 +16,12 @@ namespace MinoVel.Core.Bus.Tree.TreeProtocol
             Items = items;
         }
 
+        public TreeRequestArgs(IEnumerable<TreeRequestItemBase> items, SetResponseStrategy setResponseStrategy)
+            : base(null, setResponseStrategy)
+        {
+            Items = items;
+        }
+
         public IEnumerable<TreeRequestItemBase> Items { get; private set; }
     }
 }
