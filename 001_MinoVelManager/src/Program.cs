@@ -4,6 +4,7 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
@@ -31,10 +32,6 @@ namespace MinoVel.Manager
     /// </summary>
     private static ILog _logger = LogManager.GetLogger("Manager.EntryPoint");
     /// <summary>
-    /// Главное окно
-    /// </summary>
-    private static MainWindow _wnd;
-    /// <summary>
     /// Опции запуска менеджера
     /// </summary>
     private static DynamicData _options;
@@ -42,7 +39,6 @@ namespace MinoVel.Manager
     /// Сервисная программа, если запущенно как службв
     /// </summary>
     private static ManagerService _service;
-    private static Application _app;
     private static CommandLineParser _args;
     /// <summary>
     /// Начинать как сервис?
@@ -66,7 +62,6 @@ namespace MinoVel.Manager
         // from the first message.
         GlobalContext.Properties["LogName"] = "not initiazied";
         XmlConfigurator.Configure();
-        _app = new Application();
 
         try
         {
@@ -82,57 +77,7 @@ namespace MinoVel.Manager
 
           if (isService == false) // Запустить как приложение
           {
-            _startAsService = false; // Не запускаем как службу
-
-            // Иначе запускаем как оконное приложение и разворачиваем его в трее
-            TrayIconHelper.CreateTrayIcon(ShowWindow, HideWindow, _startAsService, (a, b) =>
-            {
-              _app.Shutdown();
-            });
-
-            _app.Startup += (s, e) =>
-            {
-              // Start runs off the UI thread so reading config and starting the supplier do not
-              // block the window; as a background thread it cannot keep the process alive.
-              var thread = new Thread(() =>
-              {
-                try
-                {
-                  Start(_startAsService, clp);
-                  TrayIconHelper.InitializeComponents(null);
-                }
-                catch (Exception ex)
-                {
-                  // An exception here is only logged; the window keeps running without a started
-                  // service.
-                  _logger.Fatal("Необработанное исключение", ex);
-                }
-              })
-              {
-                IsBackground = true,
-                Name = "InitializeThread"
-              };
-              thread.Start();
-            };
-
-            _app.DispatcherUnhandledException += (s, e) =>
-              _logger.Error("Необработанное исключение в приложении", e.Exception);
-
-            AppDomain.CurrentDomain.UnhandledException += (s, e) =>
-            {
-              if (e.IsTerminating)
-              {
-                _logger.Fatal("Необработанное критическое исключение в приложении",
-                  (Exception)e.ExceptionObject);
-              }
-              else
-              {
-                _logger.Error("Необработанное исключение в приложении",
-                  (Exception)e.ExceptionObject);
-              }
-            };
-            // Blocks until the application shuts down; the finally block then calls Stop.
-            _app.Run(_wnd = new MainWindow(false,null,null));
+            RunWindow(clp);
           }
         }
         catch (Exception ex)
@@ -221,27 +166,9 @@ namespace MinoVel.Manager
       // Оконное приложение завершаем
       if (_startAsService == false)
       {
-        // Удаляем значок с трея
-        TrayIconHelper.Dispose();
-
-        _app.Shutdown();
+        StopWindow();
       }
 
-    }
-
-    /// <summary>
-    /// _wnd is assigned only when Run starts, so a tray click before that would meet a null window.
-    /// </summary>
-    private static void ShowWindow(object sender, EventArgs e)
-    {
-      _wnd.ShowInTaskbar = true;
-      _wnd.Visibility = Visibility.Visible;
-    }
-
-    private static void HideWindow(object sender, EventArgs e)
-    {
-      _wnd.ShowInTaskbar = false;
-      _wnd.Visibility = Visibility.Hidden;
     }
 
     /// <summary>
@@ -274,6 +201,112 @@ namespace MinoVel.Manager
         _logger.Error("Ошибка при чтении настроек", ex);
       }
       return res;
+    }
+
+    // The window mode is reached only through these two methods, which are compiled only when
+    // called, so the service path never loads WindowMode and its WPF fields.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void RunWindow(CommandLineParser clp)
+    {
+      WindowMode.Run(clp);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void StopWindow()
+    {
+      WindowMode.Stop();
+    }
+
+    /// <summary>
+    /// Оконный режим (WPF): окно и значок в трее. Только этот путь касается типов WPF, поэтому под
+    /// Mono, где их нет, служба загружает класс Program без них.
+    /// </summary>
+    private static class WindowMode
+    {
+      /// <summary>
+      /// Главное окно
+      /// </summary>
+      private static MainWindow _wnd;
+      private static Application _app;
+
+      public static void Run(CommandLineParser clp)
+      {
+        _app = new Application();
+        _startAsService = false; // Не запускаем как службу
+
+        // Иначе запускаем как оконное приложение и разворачиваем его в трее
+        TrayIconHelper.CreateTrayIcon(ShowWindow, HideWindow, _startAsService, (a, b) =>
+        {
+          _app.Shutdown();
+        });
+
+        _app.Startup += (s, e) =>
+        {
+          // Start runs off the UI thread so reading config and starting the supplier do not
+          // block the window; as a background thread it cannot keep the process alive.
+          var thread = new Thread(() =>
+          {
+            try
+            {
+              Start(_startAsService, clp);
+              TrayIconHelper.InitializeComponents(null);
+            }
+            catch (Exception ex)
+            {
+              // An exception here is only logged; the window keeps running without a started
+              // service.
+              _logger.Fatal("Необработанное исключение", ex);
+            }
+          })
+          {
+            IsBackground = true,
+            Name = "InitializeThread"
+          };
+          thread.Start();
+        };
+
+        _app.DispatcherUnhandledException += (s, e) =>
+          _logger.Error("Необработанное исключение в приложении", e.Exception);
+
+        AppDomain.CurrentDomain.UnhandledException += (s, e) =>
+        {
+          if (e.IsTerminating)
+          {
+            _logger.Fatal("Необработанное критическое исключение в приложении",
+              (Exception)e.ExceptionObject);
+          }
+          else
+          {
+            _logger.Error("Необработанное исключение в приложении",
+              (Exception)e.ExceptionObject);
+          }
+        };
+        // Blocks until the application shuts down; the finally block then calls Stop.
+        _app.Run(_wnd = new MainWindow(false,null,null));
+      }
+
+      public static void Stop()
+      {
+        // Удаляем значок с трея
+        TrayIconHelper.Dispose();
+
+        _app.Shutdown();
+      }
+
+      /// <summary>
+      /// _wnd is assigned only when Run starts, so a tray click before that would meet a null window.
+      /// </summary>
+      private static void ShowWindow(object sender, EventArgs e)
+      {
+        _wnd.ShowInTaskbar = true;
+        _wnd.Visibility = Visibility.Visible;
+      }
+
+      private static void HideWindow(object sender, EventArgs e)
+      {
+        _wnd.ShowInTaskbar = false;
+        _wnd.Visibility = Visibility.Hidden;
+      }
     }
   }
 }

@@ -40,8 +40,16 @@ namespace MinoVel.Agent.Pipes
 
             pipeSecurity.AddAccessRule(pipeAccessRule);
 
-            _pipeSender = new NamedPipeServerStream(serverPipeName, PipeDirection.InOut, 1, 
-                PipeTransmissionMode.Message,PipeOptions.None,4096,4096, pipeSecurity) {ReadMode = PipeTransmissionMode.Message};
+            try
+            {
+                _pipeSender = new NamedPipeServerStream(serverPipeName, PipeDirection.InOut, 1, 
+                    PipeTransmissionMode.Message,PipeOptions.None,4096,4096, pipeSecurity) {ReadMode = PipeTransmissionMode.Message};
+            }
+            catch (PlatformNotSupportedException)
+            {
+                // Mono has no message mode or pipe security; a byte-mode pipe carries the same lines
+                _pipeSender = new NamedPipeServerStream(serverPipeName, PipeDirection.InOut, 1);
+            }
             _writer = new StreamWriter(_pipeSender);
             
             _clientPipeName = clientPipeName;

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using MinoVel.Entities;
 
 namespace MinoVel.Agent.Suppliers
 {

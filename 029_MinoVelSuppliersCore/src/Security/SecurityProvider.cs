@@ -135,8 +135,8 @@ namespace MinoVel.Suppliers.Core.Security
 			var answer = (await _treeClient.RequestEntities(
 				new TreeRequestItemBase[]
 				{
-					new NodeByTags(true, ENodeContent.Main, new[] {"$UserFolder"}),
-					new NodeByTags(true, ENodeContent.Main, new[] {"$UserGroupFolder"}),
+					new NodeByTags(true, ENodeContent.Values, new[] {"$UserFolder"}),
+					new NodeByTags(true, ENodeContent.Values, new[] {"$UserGroupFolder"}),
 
 				}).ConfigureAwait(false)).GetNodes().ToList();
 
@@ -154,13 +154,13 @@ namespace MinoVel.Suppliers.Core.Security
 			{
 				// Subscribing to each root folder's branch delivers later user and group changes
 				// to OnNodesChanged.
-				_treeClient.SubscribeBranch(ENodeContent.Main, rootFolder.HierarchyPath);
+				_treeClient.SubscribeBranch(ENodeContent.Values, rootFolder.HierarchyPath);
 			}
 
 			rootFolder = answer.FirstOrDefault(n => n.HasTag("$UserGroupFolder"));
 			if (rootFolder != null)
 			{
-				_treeClient.SubscribeBranch(ENodeContent.Main, rootFolder.HierarchyPath);
+				_treeClient.SubscribeBranch(ENodeContent.Values, rootFolder.HierarchyPath);
 			}
 
 			// Raised even when no user folder was found, so listeners may see an empty user list.
@@ -197,7 +197,7 @@ namespace MinoVel.Suppliers.Core.Security
 			{
 				foreach (var change in e.Data)
 				{
-					if (change.NodeChangeType == EChangeType.DeleteNode && _groups.Remove(change.NodeId))
+					if (change.NodeChangeType == EChangeType.Delete && _groups.Remove(change.NodeId))
 					{
 						// очищаем список, что бы потом запросить обновление
 						foreach (var user in _users)
@@ -208,8 +208,8 @@ namespace MinoVel.Suppliers.Core.Security
 						return;
 					}
 
-					if ((change.NodeChangeType == EChangeType.NewNode ||
-						change.NodeChangeType == EChangeType.Invalidate))
+					if ((change.NodeChangeType == EChangeType.Add ||
+						change.NodeChangeType == EChangeType.Edit))
 					{
 						if (change.Node.HasTag("$User"))
 						{
