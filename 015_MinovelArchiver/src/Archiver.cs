@@ -14,6 +14,7 @@ using MinoVel.Core.Bus.Tree.TreeProtocol;
 using MinoVel.Core.Common;
 using MinoVel.Core.Bus.Common;
 using MinoVel.Core.Data;
+using MinoVel.Entities;
 using MinoVel.Entities.Common;
 using MinoVel.Entities.Main;
 using MinoVel.Infrastructure.Common;
@@ -92,7 +93,7 @@ namespace Minovel.Archiver
             _treeClient.NodesChanged += OnNodesChanged;
 
             var nodes = (await _treeClient
-                .RequestEntities(new AllNode(ENodeContent.Properties, null))
+                .RequestEntities(new AllNode(ENodeContent.Map, null))
                 .ConfigureAwait(false))
                 .GetNodes();
 
@@ -107,7 +108,7 @@ namespace Minovel.Archiver
 
             InitializeThread();
 
-            _treeClient.SubscribeAll(ENodeContent.Properties);
+            _treeClient.SubscribeAll(ENodeContent.Map);
         }
 
         /// <summary>
@@ -147,7 +148,21 @@ namespace Minovel.Archiver
         /// <param name="nodes"></param>
         private void InitializePref(IEnumerable<Node> nodes)
         {
-            var firstOrDefault = nodes.FirstOrDefault();
+            var firstOrDefault = nodes.FirstOrDefault(n => n.HasTag("$SettingArch"));
+            if (firstOrDefault == null)
+                return;
+
+            _periodicManager.ArchPeriod = GetPrefValue(firstOrDefault, PropertyTypes.ArchPeriod);
+            _periodicManager.ArchInterval = (int)(GetPrefValue(firstOrDefault, PropertyTypes.ArchInterval) ?? 0);
+            _periodicManager.ArchMaxCount = GetPrefValue(firstOrDefault, PropertyTypes.ArchMaxCount) ?? 0;
+            _periodicManager.ArchCleanPeriod = GetPrefValue(firstOrDefault, PropertyTypes.ArchCleanPeriod) ?? 0;
+            _periodicManager.JitterDuration = (int)(GetPrefValue(firstOrDefault, "JitterDuration") ?? 0);
+        }
+
+        private static double? GetPrefValue(Node node, string tag)
+        {
+            var prop = node.Properties?.FirstOrDefault(p => p.MatchTag(tag));
+            return prop != null && prop.HasValue() ? prop.Value.ValueContainer.GetDoubleSafe() : null;
         }
 
         /// <summary>
@@ -200,7 +215,7 @@ namespace Minovel.Archiver
                     {
                         // A removed property is dropped from the context; it goes into the removed
                         // list only if it was marked for archiving.
-                        if (op.OperationType == EChangeType.Remove)
+                        if (op.OperationType == EChangeType.Delete)
                         {
                             _context.Properties.Remove(prop.Id);
                             if (prop.IsArchive)
@@ -225,7 +240,9 @@ namespace Minovel.Archiver
                         }
                         else
                         {
-                            _context.Properties.Add(prop.Id, new PropertyModel(prop));
+                            model = new PropertyModel(prop);
+                            model.SetDefaultJitterTime(_periodicManager.JitterDuration);
+                            _context.Properties.Add(prop.Id, model);
                             if (prop.IsArchive)
                             {
                                 addedProperties.Add(prop.Id);
@@ -248,6 +265,11 @@ namespace Minovel.Archiver
                         }
                     }
                 }
+            }
+
+            if (removedProperties.Any())
+            {
+                OnTaskCreated(this, new RemovePropTask(removedProperties));
             }
         }
 

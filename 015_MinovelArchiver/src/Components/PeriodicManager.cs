@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using MinoVel.Entities.Archive;
 
 namespace Minovel.Archiver.Components
 {
@@ -34,6 +33,11 @@ namespace Minovel.Archiver.Components
         /// Checked once per loop pass, so after Stop each thread ends only after its current sleep.
         /// </summary>
         private bool _work = true;
+
+        /// <summary>
+        /// Время последней очистки старых архивов
+        /// </summary>
+        private DateTime _lastClean = DateTime.MinValue;
 
         public event EventHandler<ArchiveDataBaseTask> TaskCreated;
 
@@ -73,6 +77,7 @@ namespace Minovel.Archiver.Components
             while (_work)
             {
                 SaveValueQueue();
+                RemoveOldRecords(DateTime.UtcNow);
                 // время спячки запускаем по времени сохранения но не меньше пяти минут
                 Thread.Sleep(Math.Max(MIN_DATA_SAVE, ArchInterval * MIN_ARCH_PERIOD));
             }
@@ -112,7 +117,7 @@ namespace Minovel.Archiver.Components
                 if (value.Quality.IsBad())
                     continue;
 
-                if (value.Quality == EQuality.NoData)
+                if (value.Quality == Quality.WaitingForInitialData)
                     continue;
                 
                 valueToSave.Add(value);
@@ -138,6 +143,18 @@ namespace Minovel.Archiver.Components
             TaskCreated?.Invoke(this, new SaveArchiveTask(values));
 
             _logger.DebugFormat("Добавлена задача на сохранение значений, количество {0} шт", values.Count());
+        }
+
+        /// <summary>
+        /// Раз в ArchCleanPeriod часов ставит задачу удаления архивов старше ArchPeriod дней
+        /// </summary>
+        public void RemoveOldRecords(DateTime time)
+        {
+            if (ArchPeriod == null || (time - _lastClean).TotalHours < ArchCleanPeriod)
+                return;
+
+            _lastClean = time;
+            TaskCreated?.Invoke(this, new RemoveOldRecordsTask(ArchPeriod.Value, ArchMaxCount));
         }
 
         public void Dispose()

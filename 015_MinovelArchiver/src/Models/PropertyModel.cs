@@ -3,6 +3,7 @@ using MinoVel.Entities.Common;
 using MinoVel.Entities.Main;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Tools;
+using MinoVel.Infrastructure.Value;
 using System;
 
 namespace Minovel.Archiver.Models
@@ -34,7 +35,7 @@ namespace Minovel.Archiver.Models
             _dataType = nodeProperty.DataType;
             // A missing filter type means Timeout, which passes a value only when its creation
             // time differs from the last passed one.
-            _filter = nodeProperty.ArchFilterType ?? EArchFilter.Timeout;
+            _filter = nodeProperty.ArchFilterType ?? EArchFilter.None;
             _limit = nodeProperty.TubeLimit ?? 0;
             _filter = NormalizeFilter(_filter, _dataType, _limit);
             _jitterTime = nodeProperty.JitterDuration;
@@ -61,14 +62,14 @@ namespace Minovel.Archiver.Models
         {
             // Deadband filters need a number and a nonzero limit; otherwise they fall back to
             // plain value change.
-            if (filter == EArchFilter.AbsolutValueChanged || filter == EArchFilter.RelationsValueChanged)
+            if (filter == EArchFilter.AbsoluteTube || filter == EArchFilter.RelativeTube)
                 if (!dataType.IsNumType() || limit == 0)
-                    return EArchFilter.DiscreteValueChanged;
+                    return EArchFilter.DuplicateValue;
 
             // Jitter filtering is kept only for strings; any other type falls back to plain value
             // change.
-            if (filter == EArchFilter.JitterValueChanged && dataType != EDataType.@String)
-                return EArchFilter.DiscreteValueChanged;
+            if (filter == EArchFilter.Jitter && dataType != EDataType.@String)
+                return EArchFilter.DuplicateValue;
 
             return filter;
         }
@@ -87,6 +88,21 @@ namespace Minovel.Archiver.Models
         public int? ArchPeriod { get; private set; }
 
         #endregion
+
+        /// <summary>
+        /// Приводит значение к типу данных свойства; не приводимое значение получает значение
+        /// типа по умолчанию и качество BAD_CONVERT
+        /// </summary>
+        /// <param name="value">значение</param>
+        public PropertyValue Convert(PropertyValue value)
+        {
+            if (value.DataType == _dataType)
+                return value;
+
+            return ValueContainer.TryChangeType(value.ValueContainer, _dataType, false, out var container)
+                ? PropertyValue.Create(value.PropertyId, container, value.CreationTime, value.Quality, value.UpdateTime, value.UserId)
+                : PropertyValue.Create(value.PropertyId, ValueContainer.CreateDefault(_dataType), value.CreationTime, Quality.BAD_CONVERT, value.UpdateTime, value.UserId);
+        }
 
         /// <summary>
         /// Имеется ли необходимость сохранягть данное значение в БД
@@ -129,12 +145,12 @@ namespace Minovel.Archiver.Models
         {
             switch (_filter)
             {
-                case EArchFilter.Timeout:
+                case EArchFilter.None:
                     return !_lastPassedValue.CreationTimeEquals(value);
-                case EArchFilter.DiscreteValueChanged:
+                case EArchFilter.DuplicateValue:
                     return !_lastPassedValue.ValueEquals(value);
-                case EArchFilter.AbsolutValueChanged:
-                case EArchFilter.RelationsValueChanged:
+                case EArchFilter.AbsoluteTube:
+                case EArchFilter.RelativeTube:
                     // A value that gives no double is dropped under deadband filters.
                     if (!value.ValueContainer.CanGetDouble())
                         return false;
@@ -151,12 +167,12 @@ namespace Minovel.Archiver.Models
                         if (oldVal.Equals(newVal))
                             return false;
 
-                        if (_filter == EArchFilter.AbsolutValueChanged)
+                        if (_filter == EArchFilter.AbsoluteTube)
                         {
                             upper = oldVal + _limit;
                             lower = oldVal - _limit;
                         }
-                        else if (_filter == EArchFilter.RelationsValueChanged)
+                        else if (_filter == EArchFilter.RelativeTube)
                         {
                             // Relative band scales with the old value: old 50, limit 0.1 gives
                             // bounds 45 and 55. With old 0 the band is zero wide, so any change
@@ -170,7 +186,7 @@ namespace Minovel.Archiver.Models
                         return newVal >= upper || newVal <= lower;
                     }
                     return true;
-                case EArchFilter.JitterValueChanged:
+                case EArchFilter.Jitter:
                     // A per-property jitter time overrides the default set by
                     // SetDefaultJitterTime.
                     var jitterTime = _jitterTime != null ? _jitterTime.Value : _defaultJitterTime;
@@ -215,7 +231,7 @@ namespace Minovel.Archiver.Models
                 var isParseSucc = TypeHelper.TryParseEnum<EArchFilter>(ai.StringVal, out var arcFilterTypeVal);
                 // An unparsable filter name falls back to Timeout, then is normalized like at
                 // setup.
-                _filter = isParseSucc ? arcFilterTypeVal : EArchFilter.Timeout;
+                _filter = isParseSucc ? arcFilterTypeVal : EArchFilter.None;
                 _filter = NormalizeFilter(_filter, _dataType, _limit);
             }
             

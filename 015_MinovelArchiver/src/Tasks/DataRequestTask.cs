@@ -86,8 +86,8 @@ namespace Minovel.Archiver.Tasks {
                 IEnumerable<Tuple<DateTime, DateTime>> dates;
                 // Only aggregating kinds (average, sum, minimum, maximum, current, min-max) are
                 // cut into slices; every other kind gets one slice covering the whole range.
-                if (group.Key.DiscreteType != EDiscreteType.No && group.Key.DiscretePeriod > 0 && group.Key.ArchType != EPropArchType.OnPeriodChange &&
-                    group.Key.ArchType != EPropArchType.NoArchive && group.Key.ArchType != EPropArchType.LastForPeriod && group.Key.ArchType != EPropArchType.FirstForPeriod) {
+                if (group.Key.DiscreteType != EDiscreteType.None && group.Key.DiscretePeriod > 0 && group.Key.ArchType != EPropArchType.Archive &&
+                    group.Key.ArchType != EPropArchType.Current && group.Key.ArchType != EPropArchType.LastForPeriod && group.Key.ArchType != EPropArchType.FirstForPeriod) {
                     dates = GetDates(group.Key.DiscreteType, group.Key.DiscretePeriod, args.DateStart, args.DateEnd);
                 }
                 else {
@@ -128,7 +128,7 @@ namespace Minovel.Archiver.Tasks {
 
                 sum += (double)avalue;
             }
-            return PropertyValue.Create(propertyId, ValueContainer.Create(sum / divider), creationDate, isGood ? Quality.Good : Quality.Null);
+            return PropertyValue.Create(propertyId, ValueContainer.Create(sum / divider), creationDate, isGood ? Quality.GOOD : Quality.WaitingForInitialData);
         }
 
         private static IEnumerable<Tuple<DateTime, DateTime>> GetDates(EDiscreteType discreteType, double discretePeriod, DateTime dateStart, DateTime dateEnd) {
@@ -171,7 +171,7 @@ namespace Minovel.Archiver.Tasks {
         private static IEnumerable<PropertyValue> MergeData(IEnumerable<Guid> propertyIds, EPropArchType archType, DateTime start, DateTime end,
             IEnumerable<PropertyValue> otherData, IEnumerable<PropertyValue> firstData, IEnumerable<PropertyValue> lastData, Context context) {
             IEnumerable<PropertyValue> result = null;
-            if (archType == EPropArchType.OnPeriodChange) {
+            if (archType == EPropArchType.Archive) {
                 result = MergeArchiveData(propertyIds, start, end, otherData, context);
             }
             else if (archType == EPropArchType.AvgForPeriod) {
@@ -189,13 +189,13 @@ namespace Minovel.Archiver.Tasks {
             else if (archType == EPropArchType.FirstForPeriod) {
                 result = MergeFirstForPeriod(propertyIds, start, firstData, context);
             }
-            else if (archType == EPropArchType.MaxForPeriod) {
+            else if (archType == EPropArchType.Max) {
                 result = MergeMaxForPeriod(propertyIds, start, end, otherData, context);
             }
-            else if (archType == EPropArchType.MinForPeriod) {
+            else if (archType == EPropArchType.Min) {
                 result = MergeMinForPeriod(propertyIds, start, end, otherData, context);
             }
-            else if (archType == EPropArchType.MinMaxForPeriod) {
+            else if (archType == EPropArchType.MinMax) {
                 var mi = new List<PropertyValue>();
                 mi.AddRange(MergeMaxForPeriod(propertyIds, start, end, otherData, context));
                 mi.AddRange(MergeMinForPeriod(propertyIds, start, end, otherData, context));

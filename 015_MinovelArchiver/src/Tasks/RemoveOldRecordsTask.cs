@@ -8,5 +8,21 @@ namespace Minovel.Archiver.Tasks
     /// </summary>
     internal class RemoveOldRecordsTask : ArchiveDataBaseTask
     {
+        private readonly double _periodInDays;
+        private readonly double _maxArchCount;
+
+        /// <param name="periodInDays">период хранения архивов, дней</param>
+        /// <param name="maxArchCount">максимальное количество архивов для свойства</param>
+        public RemoveOldRecordsTask(double periodInDays, double maxArchCount)
+        {
+            _periodInDays = periodInDays;
+            _maxArchCount = maxArchCount;
+        }
+
+        protected override void OnExecute(IArchiveRepository repository, ILog log)
+        {
+            var count = repository.DropArchivesByPeriod(_periodInDays, _maxArchCount);
+            log.DebugFormat("Удалено старых архивных записей: {0}", count);
+        }
     }
 }

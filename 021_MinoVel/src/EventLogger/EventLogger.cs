@@ -205,7 +205,7 @@ namespace MinoVel.EventLogger
             await InitPropDictionary();
 
             _treeClient.NodesChanged += OnNodesChanged;
-            _treeClient.SubscribeAll(ENodeContent.Properties);
+            _treeClient.SubscribeAll(ENodeContent.Map);
 
             InitializeThreads();
         }
@@ -219,7 +219,7 @@ namespace MinoVel.EventLogger
 
             var items = new List<TreeRequestItemBase>()
             {
-                new AllNode(ENodeContent.WithProperties)
+                new AllNode(ENodeContent.Map)
             };
 
             var result = await _treeClient.RequestEntities(items);
@@ -289,7 +289,7 @@ namespace MinoVel.EventLogger
             {
                 foreach (var nodeChange in args.Data)
                 {
-                    if (nodeChange.NodeChangeType == EChangeType.Removed)
+                    if (nodeChange.NodeChangeType == EChangeType.Delete)
                     {
                         // A removed node may carry no property list, so its properties are found
                         // by scanning the map values for its id.
@@ -320,21 +320,21 @@ namespace MinoVel.EventLogger
                 var eventTime = DateTime.UtcNow;
  
                 // Removed nodes are excluded here and logged through the parent grouping below.
-                foreach (var nodeChange in args.Data.Where(nc => nc.NodeChangeType != EChangeType.Removed).ToList())
+                foreach (var nodeChange in args.Data.Where(nc => nc.NodeChangeType != EChangeType.Delete).ToList())
                 {
                     //from EChangeType to edb type
-                    var eventType = nodeChange.NodeChangeType == EChangeType.Added ? EEventLogType.NodeChangeCreated :
-                                    nodeChange.NodeChangeType == EChangeType.Entity ? EEventLogType.NodeChangeEntityChanged :
-                                    nodeChange.NodeChangeType == EChangeType.Removed ? EEventLogType.NodeChangeDeleted :
-                                    nodeChange.NodeChangeType == EChangeType.Structure ? EEventLogType.NodeChangeStructureChanged :
-                                    nodeChange.NodeChangeType == EChangeType.TagChanged ? EEventLogType.NodeChangeTagChanged : EEventLogType.Undefined;
+                    var eventType = nodeChange.NodeChangeType == EChangeType.Add ? EEventLogType.NodeCreated :
+                                    nodeChange.NodeChangeType == EChangeType.Edit ? EEventLogType.NodeEdited :
+                                    nodeChange.NodeChangeType == EChangeType.Delete ? EEventLogType.NodeDeleted :
+                                    nodeChange.NodeChangeType == EChangeType.ChangeParent ? EEventLogType.NodeParentChanged :
+                                    nodeChange.NodeChangeType == EChangeType.Edit ? EEventLogType.NodeEdited : EEventLogType.None;
 
                     events.Add(EventDesc.CreateNodeChangeEvent(nodeChange.NodeId, args.UserId, eventType, eventTime));
                 }
 
                 //Найдем тех у кого родитель удаленный.Для них нужно создать спец-лог о том,что они все были удалены из-за родителя
                 var changes =
-                    args.Data.Where(nc => nc.NodeChangeType == EChangeType.Removed).ToList();
+                    args.Data.Where(nc => nc.NodeChangeType == EChangeType.Delete).ToList();
 
                 var commonParents = FindCommonParents(changes);
 
@@ -484,14 +484,14 @@ namespace MinoVel.EventLogger
                 string eventType;
                 switch (e.EventType)
                 {
-                    case EEventLogType.AuthSuccess:
-                    case EEventLogType.AuthWrong:
-                    case EEventLogType.AuthLogout:
-                        eventType = e.EventType == EEventLogType.AuthSuccess
+                    case EEventLogType.LoginSuccess:
+                    case EEventLogType.LoginFailed:
+                    case EEventLogType.Logout:
+                        eventType = e.EventType == EEventLogType.LoginSuccess
                                         ? "success"
-                                        : e.EventType == EEventLogType.AuthWrong
+                                        : e.EventType == EEventLogType.LoginFailed
                                             ? "wrong"
-                                            : e.EventType == EEventLogType.AuthLogout
+                                            : e.EventType == EEventLogType.Logout
                                                 ? "logout"
                                                 : "";
                         _logger.Debug(string.Format("Event Auth, UserId {0}, NodeId {1}, AuthType {2}, Desc {3}", e.UserId, e.NodeId, eventType, e.Description));
