@@ -3,7 +3,6 @@ using log4net;
 using MinoVel.Core.Data;
 using MinoVel.Data.Dapper.Infrastructure;
 using MinoVel.Data.Dapper.Models;
-using MinoVel.Entities.Exceptions;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Tools;
 using MinoVel.Infrastructure.Value;

@@ -1,9 +1,6 @@
 using System.Data;
 using Dapper;
 using MinoVel.Core.Data;
-using MinoVel.Core.Dto;
-using MinoVel.Core.Zip;
-using MinoVel.Entities.Model;
 
 namespace MinoVel.Data.Dapper
 {

@@ -20,8 +20,10 @@ namespace MinoVel.Data.Dapper
         /// <inheritdoc />
         protected override string GetTablesCreationQueries()
         {
-            // The unique index on (PropertyId, CreationTime) rejects a second value for the same
-            // item at the same moment, and the CreationTime index serves the purge by age.
+            // The unique index on (PropertyId, CreationTime) keeps one value for the same item at
+            // the same moment: as IGNORE_DUP_KEY on SQL Server, the trigger skips a repeated row
+            // (also within one COPY) and the rest are stored. The CreationTime index serves the
+            // purge by age.
             return
             @"
 CREATE TABLE PropertyValueArch
@@ -48,6 +50,21 @@ CREATE INDEX PropertyValueCTIndex
 CREATE TABLE HashTable(
 	Id uuid,
 	Hash integer NOT NULL);
+
+CREATE FUNCTION PropertyValueArch_IgnoreDup() RETURNS TRIGGER AS $$
+BEGIN
+    IF EXISTS (SELECT 1 FROM PropertyValueArch WHERE PropertyId = NEW.PropertyId AND CreationTime = NEW.CreationTime) THEN
+        RETURN NULL;
+    END IF;
+    RETURN NEW;
+END;
+$$ LANGUAGE plpgsql;
+
+CREATE TRIGGER PropertyValueArch_IgnoreDup
+   BEFORE INSERT
+   ON PropertyValueArch
+   FOR EACH ROW
+   EXECUTE FUNCTION PropertyValueArch_IgnoreDup();
 ";
         }
 

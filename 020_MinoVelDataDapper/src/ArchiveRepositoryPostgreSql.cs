@@ -118,14 +118,14 @@ namespace MinoVel.Data.Dapper
                 return new List<PropertyValue>();
 
             string sqlQuery = @"
-                    SELECT TOP 1 * FROM PropertyValueArch
-                    WHERE PropertyId=@PropId";
+                    SELECT * FROM PropertyValueArch p
+                    WHERE p.PropertyId=@PropId";
             if (dateStart != null)
                 sqlQuery += " AND p.CreationTime>=@DateStart";
             if (dateEnd != null)
                 sqlQuery += " AND p.CreationTime<=@DateEnd";
             sqlQuery = sqlQuery + " ORDER BY p.CreationTime" +
-                (position == ERecordPosition.Last ? " DESC" : "");
+                (position == ERecordPosition.Last ? " DESC" : "") + " LIMIT 1";
 
             var ret = new List<PropertyValue>();
             foreach (Guid id in propertyIds)
@@ -166,14 +166,31 @@ namespace MinoVel.Data.Dapper
             return resultValues;
         }
 
+        /// <summary>
+        /// Per property, the stored record with the smallest numeric value in the period, as the
+        /// archiver picks the minimum for a period.
+        /// </summary>
         public IEnumerable<PropertyValue> GetMin(Guid[] propertyIds, DateTime dateStart, DateTime dateEnd, IDbTransaction transaction = null)
         {
-            return new List<PropertyValue>();
+            return GetNumValues(propertyIds, dateStart, dateEnd).Select(g => g.MinBy(v => v.ValueContainer.GetDouble())).ToList();
         }
 
         public IEnumerable<PropertyValue> GetMax(Guid[] propertyIds, DateTime dateStart, DateTime dateEnd, IDbTransaction transaction = null)
         {
-            throw new NotSupportedException();
+            return GetNumValues(propertyIds, dateStart, dateEnd).Select(g => g.MaxBy(v => v.ValueContainer.GetDouble())).ToList();
+        }
+
+        /// <summary>
+        /// Numeric records of the period, both ends inclusive, grouped by property.
+        /// </summary>
+        private IEnumerable<IGrouping<Guid, PropertyValue>> GetNumValues(Guid[] propertyIds, DateTime dateStart, DateTime dateEnd)
+        {
+            var archives = Connection.Query<ArchiveValue>(@"
+                                SELECT PropertyId, CreationTime, Quality, UpdateTime, UserId, DataType, DataValue FROM PropertyValueArch
+                                WHERE PropertyId = ANY(@Ids) AND CreationTime>=@DateStart AND CreationTime<=@DateEnd",
+                new { Ids = propertyIds, DateStart = dateStart.ToUniversalTime(), DateEnd = dateEnd.ToUniversalTime() }, buffered: true);
+
+            return archives.Where(o => o.DataType.IsNumType()).Select(o => o.ToPropertyValue()).GroupBy(o => o.PropertyId);
         }
 
         public bool IsOpen()
@@ -219,7 +236,7 @@ namespace MinoVel.Data.Dapper
                 // bounded in size.
                 while (rowCount != 0)
                 {
-                    rowCount = Connection.Execute(@"DELETE TOP(100000) FROM PropertyValueArch WHERE PropertyId = @pid", new { pid = p });
+                    rowCount = Connection.Execute(@"DELETE FROM PropertyValueArch WHERE ctid IN (SELECT ctid FROM PropertyValueArch WHERE PropertyId = @pid LIMIT 100000)", new { pid = p });
                     count += rowCount;
                 }
             }
@@ -240,7 +257,7 @@ namespace MinoVel.Data.Dapper
                 var date = DateTime.UtcNow.AddDays(-periodInDays);
                 while (rowCount != 0)
                 {
-                    rowCount = Connection.Execute(@"DELETE TOP(100000) FROM PropertyValueArch WHERE CreationTime < @period", new { period = date });
+                    rowCount = Connection.Execute(@"DELETE FROM PropertyValueArch WHERE ctid IN (SELECT ctid FROM PropertyValueArch WHERE CreationTime < @period LIMIT 100000)", new { period = date });
                     count += rowCount;
                 }
             }
@@ -254,23 +271,24 @@ namespace MinoVel.Data.Dapper
 
         public ulong GetArchiveCount(IDbTransaction transaction = null)
         {
-            return 0;
+            return Connection.ExecuteScalar<ulong>("SELECT COUNT(*) FROM PropertyValueArch");
         }
 
+        /// <summary>
+        /// Size of this database in MB.
+        /// </summary>
         public ulong GetDataBaseCapacity(IDbTransaction transaction = null)
         {
-            return Connection.Query<ulong>(@"SELECT CAST(SUM(CASE WHEN type_desc = 'ROWS' THEN size END) * 8. / 1024 AS DECIMAL(8,2))
-                                FROM sys.master_files WITH(NOWAIT)
-                                WHERE database_id = DB_ID()
-                                GROUP BY database_id", buffered: true).FirstOrDefault();
+            return Connection.ExecuteScalar<ulong>("SELECT pg_database_size(current_database()) / (1024 * 1024)");
         }
 
+        /// <summary>
+        /// Size of the server's write-ahead log in MB (the log is shared by all databases; reading
+        /// it needs the pg_monitor role).
+        /// </summary>
         public ulong GetLogCapacity(IDbTransaction transaction = null)
         {
-            return Connection.Query<ulong>(@"SELECT CAST(SUM(CASE WHEN type_desc = 'LOG' THEN size END) * 8. / 1024 AS DECIMAL(8,2))
-                                FROM sys.master_files WITH(NOWAIT)
-                                WHERE database_id = DB_ID()
-                                GROUP BY database_id", buffered: true).FirstOrDefault();
+            return Connection.ExecuteScalar<ulong>("SELECT COALESCE(SUM(size), 0)::bigint / (1024 * 1024) FROM pg_ls_waldir()");
         }
     }
 }

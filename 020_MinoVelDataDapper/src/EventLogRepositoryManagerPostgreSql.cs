@@ -16,8 +16,9 @@ namespace MinoVel.Data.Dapper
 
         protected override string GetTablesCreationQueries()
         {
-            // The unique index on (NodeId, CreationTime) rejects two events for the same node with
-            // the same timestamp. A bulk save containing such a pair fails as a whole.
+            // The unique index on (NodeId, CreationTime) keeps one event for the same node with the
+            // same timestamp: as IGNORE_DUP_KEY on SQL Server, the trigger skips a repeated row
+            // (also within one COPY) and the rest of the bulk save is stored.
             return @"
 CREATE TABLE EventLog
 (
@@ -44,6 +45,21 @@ CREATE INDEX EventLogCTIndex
 CREATE TABLE HashTable(
 	Id uuid,
 	Hash integer NOT NULL);                
+
+CREATE FUNCTION EventLog_IgnoreDup() RETURNS TRIGGER AS $$
+BEGIN
+    IF EXISTS (SELECT 1 FROM EventLog WHERE NodeId = NEW.NodeId AND CreationTime = NEW.CreationTime) THEN
+        RETURN NULL;
+    END IF;
+    RETURN NEW;
+END;
+$$ LANGUAGE plpgsql;
+
+CREATE TRIGGER EventLog_IgnoreDup
+   BEFORE INSERT
+   ON EventLog
+   FOR EACH ROW
+   EXECUTE FUNCTION EventLog_IgnoreDup();
 ";
         }
 

@@ -315,18 +315,18 @@ namespace MinoVel.Data.Dapper
         }
 
         /// <summary>
-        /// Entities that don't implement IHasId are ignored without error. Create and
-        /// CreateOrUpdate are both treated as an upsert.
+        /// Entities that don't implement IHasId are ignored without error. Add and
+        /// Edit are both treated as an upsert.
         /// </summary>
         public void DoOperation(DomainOperation domainOperation, Guid nodeId, IDbTransaction transaction = null)
         {
             if (domainOperation.DomainEntity is IHasId)
             {
-                if (domainOperation.OperationType == EChangeType.CreateOrUpdate || domainOperation.OperationType == EChangeType.Create)
+                if (domainOperation.OperationType == EChangeType.Edit || domainOperation.OperationType == EChangeType.Add)
                 {
                     SaveEntity(domainOperation.DomainEntity as IHasId, nodeId, domainOperation.DomainEntity.GetType(), transaction);
                 }
-                else if (domainOperation.OperationType == EChangeType.Remove)
+                else if (domainOperation.OperationType == EChangeType.Delete)
                 {
                     DeleteEntity(domainOperation.DomainEntity as IHasId, transaction: transaction);
                 }
@@ -343,10 +343,10 @@ namespace MinoVel.Data.Dapper
         /// </summary>
         public void DoEntityOperations(Type entity, IEnumerable<Tuple<Guid, DomainOperation>> operations, IDbTransaction transaction = null)
         {
-            var deletions = operations.Where(op => op.Item2.OperationType == EChangeType.Remove && op.Item2.DomainEntity is IHasId)
+            var deletions = operations.Where(op => op.Item2.OperationType == EChangeType.Delete && op.Item2.DomainEntity is IHasId)
                 .Select(op => ((IHasId)op.Item2.DomainEntity).Id).ToList();
 
-            var saveOperations = operations.Where(op => (op.Item2.OperationType == EChangeType.CreateOrUpdate || op.Item2.OperationType == EChangeType.Create) && op.Item2.DomainEntity is IHasId)
+            var saveOperations = operations.Where(op => (op.Item2.OperationType == EChangeType.Edit || op.Item2.OperationType == EChangeType.Add) && op.Item2.DomainEntity is IHasId)
                 .Select(op => new Tuple<Guid, IHasId>(op.Item1, op.Item2.DomainEntity as IHasId)).Distinct().ToList();
 
             if (deletions.Count > 0)
@@ -615,7 +615,7 @@ ELSE
 
             // Properties, tags and attributes are always loaded. Tasks, presentations and ACLs
             // load only when their flag is set, and otherwise each item gets an empty list.
-            var tasksDict = subscribeType.HasFlag(ENodeContent.Tasks) ? LoadTasks(whereCondition, transaction) : new Dictionary<Guid, List<NodeTask>>();
+            var tasksDict = subscribeType.HasFlag(ENodeContent.FunctionalBlock) ? LoadTasks(whereCondition, transaction) : new Dictionary<Guid, List<NodeTask>>();
             var presentationsDict = subscribeType.HasFlag(ENodeContent.Presentations) ? LoadPresentations(whereCondition, transaction) : new Dictionary<Guid, List<NodePresentation>>();
             
             Stopwatch sw3 = Stopwatch.StartNew();
@@ -628,7 +628,7 @@ ELSE
             sw4.Stop();
             _logger.DebugFormat("Загрузка атрибутов за {0} мс", sw4.ElapsedMilliseconds);
 
-            var aclsDict = subscribeType.HasFlag(ENodeContent.Acls) ? LoadAcls(whereCondition, transaction) : new Dictionary<Guid, List<AccessControlRecord>>();
+            var aclsDict = subscribeType.HasFlag(ENodeContent.Security) ? LoadAcls(whereCondition, transaction) : new Dictionary<Guid, List<AccessControlRecord>>();
 
 
             foreach (var n in nodes)
@@ -1611,7 +1611,7 @@ WHERE npt.OriginalTemplateId='{0}'
         {
             var resultsQuery = "SELECT TOP 1 Id FROM Node";
 
-            var result = _connection.Query<Guid>(resultsQuery, null, null, true);
+            var result = _connection.Query<Guid>(resultsQuery, (object)null, null, true);
 
             return result.Any();
         }

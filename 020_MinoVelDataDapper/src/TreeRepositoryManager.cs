@@ -1,7 +1,6 @@
 using System.Data;
 using System.Data.SqlClient;
 using MinoVel.Core.Data;
-using MinoVel.Infrastructure.Data;
 
 namespace MinoVel.Data.Dapper
 {

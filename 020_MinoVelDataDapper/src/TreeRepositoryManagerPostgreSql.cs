@@ -1,5 +1,4 @@
 using MinoVel.Core.Data;
-using MinoVel.Core.Services;
 using System.Data;
 
 namespace MinoVel.Data.Dapper

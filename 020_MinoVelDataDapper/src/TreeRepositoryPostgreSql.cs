@@ -217,7 +217,7 @@ namespace MinoVel.Data.Dapper
                 switch (domainOperation.OperationType)
                 {
                     case EChangeType.Add:
-                    case EChangeType.Update:
+                    case EChangeType.Edit:
                         this.SaveEntity(domainOperation.DomainEntity as IHasId, nodeId,
                             domainOperation.DomainEntity.GetType());
                         break;
@@ -335,7 +335,7 @@ DO UPDATE SET
             var props = LoadProps(condition);
 
             Dictionary<Guid, List<NodeTask>> tasks;
-            if (subscribeType.HasFlag(ENodeContent.Tasks))
+            if (subscribeType.HasFlag(ENodeContent.FunctionalBlock))
                 tasks = LoadTasks(condition);
             else
                 tasks = new Dictionary<Guid, List<NodeTask>>();
@@ -353,7 +353,7 @@ DO UPDATE SET
             var attributes = LoadAttributes(condition);
 
             // acl
-            var acls = subscribeType.HasFlag(ENodeContent.Acl) ? LoadAcls(condition) : new Dictionary<Guid, List<AccessControlRecord>>();
+            var acls = subscribeType.HasFlag(ENodeContent.Security) ? LoadAcls(condition) : new Dictionary<Guid, List<AccessControlRecord>>();
 
             foreach (var node in nodes)
             {
@@ -452,7 +452,7 @@ DO UPDATE SET
                         SELECT r.SourceId FROM 
                         (
                             SELECT SourceId FROM Tag 
-                            WHERE Name IN @Tags
+                            WHERE Name = ANY(@Tags)
                             GROUP BY SourceId, name
                         ) r
                         GROUP BY r.SourceId
@@ -473,7 +473,7 @@ DO UPDATE SET
                     SELECT DISTINCT r.SourceId FROM 
                     (
                     	SELECT SourceId FROM Tag 
-                    	WHERE Name IN @Tags
+                    	WHERE Name = ANY(@Tags)
                     	GROUP BY SourceId, name
                     ) r
                     GROUP BY r.SourceId
@@ -1076,10 +1076,33 @@ WHERE npt.OriginalTemplateId='{presId}'
         }
 
 
+        /// <summary>
+        /// As in TreeRepository: removals run before saves. Each save is an upsert by Id; for
+        /// nodes the paths of those whose parent is saved in the same batch are then rebuilt from
+        /// the parents outside it.
+        /// </summary>
         public void DoEntityOperations(Type entity,
             IEnumerable<Tuple<Guid, DomainOperation>> operations,
             IDbTransaction transaction = null)
         {
+            var deletions = operations.Where(op => op.Item2.OperationType == EChangeType.Delete && op.Item2.DomainEntity is IHasId)
+                .Select(op => ((IHasId)op.Item2.DomainEntity).Id).ToArray();
+
+            var saveOperations = operations.Where(op => (op.Item2.OperationType == EChangeType.Edit || op.Item2.OperationType == EChangeType.Add) && op.Item2.DomainEntity is IHasId)
+                .Select(op => new Tuple<Guid, IHasId>(op.Item1, op.Item2.DomainEntity as IHasId)).Distinct().ToList();
+
+            if (deletions.Length > 0)
+                _connection.Execute($"DELETE FROM {entity.Name} WHERE Id = ANY(@Ids)", new { Ids = deletions }, transaction);
+
+            foreach (var op in saveOperations)
+                SaveEntity(op.Item2, op.Item1, entity, transaction);
+
+            if (entity == typeof(Node) && saveOperations.Count > 0)
+            {
+                var nonRootNodes = saveOperations.Select(op => (Node)op.Item2).Where(n => n.ParentId.HasValue).ToList();
+                var parents = nonRootNodes.Select(n => n.ParentId.Value).Where(pid => nonRootNodes.All(n => n.Id != pid)).Distinct().ToList();
+                UpdateNodePathForRoots(parents, nonRootNodes, transaction);
+            }
         }
 
         private Dictionary<Guid, List<PresentationPropertyTemplate>> LoadTmplPresProps(WhereInCondition whereCondition,
@@ -1331,14 +1354,50 @@ WHERE npt.OriginalTemplateId='{presId}'
             return type.BaseType;
         }
 
+        /// <summary>
+        /// Loads the roots and all their descendants by the roots' path prefixes. Roots that are
+        /// not stored give an empty result.
+        /// </summary>
         public IEnumerable<Node> LoadBrancesByRoots(ENodeContent subscribeType, IEnumerable<Guid> roots, IDbTransaction transaction = null)
         {
-            throw new NotImplementedException();
+            if (roots == null || !roots.Any())
+                throw new ArgumentNullException(nameof(roots));
+
+            var paths = _connection.Query<string>("SELECT HierarchyPath FROM Node WHERE Id = ANY(@Roots)", new { Roots = roots.ToArray() }, transaction);
+            if (!paths.Any())
+                return new Node[0];
+
+            var parameters = new DynamicParameters();
+            var ids = _connection.Query<Guid>("SELECT Id FROM Node WHERE " + BuildPathCondition(paths, parameters), parameters, transaction);
+
+            return LoadNodes(subscribeType, ids, transaction);
         }
 
+        /// <summary>
+        /// Breadth-first from parents whose paths are stored: each child in the list gets its
+        /// parent's path plus "HierId/", and is queued in turn when it has children in the list.
+        /// </summary>
         public void UpdateNodePathForRoots(IEnumerable<Guid> roots, IEnumerable<Node> nodes, IDbTransaction transaction = null)
         {
-            throw new NotImplementedException();
+            var queue = new Queue<Guid>(roots);
+            var ids = nodes.Select(n => n.Id).ToArray();
+
+            while (queue.Count != 0)
+            {
+                var pid = queue.Dequeue();
+
+                _connection.Execute(@"
+                    UPDATE Node t
+                        SET HierarchyPath = s.HierarchyPath || CAST(t.HierId AS text) || '/'
+                    FROM Node s
+                    WHERE s.Id = @ParentId AND t.ParentId = s.Id AND t.Id = ANY(@Ids)", new { ParentId = pid, Ids = ids }, transaction);
+
+                foreach (var n in nodes.Where(n => n.ParentId == pid))
+                {
+                    if (nodes.Any(nd => nd.ParentId == n.Id))
+                        queue.Enqueue(n.Id);
+                }
+            }
         }
     }
 }

@@ -42,19 +42,27 @@ namespace MinoVel.Data.Dapper.Models
             try
             {
                 vc = ValueContainer.Parse(DataValue, DataType, false);
-                // Times are re-tagged as UTC with the same ticks, since values read from the
-                // database come back without a kind.
-                return PropertyValue.Create(PropertyId, vc, new DateTime(CreationTime.Ticks, DateTimeKind.Utc), Quality,
-                    new DateTime(UpdateTime.Ticks, DateTimeKind.Utc), UserId);    
+                // Times are labelled UTC (see AsUtc).
+                return PropertyValue.Create(PropertyId, vc, AsUtc(CreationTime), Quality,
+                    AsUtc(UpdateTime), UserId);    
             }
             catch 
             {
                 // If the stored bytes cannot be parsed, a default value of the same type is
-                // returned with quality Bad_NoValues, so reading never throws here.
+                // returned with quality BAD_READ_FROM_BASE, so reading never throws here.
                 vc = ValueContainer.CreateDefault(DataType, false);
-                return PropertyValue.Create(PropertyId, vc, new DateTime(CreationTime.Ticks, DateTimeKind.Utc), Quality.Bad_NoValues,
-                    new DateTime(UpdateTime.Ticks, DateTimeKind.Utc), UserId);
+                return PropertyValue.Create(PropertyId, vc, AsUtc(CreationTime), Quality.BAD_READ_FROM_BASE,
+                    AsUtc(UpdateTime), UserId);
             }
+        }
+
+        /// <summary>
+        /// A time read without a kind (datetime2, timestamp) holds UTC and keeps its ticks; a
+        /// local one (timestamptz as Npgsql reads it) is converted to UTC.
+        /// </summary>
+        internal static DateTime AsUtc(DateTime time)
+        {
+            return time.Kind == DateTimeKind.Local ? time.ToUniversalTime() : new DateTime(time.Ticks, DateTimeKind.Utc);
         }
 
         public object Clone()

@@ -47,7 +47,7 @@ namespace MinoVel.Data.Dapper.Models
             return new EventDesc
                 (
                     UserId,
-                    new DateTime(CreationTime.Ticks, DateTimeKind.Utc),
+                    ArchiveValue.AsUtc(CreationTime),
                     EventType,
                     NodeId,
                     PropertyId,

@@ -1,0 +1,10 @@
+namespace MinoVel.Entities.Interfaces
+{
+    /// <summary>
+    /// Запись БД, принадлежащая узлу: столбец NodeId.
+    /// </summary>
+    public interface IDbDependsNode<TKey>
+    {
+        TKey NodeId { get; }
+    }
+}
