@@ -1,0 +1,307 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using MinoVel.Bus;
+using MinoVel.Core.Bus.Common;
+using MinoVel.Core.Bus.Data;
+using MinoVel.Core.Bus.Event;
+using MinoVel.Core.Bus.Tree;
+using MinoVel.Core.Bus.Tree.TreeProtocol;
+using MinoVel.Core.Common;
+using MinoVel.Core.Data;
+using MinoVel.Data.Dapper;
+using MinoVel.Entities;
+using MinoVel.Entities.Common;
+using MinoVel.Entities.Main;
+using MinoVel.Infrastructure.Common;
+using MinoVel.Infrastructure.Interfaces;
+using MinoVel.Infrastructure.Value;
+using Unity;
+using Xunit;
+
+namespace MinoVel.Tests
+{
+    /// <summary>
+    /// The archive purge deletes every old record, so these tests run apart from the others.
+    /// </summary>
+    [CollectionDefinition(nameof(ArchiveTests), DisableParallelization = true)]
+    public sealed class ArchiveCollection
+    {
+    }
+
+    /// <summary>
+    /// The archiver (015) and the event logger (021) started as the node starts them, on the bus
+    /// and the repositories that the registrators register, against the local PostgreSQL.
+    /// </summary>
+    [Collection(nameof(ArchiveTests))]
+    public sealed class ArchiveTests : IDisposable
+    {
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
+        private static readonly string Server = Environment.GetEnvironmentVariable("MINOVEL_PG")
+            ?? "Host=127.0.0.1;Port=5432;Username=minovel;Password=minovel";
+
+        private readonly DynamicData _options = new DynamicData
+        {
+            { "TreeConnectionString", Server + ";Database=Main" },
+            { "DataConnectionString", Server + ";Database=Arch" },
+            { "EventLoggerConnectionString", Server + ";Database=Event" },
+            { "DatabaseServerType", "PostgreSQL" }
+        };
+        private readonly List<IDisposable> _started = new List<IDisposable>();
+        /// <summary>The nodes the tree server hands out.</summary>
+        private readonly List<Node> _nodes = new List<Node>();
+        private readonly DateTime _now = Ms(DateTime.UtcNow);
+        private UnityContainer _container;
+        private IBusManager _bus;
+        private ITreeServer _tree;
+
+        public ArchiveTests()
+        {
+            Boot();
+        }
+
+        /// <summary>
+        /// As the node boots: the registrators fill a new container, and a tree server stands in
+        /// for the object tree.
+        /// </summary>
+        private void Boot()
+        {
+            _container?.Dispose();
+            _container = new UnityContainer();
+            new BusRegister().Register(_options, _container);
+            new TreeRegister().Register(_options, _container);
+            _bus = _container.Resolve<IBusManager>();
+            _tree = _bus.CreateTreeServer("tree");
+            _tree.NodeRequested += (s, e) => e.SetResponse(new TreeResponse(e.Items.Select(i =>
+                new TreeResponseItem { Id = i.Id, Result = _nodes.ToArray() })));
+            _tree.PublishAllNodes();
+        }
+
+        /// <summary>As the node stops its components.</summary>
+        private void Stop()
+        {
+            _started.ForEach(c => c.Dispose());
+            _started.Clear();
+        }
+
+        public void Dispose()
+        {
+            Stop();
+            _container.Dispose();
+        }
+
+        private static DateTime Ms(DateTime t) => new DateTime(t.Ticks - t.Ticks % TimeSpan.TicksPerMillisecond, DateTimeKind.Utc);
+
+        private static T Await<T>(Task<T> task)
+        {
+            Assert.True(task.Wait(Timeout), "no answer through the bus");
+            return task.Result;
+        }
+
+        private static void WaitFor(Func<bool> condition)
+        {
+            var until = DateTime.UtcNow + Timeout;
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < until, "not done in time");
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>As SupplierCoreBase starts a component.</summary>
+        private T Start<T>(T component) where T : ISupplierComponent, IDisposable
+        {
+            component.Initialize(_options, _container);
+            _started.Add(component);
+            component.OnInitializeFinished(_container);
+            return component;
+        }
+
+        private T Repository<T>() => _container.Resolve<IRepositoryManager<T>>().GetRepository();
+
+        private static PropertyValue Value(Guid propertyId, double v, DateTime time) =>
+            PropertyValue.Create(propertyId, ValueContainer.Create(v), time);
+
+        private NodeProperty AddProperty(string tag = null, double? value = null, bool archive = true)
+        {
+            var node = new Node { Id = Guid.NewGuid(), DisplayName = "Насос" };
+            var prop = new NodeProperty { Id = Guid.NewGuid(), NodeId = node.Id, DataType = EDataType.Double, IsArchive = archive };
+            if (tag != null)
+            {
+                node.Tags = new List<Tag> { new Tag { Id = Guid.NewGuid(), Name = "$SettingArch", SourceId = node.Id } };
+                prop.Tags = new List<Tag> { new Tag { Id = Guid.NewGuid(), Name = tag, SourceId = prop.Id } };
+            }
+            if (value != null)
+                prop.Value = Value(prop.Id, value.Value, DateTime.UtcNow);
+            node.Properties = new List<NodeProperty> { prop };
+            _nodes.Add(node);
+            return prop;
+        }
+
+        private IEnumerable<PropertyValue> Request(IDataClient client, Guid propertyId, EPropArchType type, DateTime from, DateTime to,
+            EDiscreteType discreteType = EDiscreteType.None, double discretePeriod = 0) =>
+            Await(client.RequestArchive(new[] { new RequestArchiveItem(propertyId, type, discreteType, discretePeriod) }, from, to, CancellationToken.None));
+
+        /// <summary>A started archiver and a client whose request it has answered.</summary>
+        private IDataClient StartArchiver(Guid propertyId)
+        {
+            Start(new Minovel.Archiver.Archiver());
+            var client = _bus.CreateDataClient("client");
+            Request(client, propertyId, EPropArchType.Archive, _now, _now);
+            return client;
+        }
+
+        private IEnumerable<PropertyValue> Stored(params Guid[] propertyIds)
+        {
+            using (var repo = Repository<IArchiveRepository>())
+                return repo.GetData(propertyIds, _now.AddDays(-100), _now.AddDays(1)).ToList();
+        }
+
+        [Fact]
+        public void ValueWrittenThroughTheBusIsArchivedAndReturnedRawAndAveraged()
+        {
+            var prop = AddProperty();
+            Start(new Minovel.Archiver.Archiver());
+            var client = _bus.CreateDataClient("client");
+            // The archiver answers requests once it has loaded the tree.
+            Assert.Empty(Request(client, prop.Id, EPropArchType.Archive, _now.AddHours(-1), _now));
+
+            client.SendPropertyChangedRequest(new[] { Value(prop.Id, 2, _now.AddSeconds(-20)), Value(prop.Id, 4, _now.AddSeconds(-10)) });
+            // Values not yet saved are answered from the archiver's queue; stopping it saves them.
+            Assert.Equal(2, Request(client, prop.Id, EPropArchType.Archive, _now.AddHours(-1), _now).Count());
+            Stop();
+            WaitFor(() => Stored(prop.Id).Count() == 2);
+
+            Boot();
+            Start(new Minovel.Archiver.Archiver());
+            client = _bus.CreateDataClient("client");
+            var raw = Request(client, prop.Id, EPropArchType.Archive, _now.AddHours(-1), _now);
+            Assert.Equal(new[] { 2.0, 4.0 }, raw.OrderBy(v => v.CreationTime).Select(v => v.ValueContainer.GetDouble()));
+            var avg = Request(client, prop.Id, EPropArchType.AvgForPeriod, _now.AddHours(-1), _now).Single();
+            Assert.Equal(3.0, avg.ValueContainer.GetDouble());
+            Assert.Equal(_now, avg.CreationTime);
+        }
+
+        [Fact]
+        public void RecordsOlderThanTheRetentionArePurged()
+        {
+            var prop = AddProperty();
+            AddProperty(PropertyTypes.ArchPeriod, 30);
+            using (var repo = Repository<IArchiveRepository>())
+                repo.SaveArchiveValues(new[] { Value(prop.Id, 1, _now.AddDays(-40)), Value(prop.Id, 2, _now.AddDays(-20)) });
+
+            Start(new Minovel.Archiver.Archiver());
+
+            WaitFor(() => Stored(prop.Id).Count() == 1);
+            Assert.Equal(2.0, Stored(prop.Id).Single().ValueContainer.GetDouble());
+        }
+
+        [Fact]
+        public void LoginEventIsSavedAndReturnedForItsNode()
+        {
+            Start(new EventLogger.EventLogger());
+            var userId = Guid.NewGuid();
+            Func<IEnumerable<EventDesc>> request = () =>
+                Await(_bus.CreateEventClient("client").RequireEvents(new[] { userId }, _now.AddHours(-1), _now.AddHours(1), CancellationToken.None));
+            Assert.Empty(request());
+
+            _bus.CreateEventClient("login").SendEventsRegisterRequest(EventDesc.CreateAuthEventDesc(userId, EEventLogType.LoginSuccess, "127.0.0.1", "admin", _now));
+            WaitFor(() => request().Any());
+            Stop();
+            using (var repo = Repository<IEventLogRepository>())
+                WaitFor(() => repo.GetEvents(new[] { userId }, _now.AddHours(-1), _now.AddHours(1)).Any());
+
+            Boot();
+            Start(new EventLogger.EventLogger());
+            var saved = request().Single();
+            Assert.Equal(EEventLogType.LoginSuccess, saved.EventType);
+            Assert.Equal(userId, saved.UserId);
+        }
+
+        [Fact]
+        public void TubeFilterArchivesOnlyValuesLeavingTheTube()
+        {
+            var prop = AddProperty();
+            prop.ArchFilterType = EArchFilter.AbsoluteTube;
+            prop.TubeLimit = 1;
+            var client = StartArchiver(prop.Id);
+
+            client.SendPropertyChangedRequest(new[] { 10, 10.5, 12 }.Select((v, i) => Value(prop.Id, v, _now.AddSeconds(i - 10))));
+
+            var archived = Request(client, prop.Id, EPropArchType.Archive, _now.AddHours(-1), _now);
+            Assert.Equal(new[] { 10.0, 12.0 }, archived.OrderBy(v => v.CreationTime).Select(v => v.ValueContainer.GetDouble()));
+        }
+
+        [Fact]
+        public void ValueOfAnotherTypeIsConvertedToThePropertysType()
+        {
+            var prop = AddProperty();
+            var client = StartArchiver(prop.Id);
+
+            client.SendPropertyChangedRequest(new[]
+            {
+                PropertyValue.Create(prop.Id, ValueContainer.Create(5), _now.AddSeconds(-2)),
+                PropertyValue.Create(prop.Id, ValueContainer.Create("пять"), _now.AddSeconds(-1))
+            });
+
+            var archived = Request(client, prop.Id, EPropArchType.Archive, _now.AddHours(-1), _now).OrderBy(v => v.CreationTime).ToList();
+            Assert.All(archived, v => Assert.Equal(EDataType.Double, v.DataType));
+            Assert.Equal(5.0, archived[0].ValueContainer.GetDouble());
+            Assert.Equal(Quality.GOOD, archived[0].Quality);
+            Assert.Equal(Quality.BAD_CONVERT, archived[1].Quality);
+        }
+
+        [Fact]
+        public void SumIsSlicedByTheDiscretePeriod()
+        {
+            var prop = AddProperty();
+            var client = StartArchiver(prop.Id);
+            var from = _now.AddMinutes(-2);
+
+            client.SendPropertyChangedRequest(new[] { Value(prop.Id, 1, from.AddSeconds(10)), Value(prop.Id, 2, from.AddSeconds(70)), Value(prop.Id, 3, from.AddSeconds(80)) });
+
+            var sums = Request(client, prop.Id, EPropArchType.SumForPeriod, from, _now, EDiscreteType.Minute, 1);
+            Assert.Equal(new[] { Tuple.Create(from.AddMinutes(1), 1.0), Tuple.Create(_now, 5.0) },
+                sums.Select(v => Tuple.Create(v.CreationTime, v.ValueContainer.GetDouble())));
+        }
+
+        [Fact]
+        public void RemovedPropertyLosesItsArchive()
+        {
+            var prop = AddProperty();
+            using (var repo = Repository<IArchiveRepository>())
+                repo.SaveArchiveValues(new[] { Value(prop.Id, 1, _now.AddDays(-1)) });
+            StartArchiver(prop.Id);
+            var node = _nodes.Single(n => n.Id == prop.NodeId);
+
+            // Sent again until the archiver has subscribed to the tree.
+            WaitFor(() =>
+            {
+                _tree.SendChanges(new[] { NodeChange.CreateForEdit(node, new[] { DomainOperation.CreateForDelete(prop) }) }, Guid.Empty);
+                return !Stored(prop.Id).Any();
+            });
+        }
+
+        [Fact]
+        public void ValueChangedByAUserIsLoggedForItsNode()
+        {
+            var prop = AddProperty();
+            Start(new EventLogger.EventLogger());
+            Func<IEnumerable<EventDesc>> request = () =>
+                Await(_bus.CreateEventClient("client").RequireEvents(new[] { prop.NodeId }, _now.AddHours(-1), _now.AddHours(1), CancellationToken.None));
+            Assert.Empty(request());
+            var userId = Guid.NewGuid();
+
+            _bus.CreateCommandServer("web").SendProperties(new[] { PropertyValue.Create(prop.Id, ValueContainer.Create(2.0), _now, userId: userId) },
+                new[] { Value(prop.Id, 1, _now.AddMinutes(-1)) });
+
+            WaitFor(() => request().Any());
+            var logged = request().Single();
+            Assert.Equal(EEventLogType.PropertyValueChanged, logged.EventType);
+            Assert.Equal(prop.Id, logged.PropertyId);
+            Assert.Equal(1.0, logged.OldValue.GetDouble());
+        }
+    }
+}
