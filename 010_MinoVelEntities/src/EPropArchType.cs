@@ -17,6 +17,7 @@ namespace MinoVel.Entities
         AvgForPeriod,     //Среднее за период
         Min,
         Max,
-        MinMax
+        MinMax,
+        Doubled
     }
 }

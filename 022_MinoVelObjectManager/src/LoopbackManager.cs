@@ -68,7 +68,7 @@ namespace MinoVel.ObjectManager
 		/// </summary>
 		public async void OnInitializeFinished(IUnityContainer container)
 		{
-			var response = await _treeClient.RequestNodes(ENodeContent.WithTags, true, "$ObjectFolder")
+			var response = await _treeClient.RequestNodes(ENodeContent.Map, true, "$ObjectFolder")
 				.ConfigureAwait(false);
 			OnTreeResponse(response);
 		}
@@ -88,7 +88,7 @@ namespace MinoVel.ObjectManager
 					}
 			}
 			if (rootNode != null)
-				_treeClient.SubscribeBranch(ENodeContent.WithTags, rootNode.HierarchyPath);
+				_treeClient.SubscribeBranch(ENodeContent.Map, rootNode.HierarchyPath);
 			_channelBusServer.PublishProperties(_cache.Keys.ToArray());
 		}
 
@@ -98,7 +98,7 @@ namespace MinoVel.ObjectManager
 			// Bus handlers run asynchronously, so every cache access takes this lock.
 			lock (_cache)
 				vals =
-					e.RequestItems.Where(r => r.ArchType == EPropArchType.Value)
+					e.RequestItems.Where(r => r.ArchType == EPropArchType.Current)
 					 .Select(r => _cache.GetValueOrDefault(r.PropertyId))
 					 .Where(p => p != null)
 					 .ToArray();
@@ -166,7 +166,7 @@ namespace MinoVel.ObjectManager
 					if (prop != null)
 					{
 
-						if (change.OperationType == EChangeType.Remove)
+						if (change.OperationType == EChangeType.Delete)
 						{
 							// Removing an id that is not cached does nothing.
 							_cache.Remove(prop.Id);

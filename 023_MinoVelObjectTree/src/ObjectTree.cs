@@ -148,7 +148,7 @@ namespace MinoVel.ObjectTree
                     {
                         // Property values from Add and Modify operations are queued with the same
                         // newest-wins rule as ValuesReceived.
-                        foreach (var value in data.SelectMany(s => s.Operations).Where(s => s.OperationType == EChangeType.Add || s.OperationType == EChangeType.Modify).Select(s => s.DomainEntity).OfType<NodeProperty>().Select(s => s.Value).WhereNotNull())
+                        foreach (var value in data.SelectMany(s => s.Operations).Where(s => s.OperationType == EChangeType.Add || s.OperationType == EChangeType.Edit).Select(s => s.DomainEntity).OfType<NodeProperty>().Select(s => s.Value).WhereNotNull())
                         {
                             PropertyValue oldValue;
                             if (_dataQueue.TryGetValue(value.PropertyId, out oldValue))

@@ -37,10 +37,10 @@ namespace MinoVel.Templates
             // Bad-quality readings are blocked by default, and a zero lifetime means the value
             // never goes stale.
             _blockBadInit = new InputFbLeg<bool>(AliasBlockBadInit, this, ValueContainer.Create(true, true));
-            _propIn = new InputFbLeg<object>(AliasPropIn, this, ValueContainer.Create(null, true));
-            _propOut = new OutputFbLeg<object>(AliasPropOut, this, ValueContainer.Create(null, true));
-            _channelIn = new InputFbLeg<object>(AliasChannelIn, this, ValueContainer.Create(null, true));
-            _channelOut = new OutputFbLeg<object>(AliasChannelOut, this, ValueContainer.Create(null, true));
+            _propIn = new InputFbLeg<object>(AliasPropIn, this, ValueContainer.Create((object)null, true));
+            _propOut = new OutputFbLeg<object>(AliasPropOut, this, ValueContainer.Create((object)null, true));
+            _channelIn = new InputFbLeg<object>(AliasChannelIn, this, ValueContainer.Create((object)null, true));
+            _channelOut = new OutputFbLeg<object>(AliasChannelOut, this, ValueContainer.Create((object)null, true));
             _lifeTime = new InputFbLeg<UInt32>(AliasLifeTime, this, ValueContainer.Create((UInt32) 0, true));
         }
 
@@ -55,16 +55,16 @@ namespace MinoVel.Templates
             string str1;
             // A missing key or an unparsable string falls back to the same defaults as the
             // parameterless constructor.
-            _blockBadInit = new InputFbLeg<bool>(AliasBlockBadInit, this, defaultValues.TryGetValue(AliasBlockBadInit, out str1) ? ValueContainer.Parse(str1, EDataType.Bool, true) ?? ValueContainer.Create(true, true) : ValueContainer.Create(true, true));
+            _blockBadInit = new InputFbLeg<bool>(AliasBlockBadInit, this, defaultValues.TryGetValue(AliasBlockBadInit, out str1) ? ValueContainer.Parse(str1, EDataType.Boolean, true) ?? ValueContainer.Create(true, true) : ValueContainer.Create(true, true));
             string str2;
             // Object-typed legs are parsed as strings, so a configured default arrives as text.
-            _propIn = new InputFbLeg<object>(AliasPropIn, this, defaultValues.TryGetValue(AliasPropIn, out str2) ? ValueContainer.Parse(str2, EDataType.String, true) ?? ValueContainer.Create(null, true) : ValueContainer.Create(null, true));
+            _propIn = new InputFbLeg<object>(AliasPropIn, this, defaultValues.TryGetValue(AliasPropIn, out str2) ? ValueContainer.Parse(str2, EDataType.String, true) ?? ValueContainer.Create((object)null, true) : ValueContainer.Create((object)null, true));
             string str3;
-            _propOut = new OutputFbLeg<object>(AliasPropOut, this, defaultValues.TryGetValue(AliasPropOut, out str3) ? ValueContainer.Parse(str3, EDataType.String, true) ?? ValueContainer.Create(null, true) : ValueContainer.Create(null, true));
+            _propOut = new OutputFbLeg<object>(AliasPropOut, this, defaultValues.TryGetValue(AliasPropOut, out str3) ? ValueContainer.Parse(str3, EDataType.String, true) ?? ValueContainer.Create((object)null, true) : ValueContainer.Create((object)null, true));
             string str4;
-            _channelIn = new InputFbLeg<object>(AliasChannelIn, this, defaultValues.TryGetValue(AliasChannelIn, out str4) ? ValueContainer.Parse(str4, EDataType.String, true) ?? ValueContainer.Create(null, true) : ValueContainer.Create(null, true));
+            _channelIn = new InputFbLeg<object>(AliasChannelIn, this, defaultValues.TryGetValue(AliasChannelIn, out str4) ? ValueContainer.Parse(str4, EDataType.String, true) ?? ValueContainer.Create((object)null, true) : ValueContainer.Create((object)null, true));
             string str5;
-            _channelOut = new OutputFbLeg<object>(AliasChannelOut, this, defaultValues.TryGetValue(AliasChannelOut, out str5) ? ValueContainer.Parse(str5, EDataType.String, true) ?? ValueContainer.Create(null, true) : ValueContainer.Create(null, true));
+            _channelOut = new OutputFbLeg<object>(AliasChannelOut, this, defaultValues.TryGetValue(AliasChannelOut, out str5) ? ValueContainer.Parse(str5, EDataType.String, true) ?? ValueContainer.Create((object)null, true) : ValueContainer.Create((object)null, true));
             string str6;
             _lifeTime = new InputFbLeg<UInt32>(AliasLifeTime, this, defaultValues.TryGetValue(AliasLifeTime, out str6) ? ValueContainer.Parse(str6, EDataType.UInt32, true) ?? ValueContainer.Create((UInt32) 0, true) : ValueContainer.Create((UInt32) 0, true));
         }
@@ -146,7 +146,7 @@ namespace MinoVel.Templates
         protected override void OnExecute()
         {
             //Проверка необходимости чтения из СП
-            if (_channelIn.IsDirty && (!BlockBadInit.Value || _channelIn.Quality != Quality.Bad))
+            if (_channelIn.IsDirty && (!BlockBadInit.Value || _channelIn.Quality != Quality.BAD))
             {
                 //Проверка наличия нового значения в СП
                 if (_channelIn.UpdateTime > _propOut.UpdateTime)
@@ -189,7 +189,7 @@ namespace MinoVel.Templates
                 }
             }
             //Проверка жизни
-            if (!_channelIn.IsDirty && !_propIn.IsDirty && _lifeTime.IsInitailized && _propOut.IsInitailized && QualityConverter.IsGood(_propOut.Quality) && _propOut.Quality!= Quality.Not_connected)
+            if (!_channelIn.IsDirty && !_propIn.IsDirty && _lifeTime.IsInitailized && _propOut.IsInitailized && QualityConverter.IsGood(_propOut.Quality) && _propOut.Quality!= Quality.BAD_NOT_CONNECTED)
             {
                 // Lifetime is in seconds, and zero turns the check off. For example, with LifeTime
                 // 30 and an output created 31 seconds ago, the quality drops to Last_usable.
@@ -197,7 +197,7 @@ namespace MinoVel.Templates
                 {
                     // Once the quality is no longer good, the outer check fails on later runs, so
                     // the downgrade happens only once until a fresh reading arrives.
-                    _propOut.Quality = Quality.Last_usable;
+                    _propOut.Quality = Quality.UNCERTAIN_LAST_USABLE;
                     // Resetting the creation time marks when the value went stale.
                     _propOut.CreationTime = DateTime.UtcNow;
                 }

@@ -4,11 +4,9 @@ using System.Linq;
 using System.Reflection;
 using MinoVel.Core.Common;
 using MinoVel.Entities.Common;
-using MinoVel.Entities.Common.References;
 using MinoVel.Entities.Main;
 using MinoVel.Entities.Templates;
 using MinoVel.Infrastructure.Common;
-using MinoVel.Infrastructure.FbObjectModel;
 using MinoVel.Infrastructure.Interfaces;
 using MinoVel.Infrastructure.Value;
 using MinoVel.Templates.Fb;
@@ -97,7 +95,7 @@ namespace MinoVel.Templates
 					DisplayName = "Команда",
 					PropertyDataType = EDataType.Object,
 					ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-					UpdateValueMode = EUpdateValueMode.EveryPeriod,
+					UpdateValueMode = EUpdateValueMode.Allways,
 					TagTemplates =
 						new[]
 						{
@@ -110,7 +108,7 @@ namespace MinoVel.Templates
 					DisplayName = "Описание источника",
 					PropertyDataType = EDataType.Object,
 					ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-					UpdateValueMode = EUpdateValueMode.EveryPeriod,
+					UpdateValueMode = EUpdateValueMode.Allways,
 					TagTemplates =
 						new[]
 						{
@@ -121,9 +119,9 @@ namespace MinoVel.Templates
 				{
 					Id = new Guid ("{B34859E7-A3C9-49AA-A073-E5B2FEA7C46A}"),
 					DisplayName = "Логика канала",
-					PropertyDataType = EDataType.Reference,
+					PropertyDataType = EDataType.File,
 					ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-					UpdateValueMode = EUpdateValueMode.EveryPeriod,
+					UpdateValueMode = EUpdateValueMode.Allways,
 					TagTemplates =
 						new[]
 						{
@@ -136,7 +134,7 @@ namespace MinoVel.Templates
 					DisplayName = "Название драйвера",
 					PropertyDataType = EDataType.String,
 					ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-					UpdateValueMode = EUpdateValueMode.EveryPeriod,
+					UpdateValueMode = EUpdateValueMode.Allways,
 					TagTemplates =
 						new[]
 						{
@@ -149,7 +147,7 @@ namespace MinoVel.Templates
 					DisplayName = "Версия драйвера",
 					PropertyDataType = EDataType.String,
 					ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-					UpdateValueMode = EUpdateValueMode.EveryPeriod,
+					UpdateValueMode = EUpdateValueMode.Allways,
 					TagTemplates =
 						new[]
 						{
@@ -160,9 +158,9 @@ namespace MinoVel.Templates
 				{
 					Id = new Guid ("{AC714B17-BCD1-4FF9-A35C-5752839999EB}"),
 					DisplayName = "Включен",
-					PropertyDataType = EDataType.Bool,
+					PropertyDataType = EDataType.Boolean,
 					ValueContainer = ValueContainer.Create(false),
-					UpdateValueMode = EUpdateValueMode.EveryPeriod,
+					UpdateValueMode = EUpdateValueMode.Allways,
 					TagTemplates =
 						new[]
 						{
@@ -173,9 +171,9 @@ namespace MinoVel.Templates
 				{
 					Id = new Guid ("{AC714B17-BCD1-4FF9-A35C-5752839999EB}"),
 					DisplayName = "Состояние работы канала",
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-					UpdateValueMode = EUpdateValueMode.EveryPeriod,
+					UpdateValueMode = EUpdateValueMode.Allways,
 					TagTemplates =
 						new[]
 						{
@@ -186,9 +184,9 @@ namespace MinoVel.Templates
 				{
 					Id = new Guid ("{508C2075-388D-44CF-BAE7-9E167C68271F}"),
 					DisplayName = "Количество источников",
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					ValueContainer = ValueContainer.Create(0),
-					UpdateValueMode = EUpdateValueMode.EveryPeriod,
+					UpdateValueMode = EUpdateValueMode.Allways,
 					TagTemplates =
 						new[]
 						{
@@ -199,9 +197,9 @@ namespace MinoVel.Templates
 				{
 					Id = new Guid ("{A2937A81-130C-4948-B188-A79B7D956A38}"),
 					DisplayName = "Общее количество СП",
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					ValueContainer = ValueContainer.Create(0),
-					UpdateValueMode = EUpdateValueMode.EveryPeriod,
+					UpdateValueMode = EUpdateValueMode.Allways,
 					TagTemplates =
 						new[]
 						{
@@ -212,9 +210,9 @@ namespace MinoVel.Templates
 				{
 					Id = new Guid ("{8F087E79-602F-42E2-ADDA-C5A1DE48382F}"),
 					DisplayName = "Количество опрашиваемых СП",
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					ValueContainer = ValueContainer.Create(0),
-					UpdateValueMode = EUpdateValueMode.EveryPeriod,
+					UpdateValueMode = EUpdateValueMode.Allways,
 					TagTemplates =
 						new[]
 						{
@@ -224,9 +222,9 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					DisplayName = "Счётчик событий",
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					ValueContainer = ValueContainer.Create(0),
-					UpdateValueMode = EUpdateValueMode.EveryPeriod,
+					UpdateValueMode = EUpdateValueMode.Allways,
 					TagTemplates =
 						new[]
 						{
@@ -237,9 +235,9 @@ namespace MinoVel.Templates
 				{
 					Id = new Guid ("{E213703A-9874-495D-B278-D233C48D774C}"),
 					DisplayName = "Средняя скорость возникновения событий, событие/сек",
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					ValueContainer = ValueContainer.Create(0),
-					UpdateValueMode = EUpdateValueMode.EveryPeriod,
+					UpdateValueMode = EUpdateValueMode.Allways,
 					TagTemplates =
 						new[]
 						{
@@ -250,9 +248,9 @@ namespace MinoVel.Templates
 				{
 					Id = new Guid ("{D210A2E4-D4CF-4850-966A-3F5430699524}"),
 					DisplayName = "Мгновенная скорость возникновения событий, событие/сек",
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					ValueContainer = ValueContainer.Create(0),
-					UpdateValueMode = EUpdateValueMode.EveryPeriod,
+					UpdateValueMode = EUpdateValueMode.Allways,
 					TagTemplates =
 						new[]
 						{
@@ -262,9 +260,9 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("{6D349A6A-8F3B-42A5-881C-89A92C101646}"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					ValueContainer = ValueContainer.Create(0),
-					UpdateValueMode = EUpdateValueMode.EveryPeriod,
+					UpdateValueMode = EUpdateValueMode.Allways,
 					DisplayName = "Уровень отладки",
 					TagTemplates =
 						new[]
@@ -277,7 +275,7 @@ namespace MinoVel.Templates
 					Id = new Guid ("{7A0BF88F-BF40-4287-848D-D00AFC174A64}"),
 					DisplayName = "Последняя ошибка",
 					ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-					UpdateValueMode = EUpdateValueMode.EveryPeriod,
+					UpdateValueMode = EUpdateValueMode.Allways,
 					PropertyDataType = EDataType.String,
 					TagTemplates = new[] { new TagTemplate ( new Guid ( "{B845F0A3-DFC0-4F39-AA66-81CFCB444F77}" ), "Channel.Error" ) }
 				},
@@ -285,9 +283,9 @@ namespace MinoVel.Templates
 				{
 					Id = new Guid ("{8AAE49EF-B271-429C-A7EC-DC2B95818667}"),
 					DisplayName = "Порт открыт",
-					PropertyDataType = EDataType.Bool,
+					PropertyDataType = EDataType.Boolean,
 					ValueContainer = ValueContainer.Create(false),
-					UpdateValueMode = EUpdateValueMode.EveryPeriod,
+					UpdateValueMode = EUpdateValueMode.Allways,
 					TagTemplates = new[] { new TagTemplate ( new Guid ( "{9CD2745C-273F-46CE-8CAF-235C5A5F8CFF}" ), "Channel.IsOpened" ) }
 				}
 			};
@@ -319,70 +317,70 @@ namespace MinoVel.Templates
 							DisplayName = "Логин",
 							PropertyDataType = EDataType.String,
 							ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-							UpdateValueMode = EUpdateValueMode.EveryPeriod,
+							UpdateValueMode = EUpdateValueMode.Allways,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "{EC319578-DF00-4478-81AA-1E4987D4B0EB}" ), "$Login" ) } },
 
 						new NodePropertyTemplate { Id = new Guid ("{57D136E3-EA7D-40B9-8F79-74C7ACDA20C1}"),
 							DisplayName = "Пароль",
 							PropertyDataType = EDataType.String,
 							ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-							UpdateValueMode = EUpdateValueMode.EveryPeriod,
+							UpdateValueMode = EUpdateValueMode.Allways,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "{9733267C-D7A3-4A1A-8182-AC81DBBC107C}" ), "$Password" ) } },
 
 						new NodePropertyTemplate { Id = new Guid ("93C42871-8C10-4420-868B-57E4A9090C5D"),
 							DisplayName = "Почта",
 							PropertyDataType = EDataType.String,
 							ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-							UpdateValueMode = EUpdateValueMode.EveryPeriod,
+							UpdateValueMode = EUpdateValueMode.Allways,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "5434EE49-A9BF-448C-A3E4-D3C77F395E4B" ), "$Mail" ) } },
 
 						new NodePropertyTemplate { Id = new Guid ("{69671B13-40BF-4DA0-B4D2-155FC9BAFF0F}"),
 							DisplayName = "Имя",
 							PropertyDataType = EDataType.String,
 							ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-							UpdateValueMode = EUpdateValueMode.EveryPeriod,
+							UpdateValueMode = EUpdateValueMode.Allways,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "{79F20C3D-2916-45A1-9E3F-5A6A11ADDB1D}" ), "FirstName" ) } },
 
 						new NodePropertyTemplate { Id = new Guid ("{BE67862D-E92B-4FE4-B9BE-B85816FB2545}"),
 							DisplayName = "Фамилия",
 							PropertyDataType = EDataType.String,
 							ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-							UpdateValueMode = EUpdateValueMode.EveryPeriod,
+							UpdateValueMode = EUpdateValueMode.Allways,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "{F0C9327F-682B-4818-A243-163CE484F27D}" ), "$Surname" ) } },
 
 						new NodePropertyTemplate { Id = new Guid ("{825FD39A-761F-4ADE-90C3-A2D774C330D1}"),
 							DisplayName = "Отчество",
 							PropertyDataType = EDataType.String,
 							ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-							UpdateValueMode = EUpdateValueMode.EveryPeriod,
+							UpdateValueMode = EUpdateValueMode.Allways,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "{B33F1244-9715-48FB-A166-39787C87C52D}" ), "$Patronymic" ) } },
 
 						new NodePropertyTemplate { Id = new Guid ("{F0C40A88-7ED9-45A5-9258-E6843EEC19E3}"),
 							DisplayName = "Группы",
 							PropertyDataType = EDataType.String,
 							ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-							UpdateValueMode = EUpdateValueMode.EveryPeriod,
+							UpdateValueMode = EUpdateValueMode.Allways,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "{F86E01C6-F43E-465B-A63F-5368D416178F}" ), "GroupProp" ) } },
 
 						new NodePropertyTemplate { Id = new Guid ("D9980641-5215-4362-98E6-1762234A2836"),
 							DisplayName = "Включен",
-							PropertyDataType = EDataType.Bool,
+							PropertyDataType = EDataType.Boolean,
 							ValueContainer = ValueContainer.Create(true),
-							UpdateValueMode = EUpdateValueMode.EveryPeriod,
+							UpdateValueMode = EUpdateValueMode.Allways,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "6A7FF320-FDE3-446F-9E1E-66B6685B00C7" ), "Enable" ) } },
 
 						new NodePropertyTemplate { Id = new Guid ("17F551F5-469F-4AE1-8F74-DFAD7AB030F8"),
 							DisplayName = "Должность",
 							PropertyDataType = EDataType.String,
 							ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-							UpdateValueMode = EUpdateValueMode.EveryPeriod,
+							UpdateValueMode = EUpdateValueMode.Allways,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "475A54F8-4A4F-4B92-8E06-348DC80DD70E" ), "Position" ) } },
 
 						new NodePropertyTemplate { Id = new Guid ("B63E30D6-5E6A-4A18-B455-C381CF2BB552"),
 							DisplayName = "Отдел",
 							PropertyDataType = EDataType.String,
 							ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-							UpdateValueMode = EUpdateValueMode.EveryPeriod,
+							UpdateValueMode = EUpdateValueMode.Allways,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "D3AD66FB-7057-41B0-BCA5-113B4248E336" ), "Department" ) } }
 					}
 			};
@@ -698,7 +696,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("994B2128-2B3D-4003-8BE7-E40A8DE6B6D2"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Уровень отладки",
 					ValueContainer = ValueContainer.Create(0),
 					TagTemplates = new[] { new TagTemplate ( new Guid ("25489A88-B9E8-4413-8CF0-709E9A8C2B60" ), "DebugLevel" ) }
@@ -741,7 +739,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("BDE5E4BC-6423-43C3-8A64-5E429FC15025"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Период хранения архивов, дней",
 					ValueContainer = ValueContainer.Create(30),
 					TagTemplates = new[] { new TagTemplate ( new Guid ("D9648E40-61CC-47C6-986D-0B59744296DC" ), "ArchPeriod" ) }
@@ -750,7 +748,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("A989F480-D857-4ECB-9F02-A8C53AF6B99B"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Период очистки архивов, часов",
 					ValueContainer = ValueContainer.Create(12),
 					TagTemplates = new[] { new TagTemplate ( new Guid ("99DA6F69-8B2E-444F-BC3E-4280C34EFABB" ), "ArchCleanPeriod" ) }
@@ -759,7 +757,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("B62C1ED9-CE83-467A-86E0-D364BA95B2A6"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Интервал записи архивов в БД, сек",
 					ValueContainer = ValueContainer.Create(30),
 					TagTemplates = new[] { new TagTemplate ( new Guid ("049971BC-2CFE-4E06-9235-254DEA899694" ), "ArchInterval" ) }
@@ -768,7 +766,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("E8D3F2F2-6B46-430B-9556-2CB204D13268"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Максимальное количество архивов для свойства, шт",
 					ValueContainer = ValueContainer.Create(1000000),
 					TagTemplates = new[] { new TagTemplate ( new Guid ("97D2C068-DD27-4752-9E8C-E19D100B5E7A" ), "ArchMaxCount" ) }
@@ -777,7 +775,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("978B92F9-156C-4927-96F7-3F57E3A0609C"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Время фильтрации для дребезга, мс",
 					ValueContainer = ValueContainer.Create(1000),
 					TagTemplates = new[] { new TagTemplate ( new Guid ("BDAB4089-31AB-46E1-8D61-EEDA8D3A406F" ), "JitterDuration" ) }
@@ -786,7 +784,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("19475D3B-3314-467F-A2C0-AB9B815ADB6C"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Количество записей в архиве, шт",
 					TagTemplates = new[] { new TagTemplate ( new Guid ("5192C040-5993-4FC2-998B-FD30C2BBB1E4" ), "ArchTotalCount" ) }
 				},
@@ -794,7 +792,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("F6E511CB-9021-4EFA-840B-4579A04B4C80"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "В последний раз сохранено архивов, шт",
 					TagTemplates = new[] { new TagTemplate ( new Guid ("19036D5B-C269-4EAC-9B5C-EFA7CC8FC21C" ), "ArchCountLastSave" ) }
 				},
@@ -802,7 +800,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("922A232F-1102-4DCF-9AD1-48FA8B5E1E76"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Очередь записи архивов, шт",
 					TagTemplates = new[] { new TagTemplate ( new Guid ("DFFCD8CC-4EDF-4E96-9129-98D42533E598" ), "ArchQueueCount" ) }
 				},
@@ -810,7 +808,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("0ABFB4A9-FA11-4062-9079-99FBFC0E7F64"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Средняя скорость записи архивов, шт/сек",
 					TagTemplates = new[] { new TagTemplate ( new Guid ("91315302-5B67-43C4-A4A5-E5C4C48D6331" ), "ArchWriteSpeed" ) }
 				},
@@ -818,7 +816,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("F4495EAE-12F9-4348-97A4-F043792D7018"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Средняя скорость генерации архивов, шт/сек",
 					TagTemplates = new[] { new TagTemplate ( new Guid ("199F184E-BA7E-4985-A2DD-6F59AD9EB27B" ), "ArchGenerateSpeed" ) }
 				},
@@ -867,7 +865,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("7926821C-0B56-49EA-B236-7CD703F7DB60"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Длина очереди",
 					Description = "Длина очереди запросов на сохранение структуры",
 					TagTemplates = new[]
@@ -882,7 +880,7 @@ namespace MinoVel.Templates
 					Id = new Guid ("F02EB5E0-2752-47B9-A549-CC803716A830"),
 					DisplayName = "Длина очереди данных",
 					Description = "Длина очереди запросов на сохранение данных",
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					TagTemplates = new[]
 					{
 						new TagTemplate ( new Guid ("0AB81788-088A-4551-BA77-439C2D34498C" ), "QueueLength" ),
@@ -894,7 +892,7 @@ namespace MinoVel.Templates
 				{
 					Id = new Guid ("B269F3F3-2931-416E-85D8-33EC56388BAE"),
 					DisplayName = "Счетчик сохраненных сущностей",
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					TagTemplates = new[] { new TagTemplate ( new Guid ("88EFB340-8663-47EE-B558-BD115A1E4A8E" ), "CountEvents" ) }
 				},
 
@@ -902,7 +900,7 @@ namespace MinoVel.Templates
 				{
 					Id = new Guid ("8ACD8272-6E4B-4DAD-B31F-89BB77156327"),
 					DisplayName = "Всего сущностей",
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					TagTemplates = new[] { new TagTemplate ( new Guid ("4EE96F66-F795-4FBA-80CE-DB8230A15795" ), "AllEntities" ) }
 				},
 
@@ -910,7 +908,7 @@ namespace MinoVel.Templates
 				{
 					Id = new Guid ("AE6B64BF-786C-4EA4-9AF2-D1746F20E7DF"),
 					DisplayName = "Время инициализации",
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					TagTemplates = new[] { new TagTemplate ( new Guid ("EE6C50E1-6640-44D1-A402-C814B4586C3A" ), "LoadTime" ) }
 				},
 
@@ -918,7 +916,7 @@ namespace MinoVel.Templates
 				{
 					Id = new Guid ("0B8407A4-D6D3-44F5-93CD-7D46B6DB7276"),
 					DisplayName = "Среднее время сохранения данных",
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					TagTemplates = new[]
 						{
 							new TagTemplate ( new Guid ("98FDE205-C3B3-44C0-A370-93E2356B3906" ), "SaveTime" ),
@@ -930,7 +928,7 @@ namespace MinoVel.Templates
 				{
 					Id = new Guid ("78C9ADDD-5351-4D29-AAF1-09E647BED8DC"),
 					DisplayName = "Среднее время сохранения структуры",
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					TagTemplates = new[]
 						{
 							new TagTemplate ( new Guid ("47E44D7D-1D1C-44D9-B442-14E5ECC2E2F3" ), "SaveTime" ),
@@ -966,7 +964,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("C13AF91D-2EAC-4B15-ABD2-67E9F5DC8DFE"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Период хранения архивов, дней",
 					ValueContainer = ValueContainer.Create(30),
 					TagTemplates = new[] { new TagTemplate ( new Guid ("A0525A50-53FB-4C57-9117-2C8F8BE2F8B2" ), "ArchPeriod" ) }
@@ -975,7 +973,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("6B880500-90AE-4BCF-A920-6359CDF8DA55"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Период очистки архивов, часов",
 					ValueContainer = ValueContainer.Create(12),
 					TagTemplates = new[] { new TagTemplate ( new Guid ("B3391FB1-B8F8-4C3C-9401-8780A7DECE9B" ), "ArchCleanPeriod" ) }
@@ -984,7 +982,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("CD0BA155-9B40-42DC-BB84-3689A75215CB"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Интервал записи архивов в БД, сек",
 					ValueContainer = ValueContainer.Create(30),
 					TagTemplates = new[] { new TagTemplate ( new Guid ("640D2E0A-0744-4CA6-A063-01286241CC74" ), "ArchInterval" ) }
@@ -1002,7 +1000,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("D4B47A7C-64DE-4169-BFD2-B5EC6A00BCC0" ),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "В последний раз сохранено архивов, шт",
 					TagTemplates = new[] { new TagTemplate ( new Guid ("D732267C-BC6B-422A-A000-D6E96F00155C"), "ArchCountLastSave" ) }
 				},
@@ -1010,7 +1008,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("29451B95-CCA5-4823-9546-576BFC888C75" ),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Очередь записи архивов, шт",
 					TagTemplates = new[] { new TagTemplate ( new Guid ("EF4B41D1-AAF6-499E-9909-33199ACB398D"), "ArchQueueCount" ) }
 				},
@@ -1058,7 +1056,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("BFCAEEC9-3345-4FAF-B0FB-E28A982009B3"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Http порт",
 					ValueContainer = ValueContainer.Create(5587),
 					TagTemplates = new[] { new TagTemplate ( new Guid ("A5CE9979-C744-4166-9292-8B2CBA5C1CE0"), "HttpPort" ) }
@@ -1067,7 +1065,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("F41BF107-432B-4D2C-A7BB-28376C839103"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Залогиненных пользователей",
 					ValueContainer = ValueContainer.Create(0),
 					TagTemplates = new[] { new TagTemplate ( new Guid ("C86C8230-C6D7-4196-B2CD-E6D61E2AFE57"), "LoggedInUsersCount" ) }
@@ -1076,7 +1074,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("D03E8FD0-CB19-483D-A77C-44F4B3AC56F5"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Активных сессий",
 					ValueContainer = ValueContainer.Create(0),
 					TagTemplates = new[] { new TagTemplate ( new Guid ("57AC710D-5170-43C5-A89F-65B10A26B574"), "CurrentSessoinCount" ) }
@@ -1085,7 +1083,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("FCA00B2D-B2CA-4599-AB4B-2AA7B1E35478"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Маскимальное количество сессий пользователя",
 					ValueContainer = ValueContainer.Create(0),
 					TagTemplates = new[] { new TagTemplate ( new Guid ("9FB3159F-9DFB-4853-A993-E159A8F95F19"), "Maximum" ) }
@@ -1094,7 +1092,7 @@ namespace MinoVel.Templates
 				new NodePropertyTemplate
 				{
 					Id = new Guid ("04EAA18A-21F8-4A74-A502-4437CB6125FB"),
-					PropertyDataType = EDataType.Integer,
+					PropertyDataType = EDataType.Int32,
 					DisplayName = "Таймаут неактивности сессии пользователя, мин",
 					ValueContainer = ValueContainer.Create(0),
 					TagTemplates = new[] { new TagTemplate ( new Guid ("38190A63-EFD1-4814-B98E-E9CC69A65E7F"), "Timeout" ) }

@@ -3,7 +3,7 @@ using System.Linq;
 using MinoVel.Core.Common;
 using MinoVel.Entities.Main;
 
-namespace MinoVel.TemplateUpdater
+namespace MinoVel.TemplateUpdaterComponent
 {
 	/// <summary>
 	/// One node together with the domain operations to apply to it.

@@ -17,11 +17,10 @@ using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Hierarchy;
 using MinoVel.Infrastructure.Interfaces;
 using MinoVel.Core.Bus.Common;
-using MinoVel.Core.BusinessLogic;
 using MinoVel.Core.Bus.Tree;
 using MinoVel.Core.Bus.Tree.TreeProtocol;
 
-namespace MinoVel.TemplateUpdater
+namespace MinoVel.TemplateUpdaterComponent
 {
 	/// <summary>
 	/// Watches template nodes on the tree bus and, on a single background thread, rewrites the
@@ -53,7 +52,7 @@ namespace MinoVel.TemplateUpdater
             var bus = container.Resolve<IBusManager>();
             _treeClient = bus.CreateTreeClient("TemplateUpdater");
             _treeClient.NodesChanged += OnNodesChanged;
-            _treeClient.SubscribeAll(ENodeContent.Templates);
+            _treeClient.SubscribeAll(ENodeContent.NodeTemplate | ENodeContent.FbTemplate | ENodeContent.PresTemplate);
 		}
 
         public string Name => "TemplateUpdater";
@@ -73,7 +72,7 @@ namespace MinoVel.TemplateUpdater
                 // Templates from the tree and from the native provider are queued together as one
                 // Updated batch, so startup goes through the same path as a live change.
                 var nodes = response.GetNodes().Concat(_templateProvider.GetAllTemplates())  
-                .Select(t => new NodeChange(t, EChangeType.Updated)).ToArray();
+                .Select(t => new NodeChange(t, EChangeType.Edit)).ToArray();
                 _logger.DebugFormat("Загрузка всех шаблонов завершена");
                 lock (_queue)
                 {
@@ -136,7 +135,7 @@ namespace MinoVel.TemplateUpdater
 			// Only updated templates count; additions and deletions in the same batch are ignored
 			// here.
 			var changedTemplates = message.Data
-                    .Where(d => d.Node.IsTemplate && d.NodeChangeType == EChangeType.Updated)
+                    .Where(d => d.Node.IsTemplate && d.NodeChangeType == EChangeType.Edit)
 			        .Select(d => d.Node)
 					.OfType<ITemplate>()
 					.ToList();
@@ -165,7 +164,7 @@ namespace MinoVel.TemplateUpdater
 					if (template.IsNodeTemplate)
 					{
                         req.Add(new NodeTmplByTmpl(template.Id));
-                        req.Add(new NodeByTmpl(ENodeContent.Level, template.Id));
+                        req.Add(new NodeByTmpl(ENodeContent.FullNode, template.Id));
 					}
 					else if (template.IsFbTemplate)
 					{

@@ -30,10 +30,10 @@ namespace MinoVel.Infrastructure.Common
 
 		/// <summary>
 		/// Requires an Acknowledgment for the alarm to reset.
-		/// False while this condition is true, the condition is treated as a state and 
+		/// NoAck: while this condition is true, the condition is treated as a state and 
 		/// the alarm is automatically reset when the condition is false.
 		/// </summary>
-		public bool NeedAck{get;set;}
+		public EAckType NeedAck{get;set;}
 
 		/// <summary>
 		/// Indicate whether this alarm has been Acknowledged

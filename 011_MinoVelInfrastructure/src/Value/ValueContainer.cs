@@ -1,6 +1,8 @@
 using MinoVel.Core.Tools;
 using MinoVel.Infrastructure.Common;
 using System;
+using System.Linq;
+using System.Reflection;
 
 namespace MinoVel.Infrastructure.Value
 {
@@ -1336,6 +1338,17 @@ namespace MinoVel.Infrastructure.Value
         public static ValueContainerObject Create(object value, bool changeable = false)
         {
             return new ValueContainerObject(value, changeable);
+        }
+
+        /// <summary>
+        /// Создает контейнер типа T, в том числе для значения null (например Create&lt;AlarmInstance&gt;(null)):
+        /// контейнер - наследник ValueContainer&lt;T&gt; из этой сборки.
+        /// </summary>
+        public static ValueContainer<T> Create<T>(T value, bool changeable = false)
+        {
+            var type = typeof(ValueContainer).Assembly.GetTypes()
+                .First(t => !t.IsAbstract && typeof(ValueContainer<T>).IsAssignableFrom(t));
+            return (ValueContainer<T>)Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { value, changeable }, null);
         }
 
         /// <summary>

@@ -85,7 +85,7 @@ namespace MinoVel.ObjectTree.ManagerDataGenerator
                 new AccessControlRecord {
                     Id = Guid.NewGuid(),
                     SourceId = rootNode.Data.Id,
-                    Allowed = EPermissionType.All,
+                    Allowed = EPermissionType.Full,
                     CreationTime = DateTime.UtcNow,
                     GroupId = SecurityConstants.AdminGroup
                 }
@@ -211,7 +211,7 @@ namespace MinoVel.ObjectTree.ManagerDataGenerator
                 new AccessControlRecord {
                     Id = Guid.NewGuid(),
                     SourceId = objGroupData.Id,
-                    Allowed = EPermissionType.All,
+                    Allowed = EPermissionType.Full,
                     CreationTime = DateTime.UtcNow,
                     GroupId = SecurityConstants.CommonGroup
                 },
@@ -776,7 +776,7 @@ namespace MinoVel.ObjectTree.ManagerDataGenerator
                         DisplayName = propDesc.Name,
                         DataType = propDesc.DataType,
                         NodeId = nid,
-                        Value = PropertyValue.Create(propId, ValueContainer.Parse(propDesc.DefaultValue, propDesc.DataType), null, Quality.Good_LocalOverride, null, null),
+                        Value = PropertyValue.Create(propId, ValueContainer.Parse(propDesc.DefaultValue, propDesc.DataType), null, Quality.GOOD_LOCAL_OVERRIDE, null, null),
                         Description = propDesc.Description
                     };
 

@@ -1,6 +1,5 @@
 using System;
 using Beldeno.Tools;
-using MinoVel.Core.Appl;
 using MinoVel.Core.Data;
 using MinoVel.Infrastructure.Common;
 

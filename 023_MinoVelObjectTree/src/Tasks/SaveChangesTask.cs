@@ -300,7 +300,7 @@ namespace MinoVel.ObjectTree.Tasks
             List<NodeChange> ret;
             try
             {
-                var res = repository.LoadBrancesByRoots(ENodeContent.NodeOnly | ENodeContent.Properties | ENodeContent.Tasks | ENodeContent.Presentations, nodeIds, transaction);
+                var res = repository.LoadBrancesByRoots(ENodeContent.Map | ENodeContent.FunctionalBlock | ENodeContent.Presentations, nodeIds, transaction);
 
                 repository.DoEntityOperations(typeof(Node), res.Select(n => new Tuple<Guid, DomainOperation>(n.Id, DomainOperation.CreateForDelete(n))).ToList(), transaction);
 
@@ -338,7 +338,7 @@ namespace MinoVel.ObjectTree.Tasks
 
                 // The branch load includes the roots themselves. Moving 2 roots with no
                 // descendants returns 2 nodes, so the path update below is skipped.
-                var children = repository.LoadBrancesByRoots(ENodeContent.NodeOnly, ids, transaction);
+                var children = repository.LoadBrancesByRoots(ENodeContent.Map, ids, transaction);
 
                 // The edit runs before the path update, so the path rewrite sees the new parents
                 // inside the same transaction.
@@ -478,7 +478,7 @@ namespace MinoVel.ObjectTree.Tasks
         private static List<Node> LoadNodes(IEnumerable<Guid> ids, ITreeRepository repository, System.Data.IDbTransaction transaction = null)
         {
             var loadNodes = repository
-                .LoadNodes(ENodeContent.NodeOnly | ENodeContent.Properties | ENodeContent.Tasks | ENodeContent.Presentations, ids, transaction)
+                .LoadNodes(ENodeContent.Map | ENodeContent.FunctionalBlock | ENodeContent.Presentations, ids, transaction)
                 .Where(n => n != null)
                 .ToList();
 

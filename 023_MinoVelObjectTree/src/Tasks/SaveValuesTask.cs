@@ -5,12 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using log4net;
 using MinoVel.Core.Bus.Tree;
-using MinoVel.Core.Common.Service;
 using MinoVel.Core.Data;
-using MinoVel.Core.Helpers;
-using MinoVel.Core.PrimitiveData;
-using MinoVel.Core.ReplicationCore;
-using MinoVel.Entities.Condensate;
 using MinoVel.Entities.Main;
 using MinoVel.Infrastructure.Common;
 
@@ -89,7 +84,7 @@ namespace MinoVel.ObjectTree.Tasks {
             // NodeProperty entities are collected.
             var v = args.Data
                 .SelectMany(nd => nd.Operations)
-                .Where(s => s.OperationType == EChangeType.AddOrUpdate || s.OperationType == EChangeType.AddNode || s.OperationType == EChangeType.RestoreNode)
+                .Where(s => s.OperationType == EChangeType.Edit || s.OperationType == EChangeType.Add)
                 .Select(s => s.DomainEntity)
                 .OfType<NodeProperty>()
                 .Select(s => s.Value)

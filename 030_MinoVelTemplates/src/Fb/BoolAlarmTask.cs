@@ -186,7 +186,7 @@ namespace MinoVel.Templates.Fb
             newAlarm.IsActive = needAlarm;
             this.Alarm.Value = newAlarm;
             this.Alarm.CreationTime = DateTime.UtcNow;
-            this.Alarm.Quality = Quality.Good;
+            this.Alarm.Quality = Quality.GOOD;
             
             selfRequested = true;
             isAckRequest = false;

@@ -105,7 +105,7 @@ namespace MinoVel.Templates.Fb
 			// A failing check means "no alarm from this limit", not an error; the caller then
 			// falls through to the next limit or to clearing.
 			if (!controlProp.Quality.HasFlag(Quality.GOOD) ||
-				controlProp.Quality == Quality.UNDEFINED ||
+				controlProp.Quality == Quality.None ||
 				!limit.Quality.HasFlag(Quality.GOOD) ||
 				!alarmEnable)
 				return false;
@@ -139,7 +139,7 @@ namespace MinoVel.Templates.Fb
 				Priority = 0,
 				Message = String.Empty,
 				IsActive = false,
-				NeedAck = EAckType.NONE,
+				NeedAck = EAckType.NoAck,
 				AlarmTime = DateTime.UtcNow,
 			};
 		}
@@ -252,7 +252,7 @@ namespace MinoVel.Templates.Fb
 			if (newAlarm.Priority < AlarmState.Value.Priority && !AlarmState.Value.IsAck)
 			{
 				// Если нужно квитирование, то снимаем факт срабатывания текущей
-				if (newAlarm.NeedAck > EAckType.NONE)
+				if (newAlarm.NeedAck > EAckType.NoAck)
 				{
 					// This mutates the object held by the input leg directly; when it is then
 					// republished below, it goes out inactive.
@@ -260,7 +260,7 @@ namespace MinoVel.Templates.Fb
 				}
 
 				// Если текущая тревога нуждается в квитировании, то сохраняем ее
-				if (AlarmState.Value.NeedAck > EAckType.NONE)
+				if (AlarmState.Value.NeedAck > EAckType.NoAck)
 				{
 					Alarm.Value = AlarmState.Value;
 					// The retained alarm gets a fresh time so the republish is seen as a new
@@ -279,7 +279,7 @@ namespace MinoVel.Templates.Fb
 				newAlarm.IsActive = true;
 
 				// Сброс данных о квитировании
-				if (newAlarm.NeedAck > EAckType.NONE)
+				if (newAlarm.NeedAck > EAckType.NoAck)
 					newAlarm.UserId = null;
 
 				// Установка новой тревоги

@@ -5,6 +5,7 @@ using MinoVel.Entities.Interfaces;
 using MinoVel.Entities.Main;
 using MinoVel.Entities.Templates;
 using MinoVel.Infrastructure.Common;
+using MinoVel.Infrastructure.Hierarchy;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -148,13 +149,85 @@ namespace MinoVel.Core.TemplateTools
             Update(template, r, nodeId, true, null);
             return r;
         }
+
+        /// <summary>
+        /// Обновляет экземпляры шаблона узла внутри другого шаблона узла
+        /// </summary>
+        public static Dictionary<Guid, List<DomainOperation>> UpdateNodeInstances(NodeTemplate template, NodeTemplate target)
+        {
+            var result = new Dictionary<Guid, List<DomainOperation>>();
+            foreach (var instance in target.GetCollection().OfType<NodeTemplateInstance>().Where(i => i.OriginalTemplateId == template.Id).ToList())
+            {
+                Merge(result, Update<INodeTemplate, INodeTemplate>(template, instance, target.Id, false));
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Обновляет иерархию узлов по шаблону; null, если ничего не изменилось
+        /// </summary>
+        public static Dictionary<Guid, List<DomainOperation>> UpdateNodes(INodeTemplate template, NodeHierarchy nodes)
+        {
+            return Update(template, nodes, nodes.Id, false);
+        }
+
+        /// <summary>
+        /// Обновляет задачи шаблона узла, созданные по шаблону ФБ
+        /// </summary>
+        public static Dictionary<Guid, List<DomainOperation>> UpdateTasks(FbTemplate template, NodeTemplate target, Guid nodeId, INativeTemplateProvider templateProvider)
+        {
+            var result = new Dictionary<Guid, List<DomainOperation>>();
+            foreach (var task in target.GetCollection().Where(n => n.TaskTemplates != null).SelectMany(n => n.TaskTemplates).Where(t => t.OriginalTemplateId == template.Id).ToList())
+            {
+                Merge(result, Update(template, task, nodeId, false, templateProvider));
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Обновляет вложенные блоки шаблона ФБ, созданные по шаблону ФБ
+        /// </summary>
+        public static Dictionary<Guid, List<DomainOperation>> UpdateFbInstance(FbTemplate template, FbTemplate target, Guid nodeId)
+        {
+            var result = new Dictionary<Guid, List<DomainOperation>>();
+            foreach (var block in (target.InnerBlocks ?? Enumerable.Empty<FbTemplateInstance>()).Where(b => b.OriginalTemplateId == template.Id).ToList())
+            {
+                Merge(result, Update(template, block, nodeId, false, null));
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Обновляет представления шаблона узла, созданные по шаблону представления
+        /// </summary>
+        public static Dictionary<Guid, List<DomainOperation>> UpdatePresentations(PresentationTemplate template, NodeTemplate target, Guid nodeId)
+        {
+            var result = new Dictionary<Guid, List<DomainOperation>>();
+            foreach (var pres in target.GetCollection().Where(n => n.PresentationTemplates != null).SelectMany(n => n.PresentationTemplates).Where(p => p.OriginalTemplateId == template.Id).ToList())
+            {
+                Merge(result, Update(template, pres, nodeId, false));
+            }
+            return result;
+        }
+
+        static void Merge(Dictionary<Guid, List<DomainOperation>> result, Dictionary<Guid, List<DomainOperation>> operations)
+        {
+            if (operations == null)
+            {
+                return;
+            }
+            foreach (var item in operations)
+            {
+                result.AddOrUpdateCollection(item.Key, item.Value);
+            }
+        }
 		
         /// <summary>
         /// Returns an edit operation when a "$TemplateVersion" attribute already exists, otherwise
         /// an add for a new one; a null Attributes list counts as no attribute. The new attribute
         /// is not put into the Attributes list here, only into the operation.
         /// </summary>
-        static DomainOperation SetVersion(IHasAttributes hasAttributes, string version)
+        internal static DomainOperation SetVersion(IHasAttributes hasAttributes, string version)
         {
             AttributeItem attr = null;
             if (hasAttributes.Attributes != null)
