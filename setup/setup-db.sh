@@ -32,4 +32,9 @@ try {
 for db in Main Arch Event; do
     runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 -c "ALTER DATABASE \"$db\" SET timezone TO 'UTC'"
 done
+# The initial tree of a new install, with the ManagerId and SupplierId of the Manager's App.config.
+cfg=001_MinoVelManager/App.config
+mid=$(sed -n 's/.*key="ManagerId" value="\([^"]*\)".*/\1/p' $cfg)
+sid=$(sed -n 's/.*key="SupplierId" value="\([^"]*\)".*/\1/p' $cfg)
+runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 -d Main -v manager_id="$mid" -v supplier_id="$sid" <setup/initial-tree.sql
 echo "PostgreSQL databases Main, Arch and Event are ready"

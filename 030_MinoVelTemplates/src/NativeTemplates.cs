@@ -95,7 +95,7 @@ namespace MinoVel.Templates
 					DisplayName = "Команда",
 					PropertyDataType = EDataType.Object,
 					ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-					UpdateValueMode = EUpdateValueMode.Allways,
+					UpdateValueMode = EUpdateValueMode.IfNotOverride,
 					TagTemplates =
 						new[]
 						{
@@ -108,7 +108,7 @@ namespace MinoVel.Templates
 					DisplayName = "Описание источника",
 					PropertyDataType = EDataType.Object,
 					ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-					UpdateValueMode = EUpdateValueMode.Allways,
+					UpdateValueMode = EUpdateValueMode.IfNotOverride,
 					TagTemplates =
 						new[]
 						{
@@ -121,7 +121,7 @@ namespace MinoVel.Templates
 					DisplayName = "Логика канала",
 					PropertyDataType = EDataType.File,
 					ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-					UpdateValueMode = EUpdateValueMode.Allways,
+					UpdateValueMode = EUpdateValueMode.IfNotOverride,
 					TagTemplates =
 						new[]
 						{
@@ -134,7 +134,7 @@ namespace MinoVel.Templates
 					DisplayName = "Название драйвера",
 					PropertyDataType = EDataType.String,
 					ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-					UpdateValueMode = EUpdateValueMode.Allways,
+					UpdateValueMode = EUpdateValueMode.IfNotOverride,
 					TagTemplates =
 						new[]
 						{
@@ -147,7 +147,7 @@ namespace MinoVel.Templates
 					DisplayName = "Версия драйвера",
 					PropertyDataType = EDataType.String,
 					ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-					UpdateValueMode = EUpdateValueMode.Allways,
+					UpdateValueMode = EUpdateValueMode.IfNotOverride,
 					TagTemplates =
 						new[]
 						{
@@ -160,7 +160,7 @@ namespace MinoVel.Templates
 					DisplayName = "Включен",
 					PropertyDataType = EDataType.Boolean,
 					ValueContainer = ValueContainer.Create(false),
-					UpdateValueMode = EUpdateValueMode.Allways,
+					UpdateValueMode = EUpdateValueMode.IfNotOverride,
 					TagTemplates =
 						new[]
 						{
@@ -173,7 +173,7 @@ namespace MinoVel.Templates
 					DisplayName = "Состояние работы канала",
 					PropertyDataType = EDataType.Int32,
 					ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-					UpdateValueMode = EUpdateValueMode.Allways,
+					UpdateValueMode = EUpdateValueMode.IfNotOverride,
 					TagTemplates =
 						new[]
 						{
@@ -186,7 +186,7 @@ namespace MinoVel.Templates
 					DisplayName = "Количество источников",
 					PropertyDataType = EDataType.Int32,
 					ValueContainer = ValueContainer.Create(0),
-					UpdateValueMode = EUpdateValueMode.Allways,
+					UpdateValueMode = EUpdateValueMode.IfNotOverride,
 					TagTemplates =
 						new[]
 						{
@@ -199,7 +199,7 @@ namespace MinoVel.Templates
 					DisplayName = "Общее количество СП",
 					PropertyDataType = EDataType.Int32,
 					ValueContainer = ValueContainer.Create(0),
-					UpdateValueMode = EUpdateValueMode.Allways,
+					UpdateValueMode = EUpdateValueMode.IfNotOverride,
 					TagTemplates =
 						new[]
 						{
@@ -212,7 +212,7 @@ namespace MinoVel.Templates
 					DisplayName = "Количество опрашиваемых СП",
 					PropertyDataType = EDataType.Int32,
 					ValueContainer = ValueContainer.Create(0),
-					UpdateValueMode = EUpdateValueMode.Allways,
+					UpdateValueMode = EUpdateValueMode.IfNotOverride,
 					TagTemplates =
 						new[]
 						{
@@ -224,7 +224,7 @@ namespace MinoVel.Templates
 					DisplayName = "Счётчик событий",
 					PropertyDataType = EDataType.Int32,
 					ValueContainer = ValueContainer.Create(0),
-					UpdateValueMode = EUpdateValueMode.Allways,
+					UpdateValueMode = EUpdateValueMode.IfNotOverride,
 					TagTemplates =
 						new[]
 						{
@@ -237,7 +237,7 @@ namespace MinoVel.Templates
 					DisplayName = "Средняя скорость возникновения событий, событие/сек",
 					PropertyDataType = EDataType.Int32,
 					ValueContainer = ValueContainer.Create(0),
-					UpdateValueMode = EUpdateValueMode.Allways,
+					UpdateValueMode = EUpdateValueMode.IfNotOverride,
 					TagTemplates =
 						new[]
 						{
@@ -250,7 +250,7 @@ namespace MinoVel.Templates
 					DisplayName = "Мгновенная скорость возникновения событий, событие/сек",
 					PropertyDataType = EDataType.Int32,
 					ValueContainer = ValueContainer.Create(0),
-					UpdateValueMode = EUpdateValueMode.Allways,
+					UpdateValueMode = EUpdateValueMode.IfNotOverride,
 					TagTemplates =
 						new[]
 						{
@@ -262,7 +262,7 @@ namespace MinoVel.Templates
 					Id = new Guid ("{6D349A6A-8F3B-42A5-881C-89A92C101646}"),
 					PropertyDataType = EDataType.Int32,
 					ValueContainer = ValueContainer.Create(0),
-					UpdateValueMode = EUpdateValueMode.Allways,
+					UpdateValueMode = EUpdateValueMode.IfNotOverride,
 					DisplayName = "Уровень отладки",
 					TagTemplates =
 						new[]
@@ -275,7 +275,7 @@ namespace MinoVel.Templates
 					Id = new Guid ("{7A0BF88F-BF40-4287-848D-D00AFC174A64}"),
 					DisplayName = "Последняя ошибка",
 					ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-					UpdateValueMode = EUpdateValueMode.Allways,
+					UpdateValueMode = EUpdateValueMode.IfNotOverride,
 					PropertyDataType = EDataType.String,
 					TagTemplates = new[] { new TagTemplate ( new Guid ( "{B845F0A3-DFC0-4F39-AA66-81CFCB444F77}" ), "Channel.Error" ) }
 				},
@@ -285,7 +285,7 @@ namespace MinoVel.Templates
 					DisplayName = "Порт открыт",
 					PropertyDataType = EDataType.Boolean,
 					ValueContainer = ValueContainer.Create(false),
-					UpdateValueMode = EUpdateValueMode.Allways,
+					UpdateValueMode = EUpdateValueMode.IfNotOverride,
 					TagTemplates = new[] { new TagTemplate ( new Guid ( "{9CD2745C-273F-46CE-8CAF-235C5A5F8CFF}" ), "Channel.IsOpened" ) }
 				}
 			};
@@ -317,70 +317,70 @@ namespace MinoVel.Templates
 							DisplayName = "Логин",
 							PropertyDataType = EDataType.String,
 							ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-							UpdateValueMode = EUpdateValueMode.Allways,
+							UpdateValueMode = EUpdateValueMode.IfNotOverride,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "{EC319578-DF00-4478-81AA-1E4987D4B0EB}" ), "$Login" ) } },
 
 						new NodePropertyTemplate { Id = new Guid ("{57D136E3-EA7D-40B9-8F79-74C7ACDA20C1}"),
 							DisplayName = "Пароль",
 							PropertyDataType = EDataType.String,
 							ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-							UpdateValueMode = EUpdateValueMode.Allways,
+							UpdateValueMode = EUpdateValueMode.IfNotOverride,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "{9733267C-D7A3-4A1A-8182-AC81DBBC107C}" ), "$Password" ) } },
 
 						new NodePropertyTemplate { Id = new Guid ("93C42871-8C10-4420-868B-57E4A9090C5D"),
 							DisplayName = "Почта",
 							PropertyDataType = EDataType.String,
 							ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-							UpdateValueMode = EUpdateValueMode.Allways,
+							UpdateValueMode = EUpdateValueMode.IfNotOverride,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "5434EE49-A9BF-448C-A3E4-D3C77F395E4B" ), "$Mail" ) } },
 
 						new NodePropertyTemplate { Id = new Guid ("{69671B13-40BF-4DA0-B4D2-155FC9BAFF0F}"),
 							DisplayName = "Имя",
 							PropertyDataType = EDataType.String,
 							ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-							UpdateValueMode = EUpdateValueMode.Allways,
+							UpdateValueMode = EUpdateValueMode.IfNotOverride,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "{79F20C3D-2916-45A1-9E3F-5A6A11ADDB1D}" ), "FirstName" ) } },
 
 						new NodePropertyTemplate { Id = new Guid ("{BE67862D-E92B-4FE4-B9BE-B85816FB2545}"),
 							DisplayName = "Фамилия",
 							PropertyDataType = EDataType.String,
 							ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-							UpdateValueMode = EUpdateValueMode.Allways,
+							UpdateValueMode = EUpdateValueMode.IfNotOverride,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "{F0C9327F-682B-4818-A243-163CE484F27D}" ), "$Surname" ) } },
 
 						new NodePropertyTemplate { Id = new Guid ("{825FD39A-761F-4ADE-90C3-A2D774C330D1}"),
 							DisplayName = "Отчество",
 							PropertyDataType = EDataType.String,
 							ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-							UpdateValueMode = EUpdateValueMode.Allways,
+							UpdateValueMode = EUpdateValueMode.IfNotOverride,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "{B33F1244-9715-48FB-A166-39787C87C52D}" ), "$Patronymic" ) } },
 
 						new NodePropertyTemplate { Id = new Guid ("{F0C40A88-7ED9-45A5-9258-E6843EEC19E3}"),
 							DisplayName = "Группы",
 							PropertyDataType = EDataType.String,
 							ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-							UpdateValueMode = EUpdateValueMode.Allways,
+							UpdateValueMode = EUpdateValueMode.IfNotOverride,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "{F86E01C6-F43E-465B-A63F-5368D416178F}" ), "GroupProp" ) } },
 
 						new NodePropertyTemplate { Id = new Guid ("D9980641-5215-4362-98E6-1762234A2836"),
 							DisplayName = "Включен",
 							PropertyDataType = EDataType.Boolean,
 							ValueContainer = ValueContainer.Create(true),
-							UpdateValueMode = EUpdateValueMode.Allways,
+							UpdateValueMode = EUpdateValueMode.IfNotOverride,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "6A7FF320-FDE3-446F-9E1E-66B6685B00C7" ), "Enable" ) } },
 
 						new NodePropertyTemplate { Id = new Guid ("17F551F5-469F-4AE1-8F74-DFAD7AB030F8"),
 							DisplayName = "Должность",
 							PropertyDataType = EDataType.String,
 							ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-							UpdateValueMode = EUpdateValueMode.Allways,
+							UpdateValueMode = EUpdateValueMode.IfNotOverride,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "475A54F8-4A4F-4B92-8E06-348DC80DD70E" ), "Position" ) } },
 
 						new NodePropertyTemplate { Id = new Guid ("B63E30D6-5E6A-4A18-B455-C381CF2BB552"),
 							DisplayName = "Отдел",
 							PropertyDataType = EDataType.String,
 							ValueContainer = ValueContainer.CreateDefault (EDataType.String),
-							UpdateValueMode = EUpdateValueMode.Allways,
+							UpdateValueMode = EUpdateValueMode.IfNotOverride,
 							TagTemplates = new[] { new TagTemplate ( new Guid ( "D3AD66FB-7057-41B0-BCA5-113B4248E336" ), "Department" ) } }
 					}
 			};

@@ -13,7 +13,7 @@ namespace MinoVel.Entities.Templates
 {
   [TablePerType]
   [TemplatedType(TargetType = typeof(Node))]
-  public class NodeTemplate : Node, INodeTemplate
+  public class NodeTemplate : Node, INodeTemplate, ITemplate
   {
     public NodeTemplate()
     {

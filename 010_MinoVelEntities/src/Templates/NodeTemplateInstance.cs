@@ -12,7 +12,7 @@ namespace MinoVel.Entities.Templates
     /// TargetType marks Node as the entity built from this template.
     /// </summary>
     [TemplatedType(TargetType = typeof(Node))]
-    public class NodeTemplateInstance : BaseEntity, INodeTemplate
+    public class NodeTemplateInstance : BaseEntity, INodeTemplate, IHasOriginalTemplateId
     {
         [TemplatedProp] public string DisplayName { get; set; }
         [TemplatedProp] public string Description { get; set; }

@@ -159,8 +159,9 @@ namespace MinoVel.ObjectTree.ManagerDataGenerator
                 }
             };
 
-            // Users are placed under the security folder so they fall under its read restriction.
-            GenerateUsers(node.GetCollection().First(c => c.Data.HasTag("$SecurityFolder")).Id);
+            // Users are placed in the users folder inside the security folder, so they fall under its
+            // read restriction and the security provider finds them in that folder's branch.
+            GenerateUsers(node.GetCollection().First(c => c.Data.HasTag("$UserFolder")).Id);
 
             //template
             var templatesGroup = node.GetCollection().First(c => c.Data.HasTag("$TemplateFolder"));

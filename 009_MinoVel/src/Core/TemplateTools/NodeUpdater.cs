@@ -335,7 +335,7 @@ namespace MinoVel.Core.TemplateTools
 
             // A template with no ValueContainer never causes a reset, so the CreateDefault branch
             // below is not reached through this check.
-            bool withCreateValue = (npt.ValueContainer != null && (np.Value == null || np.Value.ValueContainer.GetObject() != npt.ValueContainer.GetObject()));
+            bool withCreateValue = (npt.ValueContainer != null && (np.Value == null || !Equals(np.Value.ValueContainer.GetObject(), npt.ValueContainer.GetObject())));
 
             if (needCreateValue && withCreateValue)
             {

@@ -290,7 +290,8 @@ namespace MinoVel.Core.TemplateTools
                 rb.Id = id;
                 rb.CreationTime = DateTime.UtcNow;
 
-                if (rb is IHasOriginalTemplateId)
+                // A node keeps the same link in its nullable OriginalTemplateId.
+                if (rb is IHasOriginalTemplateId || rb is Node)
                 {
                     var originalTemplateId = Guid.Empty;
                     if (template is IHasOriginalTemplateId)
@@ -302,7 +303,14 @@ namespace MinoVel.Core.TemplateTools
                     {
                         originalTemplateId = template.Id;
                     }
-                    (rb as IHasOriginalTemplateId).OriginalTemplateId = originalTemplateId;
+                    if (rb is Node node)
+                    {
+                        node.OriginalTemplateId = originalTemplateId;
+                    }
+                    else
+                    {
+                        (rb as IHasOriginalTemplateId).OriginalTemplateId = originalTemplateId;
+                    }
                 }
 
                 if (setTempaltId)
