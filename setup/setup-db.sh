@@ -32,6 +32,7 @@ try {
 for db in Main Arch Event; do
     runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 -c "ALTER DATABASE \"$db\" SET timezone TO 'UTC'"
 done
+
 # The initial tree of a new install, with the ManagerId and SupplierId of the Manager's App.config.
 cfg=001_MinoVelManager/App.config
 mid=$(sed -n 's/.*key="ManagerId" value="\([^"]*\)".*/\1/p' $cfg)
