@@ -85,7 +85,7 @@ namespace MinoVel.ObjectTree.ManagerDataGenerator
                 new AccessControlRecord {
                     Id = Guid.NewGuid(),
                     SourceId = rootNode.Data.Id,
-                    Allowed = EPermissionType.All,
+                    Allowed = EPermissionType.Full,
                     CreationTime = DateTime.UtcNow,
                     GroupId = SecurityConstants.AdminGroup
                 }
@@ -159,8 +159,9 @@ namespace MinoVel.ObjectTree.ManagerDataGenerator
                 }
             };
 
-            // Users are placed under the security folder so they fall under its read restriction.
-            GenerateUsers(node.GetCollection().First(c => c.Data.HasTag("$SecurityFolder")).Id);
+            // Users are placed in the users folder inside the security folder, so they fall under its
+            // read restriction and the security provider finds them in that folder's branch.
+            GenerateUsers(node.GetCollection().First(c => c.Data.HasTag("$UserFolder")).Id);
 
             //template
             var templatesGroup = node.GetCollection().First(c => c.Data.HasTag("$TemplateFolder"));
@@ -211,7 +212,7 @@ namespace MinoVel.ObjectTree.ManagerDataGenerator
                 new AccessControlRecord {
                     Id = Guid.NewGuid(),
                     SourceId = objGroupData.Id,
-                    Allowed = EPermissionType.All,
+                    Allowed = EPermissionType.Full,
                     CreationTime = DateTime.UtcNow,
                     GroupId = SecurityConstants.CommonGroup
                 },
@@ -776,7 +777,7 @@ namespace MinoVel.ObjectTree.ManagerDataGenerator
                         DisplayName = propDesc.Name,
                         DataType = propDesc.DataType,
                         NodeId = nid,
-                        Value = PropertyValue.Create(propId, ValueContainer.Parse(propDesc.DefaultValue, propDesc.DataType), null, Quality.Good_LocalOverride, null, null),
+                        Value = PropertyValue.Create(propId, ValueContainer.Parse(propDesc.DefaultValue, propDesc.DataType), null, Quality.GOOD_LOCAL_OVERRIDE, null, null),
                         Description = propDesc.Description
                     };
 
