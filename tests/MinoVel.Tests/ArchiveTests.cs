@@ -18,6 +18,7 @@ using MinoVel.Entities.Main;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Interfaces;
 using MinoVel.Infrastructure.Value;
+using MinoVel.Templates;
 using Unity;
 using Xunit;
 
@@ -32,8 +33,9 @@ namespace MinoVel.Tests
     }
 
     /// <summary>
-    /// The archiver (015) and the event logger (021) started as the node starts them, on the bus
-    /// and the repositories that the registrators register, against the local PostgreSQL.
+    /// The archiver (015) and the event logger (021) started as the node starts them, beside the
+    /// object tree, on the bus and the repositories that the registrators register, against the
+    /// local PostgreSQL with its initial tree.
     /// </summary>
     [Collection(nameof(ArchiveTests))]
     public sealed class ArchiveTests : IDisposable
@@ -50,33 +52,27 @@ namespace MinoVel.Tests
             { "DatabaseServerType", "PostgreSQL" }
         };
         private readonly List<IDisposable> _started = new List<IDisposable>();
-        /// <summary>The nodes the tree server hands out.</summary>
-        private readonly List<Node> _nodes = new List<Node>();
         private readonly DateTime _now = Ms(DateTime.UtcNow);
         private UnityContainer _container;
         private IBusManager _bus;
-        private ITreeServer _tree;
+        private ITreeClient _tree;
 
         public ArchiveTests()
         {
             Boot();
         }
 
-        /// <summary>
-        /// As the node boots: the registrators fill a new container, and a tree server stands in
-        /// for the object tree.
-        /// </summary>
+        /// <summary>As the node boots: the registrators fill a new container, the object tree starts.</summary>
         private void Boot()
         {
             _container?.Dispose();
             _container = new UnityContainer();
             new BusRegister().Register(_options, _container);
             new TreeRegister().Register(_options, _container);
+            new NativeTemplates().Register(_options, _container);
             _bus = _container.Resolve<IBusManager>();
-            _tree = _bus.CreateTreeServer("tree");
-            _tree.NodeRequested += (s, e) => e.SetResponse(new TreeResponse(e.Items.Select(i =>
-                new TreeResponseItem { Id = i.Id, Result = _nodes.ToArray() })));
-            _tree.PublishAllNodes();
+            Start(new ObjectTree.ObjectTree());
+            _tree = _bus.CreateTreeClient("test");
         }
 
         /// <summary>As the node stops its components.</summary>
@@ -114,7 +110,7 @@ namespace MinoVel.Tests
         private T Start<T>(T component) where T : ISupplierComponent, IDisposable
         {
             component.Initialize(_options, _container);
-            _started.Add(component);
+            _started.Insert(0, component);
             component.OnInitializeFinished(_container);
             return component;
         }
@@ -124,19 +120,18 @@ namespace MinoVel.Tests
         private static PropertyValue Value(Guid propertyId, double v, DateTime time) =>
             PropertyValue.Create(propertyId, ValueContainer.Create(v), time);
 
-        private NodeProperty AddProperty(string tag = null, double? value = null, bool archive = true)
+        private Node Load(Guid nodeId) => Await(_tree.RequestEntities(new NodesById(ENodeContent.Map, nodeId))).GetNodes().SingleOrDefault();
+
+        /// <summary>An archived property of a new node in the object folder, saved through the tree.</summary>
+        private NodeProperty AddProperty(Action<NodeProperty> setUp = null)
         {
-            var node = new Node { Id = Guid.NewGuid(), DisplayName = "Насос" };
-            var prop = new NodeProperty { Id = Guid.NewGuid(), NodeId = node.Id, DataType = EDataType.Double, IsArchive = archive };
-            if (tag != null)
-            {
-                node.Tags = new List<Tag> { new Tag { Id = Guid.NewGuid(), Name = "$SettingArch", SourceId = node.Id } };
-                prop.Tags = new List<Tag> { new Tag { Id = Guid.NewGuid(), Name = tag, SourceId = prop.Id } };
-            }
-            if (value != null)
-                prop.Value = Value(prop.Id, value.Value, DateTime.UtcNow);
+            var folder = Await(_tree.RequestNodes(ENodeContent.Map, false, "$ObjectFolder")).GetNodes().Single();
+            var node = new Node { Id = Guid.NewGuid(), DisplayName = "Насос", ParentId = folder.Id };
+            var prop = new NodeProperty { Id = Guid.NewGuid(), NodeId = node.Id, DisplayName = "Давление", DataType = EDataType.Double, IsArchive = true };
+            setUp?.Invoke(prop);
             node.Properties = new List<NodeProperty> { prop };
-            _nodes.Add(node);
+            _tree.SendChangeRequest(new NodeDomainOperation(DomainOperation.ParseAdd(node), node.Id), Guid.Empty);
+            WaitFor(() => Load(node.Id) != null);
             return prop;
         }
 
@@ -187,8 +182,8 @@ namespace MinoVel.Tests
         [Fact]
         public void RecordsOlderThanTheRetentionArePurged()
         {
+            // The initial tree keeps archives for 30 days.
             var prop = AddProperty();
-            AddProperty(PropertyTypes.ArchPeriod, 30);
             using (var repo = Repository<IArchiveRepository>())
                 repo.SaveArchiveValues(new[] { Value(prop.Id, 1, _now.AddDays(-40)), Value(prop.Id, 2, _now.AddDays(-20)) });
 
@@ -223,9 +218,11 @@ namespace MinoVel.Tests
         [Fact]
         public void TubeFilterArchivesOnlyValuesLeavingTheTube()
         {
-            var prop = AddProperty();
-            prop.ArchFilterType = EArchFilter.AbsoluteTube;
-            prop.TubeLimit = 1;
+            var prop = AddProperty(p =>
+            {
+                p.ArchFilterType = EArchFilter.AbsoluteTube;
+                p.TubeLimit = 1;
+            });
             var client = StartArchiver(prop.Id);
 
             client.SendPropertyChangedRequest(new[] { 10, 10.5, 12 }.Select((v, i) => Value(prop.Id, v, _now.AddSeconds(i - 10))));
@@ -274,14 +271,10 @@ namespace MinoVel.Tests
             using (var repo = Repository<IArchiveRepository>())
                 repo.SaveArchiveValues(new[] { Value(prop.Id, 1, _now.AddDays(-1)) });
             StartArchiver(prop.Id);
-            var node = _nodes.Single(n => n.Id == prop.NodeId);
 
-            // Sent again until the archiver has subscribed to the tree.
-            WaitFor(() =>
-            {
-                _tree.SendChanges(new[] { NodeChange.CreateForEdit(node, new[] { DomainOperation.CreateForDelete(prop) }) }, Guid.Empty);
-                return !Stored(prop.Id).Any();
-            });
+            _tree.SendChangeRequest(new NodeDomainOperation(new[] { DomainOperation.CreateForDelete(prop) }, prop.NodeId), Guid.Empty);
+
+            WaitFor(() => !Stored(prop.Id).Any());
         }
 
         [Fact]
