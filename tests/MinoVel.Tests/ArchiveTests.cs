@@ -25,7 +25,8 @@ using Xunit;
 namespace MinoVel.Tests
 {
     /// <summary>
-    /// The archive purge deletes every old record, so these tests run apart from the others.
+    /// The archive purge deletes every old record, so these tests and the node's start (with its
+    /// archiver) run apart from the others.
     /// </summary>
     [CollectionDefinition(nameof(ArchiveTests), DisableParallelization = true)]
     public sealed class ArchiveCollection

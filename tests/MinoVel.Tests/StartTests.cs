@@ -15,6 +15,7 @@ namespace MinoVel.Tests
     /// The node's start as ManagerService runs it: SupplierCoreBase finds the registrators and
     /// components in the base folder and starts them against the local PostgreSQL.
     /// </summary>
+    [Collection(nameof(ArchiveTests))]
     public class StartTests
     {
         [Fact]
