@@ -33,7 +33,7 @@ namespace Minovel.Archiver.Models
         public void Initialize(NodeProperty nodeProperty)
         {
             _dataType = nodeProperty.DataType;
-            // A missing filter type means Timeout, which passes a value only when its creation
+            // A missing filter type means None (Timeout), which passes a value only when its creation
             // time differs from the last passed one.
             _filter = nodeProperty.ArchFilterType ?? EArchFilter.None;
             _limit = nodeProperty.TubeLimit ?? 0;
@@ -229,7 +229,7 @@ namespace Minovel.Archiver.Models
             if (ai.Name == "ArchFilterType")
             {
                 var isParseSucc = TypeHelper.TryParseEnum<EArchFilter>(ai.StringVal, out var arcFilterTypeVal);
-                // An unparsable filter name falls back to Timeout, then is normalized like at
+                // An unparsable filter name falls back to None (Timeout), then is normalized like at
                 // setup.
                 _filter = isParseSucc ? arcFilterTypeVal : EArchFilter.None;
                 _filter = NormalizeFilter(_filter, _dataType, _limit);
