@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MinoVel.Core.Bus.Data;
-using MinoVel.Core.Bus.Struct;
 using MinoVel.Core.Bus.Tree;
-using MinoVel.Core.Bus.Tree.Filters;
 using MinoVel.Core.Common;
 using MinoVel.Core.Driver;
 using MinoVel.Entities;

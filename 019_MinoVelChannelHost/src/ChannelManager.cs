@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using log4net;
 using MinoVel.Core.Bus.Common;
-using MinoVel.Core.Bus.Managers;
-using MinoVel.Core.Bus.Tree.Filters;
 using MinoVel.Core.Common;
 using MinoVel.Entities;
 using MinoVel.Entities.Common;
 using MinoVel.Entities.Main;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Interfaces;
-using MinoVel.Infrastructure.Managers;
 using Unity;
 
 namespace MinoVel.ChannelHost
@@ -64,7 +61,7 @@ namespace MinoVel.ChannelHost
 			var busManager = container.Resolve<IBusManager>();
 			_treeClient = busManager.CreateTreeClient(InternalName, ConnectorHandleMessageStrategy.SeparateThread);
 			_treeClient.NodesChanged += OnNodesChanged;
-			InitializeStruct(await _treeClient.RequestNodes(ENodeContent.FullWithAllTags, true, "$ChannelFolder"));
+			InitializeStruct(await _treeClient.RequestNodes(ENodeContent.FullNode, true, "$ChannelFolder"));
 		}
 
 		private void InitializeStruct(Core.Bus.Tree.TreeProtocol.TreeResponse response)
@@ -81,7 +78,7 @@ namespace MinoVel.ChannelHost
 				return;
 			}
 			//подписываемся на обновления в папке с каналами
-			_treeClient.SubscribeBranch(ENodeContent.FullWithAllTags, channelFolder.HierarchyPath);
+			_treeClient.SubscribeBranch(ENodeContent.FullNode, channelFolder.HierarchyPath);
 			//Получаем список каналов
 			var hier = NodeHierarchy.CreateHierarchy(nodes, channelFolder);
 			foreach (var childFolders in hier.Children)
@@ -100,15 +97,15 @@ namespace MinoVel.ChannelHost
 				return;
 			}
 			//получаем новые и удаляем каналы
-			var changes = e.Data.Where(d => d.Node.HasTag("$Channel") && (d.NodeChangeType == EChangeType.Added
-			                                                              || d.NodeChangeType == EChangeType.Removed));
+			var changes = e.Data.Where(d => d.Node.HasTag("$Channel") && (d.NodeChangeType == EChangeType.Add
+			                                                              || d.NodeChangeType == EChangeType.Delete));
 			foreach (var change in changes)
 			{
-				if (change.NodeChangeType == EChangeType.Added)
+				if (change.NodeChangeType == EChangeType.Add)
 				{
 					TryAddChannel(change.Node);
 				}
-				if (change.NodeChangeType == EChangeType.Removed)
+				if (change.NodeChangeType == EChangeType.Delete)
 				{
 					TryRemoveChannnel(change.Node.Id);
 				}

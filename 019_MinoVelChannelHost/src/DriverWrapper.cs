@@ -69,7 +69,7 @@ namespace MinoVel.ChannelHost
 			List<Guid> subs;
 			lock (_subscription)
 			{
-				_subscription.AddRange(props, p => 255);
+				_subscription.AddRange(props, p => (byte)255);
 				subs = _subscription.Keys.ToList();
 			}
 			if (_channelInstance != null)

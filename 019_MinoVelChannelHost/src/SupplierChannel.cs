@@ -58,14 +58,14 @@ namespace MinoVel.ChannelHost
         public void Initialize(IUnityContainer unityContainer, NodeHierarchy channelInfo)
         {
             InitializeChannel(unityContainer, channelInfo.Data);
-            _treeClient.SubscribeBranch(ENodeContent.SubItems, channelInfo.Data.HierarchyPath);
+            _treeClient.SubscribeBranch(ENodeContent.Map, channelInfo.Data.HierarchyPath);
             SetStruct(channelInfo);
         }
 
         public void Initialize(IUnityContainer unityContainer, Node channelInfo)
         {
             InitializeChannel(unityContainer, channelInfo);
-            _treeClient.SubscribeBranch(ENodeContent.SubItems, channelInfo.HierarchyPath);
+            _treeClient.SubscribeBranch(ENodeContent.Map, channelInfo.HierarchyPath);
             UpdateStruct();
         }
 
@@ -310,7 +310,7 @@ namespace MinoVel.ChannelHost
             if (e.Canceled) return;
             // Only last-value requests are answered from the driver. Archive requests of other
             // types are left out of the response.
-            e.SetResponse(_driver.GetValues(e.RequestItems.Where(p => p.ArchType == EPropArchType.LastValues).Select(p => p.PropertyId)));
+            e.SetResponse(_driver.GetValues(e.RequestItems.Where(p => p.ArchType == EPropArchType.Current).Select(p => p.PropertyId)));
         }
 
         private void OnChangeValuesRequesting(object sender, IEnumerable<PropertyValue> e)
@@ -324,7 +324,7 @@ namespace MinoVel.ChannelHost
         {
             // Only values for the structure-file property with quality Qs_200 are loaded. An empty
             // file, with FileSize 0, is ignored, so sending it does not clear the tree.
-            foreach (var loadFileValue in values.Where(p => p != null && p.PropertyId == _csvId && p.Quality.CompareTo(EQuality.Qs_200) == 0))
+            foreach (var loadFileValue in values.Where(p => p != null && p.PropertyId == _csvId && p.Quality.CompareTo(Quality.GOOD) == 0))
             {
                 FileDescription fileDescription = loadFileValue.ValueContainer.GetFile();
                 if (fileDescription.FileSize > 0)

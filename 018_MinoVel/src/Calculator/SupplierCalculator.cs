@@ -129,7 +129,7 @@ namespace MinoVel.Calculator
         async Task InitModels()
         {
             var req = await _treeClient.RequestEntities(
-                new AllNode(ENodeContent.Alias | ENodeContent.Properties | ENodeContent.Tasks));
+                new AllNode(ENodeContent.FunctionalBlock | ENodeContent.Map | ENodeContent.FunctionalBlockLibrary));
 
             var allNodes = req.GetNodes();
 
@@ -211,7 +211,7 @@ namespace MinoVel.Calculator
                         var existing = _tasks.GetValueOrDefault(nodeTask.Id);
 
                         // добавление
-                        if (operation.OperationType == EChangeType.Add || (operation.OperationType == EChangeType.Update && existing == null))
+                        if (operation.OperationType == EChangeType.Add || (operation.OperationType == EChangeType.Edit && existing == null))
                         {
                             // загрузка
                             IEnumerable<Guid> toSubscribe;
@@ -234,7 +234,7 @@ namespace MinoVel.Calculator
                             }
                         }
 
-                        else if (operation.OperationType == EChangeType.Update)
+                        else if (operation.OperationType == EChangeType.Edit)
                         {
 
                             // обновить свойства задачи на объекте
@@ -363,7 +363,7 @@ namespace MinoVel.Calculator
         {
             // загружаем значения и подписываем
             var actualValues = await _channelBusClient.RequestArchive(newProps.Keys
-                .Select(g => new RequestArchiveItem(g, EPropArchType.Actual, EDiscreteType.BEG, 0)).ToList(), DateTime.MinValue, DateTime.MaxValue) ;
+                .Select(g => new RequestArchiveItem(g, EPropArchType.Current, EDiscreteType.None, 0)).ToList(), DateTime.MinValue, DateTime.MaxValue, CancellationToken.None) ;
 
             // здесь могут быть стартовые значения
             foreach (PropertyValue value in actualValues.ToList())
@@ -686,7 +686,7 @@ namespace MinoVel.Calculator
             _loadManager = LoadManager.Create(container);
             await InitModels();
 
-            _treeClient.SubscribeAll(ENodeContent.Alias | ENodeContent.Properties | ENodeContent.Tasks | ENodeContent.Tags);
+            _treeClient.SubscribeAll(ENodeContent.FunctionalBlock | ENodeContent.Map | ENodeContent.FunctionalBlockLibrary);
 
             ResumeCalc();
         }

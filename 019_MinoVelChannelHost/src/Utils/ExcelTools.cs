@@ -6,13 +6,10 @@ using System.Xml.Serialization;
 using MinoVel.Entities.Main;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Value;
-using MinoVel.Infrastructure.Enterprise.Common;
-using MinoVel.Infrastructure.Text;
 using MinoVel.Entities.Common;
 using MinoVel.Entities;
 using MinoVel.Infrastructure.Tools;
 using Microsoft.VisualBasic.FileIO;
-using MinoVel.Infrastructure.Enterprise;
 
 namespace MinoVel.ChannelHost.Utils
 {

@@ -65,7 +65,7 @@ namespace MinoVel.Suppliers.Core.Calculator
                                                 _props.Add(prop, propTasks);
                                                 tmpNewProps.Add(prop);
                                             }
-                                        propTasks.AddOrUpdate(taskId, 0);
+                                        propTasks.AddOrUpdate(taskId, (byte)0);
                                     }
                             }
 
