@@ -306,9 +306,9 @@ namespace MinoVel.CalcController
 
         public Quality GetInputMinQuality()
         {
-            // Returns the lowest quality among inputs that are not Good; with no such input, Min
-            // on the empty sequence throws, so call this only when some input is not Good.
-            return Inputs.Where(i => i.Quality != Quality.GOOD).Min(i => i.Quality);           
+            // Returns the lowest quality among all inputs, Good ones included, so a block whose
+            // inputs are all Good gets Good.
+            return Inputs.Min(i => i.Quality);           
         }
     }
 }
