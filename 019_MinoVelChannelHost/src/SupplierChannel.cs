@@ -110,7 +110,7 @@ namespace MinoVel.ChannelHost
             // "IsStarted" and "ChannelLogics".
             _preferenceManager = new PropertyStorage(null);
             _preferenceManager.ValuesChanged += PreferenceChanged;
-            _preferenceManager.RegisterProperty("IsStarted");
+            _preferenceManager.RegisterProperty("IsStarted", "Enable");
             _preferenceManager.RegisterProperty("SourceCount");
             _preferenceManager.RegisterProperty("NetworkVarCount");
             _preferenceManager.RegisterProperty("UsedNetworkVarCount");

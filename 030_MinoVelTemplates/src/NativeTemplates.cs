@@ -156,7 +156,7 @@ namespace MinoVel.Templates
 				},
 				new NodePropertyTemplate
 				{
-					Id = new Guid ("{AC714B17-BCD1-4FF9-A35C-5752839999EB}"),
+					Id = new Guid ("{A81BEDDA-8B1C-4ED8-8F79-15E6C11B481C}"),
 					DisplayName = "Включен",
 					PropertyDataType = EDataType.Boolean,
 					ValueContainer = ValueContainer.Create(false),

@@ -330,12 +330,7 @@ namespace {0}
                                      "System.dll",
                                      "System.Core.dll",
                                      "System.Data.dll",
-                                     Path.Combine(AssemblyHelper.GetCurrentAssemblyPath(), "MinoVel.Infrastructure.dll"),
-                                     Path.Combine(AssemblyHelper.GetCurrentAssemblyPath(), "MinoVel.Core.dll"),
-                                     Path.Combine(AssemblyHelper.GetCurrentAssemblyPath(), "MinoVel.CalcController.dll"),
-                                     Path.Combine(AssemblyHelper.GetCurrentAssemblyPath(), "MinoVel.Entities.dll"),
-                                     Path.Combine(AssemblyHelper.GetCurrentAssemblyPath(), "MinoVel.Templates.dll"),
-                                     Path.Combine(AssemblyHelper.GetCurrentAssemblyPath(), "MinoVel.Excel.dll")
+                                     Path.Combine(AssemblyHelper.GetCurrentAssemblyPath(), "MinoVel.dll")
                                  };
 
             var fileName = Path.GetTempPath() + name + ".dll";
