@@ -45,14 +45,15 @@ namespace MinoVel.Tests
         public NodeJobTests()
         {
             var server = Environment.GetEnvironmentVariable("MINOVEL_PG") ?? "Host=127.0.0.1;Port=5432;Username=minovel;Password=minovel";
-            Task.Run(() => _node.Start(new DynamicData
+            // as in StartTests: without the test's synchronization context
+            Task.Run(() => { SynchronizationContext.SetSynchronizationContext(null); _node.Start(new DynamicData
             {
                 { "TreeConnectionString", new ConnectionStringSettings("Main", server + ";Database=Main") },
                 { "DataConnectionString", new ConnectionStringSettings("Arch", server + ";Database=Arch") },
                 { "EventLoggerConnectionString", new ConnectionStringSettings("Event", server + ";Database=Event") },
                 { "DatabaseServerType", "PostgreSQL" },
                 { "SupplierId", Guid.NewGuid().ToString() }
-            })).Wait();
+            }); }).Wait();
             _bus = StartProbe.Container.Resolve<IBusManager>();
             _tree = _bus.CreateTreeClient("test");
             _data = _bus.CreateDataClient("test");

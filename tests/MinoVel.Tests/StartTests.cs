@@ -33,9 +33,9 @@ namespace MinoVel.Tests
 
             using (var supplier = new SupplierCoreBase())
             {
-                // On a pool thread, as the service host runs it: no test synchronization context
-                // waits for the components' async start.
-                Task.Run(() => supplier.Start(options)).Wait();
+                // On a pool thread, as the service host runs it, without the test's synchronization
+                // context (Mono flows it into Task.Run): nothing waits for the components' async start.
+                Task.Run(() => { System.Threading.SynchronizationContext.SetSynchronizationContext(null); supplier.Start(options); }).Wait();
 
                 Assert.True(StartProbe.Finished);
                 var container = StartProbe.Container;
