@@ -144,13 +144,12 @@ namespace MinoVel.OPCUA
                     }
 
                     var property = _cache.FindProperty(guid, _securityTokens, out var permissions);
-                    // HasFlag with a combined mask requires both Edit and Write; either one alone
-                    // is rejected.
-                    if (property == null || !permissions.HasFlag(EPermissionType.Edit | EPermissionType.Write))
+                    // Writing a value needs the Edit permission on the property.
+                    if (property == null || !permissions.HasFlag(EPermissionType.Edit))
                         continue;
                     updateValues.Add(PropertyValue.Create(guid,
                         Infrastructure.Value.ValueContainer.Parse(writeValue.Value.Value, false),
-                        DateTime.UtcNow, Quality.Good, DateTime.UtcNow));
+                        DateTime.UtcNow, Quality.GOOD, DateTime.UtcNow));
                 }
             }
 
@@ -196,7 +195,7 @@ namespace MinoVel.OPCUA
                         .Select(nc =>
                         {
                             var foundNode = _cache.FindNode(nc.NodeId, _securityTokens, out var permissions);
-                            return permissions.HasFlag(EPermissionType.Reading) ? foundNode : null;
+                            return permissions.HasFlag(EPermissionType.Read) ? foundNode : null;
                         })
                         .Where(n => n != null).ToList();
                     OnAddNodes(addNodes);
@@ -338,7 +337,7 @@ namespace MinoVel.OPCUA
                     typeof(FolderState)) as FolderState;
                 // Read access decides visibility; losing it removes the node, gaining it adds the
                 // node and its children.
-                var isAllowed = EntityHelper.IsAllowed(node, EPermissionType.Reading, _securityTokens);
+                var isAllowed = EntityHelper.IsAllowed(node, EPermissionType.Read, _securityTokens);
                 if (opcNode == null)
                 {
                     if (_cache.ContainsInObjects(node.Id) && isAllowed)
@@ -426,12 +425,12 @@ namespace MinoVel.OPCUA
         private FolderState CreateOpcNodeFromNodeCache(INodeCache node, FolderState parent = null)
         {
             var opcNode = OpcUtils.CreateFolder(parent, node, NamespaceIndex);
-            // A variable is writable only if the node allows Write, the property allows Edit, and
+            // A variable is writable only if the node and the property allow Edit, and
             // it is not read-only.
-            var isWritable = EntityHelper.IsAllowed(node, EPermissionType.Write, _securityTokens);
+            var isWritable = EntityHelper.IsAllowed(node, EPermissionType.Edit, _securityTokens);
             foreach (var property in node.Properties)
             {
-                if (!EntityHelper.IsAllowed(property, EPermissionType.Reading, _securityTokens))
+                if (!EntityHelper.IsAllowed(property, EPermissionType.Read, _securityTokens))
                     continue;
 
                 var writable = !property.ReadOnly && isWritable &&

@@ -92,9 +92,9 @@ namespace MinoVel.OPCUA
 
         public void Dispose()
         {
-            // _server is null here if the cache never raised an update, so this call would throw.
+            // _server is null here if the cache never raised an update.
             _cache.CacheUpdated -= CacheInited;
-            _server.Dispose();
+            _server?.Dispose();
             _dataClient.Dispose();
             _commandClient.Dispose();
         }

@@ -16,7 +16,6 @@ namespace MinoVel.OPCUA
         {
             switch (dataType)
             {
-                case EDataType.Bad: return null;
                 case EDataType.Boolean: return DataTypeIds.Boolean;
                 case EDataType.SByte: return DataTypeIds.SByte;
                 case EDataType.Byte: return DataTypeIds.Byte;
@@ -26,20 +25,15 @@ namespace MinoVel.OPCUA
                 case EDataType.UInt32: return DataTypeIds.UInt32;
                 case EDataType.Int64: return DataTypeIds.Int64;
                 case EDataType.UInt64: return DataTypeIds.UInt64;
-                case EDataType.Float: return DataTypeIds.Float;
+                case EDataType.Single: return DataTypeIds.Float;
                 case EDataType.Double: return DataTypeIds.Double;
                 case EDataType.Decimal: return DataTypeIds.Decimal;
                 case EDataType.DateTime: return DataTypeIds.DateTime;
                 case EDataType.String: return DataTypeIds.String;
-                case EDataType.AnsiString: return null;
-                case EDataType.Unknown: return null;
                 case EDataType.Date: return DataTypeIds.Date;
                 case EDataType.Time: return DataTypeIds.Time;
                 case EDataType.Guid: return DataTypeIds.Guid;
-                case EDataType.Custom: return null;
-                case EDataType.Binary: return null;
                 case EDataType.Object: return null;
-                case EDataType.Reversed: return null;
                 default: return null;
             }
         }
@@ -53,30 +47,25 @@ namespace MinoVel.OPCUA
         {
             switch (quality)
             {
-                case Quality.Bad:
-                case Quality.Bad_NonSpecific: return new StatusCode(StatusCodes.Bad);
-                case Quality.Bad_ConfigurationError: return new StatusCode(StatusCodes.BadConfigurationError);
-                case Quality.Bad_NotConnected: return new StatusCode(StatusCodes.BadNotConnected);
-                case Quality.Bad_DeviceFailure: return new StatusCode(StatusCodes.BadDeviceFailure);
-                case Quality.Bad_SensorFailure: return new StatusCode(StatusCodes.BadSensorFailure);
+                case Quality.BAD: return new StatusCode(StatusCodes.Bad);
+                case Quality.BAD_CONFIG_ERROR: return new StatusCode(StatusCodes.BadConfigurationError);
+                case Quality.BAD_NOT_CONNECTED: return new StatusCode(StatusCodes.BadNotConnected);
+                case Quality.BAD_DEVICE_FAILURE: return new StatusCode(StatusCodes.BadDeviceFailure);
+                case Quality.BAD_SENSOR_FAILURE: return new StatusCode(StatusCodes.BadSensorFailure);
                 // A last known value is reported as a communication loss, not as a usable value.
-                case Quality.Bad_LastKnownValue: return new StatusCode(StatusCodes.BadNoCommunication);
-                case Quality.Bad_CommFailure: return new StatusCode(StatusCodes.BadCommunicationError);
-                case Quality.Bad_OutOfService: return new StatusCode(StatusCodes.BadOutOfService);
-                case Quality.Bad_Expired: return new StatusCode(StatusCodes.Bad);
-                case Quality.Uncertain: return new StatusCode(StatusCodes.Uncertain);
-                case Quality.Uncertain_LastUsableValue: return new StatusCode(StatusCodes.UncertainLastUsableValue);
-                case Quality.Uncertain_SensorNotAccurate: return new StatusCode(StatusCodes.UncertainSensorCalibration);
-                case Quality.Uncertain_EUExceeded: return new StatusCode(StatusCodes.UncertainEngineeringUnitsExceeded);
-                case Quality.Uncertain_SubNormal: return new StatusCode(StatusCodes.UncertainSubNormal);
-                case Quality.Good:
-                case Quality.Good_NonSpecific: return new StatusCode(StatusCodes.Good);
-                case Quality.Good_LocalOverride:
-                case Quality.Good_ManualOverride:
-                case Quality.Good_DeviceOverride: return new StatusCode(StatusCodes.GoodLocalOverride);
+                case Quality.BAD_LAST_KNOWN: return new StatusCode(StatusCodes.BadNoCommunication);
+                case Quality.BAD_COMM_FAILURE: return new StatusCode(StatusCodes.BadCommunicationError);
+                case Quality.BAD_OUT_OF_SERVICE: return new StatusCode(StatusCodes.BadOutOfService);
+                case Quality.UNCERTAIN: return new StatusCode(StatusCodes.Uncertain);
+                case Quality.UNCERTAIN_LAST_USABLE: return new StatusCode(StatusCodes.UncertainLastUsableValue);
+                case Quality.UNCERTAIN_SENSOR_CAL: return new StatusCode(StatusCodes.UncertainSensorCalibration);
+                case Quality.UNCERTAIN_EGU_EXCEEDED: return new StatusCode(StatusCodes.UncertainEngineeringUnitsExceeded);
+                case Quality.UNCERTAIN_SUB_NORMAL: return new StatusCode(StatusCodes.UncertainSubNormal);
+                case Quality.GOOD: return new StatusCode(StatusCodes.Good);
+                case Quality.GOOD_LOCAL_OVERRIDE: return new StatusCode(StatusCodes.GoodLocalOverride);
                 // A null quality means no value has arrived yet, so it is reported as an uncertain
                 // initial value rather than bad.
-                case Quality.Null: return new StatusCode(StatusCodes.UncertainInitialValue);
+                case Quality.WaitingForInitialData: return new StatusCode(StatusCodes.UncertainInitialValue);
                 default: return new StatusCode(StatusCodes.BadNotFound);
             }
         }
@@ -162,7 +151,7 @@ namespace MinoVel.OPCUA
 
                 if (child is BaseDataVariableState varState)
                 {
-                    varState.StatusCode = GetOpcStatusCode(Quality.Bad_OutOfService);
+                    varState.StatusCode = GetOpcStatusCode(Quality.BAD_OUT_OF_SERVICE);
                     varState.Timestamp = DateTime.UtcNow;
                     // Clearing change masks pushes the new status and timestamp to monitored
                     // items.
