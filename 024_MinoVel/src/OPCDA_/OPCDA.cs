@@ -149,6 +149,7 @@ namespace MinoVel.OPCDA_
     /// </summary>
     public delegate void ReadCompleteEventHandler(object requestHandle, ItemValueResult[] results);
     public delegate void WriteCompleteEventHandler(object requestHandle, IdentifiedResult[] results);
+    public delegate void DataChangedEventHandler(object subscriptionHandle, object requestHandle, ItemValueResult[] results);
     #endregion
 
 }

@@ -9,13 +9,10 @@ using System.Threading;
 using MinoVel.OPC.Infrastructure;
 
 using MinoVel.OPCDA_;
-using MinoVel.Entities.Settings;
 using MinoVel.Entities.Common;
 using MinoVel.Infrastructure.Common;
-using static MinoVel.OPCDA_.ComUtils;
 using PropertyValue = MinoVel.Infrastructure.Common.PropertyValue;
 using MinoVel.Entities.Main;
-using MinoVel.Entities.Main.Prototype;
 using MinoVel.Infrastructure.Value;
 using MinoVel.Infrastructure.Tools;
 

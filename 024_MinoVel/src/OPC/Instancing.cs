@@ -1,0 +1,10 @@
+namespace MinoVel.OPC
+{
+    /// <summary>
+    /// Способ создания экземпляров COM-сервера.
+    /// </summary>
+    public enum Instancing
+    {
+        ciInternal
+    }
+}
