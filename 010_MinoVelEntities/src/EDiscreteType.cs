@@ -9,6 +9,7 @@ namespace MinoVel.Entities
         Second,
         Minute,
         Hour,
-        Day
+        Day,
+        Month
     }
 }

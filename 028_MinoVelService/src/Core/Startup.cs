@@ -4,8 +4,6 @@ using log4net;
 using Microsoft.AspNet.SignalR;
 using Microsoft.Owin.Security.Cookies;
 using MinoVel.Service.Interfaces;
-using MinoVel.Service.Extentions;
-using MinoVel.Service.Hubs;
 using MinoVel.Service.Services;
 
 namespace MinoVel.Service.Core

@@ -1,9 +1,7 @@
 using MinoVel.Entities;
 using MinoVel.Entities.Main;
-using MinoVel.Entities.Main.Types;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Security;
-using MinoVel.Service.Extentions;
 using MinoVel.Service.Models.Cache;
 using Beldeno.Tools;
 using System;

@@ -43,7 +43,7 @@ namespace MinoVel.Service.Services
 				if (node == null)
 					return NotFound();
 
-				if (!perms.HasFlag(EPermissionType.AckAlarm))
+				if (!perms.HasFlag(EPermissionType.Ack))
 					return StatusCode(HttpStatusCode.Forbidden);
 
 				var pcache = node.Properties.GetValueOrDefault(args.AlarmId);
@@ -63,7 +63,7 @@ namespace MinoVel.Service.Services
                 newAlarm.AckComment = args.Comment;
 					
 				// The value is written with Good quality and attributed to the acknowledging user.
-				var propVal = PropertyValue.Create(pcache.Id, ValueContainer.Create(newAlarm, false), null, Quality.Good, null, user.Id);
+				var propVal = PropertyValue.Create(pcache.Id, ValueContainer.Create(newAlarm, false), null, Quality.GOOD, null, user.Id);
 				WebService.CommandServer.SendProperties(new[] { propVal }, null);
 			}
 			catch (Exception ex)
@@ -123,7 +123,7 @@ namespace MinoVel.Service.Services
                 if (node == null)
                     return NotFound();
 
-                if (!perms.HasFlag(EPermissionType.View))
+                if (!perms.HasFlag(EPermissionType.Read))
                     return StatusCode(HttpStatusCode.Forbidden);
 
                 // получение архивов
@@ -173,7 +173,7 @@ namespace MinoVel.Service.Services
                 var dataClient = WebService.DataClient;
                 // Interval archives with no discretization are requested, so every stored alarm
                 // transition comes back rather than sampled values.
-                var rqstArchItems = allowedProps.Keys.Select(p => new RequestArchiveItem(p, EPropArchType.Interval, EDiscreteType.None, 0)).ToList();
+                var rqstArchItems = allowedProps.Keys.Select(p => new RequestArchiveItem(p, EPropArchType.Archive, EDiscreteType.None, 0)).ToList();
                 // Missing bounds are widened to the full DateTime range.
                 var rqstTask = dataClient.RequestArchive(rqstArchItems, args.DateStart ?? DateTime.MinValue, args.DateEnd ?? DateTime.MaxValue, token);
                 var rawValues = await rqstTask;

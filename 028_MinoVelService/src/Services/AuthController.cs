@@ -13,9 +13,7 @@ using log4net;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Security;
 using MinoVel.Service.Authorization;
-using MinoVel.Service.Extentions;
 using MinoVel.Service.Interfaces;
-using MinoVel.Service.Models.Enums;
 using MinoVel.Service.Models.ViewModels.Read;
 using MinoVel.Service.Tools;
 using Microsoft.Owin;
@@ -63,7 +61,7 @@ namespace MinoVel.Service.Services
 				// The user is looked up before the result is checked so that failed attempts can
 				// be attributed to a known account.
 				var user = SecurityProvider.GetUser(userData.user);
-				if (res.ResultType == EAuthenticationResultType.Error)
+				if (res.ResultType == EAuthenticationResultType.InternalError)
 					return Request.CreateResponse(HttpStatusCode.InternalServerError);
 				if (res.ResultType == EAuthenticationResultType.WrongLogin || res.ResultType == EAuthenticationResultType.UserBlocked)
 				{
@@ -81,7 +79,7 @@ namespace MinoVel.Service.Services
 					var eventDesc =
 						EventDesc.CreateAuthEventDesc(
 							userId,
-							EEventLogType.BadConnection,
+							EEventLogType.LoginFailed,
 							GetClientIp(),
 							userData.user,
 							DateTime.UtcNow);
@@ -104,7 +102,7 @@ namespace MinoVel.Service.Services
 				var eventDesc2 =
 					EventDesc.CreateAuthEventDesc(
 						user.Id,
-						EEventLogType.LogIn,
+						EEventLogType.LoginSuccess,
 						GetClientIp(),
 						userData.user,
 						DateTime.UtcNow);
@@ -204,7 +202,7 @@ namespace MinoVel.Service.Services
 				var eventDesc =
 						EventDesc.CreateAuthEventDesc(
 							user.Id,
-							EEventLogType.LogOut,
+							EEventLogType.Logout,
 							GetClientIp(),
 							user.Login,
 							DateTime.UtcNow);

@@ -62,14 +62,14 @@ namespace MinoVel.Service.Services
             NodeCache node = WebCache.FindNodeByProperty(value.PropertyId, user.AccessKeys, out perm);
             if (node == null)
                 return NotFound();
-            if (!perm.HasFlag(EPermissionType.Write))
+            if (!perm.HasFlag(EPermissionType.Edit))
                 return StatusCode(HttpStatusCode.Forbidden);
 
             var dataObject = node.Properties.GetValueOrDefault(value.PropertyId);
             if (dataObject == null)
                 return NotFound();
 
-            if (dataObject.ReadOnly || !dataObject.IsAllowed(EPermissionType.Write, user.AccessKeys))
+            if (dataObject.ReadOnly || !dataObject.IsAllowed(EPermissionType.Edit, user.AccessKeys))
                 return StatusCode(HttpStatusCode.Forbidden);
 
             // An empty value string writes the data type's default instead of being rejected; a
@@ -82,7 +82,7 @@ namespace MinoVel.Service.Services
                 return StatusCode(HttpStatusCode.BadRequest);
 
             var setValue =
-                PropertyValue.Create(value.PropertyId, valueContainer, null, Quality.ApplicationSetValue, null,
+                PropertyValue.Create(value.PropertyId, valueContainer, null, Quality.GOOD_LOCAL_OVERRIDE, null,
                     user.Id);
 
             // The current value is sent alongside the new one so the command server receives both.
@@ -195,7 +195,7 @@ namespace MinoVel.Service.Services
         [HttpGet]
         public async Task<IHttpActionResult> GetArchiveData(
             CancellationToken cancellationToken,
-            EPropArchType archPropType = EPropArchType.Local,
+            EPropArchType archPropType = EPropArchType.Archive,
             string props = null,
             double discretePeriod = 0,
             string dateStart = null,
@@ -276,25 +276,25 @@ namespace MinoVel.Service.Services
             // Months. For example a 45-day range asked in Minutes ends up as Months.
             if (model.DiscreteType != EDiscreteType.None)
             {
-                if (model.DiscreteType == EDiscreteType.Minutes)
+                if (model.DiscreteType == EDiscreteType.Minute)
                 {
                     var toalTime = end.Subtract(start);
                     if (toalTime.TotalMinutes > 30)
-                        model.DiscreteType = EDiscreteType.Hours;
+                        model.DiscreteType = EDiscreteType.Hour;
                 }
 
-                if (model.DiscreteType == EDiscreteType.Hours)
+                if (model.DiscreteType == EDiscreteType.Hour)
                 {
                     var toalTime = end.Subtract(start);
                     if (toalTime.TotalDays > 1)
-                        model.DiscreteType = EDiscreteType.Days;
+                        model.DiscreteType = EDiscreteType.Day;
                 }
 
-                if (model.DiscreteType == EDiscreteType.Days)
+                if (model.DiscreteType == EDiscreteType.Day)
                 {
                     var toalTime = end.Subtract(start);
                     if (toalTime.TotalDays > 30)
-                        model.DiscreteType = EDiscreteType.Months;
+                        model.DiscreteType = EDiscreteType.Month;
                 }
             }
 

@@ -2,17 +2,11 @@ using Beldeno.Tools;
 using log4net;
 using MinoVel.Core.Bus.Tree.TreeProtocol;
 using MinoVel.Core.Common;
-using MinoVel.Core.DynamicModel;
-using MinoVel.Core.Interfaces.VersionHistory;
-using MinoVel.Core.Modifiers;
-using MinoVel.Core.Security;
 using MinoVel.Core.TemplateTools;
 using MinoVel.Entities;
 using MinoVel.Entities.Common;
 using MinoVel.Entities.Main;
-using MinoVel.Entities.Media;
 using MinoVel.Entities.Templates;
-using MinoVel.Infrastructure.AbstractProvider;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Hierarchy;
 using MinoVel.Infrastructure.Security;
@@ -22,8 +16,6 @@ using MinoVel.Service.Models;
 using MinoVel.Service.Models.Cache;
 using MinoVel.Service.Models.ViewModels;
 using MinoVel.Service.Models.ViewModels.Edit;
-using MinoVel.Service.Models.ViewModels.List;
-using MinoVel.Service.Models.ViewModels.Markers;
 using MinoVel.Service.Tools;
 using MinoVel.Service.Tools.Save;
 using Microsoft.AspNet.SignalR.Hubs;
@@ -113,7 +105,7 @@ namespace MinoVel.Service.Services
 				// OriginalTemplateId.
 				var cacheObj = WebCache.FindTemplateRoot(nodeId, user.AccessKeys, out allowedObjPermission);
 				if (cacheObj == null) return NotFound();
-				if (!allowedObjPermission.HasFlag(EPermissionType.Write)) return StatusCode(HttpStatusCode.Forbidden);
+				if (!allowedObjPermission.HasFlag(EPermissionType.Edit)) return StatusCode(HttpStatusCode.Forbidden);
 				if (!cacheObj.OriginalTemplateId.HasValue) return StatusCode(HttpStatusCode.Forbidden);
 
 				EPermissionType allowedTmplPermission;
@@ -129,7 +121,7 @@ namespace MinoVel.Service.Services
 				if (templateObj == null)
 				{
 					var response = await WebService.TreeClient.RequestEntities(cancellationToken,
-						new NodeBranch(cacheObj.HierarchyPath, ENodeContent.Nodes | ENodeContent.Data | ENodeContent.AccessControlList));
+						new NodeBranch(cacheObj.HierarchyPath, ENodeContent.Map | ENodeContent.Values | ENodeContent.Security));
 
 					etnts = response.Items.SelectMany(i => i.Result).OfType<Node>().ToList();
 					rootItem = etnts.FirstOrDefault(r => r.Id == cacheObj.Id);
@@ -140,7 +132,7 @@ namespace MinoVel.Service.Services
 				{
 					var response = await WebService.TreeClient.RequestEntities(cancellationToken,
 						new NodeTmplRqst(cacheObj.OriginalTemplateId.Value),
-						new NodeBranch(cacheObj.HierarchyPath, ENodeContent.Nodes | ENodeContent.Data | ENodeContent.AccessControlList));
+						new NodeBranch(cacheObj.HierarchyPath, ENodeContent.Map | ENodeContent.Values | ENodeContent.Security));
 
 					etnts = response.Items.SelectMany(i => i.Result).OfType<Node>().ToList();
 					rootItem = etnts.FirstOrDefault(r => r.Id == cacheObj.Id);
@@ -196,9 +188,9 @@ namespace MinoVel.Service.Services
 				EPermissionType allowedObjPermission;
 				var cacheObj = WebCache.FindNode(nodeId, user.AccessKeys, out allowedObjPermission);
 				if (cacheObj == null) return NotFound();
-				if (!allowedObjPermission.HasFlag(EPermissionType.Write)) return StatusCode(HttpStatusCode.Forbidden);
+				if (!allowedObjPermission.HasFlag(EPermissionType.Edit)) return StatusCode(HttpStatusCode.Forbidden);
 
-				var response = await WebService.TreeClient.RequestEntities(cancellationToken, new NodesById(ENodeContent.Nodes | ENodeContent.Data | ENodeContent.AccessControlList, nodeId));
+				var response = await WebService.TreeClient.RequestEntities(cancellationToken, new NodesById(ENodeContent.Map | ENodeContent.Values | ENodeContent.Security, nodeId));
 
 				var rootItem = response.Items.SelectMany(i => i.Result).OfType<Node>().ToList().FirstOrDefault(r => r.Id == cacheObj.Id);
 
@@ -228,7 +220,7 @@ namespace MinoVel.Service.Services
 			var sw = Stopwatch.StartNew();
 			var result = new Dictionary<string, IEnumerable<FullAccessControlModel>>();
 			var response = await WebService.TreeClient.RequestEntities(cancellationToken,
-				new NodesById(ENodeContent.AccessControlList, nodeIds));
+				new NodesById(ENodeContent.Security, nodeIds));
 
 			// Nodes missing from the cache or lacking Write are skipped silently. A failure on one
 			// node is logged and does not stop the others. The keys are node ids as strings.
@@ -240,7 +232,7 @@ namespace MinoVel.Service.Services
 					EPermissionType allowedPermission;
 					var cacheObj = WebCache.FindNode(etn.Id, user.AccessKeys, out allowedPermission);
 					if (cacheObj == null) continue;
-					if (!allowedPermission.HasFlag(EPermissionType.Write)) continue;
+					if (!allowedPermission.HasFlag(EPermissionType.Edit)) continue;
 					result.AddOrUpdate(etn.Id.ToString(), FullAccessControlModel.CreateForNode(etn, WebCache, SecurityProvider));
 				}
 				catch (Exception ex)
@@ -284,17 +276,17 @@ namespace MinoVel.Service.Services
 				// on the new parent. Roots (ParentId null) and template instances can never be
 				// moved.
 				var nodeCache = cacheObj.Data;
-				if (!nodeCache.IsAllowed(EPermissionType.Write, user.AccessKeys) || nodeCache.ParentId == null || nodeCache.TemplateInstance)
+				if (!nodeCache.IsAllowed(EPermissionType.Edit, user.AccessKeys) || nodeCache.ParentId == null || nodeCache.TemplateInstance)
 					return StatusCode(HttpStatusCode.Forbidden);
 
 				EPermissionType parentPermission;
 				// Taking a node out of its current parent counts as a Remove on that parent.
-				if (WebCache.FindNode(nodeCache.ParentId.Value, user.AccessKeys, out parentPermission) == null || !parentPermission.HasFlag(EPermissionType.Remove))
+				if (WebCache.FindNode(nodeCache.ParentId.Value, user.AccessKeys, out parentPermission) == null || !parentPermission.HasFlag(EPermissionType.DeleteChild))
 					return StatusCode(HttpStatusCode.Forbidden);
 
 				EPermissionType permission;
 				var newParent = WebCache.FindNode(args.ParentId, user.AccessKeys, out permission);
-				if (newParent == null || !permission.HasFlag(EPermissionType.VersionControl))
+				if (newParent == null || !permission.HasFlag(EPermissionType.AddChild))
 					return StatusCode(HttpStatusCode.Forbidden);
 
 				// Moving a node under itself or one of its own descendants would form a cycle. So
@@ -303,7 +295,7 @@ namespace MinoVel.Service.Services
 					return StatusCode(HttpStatusCode.Forbidden);
 
 				var response = await WebService.TreeClient.RequestEntities(
-					new NodesById(ENodeContent.Nodes | ENodeContent.Data | ENodeContent.AccessControlList, nodeCache.Id));
+					new NodesById(ENodeContent.Map | ENodeContent.Values | ENodeContent.Security, nodeCache.Id));
 				var item = response.GetNodes().FirstOrDefault();
 				if (item == null) return NotFound();
 				// Only ParentId is changed on the freshly fetched node before the change-parent
@@ -338,13 +330,13 @@ namespace MinoVel.Service.Services
 				// The same permission variable is reused for both lookups.
 				if (!permission.HasFlag(EPermissionType.Read)) return StatusCode(HttpStatusCode.Forbidden);
 				
-				if (WebCache.FindNode(args.ParentId, user.AccessKeys, out permission) == null || !permission.HasFlag(EPermissionType.VersionControl))
+				if (WebCache.FindNode(args.ParentId, user.AccessKeys, out permission) == null || !permission.HasFlag(EPermissionType.AddChild))
 					return StatusCode(HttpStatusCode.Forbidden);
 
 				// The whole source branch is fetched by its hierarchy path, including link data
 				// and media, so the copy carries them over.
 				var response = await WebService.TreeClient.RequestEntities(
-					new NodeBranch(cacheObj.HierarchyPath, ENodeContent.Nodes | ENodeContent.LinksData | ENodeContent.MediaResources | ENodeContent.AccessControlList));
+					new NodeBranch(cacheObj.HierarchyPath, ENodeContent.Map | ENodeContent.FunctionalBlock | ENodeContent.Presentations | ENodeContent.Security));
 
 				var nodes = response.GetNodes();
 
@@ -383,9 +375,9 @@ namespace MinoVel.Service.Services
 			
 			if (WebCache.FindNode(cacheObj.ParentId.Value, user.AccessKeys, out permission) == null)
 				return InternalServerError();
-			if (!permission.HasFlag(EPermissionType.Remove))
+			if (!permission.HasFlag(EPermissionType.DeleteChild))
 				return StatusCode(HttpStatusCode.Forbidden);
-			var response = await WebService.TreeClient.RequestEntities(new NodesById(ENodeContent.Nodes, nodeId));
+			var response = await WebService.TreeClient.RequestEntities(new NodesById(ENodeContent.Map, nodeId));
 
 			var node = response.GetNodes().FirstOrDefault();
 			if (node == null)
@@ -404,9 +396,9 @@ namespace MinoVel.Service.Services
 			EPermissionType permission;
 			var cacheObj = WebCache.FindNode(nodeId, user.AccessKeys, out permission);
 			if (cacheObj == null) return NotFound();
-			if (!permission.HasFlag(EPermissionType.Write)) return StatusCode(HttpStatusCode.Forbidden);
+			if (!permission.HasFlag(EPermissionType.Edit)) return StatusCode(HttpStatusCode.Forbidden);
 
-			var response = await WebService.TreeClient.RequestEntities(new NodesById(ENodeContent.Nodes, nodeId));
+			var response = await WebService.TreeClient.RequestEntities(new NodesById(ENodeContent.Map, nodeId));
 
 			var node = response.GetNodes().FirstOrDefault();
 
@@ -532,7 +524,7 @@ namespace MinoVel.Service.Services
 				EPermissionType allowedTmplPermission;
 				var templateObj = WebCache.FindNode(taskTmplId, user.AccessKeys, out allowedTmplPermission);
 				if (templateObj == null) return NotFound();
-				if (!allowedTmplPermission.HasFlag(EPermissionType.Write)) return StatusCode(HttpStatusCode.Forbidden);
+				if (!allowedTmplPermission.HasFlag(EPermissionType.Edit)) return StatusCode(HttpStatusCode.Forbidden);
 				if (!templateObj.IsFbTemplate) return BadRequest();
 
 					var response = await WebService.TreeClient.RequestEntities(cancellationToken, new FbTmplRqst(templateObj.Id));
@@ -611,7 +603,7 @@ namespace MinoVel.Service.Services
 				EPermissionType allowedTmplPermission;
 				var templateObj = WebCache.FindNode(presTmplId, user.AccessKeys, out allowedTmplPermission);
 				if (templateObj == null) return NotFound();
-				if (!allowedTmplPermission.HasFlag(EPermissionType.Write)) return StatusCode(HttpStatusCode.Forbidden);
+				if (!allowedTmplPermission.HasFlag(EPermissionType.Edit)) return StatusCode(HttpStatusCode.Forbidden);
 				if (!templateObj.IsPresTemplate) return BadRequest();
 
 					var response = await WebService.TreeClient.RequestEntities(cancellationToken, new PresTmplRqst(templateObj.Id));

@@ -288,13 +288,13 @@ namespace MinoVel.Service.Services
       {
         if (exixted.ContainsKey(imported.Id))
         {
-          if (!WebCache.HasPermission(imported.Id, currentUser.AccessKeys, EPermissionType.Write))
+          if (!WebCache.HasPermission(imported.Id, currentUser.AccessKeys, EPermissionType.Edit))
             throw new Exception("Нет прав на изменения объекта " + imported.DisplayName);
           result.Add(GetChanges(imported));
         }
         if (imported.Id == exportModel.RootId)
         {
-          if (!WebCache.HasPermission(parentId, currentUser.AccessKeys, EPermissionType.Create))
+          if (!WebCache.HasPermission(parentId, currentUser.AccessKeys, EPermissionType.AddChild))
             throw new Exception("Нет прав на изменения объекта");
           imported.ParentId = new Guid?(parentId);
         }
@@ -325,14 +325,14 @@ namespace MinoVel.Service.Services
         {
           if (existed.ContainsKey(imported.Id))
           {
-            if (!WebCache.HasPermission(imported.Id, currentUser.AccessKeys, EPermissionType.Write))
+            if (!WebCache.HasPermission(imported.Id, currentUser.AccessKeys, EPermissionType.Edit))
               throw new Exception("Нет прав на изменения шаблона " + imported.DisplayName);
             imported.ParentId = imported.IsNodeTemplate ? new Guid?(objTmplFld.Id) : (imported.IsPresTemplate ? new Guid?(presTmplFld.Id) : (imported.IsFbTemplate ? new Guid?(fbTmplFld.Id) : imported.ParentId));
             result.Add(GetChanges(imported));
           }
           else if (imported.IsNodeTemplate)
           {
-            if (!nodeTmplChecked && !WebCache.HasPermission(objTmplFld.Id, currentUser.AccessKeys, EPermissionType.Create))
+            if (!nodeTmplChecked && !WebCache.HasPermission(objTmplFld.Id, currentUser.AccessKeys, EPermissionType.AddChild))
               throw new Exception("Нет прав на добавление шаблона объекта");
             nodeTmplChecked = true;
             imported.ParentId = new Guid?(objTmplFld.Id);
@@ -340,7 +340,7 @@ namespace MinoVel.Service.Services
           }
           else if (imported.IsPresTemplate)
           {
-            if (!presTmplChecked && !WebCache.HasPermission(presTmplFld.Id, currentUser.AccessKeys, EPermissionType.Create))
+            if (!presTmplChecked && !WebCache.HasPermission(presTmplFld.Id, currentUser.AccessKeys, EPermissionType.AddChild))
               throw new Exception("Нет прав на добавление шаблона презентации");
             presTmplChecked = true;
             imported.ParentId = new Guid?(presTmplFld.Id);
@@ -348,7 +348,7 @@ namespace MinoVel.Service.Services
           }
           else if (imported.IsFbTemplate)
           {
-            if (!fbTmplChecked && !WebCache.HasPermission(fbTmplFld.Id, currentUser.AccessKeys, EPermissionType.Create))
+            if (!fbTmplChecked && !WebCache.HasPermission(fbTmplFld.Id, currentUser.AccessKeys, EPermissionType.AddChild))
               throw new Exception("Нет прав на добавление шаблона объекта");
             fbTmplChecked = true;
             imported.ParentId = new Guid?(fbTmplFld.Id);

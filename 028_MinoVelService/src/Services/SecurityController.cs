@@ -59,7 +59,7 @@ namespace MinoVel.Service.Services
 
             //Проверяем права
             if ((permissions.HasFlag(EPermissionType.Read)
-                && permissions.HasFlag(EPermissionType.Update)) == false)
+                && permissions.HasFlag(EPermissionType.Edit)) == false)
                 return StatusCode(HttpStatusCode.Forbidden);
 
             //Получаем модель пользователя по Id
@@ -101,7 +101,7 @@ namespace MinoVel.Service.Services
                 NodeCache userFolderNode = WebCache.FindNode("$UserFolder", user.AccessKeys, out EPermissionType permissions) ?? throw new Exception("User folder node not found");
 
                 //Проверяем доступ
-                if (permissions.HasFlag(EPermissionType.Create) == false)
+                if (permissions.HasFlag(EPermissionType.AddChild) == false)
                     return StatusCode(HttpStatusCode.Forbidden);
 
                 //Создаем UserEditModel с пустыми полями
@@ -172,7 +172,7 @@ namespace MinoVel.Service.Services
                     NodeCache userFolderNode = WebCache.FindNode("$UserFolder", currentUser.AccessKeys, out EPermissionType permissions) ?? throw new Exception("User folder node not found");
 
                     //Проверяем доступ
-                    if (permissions.HasFlag(EPermissionType.Create) == false)
+                    if (permissions.HasFlag(EPermissionType.AddChild) == false)
                         return StatusCode(HttpStatusCode.Forbidden);
 
                     //Проверка наличия юзера
@@ -198,7 +198,7 @@ namespace MinoVel.Service.Services
                         return StatusCode(HttpStatusCode.NotFound);
 
                     //Проверяем доступ
-                    if (permissions.HasFlag(EPermissionType.Update) == false)
+                    if (permissions.HasFlag(EPermissionType.Edit) == false)
                         return StatusCode(HttpStatusCode.Forbidden);
 
                     //Редактируем ноду
@@ -380,7 +380,7 @@ namespace MinoVel.Service.Services
                     propertyValues.Add(PropertyValue.Create(passPropCache.Value.Id,
                                                             ValueContainer.Create(userEditResult.NewPassword, false),
                                                             null,
-                                                            Quality.Operational | Quality.UserWriteAccess));
+                                                            Quality.GOOD | Quality.GOOD_LOCAL_OVERRIDE));
             }
 
             //Возвращаем список изменений
@@ -408,7 +408,7 @@ namespace MinoVel.Service.Services
 
             //Создаем PropertyValue
             userNodeProperty.Value = PropertyValue.Create(userNodeProperty.Id, valueContainer, null,
-                                                          Quality.Operational | Quality.UserWriteAccess);
+                                                          Quality.GOOD | Quality.GOOD_LOCAL_OVERRIDE);
         }
 
         /// <summary>
@@ -439,7 +439,7 @@ namespace MinoVel.Service.Services
 
             //Создаем PropertyValue
             return PropertyValue.Create(userNodeProperty.Id, valueContainer, null,
-                                        Quality.Operational | Quality.UserWriteAccess);
+                                        Quality.GOOD | Quality.GOOD_LOCAL_OVERRIDE);
         }
 
         /// <summary>
@@ -475,7 +475,7 @@ namespace MinoVel.Service.Services
 
             //Создаем PropertyValue
             return PropertyValue.Create(userNodeProperty.Id, valueContainer, null,
-                                        Quality.Operational | Quality.UserWriteAccess);
+                                        Quality.GOOD | Quality.GOOD_LOCAL_OVERRIDE);
         }
 
         #endregion Редактирование пользователя
@@ -524,7 +524,7 @@ namespace MinoVel.Service.Services
                 return NotFound();
 
             //Проверка прав доступа (Update нода)
-            if (!permissions.HasFlag(EPermissionType.Update))
+            if (!permissions.HasFlag(EPermissionType.Edit))
                 return StatusCode(HttpStatusCode.Forbidden);
 
             //Проверка прав доступа (проперти)
@@ -558,7 +558,7 @@ namespace MinoVel.Service.Services
             //Устанавливаем значение проперти
             WebService.DataClient.SendPropertyChangedRequest(new[] {
                                                     PropertyValue.Create(groupProp.Id, valueContainer,
-                                                                         null, Quality.FullQuality,
+                                                                         null, Quality.Best,
                                                                          null, user.Id)});
 
             Logger.InfoFormat("Group add to user: user: {0}, group: {1}", userNode.DisplayName, groupNode.DisplayName);
@@ -594,7 +594,7 @@ namespace MinoVel.Service.Services
                 return NotFound();
 
             //Проверка прав доступа
-            if (!permissions.HasFlag(EPermissionType.Update))
+            if (!permissions.HasFlag(EPermissionType.Edit))
                 return StatusCode(HttpStatusCode.Forbidden);
 
             //Проверка прав доступа
@@ -626,7 +626,7 @@ namespace MinoVel.Service.Services
             //Устанавливаем значение проперти
             WebService.DataClient.SendPropertyChangedRequest(new[] {
                                                     PropertyValue.Create(groupProp.Id, valueContainer, null,
-                                                                         Quality.FullQuality, null, user.Id)});
+                                                                         Quality.Best, null, user.Id)});
 
             Logger.InfoFormat("Group delete user: user: {0}, group: {1}", userNode.DisplayName, groupNode.DisplayName);
             return StatusCode(HttpStatusCode.Accepted);
@@ -657,7 +657,7 @@ namespace MinoVel.Service.Services
                 var groupFolderNode = WebCache.FindNode("$UserGroupFolder", user.AccessKeys, out EPermissionType permissions) ?? throw new Exception("User folder node not found");
 
                 //Проверяем доступ
-                if (permissions.HasFlag(EPermissionType.Create) == false)
+                if (permissions.HasFlag(EPermissionType.AddChild) == false)
                     return StatusCode(HttpStatusCode.Forbidden);
 
                 //Создаем UserEditModel с пустыми полями
@@ -694,7 +694,7 @@ namespace MinoVel.Service.Services
 
             //Проверяем права
             if ((permissions.HasFlag(EPermissionType.Read)
-                && permissions.HasFlag(EPermissionType.Update)) == false)
+                && permissions.HasFlag(EPermissionType.Edit)) == false)
                 return StatusCode(HttpStatusCode.Forbidden);
 
             //Получаем модель группы по Id
@@ -738,7 +738,7 @@ namespace MinoVel.Service.Services
                     var userGroupFolderNode = WebCache.FindNode("$UserGroupFolder", user.AccessKeys, out EPermissionType permissions) ?? throw new Exception("User group folder node not found");
 
                     //Проверяем доступ
-                    if (permissions.HasFlag(EPermissionType.Create) == false)
+                    if (permissions.HasFlag(EPermissionType.AddChild) == false)
                         return StatusCode(HttpStatusCode.Forbidden);
 
                     //Проверка наличия группы
@@ -767,7 +767,7 @@ namespace MinoVel.Service.Services
 
                     //Получаем ноду полностью
                     var gNodeh = await WebService.TreeClient.RequestEntities(
-                        new[] { new NodesById(ENodeContent.Base, groupNode.Id) })
+                        new[] { new NodesById(ENodeContent.Map, groupNode.Id) })
                         .ConfigureAwait(false);
 
                     if (gNodeh.IsEmpty)

@@ -5,7 +5,6 @@ using MinoVel.Infrastructure.Common;
 using MinoVel.Service.Authorization;
 using MinoVel.Service.Models;
 using MinoVel.Service.Models.Cache;
-using MinoVel.Service.Models.Manager;
 using MinoVel.Service.Models.ViewModels.Read;
 using System;
 using System.Collections.Generic;
@@ -201,7 +200,7 @@ namespace MinoVel.Service.Services
                         var node = WebCache.FindNode(nodeChange.Node.Id, user.AccessKeys, out var resPt);
                         // Added or changed nodes the user may not view are left out of that user's
                         // list.
-                        if (resPt.HasFlag(Entities.Common.EPermissionType.View))
+                        if (resPt.HasFlag(Entities.Common.EPermissionType.Read))
                         {
                             var model = ReadNodeViewModel.CreateModel(node, user, WebCache);
                             nodeChanges.Add(new NodeChangeInfo

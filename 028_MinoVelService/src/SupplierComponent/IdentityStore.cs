@@ -10,7 +10,6 @@ using MinoVel.Core.Bus.Common;
 using MinoVel.Core.Bus.Data;
 using MinoVel.Core.Bus.Tree;
 using MinoVel.Core.Common;
-using MinoVel.Core.Security;
 using MinoVel.Core.TemplateTools;
 using MinoVel.Entities;
 using MinoVel.Entities.Common;
@@ -89,14 +88,14 @@ namespace MinoVel.Service.SupplierComponent
 
 		private async void RequestNodes()
 		{
-			Node[] data = (await _treeClient.RequestNodes(ENodeContent.Node, true, new[] { "$WebService" }).ConfigureAwait(false)).GetNodes().ToArray();
+			Node[] data = (await _treeClient.RequestNodes(ENodeContent.Map, true, new[] { "$WebService" }).ConfigureAwait(false)).GetNodes().ToArray();
 
 			//Нашли ноду сервиса
 			Node wsNode = data.FirstOrDefault(n => n.HasTag("$WebService"));
 			if (wsNode == null) return;
 
 			_propertyStorage.RegisterObject(wsNode);
-			_treeClient.SubscribeBranch(ENodeContent.Node, wsNode.HierarchyPath);
+			_treeClient.SubscribeBranch(ENodeContent.Map, wsNode.HierarchyPath);
 
 			Guid? sesPId = _propertyStorage.FindPropertyId("Timeout");
 			if (sesPId != null)
@@ -186,7 +185,7 @@ namespace MinoVel.Service.SupplierComponent
 			if (e.Data == null || e.Data.Length == 0) return;
 
 			List<NodeChange> nodesDelete = e.Data
-				.Where(d => d.NodeChangeType == EChangeType.Remove).ToList();
+				.Where(d => d.NodeChangeType == EChangeType.Delete).ToList();
 
 			if (!nodesDelete.Any()) return;
 

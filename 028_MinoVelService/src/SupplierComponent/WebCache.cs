@@ -105,11 +105,11 @@ namespace MinoVel.Service.SupplierComponent
 
 
             // подписываемся на все ноды
-            var initResp = await _treeClient.RequestEntities(new AllNode(ENodeContent.LightShapes)).ConfigureAwait(false);
+            var initResp = await _treeClient.RequestEntities(new AllNode(ENodeContent.FullNode)).ConfigureAwait(false);
             OnSubscribeResponse(initResp.GetNodes());
 
             _treeClient.NodesChanged += OnNodesChanged;
-            _treeClient.SubscribeAll(ENodeContent.LightShapes);
+            _treeClient.SubscribeAll(ENodeContent.FullNode);
 
             _dataClient.ValuesChanged += OnDataChanged;
             _dataClient.SubscribeAll();
@@ -166,13 +166,13 @@ namespace MinoVel.Service.SupplierComponent
                     return;
                 }
 
-                var added = e.Data.Where(d => d.NodeChangeType == EChangeType.Added).Select(d => d.Node);
+                var added = e.Data.Where(d => d.NodeChangeType == EChangeType.Add).Select(d => d.Node);
                 OnItemsAdded(added);
 
-                var edited = e.Data.Where(d => d.NodeChangeType == EChangeType.Changed).Select(d => d.Node);
+                var edited = e.Data.Where(d => d.NodeChangeType == EChangeType.Edit).Select(d => d.Node);
                 OnItemsEdited(edited);
 
-                var deleted = e.Data.Where(d => d.NodeChangeType == EChangeType.Deleted).Select(d => d.NodeId);
+                var deleted = e.Data.Where(d => d.NodeChangeType == EChangeType.Delete).Select(d => d.NodeId);
                 OnItemsDeleted(deleted);
             }
             catch (Exception ex)
@@ -649,8 +649,8 @@ namespace MinoVel.Service.SupplierComponent
             {
                 var par = prop.GetSumRecord(groups);
                 allowedPermissions = par.IsEmpty
-                    ? (nodePermissions | EPermissionType.Write)
-                    : (par.Allowed & (nodePermissions | EPermissionType.Write) & ~par.Denied);
+                    ? (nodePermissions | EPermissionType.Edit)
+                    : (par.Allowed & (nodePermissions | EPermissionType.Edit) & ~par.Denied);
             }
             return prop;
         }
@@ -795,7 +795,7 @@ namespace MinoVel.Service.SupplierComponent
             {
                 return new AccessControlRecord
                 {
-                    Allowed = EPermissionType.All,
+                    Allowed = EPermissionType.Full,
                     Denied = EPermissionType.None
                 };
             }

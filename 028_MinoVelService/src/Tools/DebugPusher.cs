@@ -1,7 +1,7 @@
 namespace MinoVel.Service.Tools
 {
-    using Core.Cache;
-    using Core.Bus.Data;
+    using MinoVel.Core.Cache;
+    using MinoVel.Core.Bus.Data;
     using Entities;
     using System;
     using System.Collections.Generic;
@@ -95,7 +95,7 @@ namespace MinoVel.Service.Tools
                         .Select(kv => PropertyValue.Create(kv.Value,
                             ValueContainer.Create(message, false),
                             null,
-                            Quality.UserData))
+                            Quality.GOOD))
                         .ToList();
 
                     // The send happens inside the debuggers lock, so adding or editing a debugger

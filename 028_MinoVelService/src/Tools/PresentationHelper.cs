@@ -39,7 +39,7 @@ namespace MinoVel.Service.Tools
             {
                 foreach (PresentationProperty prop in presItem.Properties)
                 {
-                    if (prop.PropType == EPresPropType.NODEPROP)
+                    if (prop.PropType == EPresPropType.Static)
                     {
                         // stats property
                         PropCache foundProp = null;
@@ -53,7 +53,7 @@ namespace MinoVel.Service.Tools
                                 props.AddOrUpdate(prop.AliasObjectName + "[0]." + prop.Name, GetPropDesc(foundProp, prop.PropArchType));
                         }
                     }
-                    else if (prop.PropType == EPresPropType.DYN_NODE_PRES_SINGLE)
+                    else if (prop.PropType == EPresPropType.DynamicSinglePres)
                     {
                         // single node's presentation
                         var dynSingleProps = GetDynSinglePres(prop, nodeSource, rootTmpl);
@@ -61,24 +61,24 @@ namespace MinoVel.Service.Tools
                         // the same key replaces an earlier one.
                         props.AddOrUpdateRange(dynSingleProps);
                     }
-                    else if (prop.PropType == EPresPropType.DYN_NODE_PRES_LIST)
+                    else if (prop.PropType == EPresPropType.DynamicListPres)
                     {
                         // node's presentation list
                         var dynListProps = GetDynListPres(prop, nodeSource, rootTmpl);
                         props.AddOrUpdateRange(dynListProps);
                     }
-                    else if (prop.PropType == EPresPropType.DYN_NODE_PROP_LIST)
+                    else if (prop.PropType == EPresPropType.DynamicListProp)
                     {
                         // node's properties list
                         dynListPresInfo.Add(prop);
                     }
-                    else if (prop.PropType == EPresPropType.NODE_PRES_LINK_SINGLE)
+                    else if (prop.PropType == EPresPropType.SinglePresLink)
                     {
                         // single link to node's pres
                         var singleLinkProps = GetSinglePresLink(prop, rootTmpl ?? nodeSource);
                         props.AddOrUpdateRange(singleLinkProps);
                     }
-                    else if (prop.PropType == EPresPropType.NODE_PRES_LINK_LIST)
+                    else if (prop.PropType == EPresPropType.ListPresLink)
                     {
                         // list of links to node's pres
                         var listOfLinksProps = GetListPresLink(prop, nodeSource);
@@ -94,7 +94,7 @@ namespace MinoVel.Service.Tools
                 PresentationProperty[] infos = propInfos.ToArray();
                 if (infos.Any())
                 {
-                    PresentationProperty[] ownInfos = infos.Where(s => s.RelaitiveType == ERelaitiveType.OWN).ToArray();
+                    PresentationProperty[] ownInfos = infos.Where(s => s.RelaitiveType == ERelaitiveType.Self).ToArray();
                     string[] childTags = ownInfos.Where(s => !String.IsNullOrEmpty(s.NodeSource)).Select(s => s.NodeSource).Distinct().ToArray();
                     // Children are ordered with the same numbered-name comparer as the dynamic
                     // lists, so "alias[i]" indexes are stable between calls. The source node
@@ -106,7 +106,7 @@ namespace MinoVel.Service.Tools
 
                     props.AddOrUpdateRange(GetDynListOwnProps(infos, propInfos.Key, children)); // properties grouped by subnode path
                     
-                    var parentInfos = infos.Where(s => s.RelaitiveType == ERelaitiveType.PARENT);
+                    var parentInfos = infos.Where(s => s.RelaitiveType == ERelaitiveType.Parent);
 
                     props.AddOrUpdateRange(GetDynListParentProps(parentInfos, propInfos.Key, children)); // properties grouped by parents names
                 }
@@ -146,7 +146,7 @@ namespace MinoVel.Service.Tools
             };
         }
 
-        public static PresPropValue GetPropDesc(PropCache property, EPropArchType archType = EPropArchType.CURRENT)
+        public static PresPropValue GetPropDesc(PropCache property, EPropArchType archType = EPropArchType.Current)
         {
             return new PresPropValue(property) { ArchType = archType};
         }
@@ -398,7 +398,7 @@ namespace MinoVel.Service.Tools
                 {
                     // HISTORY keeps every raw value for the property; the other arch types reduce
                     // the group to a single value.
-                    if (prop.ArchType == EPropArchType.HISTORY)
+                    if (prop.ArchType == EPropArchType.Archive)
                         prop.Values = propValues;
                     else
                     {
@@ -411,11 +411,11 @@ namespace MinoVel.Service.Tools
                             // The first value seeds currentVal without a range check, so START and
                             // END only replace it with later values that pass their checks; if no
                             // value qualifies, the first value in the group is used as is.
-                            if(prop.ArchType == EPropArchType.CURRENT && val.CreationTime > currentVal.CreationTime)
+                            if(prop.ArchType == EPropArchType.Current && val.CreationTime > currentVal.CreationTime)
                                 currentVal = val;
-                            else if (prop.ArchType == EPropArchType.START && val.CreationTime <= end && val.CreationTime >= start && val.CreationTime > currentVal.CreationTime)
+                            else if (prop.ArchType == EPropArchType.FirstForPeriod && val.CreationTime <= end && val.CreationTime >= start && val.CreationTime > currentVal.CreationTime)
                                 currentVal = val;
-                            else if (prop.ArchType == EPropArchType.END && val.CreationTime <= end && val.CreationTime > currentVal.CreationTime)
+                            else if (prop.ArchType == EPropArchType.LastForPeriod && val.CreationTime <= end && val.CreationTime > currentVal.CreationTime)
                                 currentVal = val;
                         }
                         // currentVal is never null here, because propValues comes from a non-empty

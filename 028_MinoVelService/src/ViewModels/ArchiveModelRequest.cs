@@ -17,7 +17,7 @@ namespace MinoVel.Service.ViewModels
             // Starts empty, so a request with no properties gives an empty list rather than null.
             Props             = new List<Guid>();
            
-            ArchPropType      = EPropArchType.GenericProperty;
+            ArchPropType      = EPropArchType.Archive;
             OutputFormat      = EArchiveOutputFormat.Json;
 
         }

@@ -8,5 +8,6 @@ namespace MinoVel.Core.TemplateTools
     { 
         None            = 0
     ,   IgnoreVersion   = 0x0001
+    ,   ForNewBranch    = 0x0002
     }
 }

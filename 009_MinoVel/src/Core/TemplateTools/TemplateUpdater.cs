@@ -172,6 +172,14 @@ namespace MinoVel.Core.TemplateTools
         }
 
         /// <summary>
+        /// Same, with ForNewBranch for a branch just created from the template (a new entity).
+        /// </summary>
+        public static Dictionary<Guid, List<DomainOperation>> UpdateNodes(INodeTemplate template, NodeHierarchy nodes, EUpdateOptions options)
+        {
+            return Update(template, nodes, nodes.Id, options.HasFlag(EUpdateOptions.ForNewBranch));
+        }
+
+        /// <summary>
         /// Обновляет задачи шаблона узла, созданные по шаблону ФБ
         /// </summary>
         public static Dictionary<Guid, List<DomainOperation>> UpdateTasks(FbTemplate template, NodeTemplate target, Guid nodeId, INativeTemplateProvider templateProvider)

@@ -1,4 +1,5 @@
 using MinoVel.Core.Cache;
+using MinoVel.Entities.Common;
 using MinoVel.Entities.Interfaces;
 using MinoVel.Entities.Main;
 using MinoVel.Infrastructure.Common;

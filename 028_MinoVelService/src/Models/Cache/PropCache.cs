@@ -77,7 +77,7 @@ namespace MinoVel.Service.Models.Cache
         /// <summary>
         /// Properties can grant only Read and Write.
         /// </summary>
-        public EPermissionType AvailablePermissions => EPermissionType.Read | EPermissionType.Write;
+        public EPermissionType AvailablePermissions => EPermissionType.Read | EPermissionType.Edit;
 
         public override string ToString()
         {

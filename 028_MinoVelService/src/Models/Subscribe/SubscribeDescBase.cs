@@ -6,7 +6,6 @@ using MinoVel.Infrastructure.Security;
 using MinoVel.Service.Interfaces;
 using MinoVel.Service.Models.Cache;
 using MinoVel.Service.Models.ViewModels.Read;
-using Microsoft.Owin.Security.Provider;
 using System;
 using System.Collections.Generic;
 using System.Linq;

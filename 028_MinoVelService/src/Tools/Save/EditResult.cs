@@ -2,7 +2,6 @@ using MinoVel.Core.Common;
 using MinoVel.Entities;
 using MinoVel.Entities.Common;
 using MinoVel.Entities.Main;
-using MinoVel.Entities.Main.Tasks;
 using MinoVel.Infrastructure.Common;
 using System.Collections.Generic;
 

@@ -525,7 +525,7 @@ namespace MinoVel.Service.Tools.Save
                     throw new Exception("Не найден шаблон");
 
                 webCache.FindNode(editResult.OriginalTemplate.ParentId.Value, user.AccessKeys, out var permission);
-                if (!permission.HasFlag(EPermissionType.Create))
+                if (!permission.HasFlag(EPermissionType.AddChild))
                     throw new Exception("Нет прав на создание нового шаблона");
             }
             else if (editResult.UpdateTemplate)

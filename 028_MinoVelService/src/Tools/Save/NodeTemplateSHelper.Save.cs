@@ -13,7 +13,6 @@ using MinoVel.Infrastructure.Tools;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Entities.Main;
 using MinoVel.Core.Common;
-using MinoVel.Service.Models.Tools.Save;
 using MinoVel.Service.Models.ViewModels.Edit;
 using MinoVel.Service.ViewModels.Edit;
 using MinoVel.Service.Tools.Save;
@@ -356,9 +355,9 @@ namespace MinoVel.Service.Tools.Save
         ? (
           (propEditResult.IsAlarm && !propEditResult.IsDeleted)
           ? (
-            (propEditResult.IsAlarm && propEditResult.DataType == EDataType.STRING)
-            || (propEditResult.IsAlarm && propEditResult.DataType == EDataType.BOOL && linkedAlarmTask.OriginalTemplateId != _alarmBoolTask.Id)
-            || (propEditResult.IsAlarm && propEditResult.DataType != EDataType.BOOL && propEditResult.DataType != EDataType.STRING && linkedAlarmTask.OriginalTemplateId == _alarmBoolTask.Id)
+            (propEditResult.IsAlarm && propEditResult.DataType == EDataType.String)
+            || (propEditResult.IsAlarm && propEditResult.DataType == EDataType.Boolean && linkedAlarmTask.OriginalTemplateId != _alarmBoolTask.Id)
+            || (propEditResult.IsAlarm && propEditResult.DataType != EDataType.Boolean && propEditResult.DataType != EDataType.String && linkedAlarmTask.OriginalTemplateId == _alarmBoolTask.Id)
             )
           : true)
         : false;
@@ -385,7 +384,7 @@ namespace MinoVel.Service.Tools.Save
       if (!propEditResult.IsAlarm)
         return;
       FbTemplate alarmTaskTemplate;
-      if (propEditResult.DataType == EDataType.BOOL)
+      if (propEditResult.DataType == EDataType.Boolean)
       {
         alarmTaskTemplate = _alarmBoolTask;
       }
@@ -407,16 +406,16 @@ namespace MinoVel.Service.Tools.Save
       // place.
       if (linkedAlarmTask != null && linkedAlarmTask.OriginalTemplateId == alarmTaskTemplate.Id)
       {
-        if (propEditResult.DataType == EDataType.BOOL)
+        if (propEditResult.DataType == EDataType.Boolean)
           UpdateBoolAlarmTask(taskCol, propEditResult, linkedAlarmTask);
-        else if (propEditResult.DataType != EDataType.STRING)
+        else if (propEditResult.DataType != EDataType.String)
           UpdateNumAlarmTask(taskCol, propEditResult, linkedAlarmTask);
         return;
       }
       TaskEditResult newTask = null;
-      if (propEditResult.DataType == EDataType.BOOL)
+      if (propEditResult.DataType == EDataType.Boolean)
         newTask = CreateBoolAlarm(propEditResult, existed.Id, alarmPropId);
-      else if (propEditResult.DataType != EDataType.STRING)
+      else if (propEditResult.DataType != EDataType.String)
         newTask = CreateNumAlarm(propEditResult, existed.Id, alarmPropId);
       if (newTask == null)
         return;
@@ -542,7 +541,7 @@ namespace MinoVel.Service.Tools.Save
       }
       // Enable is stored as "1" or "0". It is switched off for NONE and on for any other binding
       // type, and written only when it differs.
-      if (alarmEditResult.Type == EBindingTypes.NONE && alarmEnable.DefaultValue == "1")
+      if (alarmEditResult.Type == EBindingTypes.NO_BINDING && alarmEnable.DefaultValue == "1")
       {
         legColEditResult.Add(new TaskAliasEditResult
         {
@@ -552,7 +551,7 @@ namespace MinoVel.Service.Tools.Save
           BindChanged = true
         });
       }
-      if (alarmEditResult.Type != EBindingTypes.NONE && alarmEnable.DefaultValue != "1")
+      if (alarmEditResult.Type != EBindingTypes.NO_BINDING && alarmEnable.DefaultValue != "1")
       {
         legColEditResult.Add(new TaskAliasEditResult
         {
@@ -638,7 +637,7 @@ namespace MinoVel.Service.Tools.Save
           }
         }
       }
-      if (alarmBinding.Type == EBindingTypes.NONE && aliasEnable.DefaultValue == "1")
+      if (alarmBinding.Type == EBindingTypes.NO_BINDING && aliasEnable.DefaultValue == "1")
       {
         aliasColEditResults.Add(new TaskAliasEditResult
         {
@@ -648,7 +647,7 @@ namespace MinoVel.Service.Tools.Save
           IsTemplateBinding = true
         });
       }
-      if (alarmBinding.Type != EBindingTypes.NONE && aliasEnable.DefaultValue != "1")
+      if (alarmBinding.Type != EBindingTypes.NO_BINDING && aliasEnable.DefaultValue != "1")
       {
         aliasColEditResults.Add(new TaskAliasEditResult
         {
@@ -732,7 +731,7 @@ namespace MinoVel.Service.Tools.Save
         TemplatedTags = new List<TagEditResult> { new TagEditResult { IsNew = true, Name = "$AlarmInstance" } },
         DisplayName = existed.DisplayName + ".Тревога",
         TemplateId = id.ToString(),
-        DataType = EDataType.INT32Unitized,
+        DataType = EDataType.Int32,
         IsArchive = true,
         IsNew = true
       });
@@ -766,7 +765,7 @@ namespace MinoVel.Service.Tools.Save
       var taskAliasResults = taskAliasEditResults;
       // Threshold, acknowledgement and message are set only for an active binding. Otherwise the
       // template defaults stay.
-      if (propEditResult.BoolAlarm != null && propEditResult.BoolAlarm.Type != EBindingTypes.NONE)
+      if (propEditResult.BoolAlarm != null && propEditResult.BoolAlarm.Type != EBindingTypes.NO_BINDING)
       {
         taskAliasResults.Add(new TaskAliasEditResult
         {
@@ -897,7 +896,7 @@ namespace MinoVel.Service.Tools.Save
     {
       // An active leg writes four aliases: the threshold, Enable "1", the acknowledgement and the
       // message.
-      if (alarmEditResult != null && alarmEditResult.Type != EBindingTypes.NONE)
+      if (alarmEditResult != null && alarmEditResult.Type != EBindingTypes.NO_BINDING)
       {
         legs.Add(new TaskAliasEditResult
         {
@@ -1052,21 +1051,21 @@ namespace MinoVel.Service.Tools.Save
             {
               changed = UpdateStaticPropBind(ppResEdit, linkedPropTemp, model);
             }
-            else if (ppResEdit.PropertyType == EPresPropType.Dynamic)
+            else if (ppResEdit.PropertyType == EPresPropType.DynamicSinglePres)
             {
               changed = UpdateDynamicSinglePresBind(ppResEdit, linkedPropTemp, model);
             }
-            else if (ppResEdit.PropertyType == EPresPropType.DynamicList)
+            else if (ppResEdit.PropertyType == EPresPropType.DynamicListPres)
             {
               // List sources are written as attributes straight into _changes, so changed stays
               // false and no separate Edit is added.
               UpdateDinamicListPresBind(ppResEdit, linkedPropTemp);
             }
-            else if (ppResEdit.PropertyType == EPresPropType.SigleListPresentationLink)
+            else if (ppResEdit.PropertyType == EPresPropType.SinglePresLink)
             {
               changed = UpdateSinglePresLinkBind(ppResEdit, linkedPropTemp, model);
             }
-            else if (ppResEdit.PropertyType == EPresPropType.DynamicListPresentationLink)
+            else if (ppResEdit.PropertyType == EPresPropType.ListPresLink)
             {
               UpdateDinamicListPresBind(ppResEdit, linkedPropTemp);
             }
@@ -1459,7 +1458,7 @@ namespace MinoVel.Service.Tools.Save
                     // presentation links are rebound here.
                     if (ppTemp.IsTemplatedLink)
                       continue;
-                    if (ppropertyEdited.PropertyType == EPresPropType.SigleListPresentationLink)
+                    if (ppropertyEdited.PropertyType == EPresPropType.SinglePresLink)
                     {
                       if (UpdateSinglePresLinkBind(ppropertyEdited, ppTemp, model))
                       {
@@ -1533,11 +1532,11 @@ namespace MinoVel.Service.Tools.Save
           && t.GetTmplAttrValueString("PropertyLink", null) == tid);
       if (linkedAlarmTask == null)
         return;
-      if (propEditResult.DataType == EDataType.BOOL)
+      if (propEditResult.DataType == EDataType.Boolean)
       {
         UpdateInnerBoolAlarmTask(taskCol, propEditResult, linkedAlarmTask);
       }
-      else if (propEditResult.DataType != EDataType.STRING)
+      else if (propEditResult.DataType != EDataType.String)
       {
         UpdateInnerNumAlarmTask(taskCol, propEditResult, linkedAlarmTask);
       }
@@ -1849,7 +1848,7 @@ namespace MinoVel.Service.Tools.Save
     {
       // A null or unknown value falls back to AUTO_ACK.
       if (!Enum.TryParse<EAckType>(value, out var needAck))
-        needAck = EAckType.AUTO_ACK;
+        needAck = EAckType.NoAck;
       return needAck;
     }
   }

@@ -9,7 +9,6 @@ using MinoVel.Core.Bus.Tree.TreeProtocol;
 using MinoVel.Core.Common;
 using MinoVel.Entities;
 using MinoVel.Entities.Common;
-using MinoVel.Entities.EntitiesExceptions;
 using MinoVel.Entities.Interfaces;
 using MinoVel.Entities.Main;
 using MinoVel.Entities.Templates;

@@ -151,7 +151,7 @@ namespace MinoVel.Service.Tools.Save
           throw new System.Exception("Не найден шаблон");
 
         _webCache.FindNode(_editResult.OriginalTemplate.ParentId.Value, _user.AccessKeys, out var permResult);
-        if (!permResult.HasFlag(EPermissionType.Add))
+        if (!permResult.HasFlag(EPermissionType.AddChild))
           throw new System.Exception("Нет прав на создание нового шаблона");
       }
       else if (_editResult.IsTmplEdited)
@@ -186,7 +186,7 @@ namespace MinoVel.Service.Tools.Save
 
       // 2. Грузим иерархию по кешу и фильтруем ее
       var updatedHierarchy = NodeHierarchy.CreateHierarchy((await _treeClient.RequestEntities(new[] {
-        new NodeBranch(node.HierarchyPath, ENodeContent.Properties | ENodeContent.SelfOnly | ENodeContent.Children | ENodeContent.Presentations | ENodeContent.Targets | ENodeContent.Panels | ENodeContent.Filters) 
+        new NodeBranch(node.HierarchyPath, ENodeContent.Map | ENodeContent.Map | ENodeContent.Map | ENodeContent.Presentations | ENodeContent.FunctionalBlock | ENodeContent.Presentations | ENodeContent.Map) 
       }).ConfigureAwait(false)).GetNodes(),
         modelId);
 
@@ -217,7 +217,7 @@ namespace MinoVel.Service.Tools.Save
       if (_webCache.FindNode(_idStore.GetId(_editResult.ParentId), _user.AccessKeys, out var permResult) == null)
         throw new System.Exception("Не удалось найти родиетльский элемент в кеше");
 
-      if (!permResult.HasFlag(EPermissionType.Add))
+      if (!permResult.HasFlag(EPermissionType.AddChild))
         throw new System.Exception("Нет прав на добавление объекта");
     }
 

@@ -104,7 +104,7 @@ internal class SimpleNodeHelper
                     throw new Exception("Не удалось найти родительский элемент в кеше");
                 }
 
-                if (!parentPerms.HasFlag(EPermissionType.Creating))
+                if (!parentPerms.HasFlag(EPermissionType.AddChild))
                 {
                     throw new Exception("Нет прав на добавление объекта");
                 }
@@ -118,7 +118,7 @@ internal class SimpleNodeHelper
                 throw new Exception("Не удалось найти объект в кеше");
             }
 
-            if (!resultPerms.HasFlag(EPermissionType.Editing))
+            if (!resultPerms.HasFlag(EPermissionType.Edit))
             {
                 throw new Exception("Не достаточно прав для редактирования объекта");
             }
@@ -270,7 +270,7 @@ internal class SimpleNodeHelper
                         :
                         ValueContainer.Parse(p.Value, p.DataType) ?? ValueContainer.Parse(p.Value, p.DataType | EDataType.Array);
 
-                    var newVal = PropertyValue.Create(propId, valueContainer, null, Quality.Good, null, null);
+                    var newVal = PropertyValue.Create(propId, valueContainer, null, Quality.GOOD, null, null);
                     np.Value = newVal;
 
                     // Values are returned apart from the domain operations, in EditResult.Values.
@@ -315,7 +315,7 @@ internal class SimpleNodeHelper
                         :
                         ValueContainer.Parse(p.Value, p.DataType) ?? ValueContainer.Parse(p.Value, p.DataType | EDataType.Array);
 
-                    var newVal = PropertyValue.Create(propId, valueContainer, null, Quality.Good, null, null);
+                    var newVal = PropertyValue.Create(propId, valueContainer, null, Quality.GOOD, null, null);
                     np.Value = newVal;
 
                     _newValues.Add(np.Value);

@@ -4,11 +4,9 @@ using System.Linq;
 using MinoVel.Service.Interfaces;
 using MinoVel.Service.Models.Cache;
 using MinoVel.Core.Cache;
-using MinoVel.Core.Cache.Selectors;
 using MinoVel.Core.Common;
 using MinoVel.Entities.Interfaces;
 using MinoVel.Entities.Main;
-using MinoVel.Infrastructure.Collections;
 using MinoVel.Infrastructure.Security;
 using MinoVel.Infrastructure.Hierarchy;
 

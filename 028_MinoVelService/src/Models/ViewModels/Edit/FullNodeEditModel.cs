@@ -1,15 +1,12 @@
 using MinoVel.Core.Common;
 using MinoVel.Entities.Common;
-using MinoVel.Entities.Enums;
 using MinoVel.Entities.Interfaces;
 using MinoVel.Entities.Main;
 using MinoVel.Entities.Templates;
 using MinoVel.Infrastructure.Common;
-using MinoVel.Infrastructure.Extensions;
 using MinoVel.Infrastructure.Hierarchy;
 using MinoVel.Infrastructure.Security;
 using MinoVel.Service.Interfaces;
-using MinoVel.Service.Managers;
 using MinoVel.Service.Models.Cache;
 using MinoVel.Service.ViewModels.Edit;
 using log4net;

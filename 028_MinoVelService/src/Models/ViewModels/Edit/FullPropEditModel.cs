@@ -71,11 +71,11 @@ namespace MinoVel.Service.Models.ViewModels.Edit
 
             // Bool points get a single alarm binding, numeric points four limit bindings;
             // Undefined points get neither.
-            if (DataType != EDataType.Bool && DataType != EDataType.Undefined)
+            if (DataType != EDataType.Boolean && DataType != EDataType.Object)
                 InitializeNumAlarmProps(model, propertyOwner, node, nodeTemplate, templateProvider,
                     webCache, innerTemplate);
 
-            if (DataType == EDataType.Bool)
+            if (DataType == EDataType.Boolean)
                 InitializeBoolAlarmProps(model, propertyOwner, node, nodeTemplate, templateProvider,
                     webCache, innerTemplate);
 
@@ -97,7 +97,7 @@ namespace MinoVel.Service.Models.ViewModels.Edit
             // than the display format of the point.
             var formatted = val == null ? null : ValueReadModel.FormatValue(val.ValueContainer, dataType, string.Empty);
             if (formatted != null)
-                result = dataType == EDataType.List ? JsonHelper.SerializeObject(formatted) : formatted.ToString();
+                result = dataType == EDataType.Array ? JsonHelper.SerializeObject(formatted) : formatted.ToString();
 
             return result;
         }
@@ -111,7 +111,7 @@ namespace MinoVel.Service.Models.ViewModels.Edit
 
             var formatted = ValueReadModel.FormatValue(vc, dataType, string.Empty);
             if (formatted != null)
-                result = dataType == EDataType.List ? JsonHelper.SerializeObject(formatted) : formatted.ToString();
+                result = dataType == EDataType.Array ? JsonHelper.SerializeObject(formatted) : formatted.ToString();
 
             return result;
         }
@@ -260,7 +260,7 @@ namespace MinoVel.Service.Models.ViewModels.Edit
             }
             else
             {
-                var vc = ValueContainer.Parse(alarmAlias.DefaultValue, EDataType.Bool);
+                var vc = ValueContainer.Parse(alarmAlias.DefaultValue, EDataType.Boolean);
                 if (vc != null && vc.CanGetBool())
                 {
                     BoolAlarm.Type = EBindingTypes.CONSTANT;
@@ -268,7 +268,7 @@ namespace MinoVel.Service.Models.ViewModels.Edit
                 }
             }
 
-            var isAlarm = ValueContainer.Parse(enableAlias.DefaultValue, EDataType.Bool);
+            var isAlarm = ValueContainer.Parse(enableAlias.DefaultValue, EDataType.Boolean);
             // Enable overrides everything above: a parsed false clears the binding to NO_BINDING,
             // but an unparsable value or a null parse result behaves differently (null clears,
             // non-bool keeps the type).
@@ -317,7 +317,7 @@ namespace MinoVel.Service.Models.ViewModels.Edit
             var defVal = aliasTemp?.DefaultValue;
             // A non-null default that does not parse as a bool must not reach GetBool, since Parse
             // may return null.
-            if (defVal != null && ValueContainer.Parse(aliasTemp.DefaultValue, EDataType.Bool).GetBool())
+            if (defVal != null && ValueContainer.Parse(aliasTemp.DefaultValue, EDataType.Boolean).GetBool())
                 return true;
             else
                 return false;
@@ -339,11 +339,11 @@ namespace MinoVel.Service.Models.ViewModels.Edit
         {
             var defVal = aliasTemp?.DefaultValue;
             // A missing or unparsable default means no acknowledgement is required.
-            if (defVal == null) return EAckType.None;
+            if (defVal == null) return EAckType.NoAck;
 
             var ackVal = ValueContainer.Parse(defVal, EDataType.Byte);
             if (ackVal == null || !ackVal.CanGetByte())
-                return EAckType.None;
+                return EAckType.NoAck;
 
             // The byte is cast directly, so values outside the defined EAckType members pass
             // through unchanged.

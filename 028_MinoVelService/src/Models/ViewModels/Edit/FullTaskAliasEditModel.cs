@@ -1,10 +1,8 @@
 using MinoVel.Core.Common;
-using MinoVel.Entities.Extensions;
 using MinoVel.Entities.Main;
 using MinoVel.Entities.Templates;
 using System.Collections.Generic;
 using System.Linq;
-using MinoVel.Core.Cache.Selectors;
 using MinoVel.Infrastructure.Hierarchy;
 using MinoVel.Service.Interfaces;
 

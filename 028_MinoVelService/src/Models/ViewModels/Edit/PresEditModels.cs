@@ -278,27 +278,27 @@ namespace MinoVel.Service.Models.ViewModels.Edit
 
             switch (presProp.PropType)
             {
-                case EPresPropType.StaticProp:
+                case EPresPropType.Static:
                     {
                         result.InitStaticProp(presProp, node);
                         break;
                     }
-                case EPresPropType.SinglePres:
+                case EPresPropType.DynamicSinglePres:
                     {
                         result.InitDynSinglePres(presProp, node);
                         break;
                     }
-                case EPresPropType.SingleProp:
+                case EPresPropType.DynamicSingleProp:
                     {
                         result.InitDynSingleProp(presProp, node);
                         break;
                     }
-                case EPresPropType.ListPres:
+                case EPresPropType.DynamicListPres:
                     {
                         result.InitDynListPres(presProp);
                         break;
                     }
-                case EPresPropType.ListProp:
+                case EPresPropType.DynamicListProp:
                     {
                         result.NodeSource = presProp.GetAttrValueString("NodeSource");
                         result.PropertySource = presProp.GetAttrValueString("PropertySource");
@@ -313,7 +313,7 @@ namespace MinoVel.Service.Models.ViewModels.Edit
                         result.InitSinglePresLink(presProp, node, innerTemplate);
                         break;
                     }
-                case EPresPropType.SinglePropLink:
+                case EPresPropType.ListPresLink:
                     {
                         // SinglePropLink reads its sources the same way as ListPres.
                         result.InitDynListPres(presProp);

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using MinoVel.Entities;
 using MinoVel.Core;
-using MinoVel.Service.Persistance;
 using MinoVel.Service.Interfaces;
 using MinoVel.Service.ViewModels.Edit;
 

@@ -18,7 +18,7 @@ namespace MinoVel.Service.Models.ViewModels.Edit {
     public PropertyValueViewModel(string value) {
       Value = value;
       CreationTime = DateTime.UtcNow;
-      Quality = Quality.Good_NonSpecific;
+      Quality = Quality.GOOD;
     }
     public Guid PropertyId { get; set; }
     public string Value { get; set; }

@@ -119,7 +119,7 @@ namespace MinoVel.Service.Models.ViewModels.Read
             {
                 iconUrl = "icon://template";
             }
-            else if (node.IconType == EIconType.Base)
+            else if (node.IconType == EIconType.None)
             {
                 iconUrl = "icon://node";
             }

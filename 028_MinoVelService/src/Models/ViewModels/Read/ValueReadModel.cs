@@ -52,24 +52,24 @@ namespace MinoVel.Service.Models.ViewModels.Read
             if (val == null || val.GetObject() == null) return null;
 
             object ret;
-            if (dataType == EDataType.FILE)
+            if (dataType == EDataType.File)
             {
                 // A file value with no description becomes an empty description, so the client
                 // always gets a name and size object.
                 ret = FileValueReadDesc.CreateFromFileDescription(val.GetFile() ?? FileDescription.Empty);
             }
-            else if (dataType == EDataType.DATETIME)
+            else if (dataType == EDataType.DateTime)
             {
                 DateTime? dt = val.GetDateTimeSafe();
                 // A date that cannot be read as DateTime is sent as its raw string, not dropped.
                 ret = dt != null ? (object)dt : val.GetString();
             }
-            else if (dataType == EDataType.BOOL)
+            else if (dataType == EDataType.Boolean)
             {
                 // An unreadable bool is shown as false rather than null.
                 ret = val.GetBoolSafe() ?? false;
             }
-            else if (dataType == EDataType.IMAGE)
+            else if (dataType == EDataType.Image)
             {
                 ret = val.GetObject();
             }
@@ -103,7 +103,7 @@ namespace MinoVel.Service.Models.ViewModels.Read
                     ret = null;
                 }
             }
-            else if (dataType == EDataType.ALARM)
+            else if (dataType == EDataType.Alarm)
             {
                 ret = val.GetAlarm();
             }

@@ -6,8 +6,6 @@ using MinoVel.Entities;
 using MinoVel.Entities.Main;
 using MinoVel.Infrastructure.Hierarchy;
 using MinoVel.Infrastructure.Security;
-using MinoVel.Service.Common;
-using MinoVel.Infrastructure.Security.Basic;
 using System.Linq;
 
 namespace MinoVel.Service.Models.ViewModels.Read
