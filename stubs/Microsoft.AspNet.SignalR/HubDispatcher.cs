@@ -261,10 +261,10 @@ namespace Microsoft.AspNet.SignalR.Infrastructure
     }
 }
 
-namespace Owin
+namespace Microsoft.AspNet.SignalR
 {
-    using Microsoft.AspNet.SignalR;
     using Microsoft.AspNet.SignalR.Infrastructure;
+    using global::Owin;
 
     public static class OwinExtensions
     {

@@ -5,12 +5,12 @@ using System;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Http;
+using Owin;
 using System.Web.Http.Controllers;
 using System.Web.Http.Routing;
 using Microsoft.Owin;
 
-namespace Owin
+namespace System.Web.Http
 {
     public static class WebApiAppBuilderExtensions
     {

@@ -11,7 +11,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Owin;
 using Microsoft.Owin.Security;
-using Microsoft.Owin.Security.Cookies;
+using Owin;
 using Newtonsoft.Json;
 
 namespace Microsoft.Owin.Security.Cookies
@@ -143,10 +143,7 @@ namespace Microsoft.Owin.Security.Cookies
             }
         }
     }
-}
 
-namespace Owin
-{
     public static class CookieAuthenticationExtensions
     {
         public static IAppBuilder UseCookieAuthentication(this IAppBuilder app, CookieAuthenticationOptions options)

@@ -291,6 +291,19 @@ namespace MinoVel.Entities
         }
 
         /// <summary>
+        /// Same as SetAttrValue, applied to attribute templates: the add or edit operation of the
+        /// attribute template.
+        /// </summary>
+        public static DomainOperation SetTmplAttrValue(this IHasAttributesTemplates source, string name, object value)
+        {
+            var exists = source.GetTmplAttribute(name) != null;
+            source.SetAttributeTemplateValue(name, value);
+
+            var attr = source.GetTmplAttribute(name);
+            return exists ? DomainOperation.CreateForEdit(attr) : DomainOperation.CreateForAdd(attr);
+        }
+
+        /// <summary>
         /// True only when SetAttrValue returns a non-null result.
         /// </summary>
         public static bool SetValue(this IHasAttributes source, string name, object value)

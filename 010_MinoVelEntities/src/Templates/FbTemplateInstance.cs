@@ -11,7 +11,7 @@ namespace MinoVel.Entities.Templates
     /// An instance of a function-block template nested in a parent block; InnerBlocks lets blocks
     /// nest to any depth.
     /// </summary>
-    public sealed class FbTemplateInstance : BaseEntity, ITemplateElement, IHasId, IHasTemplateId, IFbTemplate, IHasOriginalTemplateId
+    public sealed class FbTemplateInstance : BaseEntity, ITemplateElement, IHasId, IHasTemplateId, IFbTemplate, IHasOriginalTemplateId, IHasAttributes
     {
         [DomainEntity] public IEnumerable<AttributeItem> Attributes { get; set; }
 

@@ -11,7 +11,7 @@ namespace MinoVel.Entities.Templates
     /// A presentation property inside a node presentation template; its NodeSource and
     /// PresentationSource come from its attribute templates.
     /// </summary>
-    public class NodePresentationPropertyTemplate : BaseEntity, IHasAttributesTemplates, ITemplateElement
+    public class NodePresentationPropertyTemplate : BaseEntity, IHasAttributesTemplates, ITemplateElement, IHasAttributes
     {
         [TemplatedProp] public string Name { get; set; }
         [TemplatedProp] public string Description { get; set; }

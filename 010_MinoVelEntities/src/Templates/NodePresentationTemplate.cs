@@ -9,7 +9,7 @@ namespace MinoVel.Entities.Templates
     /// A presentation attached to a node template; PresOrder and IsDefault control ordering and the
     /// default choice.
     /// </summary>
-    public class NodePresentationTemplate : BaseEntity, IHasAccessListTemplates, ITemplateElement, IHasOriginalTemplateId, IHasAttributes
+    public class NodePresentationTemplate : BaseEntity, IHasAccessListTemplates, ITemplateElement, IHasOriginalTemplateId, IHasAttributes, IHasTagTemplates
     {
         public Guid? TemplateId { get; set; }
 

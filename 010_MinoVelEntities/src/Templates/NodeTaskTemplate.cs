@@ -9,7 +9,7 @@ namespace MinoVel.Entities.Templates
     /// A task template under a node template; OriginalTemplateId is templated here, so it flows to
     /// instances.
     /// </summary>
-    public class NodeTaskTemplate : BaseEntity, IHasAttributesTemplates, ITemplateElement, IHasOriginalTemplateId
+    public class NodeTaskTemplate : BaseEntity, IHasAttributesTemplates, ITemplateElement, IHasOriginalTemplateId, IHasAttributes
     {
         [DomainEntity] public IEnumerable<AttributeItem> Attributes { get; set; }
 

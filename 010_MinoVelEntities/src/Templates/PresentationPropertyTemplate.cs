@@ -9,7 +9,7 @@ namespace MinoVel.Entities.Templates
     /// A property of a presentation template; none of its fields are marked templated, so updates
     /// copy none of them.
     /// </summary>
-    public class PresentationPropertyTemplate : BaseEntity, IHasAttributesTemplates, ITemplateElement
+    public class PresentationPropertyTemplate : BaseEntity, IHasAttributesTemplates, ITemplateElement, IHasAttributes
     {
         public string Name { get; set; }
         public string Description { get; set; }

@@ -11,7 +11,7 @@ namespace MinoVel.Entities.Templates
 	/// Stored table-per-type as a Node subtype, so it sits in the object tree like other nodes.
 	/// </summary>
 	[TablePerType]
-    public class PresentationTemplate : Node, ITemplate
+    public class PresentationTemplate : Node, ITemplate, IHasTagTemplates
     {
         public string Content { get; set; }
         [DomainEntity] public IEnumerable<PresentationPropertyTemplate> PresentationProperties { get; set; }

@@ -22,7 +22,7 @@ namespace MinoVel.Service.Interfaces
     /// </summary>
     public struct AuthenticationResult
     {
-        public AuthenticationResult(EAuthenticationResultType resultType, string sessionId)
+        public AuthenticationResult(EAuthenticationResultType resultType, string sessionId = null)
         {
             this.SessionId = sessionId;
             this.ResultType = resultType;

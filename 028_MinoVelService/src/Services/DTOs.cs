@@ -64,4 +64,17 @@ namespace MinoVel.Service.Services
     {
         public string Number { get; set; }
     }
+
+    /// <summary>
+    /// The wrapper older clients expect around an answer.
+    /// </summary>
+    public class aa<T>
+    {
+        public aa(T data)
+        {
+            Data = data;
+        }
+
+        public T Data { get; }
+    }
 }

@@ -43,6 +43,12 @@ namespace Beldeno.Tools
             return true;
         }
 
+        public static void AddOrUpdateRange<TKey, TValue>(this IDictionary<TKey, TValue> dict, IEnumerable<KeyValuePair<TKey, TValue>> items)
+        {
+            foreach (var item in items)
+                dict.AddOrUpdate(item.Key, item.Value);
+        }
+
         public static bool Update<TKey, TValue>(this IDictionary<TKey, TValue> dict, TKey key, TValue value)
         {
             // Requires the key to exist, otherwise the indexer throws. A stored null throws on

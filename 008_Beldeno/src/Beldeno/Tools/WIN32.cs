@@ -45,6 +45,27 @@ namespace Beldeno.Tools
         [DllImport("user32.dll")]
         public static extern bool ShowWindowAsync(IntPtr hWnd, int nCmdShow);
 
+        [DllImport("shell32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern IntPtr ShellExecute(IntPtr hwnd, string lpOperation, string lpFile, string lpParameters,
+            string lpDirectory, int nShowCmd);
+
+        /// <summary>
+        /// Открывает файл или адрес программой оболочки (ShellExecute) в окне рабочего стола.
+        /// Возвращает код экземпляра, или null с текстом ошибки.
+        /// </summary>
+        public static IntPtr? ShellExecuteAsDesktopUser(out string errorMessage, string operation, string file, string parameters)
+        {
+            var result = ShellExecute(IntPtr.Zero, operation, file, parameters, null, (int)ShowWindowCommands.Normal);
+            // Values up to 32 are error codes.
+            if (result.ToInt64() > 32)
+            {
+                errorMessage = null;
+                return result;
+            }
+            errorMessage = new System.ComponentModel.Win32Exception((int)result.ToInt64()).Message;
+            return null;
+        }
+
         /// <summary>
         /// Есть ли в канале данные для чтения (без извлечения)
         /// </summary>

@@ -172,7 +172,7 @@ namespace MinoVel.Service.Tools.Save
             }
             return result;
         }
-        public static IEnumerable<DomainOperation> UpdateTmplTags(IHasTagTemplates hasTags, IEnumerable<TagEditResult> tagModels)
+        public static IEnumerable<DomainOperation> UpdateTmplTags(this IHasTagTemplates hasTags, IEnumerable<TagEditResult> tagModels)
         {
             var result = new List<DomainOperation>();
             if (tagModels == null || hasTags == null) return result;
@@ -196,7 +196,7 @@ namespace MinoVel.Service.Tools.Save
         /// Depth-first search that returns the first template whose id matches, or null. Children
         /// must not be null at any level.
         /// </summary>
-        public static INodeTemplate FindNodeTemplateInHier(INodeTemplate template, Guid nodeId)
+        public static INodeTemplate FindNodeTemplateInHier(this INodeTemplate template, Guid nodeId)
         {
             if (template.Id == nodeId) return template;
             INodeTemplate result = null;
@@ -299,7 +299,7 @@ namespace MinoVel.Service.Tools.Save
         /// <summary>
         /// Matches either the item's own id or the id of the source it was originally copied from.
         /// </summary>
-        public static T FindItem<T>(IEnumerable<T> items, Guid id)where T : class, IHasId, IHasAttributes 
+        public static T FindItem<T>(this IEnumerable<T> items, Guid id)where T : class, IHasId, IHasAttributes 
         {
             if (items == null) return null;
             return items.FirstOrDefault(t => t.Id == id || EntityHelper.GetOriginalSourceId(t) == id);

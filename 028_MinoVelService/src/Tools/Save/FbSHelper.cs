@@ -4,6 +4,7 @@ using MinoVel.Core.Bus.Tree;
 using MinoVel.Core.Bus.Tree.TreeProtocol;
 using MinoVel.Core.Common;
 using MinoVel.Core.TemplateTools;
+using MinoVel.Entities;
 using MinoVel.Entities.Common;
 using MinoVel.Entities.Main;
 using MinoVel.Entities.Templates;
@@ -52,7 +53,7 @@ namespace MinoVel.Service.Tools.Save
 
             if (_editResult.CreateNewTemplate)
             {
-                var folder = _webCache.FindNode<FbFolder>("$TemplateFbFolder")?.Id;
+                var folder = _webCache.FindNode("$TemplateFbFolder")?.Id;
 
                 if (_editResult.OriginalTemplate == null)
                 {

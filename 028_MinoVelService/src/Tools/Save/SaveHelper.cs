@@ -115,6 +115,13 @@ namespace MinoVel.Service.Tools.Save
       foreach (var child in nodeTemplate.Children) AddOriginalIds(child);
     }
 
+    private static void AddOriginalIds<T>(IEnumerable<T> items) where T : IHasAttributes
+    {
+      if (items == null) return;
+      foreach (var item in items)
+        if (item.GetOriginalSourceId() == null) item.SetAttributeValue("OriginalSource", item.Id);
+    }
+
     private async Task<IEnumerable<Node>> RequestTempaltes()
     {
       // The object's template is always requested, even when no item is new; Distinct avoids

@@ -18,8 +18,8 @@ namespace MinoVel.Core.Bus.Data
         {
         }
 
-        public RequestArchiveItem(Guid propertyId, EPropArchType archType, EDiscreteType discreteType,
-                                  double discretePeriod)
+        public RequestArchiveItem(Guid propertyId, EPropArchType archType, EDiscreteType discreteType = EDiscreteType.None,
+                                  double discretePeriod = 0)
         {
             ArchType = archType;
             PropertyId = propertyId;

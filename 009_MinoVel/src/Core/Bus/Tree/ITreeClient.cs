@@ -72,14 +72,14 @@ namespace MinoVel.Core.Bus.Tree
         /// </summary>
         /// <param name="changes">обновляемые ноды</param>
         /// <param name="userId">пользователь, обновивший данные</param>
-        void SendChangeRequest(NodeDomainOperation[] changes, Guid userId);
+        void SendChangeRequest(NodeDomainOperation[] changes, Guid userId = default(Guid));
         
         /// <summary>
         /// Отправка на сервер запроса об обновлении ноды
         /// </summary>
         /// <param name="change">обновляемая нода</param>
         /// <param name="userId">пользователь, обновивший данные</param>
-        void SendChangeRequest(NodeDomainOperation change, Guid userId);
+        void SendChangeRequest(NodeDomainOperation change, Guid userId = default(Guid));
 
         /// <summary>
         /// Идентификатор клиента

@@ -99,7 +99,7 @@ namespace MinoVel.Service.Models.ViewModels.Edit
             // with the same name both remain.
             model.TemplatedTags = template.TagTemplates != null ? template.TagTemplates.Distinct().Select(t => t.Name).OrderBy(d => d, new System.NumberedStringComparer()).ToArray() : null;
             model.Properties = FullPropEditModel.CreateModels(obj, fullObj, template, templateProvider, webCache, securityProvider, innerTemplate).OrderBy(d => d.DisplayName, new System.NumberedStringComparer());
-            model.Presentations = FullPresEditModel.CreateForNode(obj, fullObj, template, canEditTemplate, nativeTmpls, webCache, securityProvider,  logging: false).OrderBy(d => d.DisplayName, new System.NumberedStringComparer());
+            model.Presentations = FullPresEditModel.CreateForNode(obj, fullObj, template, canEditTemplate, nativeTmpls, webCache, securityProvider).OrderBy(d => d.DisplayName, new System.NumberedStringComparer());
             model.Tasks = FullTaskEditModel.CreateCollection(obj, fullObj, template, canEditTemplate, nativeTmpls, webCache, innerTemplate).OrderBy(d => d.DisplayName, new System.NumberedStringComparer());
             // The node's own list is never null, but the template list on the next line is null
             // whenever the template is not a Node.
