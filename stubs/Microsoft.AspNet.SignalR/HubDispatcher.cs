@@ -35,26 +35,40 @@ namespace Microsoft.AspNet.SignalR.Infrastructure
         {
             _configuration = configuration;
             _hubs = AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(GetTypes)
-                .Where(t => typeof(Hub).IsAssignableFrom(t) && !t.IsAbstract)
+                .SelectMany(GetHubTypes)
                 .ToDictionary(t => t.GetCustomAttribute<HubNameAttribute>()?.HubName ?? t.Name, StringComparer.OrdinalIgnoreCase);
             _watchdog = new Timer(_ => DropSilentConnections(), null, 1000, 1000);
         }
 
-        private static IEnumerable<Type> GetTypes(Assembly assembly)
+        /// <summary>
+        /// The concrete hubs of an assembly; types that cannot load (WPF ones under Mono) are skipped.
+        /// </summary>
+        private static IEnumerable<Type> GetHubTypes(Assembly assembly)
         {
+            Type[] types;
             try
             {
-                return assembly.GetTypes();
+                types = assembly.GetTypes();
             }
             catch (ReflectionTypeLoadException ex)
             {
-                return ex.Types.Where(t => t != null);
+                types = ex.Types;
             }
             catch (Exception)
             {
                 return Type.EmptyTypes;
             }
+            return types.Where(t =>
+            {
+                try
+                {
+                    return t != null && typeof(Hub).IsAssignableFrom(t) && !t.IsAbstract;
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            }).ToList();
         }
 
         public async Task Invoke(IOwinContext context, Func<Task> next)
