@@ -1,0 +1,220 @@
+using System;
+using System.Collections.Concurrent;
+using System.Configuration;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using MinoVel.Core.Bus.Common;
+using MinoVel.Infrastructure.Common;
+using MinoVel.Suppliers.Core;
+using Newtonsoft.Json.Linq;
+using Unity;
+using Xunit;
+
+namespace MinoVel.Tests
+{
+    /// <summary>
+    /// The web server (028) as the node starts it on the initial tree: REST calls and the push hub
+    /// over real HTTP on 127.0.0.1.
+    /// </summary>
+    [Collection(nameof(ArchiveTests))]
+    public class WebServiceTests : IClassFixture<WebServiceTests.WebNode>
+    {
+        private const string WebServiceNodeId = "14179a00-18f6-40ba-a652-6756d867533c";
+        private const string TimeoutPropId = "661fb825-0b82-421a-bb43-37931e3d6b13";
+        private readonly WebNode _node;
+
+        public WebServiceTests(WebNode node)
+        {
+            _node = node;
+        }
+
+        /// <summary>
+        /// The node with the web server on a free port; the supplier and tree ids of the initial tree.
+        /// </summary>
+        public sealed class WebNode : IDisposable
+        {
+            private readonly SupplierCoreBase _supplier = new SupplierCoreBase();
+            public readonly Uri Url;
+
+            public WebNode()
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                var server = Environment.GetEnvironmentVariable("MINOVEL_PG") ?? "Host=127.0.0.1;Port=5432;Username=minovel;Password=minovel";
+                var options = new DynamicData
+                {
+                    { "TreeConnectionString", new ConnectionStringSettings("Main", server + ";Database=Main") },
+                    { "DataConnectionString", new ConnectionStringSettings("Arch", server + ";Database=Arch") },
+                    { "EventLoggerConnectionString", new ConnectionStringSettings("Event", server + ";Database=Event") },
+                    { "DatabaseServerType", "PostgreSQL" },
+                    { "ManagerId", "6f1c2a9e-3b7d-4c55-9a1e-0d2f4b8c7a10" },
+                    { "SupplierId", "0b9e4d2c-8a61-4f3e-b5c7-2e1a9d6f3c84" },
+                    { "HttpPort", port.ToString() },
+                    { "WebFolder", "web" }
+                };
+                Task.Run(() => _supplier.Start(options)).Wait();
+                Url = new Uri("http://127.0.0.1:" + port + "/");
+                // The server starts once the identity store has read its node from the tree.
+                using (var client = new HttpClient())
+                    Assert.True(Eventually(() =>
+                    {
+                        try { return Post(client, "auth/Authenticate", "{}").Result != null; }
+                        catch (AggregateException) { return false; }
+                    }), "the web server did not start");
+            }
+
+            public IBusManager Bus => StartProbe.Container.Resolve<IBusManager>();
+
+            public Task<HttpResponseMessage> Post(HttpClient client, string path, string json)
+            {
+                return client.PostAsync(new Uri(Url, path), new StringContent(json, Encoding.UTF8, "application/json"));
+            }
+
+            public void Dispose()
+            {
+                _supplier.Dispose();
+            }
+        }
+
+        private HttpClient Login(string user, string pass, out HttpResponseMessage answer)
+        {
+            var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() });
+            answer = _node.Post(client, "auth/Authenticate", new JObject { ["user"] = user, ["pass"] = pass }.ToString()).Result;
+            return client;
+        }
+
+        private HttpResponseMessage WriteTimeout(HttpClient client, string value)
+        {
+            return _node.Post(client, "data/WriteNewPropertyValue", new JObject { ["PropertyId"] = TimeoutPropId, ["Value"] = value }.ToString()).Result;
+        }
+
+        private static bool Eventually(Func<bool> condition)
+        {
+            for (var i = 0; i < 150; i++)
+            {
+                if (condition()) return true;
+                Thread.Sleep(100);
+            }
+            return false;
+        }
+
+        [Fact]
+        public void AdministratorLoginGivesCookieAndWrongPasswordIsRefused()
+        {
+            var handler = new HttpClientHandler { CookieContainer = new CookieContainer() };
+            using (var client = new HttpClient(handler))
+            {
+                var ok = _node.Post(client, "auth/Authenticate", "{\"user\":\"admin\",\"pass\":\"admin1\"}").Result;
+                Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
+                Assert.True(Guid.TryParse(ok.Content.ReadAsStringAsync().Result, out _));
+                Assert.NotNull(handler.CookieContainer.GetCookies(_node.Url)[".AspNet.Cookies"]);
+            }
+
+            Login("admin", "wrong", out var refused).Dispose();
+            Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+            Assert.False(refused.Headers.Contains("Set-Cookie"));
+        }
+
+        [Fact]
+        public void AuthenticatedCallReadsTheTreeAndANode()
+        {
+            using (var client = Login("admin", "admin1", out _))
+            {
+                var tree = JObject.Parse(_node.Post(client, "tree/GetFullTree", "{}").Result.Content.ReadAsStringAsync().Result);
+                Assert.Contains("$WebService", tree[WebServiceNodeId]["Tags"].Values<string>());
+
+                var props = JArray.Parse(_node.Post(client, "data/GetNodeProperties", "{\"NodeId\":\"" + WebServiceNodeId + "\"}").Result.Content.ReadAsStringAsync().Result);
+                Assert.Contains(props, p => (string)p["Id"] == TimeoutPropId && p["Tags"].Values<string>().Contains("Timeout"));
+            }
+        }
+
+        [Fact]
+        public void WrittenValueReachesTheBusAndTheNodeKeepsIt()
+        {
+            var received = new ConcurrentQueue<PropertyValue>();
+            using (var commands = _node.Bus.CreateCommandClient("web test"))
+            using (var client = Login("admin", "admin1", out _))
+            {
+                commands.ValuesChanged += (s, e) => { foreach (var v in e.PropertyValues) received.Enqueue(v); };
+                commands.SubscribeAll();
+
+                Assert.Equal(HttpStatusCode.Accepted, WriteTimeout(client, "17").StatusCode);
+
+                Assert.True(Eventually(() => received.Any(v => v.PropertyId == Guid.Parse(TimeoutPropId) && v.ValueContainer.GetInt32() == 17)));
+                var value = received.First(v => v.PropertyId == Guid.Parse(TimeoutPropId));
+                Assert.Equal(Quality.GOOD_LOCAL_OVERRIDE, value.Quality);
+                Assert.NotNull(value.UserId);
+                Assert.True(Eventually(() => JArray.Parse(_node.Post(client, "data/GetNodeProperties", "{\"NodeId\":\"" + WebServiceNodeId + "\"}").Result.Content.ReadAsStringAsync().Result)
+                    .Any(p => (string)p["Id"] == TimeoutPropId && (string)p["Value"] == "17")));
+            }
+        }
+
+        [Fact]
+        public void ValueChangeIsPushedToSubscribedHubClient()
+        {
+            using (var client = Login("admin", "admin1", out _))
+            {
+                var connect = client.GetStringAsync(new Uri(_node.Url, "signalr/connect?connectionData=" + Uri.EscapeDataString("[{\"name\":\"eventHub\"}]"))).Result;
+                var connectionId = (string)JObject.Parse(connect)["ConnectionId"];
+                var subscribe = _node.Post(client, "data/SubscribeParams", new JObject { ["ConnectionId"] = connectionId, ["NodeId"] = WebServiceNodeId, ["Props"] = new JArray(TimeoutPropId) }.ToString()).Result;
+                Assert.Equal(HttpStatusCode.OK, subscribe.StatusCode);
+
+                Assert.Equal(HttpStatusCode.Accepted, WriteTimeout(client, "23").StatusCode);
+
+                JToken notify = null;
+                Assert.True(Eventually(() =>
+                {
+                    var poll = JObject.Parse(client.GetStringAsync(new Uri(_node.Url, "signalr/poll?connectionToken=" + connectionId)).Result);
+                    notify = poll["M"].FirstOrDefault(m => (string)m["M"] == "addNotify" && (string)m["A"][0]["PropertyId"] == TimeoutPropId && (string)m["A"][0]["Value"] == "23");
+                    return notify != null;
+                }));
+                Assert.Equal("eventHub", (string)notify["H"]);
+            }
+        }
+
+        [Fact]
+        public void RequestsWithoutAValidCookieAreRefused()
+        {
+            // A forged cookie is not read as a user: no write, no hub connection.
+            using (var client = new HttpClient())
+            {
+                client.DefaultRequestHeaders.Add("Cookie", ".AspNet.Cookies=AAAA" + new string('x', 40));
+                Assert.Equal(HttpStatusCode.Unauthorized, WriteTimeout(client, "5").StatusCode);
+                var hub = client.GetAsync(new Uri(_node.Url, "signalr/connect?connectionData=" + Uri.EscapeDataString("[{\"name\":\"eventHub\"}]"))).Result;
+                Assert.Equal(HttpStatusCode.Unauthorized, hub.StatusCode);
+            }
+
+            // After logout the old cookie no longer opens the closed session.
+            var handler = new HttpClientHandler { CookieContainer = new CookieContainer() };
+            using (var client = new HttpClient(handler))
+            {
+                Assert.Equal(HttpStatusCode.OK, _node.Post(client, "auth/Authenticate", "{\"user\":\"admin\",\"pass\":\"admin1\"}").Result.StatusCode);
+                var cookie = handler.CookieContainer.GetCookies(_node.Url)[".AspNet.Cookies"].Value;
+                Assert.Equal(HttpStatusCode.OK, _node.Post(client, "auth/Deauthenticate", "{}").Result.StatusCode);
+                using (var old = new HttpClient())
+                {
+                    old.DefaultRequestHeaders.Add("Cookie", ".AspNet.Cookies=" + cookie);
+                    Assert.False(WriteTimeout(old, "6").IsSuccessStatusCode);
+                }
+            }
+        }
+
+        [Fact]
+        public void WriteRefusesUnknownPropertyAndUnparsableValue()
+        {
+            using (var client = Login("admin", "admin1", out _))
+            {
+                Assert.Equal(HttpStatusCode.BadRequest, WriteTimeout(client, "not a number").StatusCode);
+                var unknown = _node.Post(client, "data/WriteNewPropertyValue", "{\"PropertyId\":\"" + Guid.NewGuid() + "\",\"Value\":\"1\"}").Result;
+                Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+            }
+        }
+    }
+}
