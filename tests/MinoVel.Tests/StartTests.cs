@@ -28,6 +28,8 @@ namespace MinoVel.Tests
                 { "DataConnectionString", new ConnectionStringSettings("Arch", server + ";Database=Arch") },
                 { "EventLoggerConnectionString", new ConnectionStringSettings("Event", server + ";Database=Event") },
                 { "DatabaseServerType", "PostgreSQL" },
+                // The Manager passes the root node of its tree (App.config); the web cache needs it.
+                { "ManagerId", "6f1c2a9e-3b7d-4c55-9a1e-0d2f4b8c7a10" },
                 { "SupplierId", Guid.NewGuid().ToString() }
             };
 
