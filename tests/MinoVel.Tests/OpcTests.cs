@@ -1,0 +1,225 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using MinoVel.Bus;
+using MinoVel.Core.Bus.Common;
+using MinoVel.Core.Bus.Tree;
+using MinoVel.Core.Bus.Tree.TreeProtocol;
+using MinoVel.Core.Common;
+using MinoVel.Data.Dapper;
+using MinoVel.Entities.Common;
+using MinoVel.Entities.Main;
+using MinoVel.Infrastructure.Common;
+using MinoVel.Infrastructure.Interfaces;
+using MinoVel.Infrastructure.Security;
+using MinoVel.Infrastructure.Value;
+using MinoVel.OPCUA;
+using MinoVel.Service.SupplierComponent;
+using MinoVel.Templates;
+using Opc.Ua;
+using Opc.Ua.Server;
+using Unity;
+using Xunit;
+
+namespace MinoVel.Tests
+{
+    /// <summary>
+    /// The OPC UA server (026) started as the node starts it, beside the object tree, the archiver
+    /// (the data bus's server of property values) and the web cache it reads the tree from, with a
+    /// pump node in the object folder of the initial tree. An OPC UA session of the stand-in
+    /// reaches the server on its configured endpoint.
+    /// </summary>
+    public sealed class OpcNode : IDisposable
+    {
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
+        private static readonly string Server = Environment.GetEnvironmentVariable("MINOVEL_PG")
+            ?? "Host=127.0.0.1;Port=5432;Username=minovel;Password=minovel";
+
+        private readonly UnityContainer _container = new UnityContainer();
+        private readonly List<ISupplierComponent> _started = new List<ISupplierComponent>();
+        private readonly ITreeClient _tree;
+        private readonly Node _pump;
+
+        public OpcNode()
+        {
+            var options = new DynamicData
+            {
+                { "TreeConnectionString", Server + ";Database=Main" },
+                { "DataConnectionString", Server + ";Database=Arch" },
+                { "EventLoggerConnectionString", Server + ";Database=Event" },
+                { "DatabaseServerType", "PostgreSQL" }
+            };
+            new BusRegister().Register(options, _container);
+            new TreeRegister().Register(options, _container);
+            new NativeTemplates().Register(options, _container);
+            Bus = _container.Resolve<IBusManager>();
+            Start(options, new ObjectTree.ObjectTree());
+            _tree = Bus.CreateTreeClient("test");
+            options.Add("ManagerId", Await(_tree.RequestNodes(ENodeContent.Map, false, "$Manager")).GetNodes().Single().Id);
+
+            var folder = Await(_tree.RequestNodes(ENodeContent.Map, false, "$ObjectFolder")).GetNodes().Single();
+            _pump = new Node { Id = Guid.NewGuid(), DisplayName = "Насос " + Guid.NewGuid(), ParentId = folder.Id };
+            Pressure = Property("Давление", 1.5);
+            Setpoint = Property("Уставка", 3);
+            // The OPC UA server's groups may read the setpoint but not edit it.
+            Setpoint.AccessControlList = new List<AccessControlRecord>
+            {
+                new AccessControlRecord { Id = Guid.NewGuid(), SourceId = Setpoint.Id, GroupId = SecurityConstants.CommonGroup, Denied = EPermissionType.Edit }
+            };
+            _pump.Properties = new List<NodeProperty> { Pressure, Setpoint };
+            _tree.SendChangeRequest(new NodeDomainOperation(DomainOperation.ParseAdd(_pump), _pump.Id), Guid.Empty);
+            Assert.True(Eventually(() => Await(_tree.RequestEntities(new NodesById(ENodeContent.Map, _pump.Id))).GetNodes().Any()));
+
+            Start(options, new Minovel.Archiver.Archiver(), new WebCache(), new OpcUaSupplierComponent());
+            Session = null;
+            Assert.True(Eventually(() => (Session = TryOpen()) != null), "the OPC UA endpoint did not open");
+        }
+
+        public IBusManager Bus { get; }
+
+        public NodeProperty Pressure { get; }
+
+        public NodeProperty Setpoint { get; }
+
+        public Session Session { get; private set; }
+
+        public string PumpName => _pump.DisplayName;
+
+        private static Session TryOpen()
+        {
+            try
+            {
+                return Session.Open("opc.tcp://localhost:4840/Minovel");
+            }
+            catch (ServiceResultException)
+            {
+                return null;
+            }
+        }
+
+        private NodeProperty Property(string name, double value)
+        {
+            var id = Guid.NewGuid();
+            return new NodeProperty
+            {
+                Id = id, NodeId = _pump.Id, DisplayName = name, DataType = EDataType.Double,
+                Value = PropertyValue.Create(id, ValueContainer.Create(value), DateTime.UtcNow, Quality.GOOD)
+            };
+        }
+
+        /// <summary>As SupplierCoreBase starts components: all initialized, then post-initialized.</summary>
+        private void Start(DynamicData options, params ISupplierComponent[] components)
+        {
+            foreach (var component in components)
+            {
+                component.Initialize(options, _container);
+                _started.Insert(0, component);
+            }
+            foreach (var component in components)
+                component.OnInitializeFinished(_container);
+        }
+
+        public static T Await<T>(Task<T> task)
+        {
+            Assert.True(task.Wait(Timeout), "no answer through the bus");
+            return task.Result;
+        }
+
+        public static bool Eventually(Func<bool> condition)
+        {
+            var until = DateTime.UtcNow + Timeout;
+            while (!condition())
+            {
+                if (DateTime.UtcNow > until)
+                    return false;
+                Thread.Sleep(100);
+            }
+            return true;
+        }
+
+        public void Dispose()
+        {
+            _tree.SendChangeRequest(new NodeDomainOperation(DomainOperation.CreateForDelete(_pump), _pump.Id), Guid.Empty);
+            Eventually(() => !Await(_tree.RequestEntities(new NodesById(ENodeContent.Map, _pump.Id))).GetNodes().Any());
+            _tree.Dispose();
+            _started.ForEach(c => c.Dispose());
+            _container.Dispose();
+        }
+    }
+
+    [Collection(nameof(ArchiveTests))]
+    public sealed class OpcTests : IClassFixture<OpcNode>
+    {
+        private readonly OpcNode _node;
+
+        public OpcTests(OpcNode node)
+        {
+            _node = node;
+        }
+
+        private NodeId Variable(NodeProperty property) =>
+            _node.Session.Browse(Pump().NodeId).Single(r => r.DisplayName.Text == property.DisplayName).NodeId;
+
+        private ReferenceDescription Pump() =>
+            _node.Session.Browse(ObjectIds.ObjectsFolder).Single(r => r.DisplayName.Text == _node.PumpName);
+
+        private BlockingCollection<PropertyValue> DataBus()
+        {
+            var received = new BlockingCollection<PropertyValue>();
+            var client = _node.Bus.CreateDataClient("test");
+            client.ValuesChanged += (s, e) => { foreach (var v in e.PropertyValues) received.Add(v); };
+            client.SubscribeAll();
+            return received;
+        }
+
+        private void Send(NodeProperty property, double value, Quality quality) =>
+            _node.Bus.CreateDataClient("test").SendPropertyChangedRequest(
+                PropertyValue.Create(property.Id, ValueContainer.Create(value), DateTime.UtcNow, quality));
+
+        [Fact]
+        public void AddressSpaceShowsTheTreesObjectsAndProperties()
+        {
+            var pump = Pump();
+            Assert.Equal(NodeClass.Object, pump.NodeClass);
+            var variables = _node.Session.Browse(pump.NodeId);
+            Assert.Equal(new[] { "Давление", "Уставка" }, variables.Select(v => v.DisplayName.Text).OrderBy(n => n));
+            Assert.All(variables, v => Assert.Equal(NodeClass.Variable, v.NodeClass));
+            // The setpoint's value is never changed by the other tests.
+            var setpoint = _node.Session.Read(Variable(_node.Setpoint));
+            Assert.Equal(3.0, setpoint.Value);
+            Assert.Equal(StatusCodes.Good, setpoint.StatusCode.Code);
+        }
+
+        [Theory]
+        [InlineData(Quality.GOOD, StatusCodes.Good)]
+        [InlineData(Quality.BAD, StatusCodes.Bad)]
+        [InlineData(Quality.UNCERTAIN, StatusCodes.Uncertain)]
+        [InlineData(Quality.WaitingForInitialData, StatusCodes.UncertainInitialValue)]
+        public void ValueChangedOnTheBusShowsInTheVariableWithItsQuality(Quality quality, uint statusCode)
+        {
+            var value = new Random().NextDouble();
+            Send(_node.Pressure, value, quality);
+            var variable = Variable(_node.Pressure);
+            Assert.True(OpcNode.Eventually(() => Equals(_node.Session.Read(variable).Value, value)));
+            Assert.Equal(statusCode, _node.Session.Read(variable).StatusCode.Code);
+        }
+
+        [Fact]
+        public void WriteFromASessionReachesTheDataBusWhereThePermissionsAllow()
+        {
+            var received = DataBus();
+
+            // The setpoint is read-only for the server's groups: refused, nothing is sent.
+            Assert.Equal(StatusCodes.BadNotWritable, _node.Session.Write(Variable(_node.Setpoint), 7.0).Code);
+            Assert.Equal(StatusCodes.Good, _node.Session.Write(Variable(_node.Pressure), 42.0).Code);
+
+            Assert.True(received.TryTake(out var sent, TimeSpan.FromSeconds(20)));
+            Assert.Equal(_node.Pressure.Id, sent.PropertyId);
+            Assert.Equal(42.0, sent.ValueContainer.GetDouble());
+            Assert.Equal(Quality.GOOD, sent.Quality);
+        }
+    }
+}
