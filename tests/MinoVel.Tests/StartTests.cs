@@ -1,5 +1,7 @@
 using System;
 using System.Configuration;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using MinoVel.Core.Bus.Common;
 using MinoVel.Core.Data;
@@ -18,6 +20,15 @@ namespace MinoVel.Tests
     [Collection(nameof(ArchiveTests))]
     public class StartTests
     {
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         [Fact]
         public void SupplierStartsRegistratorsThenComponents()
         {
@@ -30,7 +41,8 @@ namespace MinoVel.Tests
                 { "DatabaseServerType", "PostgreSQL" },
                 // The Manager passes the root node of its tree (App.config); the web cache needs it.
                 { "ManagerId", "6f1c2a9e-3b7d-4c55-9a1e-0d2f4b8c7a10" },
-                { "SupplierId", Guid.NewGuid().ToString() }
+                { "SupplierId", Guid.NewGuid().ToString() },
+                { "HttpPort", FreePort().ToString() }
             };
 
             using (var supplier = new SupplierCoreBase())
