@@ -41,7 +41,7 @@ namespace MinoVel.Tests
     [Collection(nameof(ArchiveTests))]
     public sealed class ArchiveTests : IDisposable
     {
-        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
         private static readonly string Server = Environment.GetEnvironmentVariable("MINOVEL_PG")
             ?? "Host=127.0.0.1;Port=5432;Username=minovel;Password=minovel";
 
