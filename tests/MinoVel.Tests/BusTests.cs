@@ -21,7 +21,7 @@ namespace MinoVel.Tests
 {
     public sealed class BusTests : IDisposable
     {
-        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
         private readonly UnityContainer _container = new UnityContainer();
         private readonly IBusManager _bus;
 

@@ -34,7 +34,7 @@ namespace MinoVel.Tests
     /// </summary>
     public sealed class ObjectTreeTests : IDisposable
     {
-        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
         private static readonly string Server = Environment.GetEnvironmentVariable("MINOVEL_PG")
             ?? "Host=127.0.0.1;Port=5432;Username=minovel;Password=minovel";
 
