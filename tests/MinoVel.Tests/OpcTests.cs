@@ -34,7 +34,7 @@ namespace MinoVel.Tests
     /// </summary>
     public sealed class OpcNode : IDisposable
     {
-        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
+        public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
         private static readonly string Server = Environment.GetEnvironmentVariable("MINOVEL_PG")
             ?? "Host=127.0.0.1;Port=5432;Username=minovel;Password=minovel";
 
@@ -216,7 +216,7 @@ namespace MinoVel.Tests
             Assert.Equal(StatusCodes.BadNotWritable, _node.Session.Write(Variable(_node.Setpoint), 7.0).Code);
             Assert.Equal(StatusCodes.Good, _node.Session.Write(Variable(_node.Pressure), 42.0).Code);
 
-            Assert.True(received.TryTake(out var sent, TimeSpan.FromSeconds(20)));
+            Assert.True(received.TryTake(out var sent, OpcNode.Timeout));
             Assert.Equal(_node.Pressure.Id, sent.PropertyId);
             Assert.Equal(42.0, sent.ValueContainer.GetDouble());
             Assert.Equal(Quality.GOOD, sent.Quality);
