@@ -3,7 +3,6 @@
 // builds them. No subscriptions or publishing: a reader sees a node's state on its next read.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Opc.Ua
 {
