@@ -6,7 +6,7 @@ using System.Text;
 
 namespace MinoVel.OPC.Infrastructure
 {
-    public static class Extensions
+    public static class d
     {
         private static object locker = new object(); 
         public static void debug(this object sender, string s, params object[] param)

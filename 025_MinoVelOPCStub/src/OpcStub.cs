@@ -154,12 +154,14 @@ namespace MinoVel.OPC.Stub
                 switch (e.Message.Type)
                 {
                     case "GetTree":
+                        {
                         var list = GetFullList();
                         _transport.Send(
                             srv,
                             new NetworkMessage("GetTreeResponse", new DynamicData {{"Properties", list}}));
                         _logger.Info("Sent tree struct to " + srv + ", items=" + list.Count);
                         break;
+                        }
 
                     case "Subscribe":
                         {
@@ -202,7 +204,7 @@ namespace MinoVel.OPC.Stub
                             _dataClient.SendPropertyChangedRequest(
                                 list.Where(IsWritePermitted)
                                     .Select(
-                                        pv => PropertyValue.Create(pv.PropertyId, pv.ValueContainer, null, Quality.Good))
+                                        pv => PropertyValue.Create(pv.PropertyId, pv.ValueContainer, null, Quality.GOOD))
                                 );
                             break;
                         }
@@ -254,7 +256,7 @@ namespace MinoVel.OPC.Stub
             if (propHolder == null)
                 return false;
 
-            if (permission.HasFlag(Entities.Common.EPermissionType.Write))
+            if (permission.HasFlag(Entities.Common.EPermissionType.Edit))
                 return true;
             return false;
         }

@@ -4,37 +4,71 @@
 // interfaces carry no COM interface ids, so they cannot be registered for real OPC clients. The
 // result codes use the COM values for the general ones and this stand-in's own for the OPC ones.
 using System;
-using System.Runtime.InteropServices.ComTypes;
+using System.Runtime.InteropServices;
 
 namespace MinoVel.OPCDA_
 {
-    public enum ResultIDs : uint
+    public enum ResultIDs
     {
         S_OK = 0,
         S_FALSE = 1,
         S_UNSUPPORTEDRATE = 0x0004000D,
         S_CLAMP = 0x0004000E,
         S_DATAQUEUEOVERFLOW = 0x00040404,
-        E_NOTIMPL = 0x80004001,
-        E_NOINTERFACE = 0x80004002,
-        E_FAIL = 0x80004005,
-        E_OUTOFMEMORY = 0x8007000E,
-        E_INVALIDARG = 0x80070057,
-        CONNECT_E_NOCONNECTION = 0x80040200,
-        E_INVALIDHANDLE = 0xC0040001,
-        E_BADTYPE = 0xC0040004,
-        E_PUBLIC = 0xC0040005,
-        E_BADRIGHTS = 0xC0040006,
-        E_UNKNOWNITEMID = 0xC0040007,
-        E_INVALIDITEMID = 0xC0040008,
-        E_INVALIDFILTER = 0xC0040009,
-        E_UNKNOWNPATH = 0xC004000A,
-        E_RANGE = 0xC004000B,
-        E_DUPLICATENAME = 0xC004000C,
-        E_INVALID_PID = 0xC0040203,
-        E_NOTFOUND = 0xC0040011,
-        E_NOBUFFERING = 0xC0040012,
-        E_NOTSUPPORTED = 0xC0040406
+        E_NOTIMPL = unchecked((int)0x80004001),
+        E_NOINTERFACE = unchecked((int)0x80004002),
+        E_FAIL = unchecked((int)0x80004005),
+        E_OUTOFMEMORY = unchecked((int)0x8007000E),
+        E_INVALIDARG = unchecked((int)0x80070057),
+        CONNECT_E_NOCONNECTION = unchecked((int)0x80040200),
+        E_INVALIDHANDLE = unchecked((int)0xC0040001),
+        E_BADTYPE = unchecked((int)0xC0040004),
+        E_PUBLIC = unchecked((int)0xC0040005),
+        E_BADRIGHTS = unchecked((int)0xC0040006),
+        E_UNKNOWNITEMID = unchecked((int)0xC0040007),
+        E_INVALIDITEMID = unchecked((int)0xC0040008),
+        E_INVALIDFILTER = unchecked((int)0xC0040009),
+        E_UNKNOWNPATH = unchecked((int)0xC004000A),
+        E_RANGE = unchecked((int)0xC004000B),
+        E_DUPLICATENAME = unchecked((int)0xC004000C),
+        E_INVALID_PID = unchecked((int)0xC0040203),
+        E_NOTFOUND = unchecked((int)0xC0040011),
+        E_NOBUFFERING = unchecked((int)0xC0040012),
+        E_NOTSUPPORTED = unchecked((int)0xC0040406)
+    }
+
+    /// <summary>Item of an OPC group's AddItems and ValidateItems results.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct OPCITEMRESULT
+    {
+        public int hServer;
+        public short vtCanonicalDataType;
+        public int dwAccessRights;
+    }
+
+    /// <summary>The server's status, as GetStatus returns it.</summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct SERVERSTATUS
+    {
+        public long ftStartTime;
+        public long ftCurrentTime;
+        public long ftLastUpdateTime;
+        public OPCSERVERSTATE eServerState;
+        public int dwGroupCount;
+        public int dwBandWidth;
+        public short wMajorVersion;
+        public short wMinorVersion;
+        public short wBuildNumber;
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string szVendorInfo;
+    }
+
+    public interface IEnumUnknown
+    {
+        ResultIDs Next(int celt, object[] rgelt, out int pceltFetched);
+        ResultIDs Skip(int celt);
+        ResultIDs Reset();
+        ResultIDs Clone(out IEnumUnknown ppenum);
     }
 
     public interface IEnumString
@@ -123,9 +157,9 @@ namespace MinoVel.OPCDA_
     public interface IOPCDataCallback
     {
         void OnDataChange(int dwTransid, int hGroup, int hrMasterquality, int hrMastererror, int dwCount,
-            int[] phClientItems, object[] pvValues, short[] pwQualities, FILETIME[] pftTimeStamps, int[] pErrors);
+            int[] phClientItems, object[] pvValues, short[] pwQualities, System.Runtime.InteropServices.ComTypes.FILETIME[] pftTimeStamps, int[] pErrors);
         void OnReadComplete(int dwTransid, int hGroup, int hrMasterquality, int hrMastererror, int dwCount,
-            int[] phClientItems, object[] pvValues, short[] pwQualities, FILETIME[] pftTimeStamps, int[] pErrors);
+            int[] phClientItems, object[] pvValues, short[] pwQualities, System.Runtime.InteropServices.ComTypes.FILETIME[] pftTimeStamps, int[] pErrors);
         void OnWriteComplete(int dwTransid, int hGroup, int hrMastererr, int dwCount, int[] pClienthandles,
             int[] pErrors);
     }

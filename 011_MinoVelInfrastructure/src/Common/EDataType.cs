@@ -10,6 +10,10 @@ namespace MinoVel.Infrastructure.Common
     public enum EDataType
     {
         /// <summary>
+        /// Тип не задан (пустое значение OPC, VT_EMPTY).
+        /// </summary>
+        None = 0,
+        /// <summary>
         /// Values are not single bits despite Flags; only Array (8192, bit 13) lies clear of every
         /// other value, so it can be OR-ed onto an element type, for example Int32 | Array = 8201.
         /// </summary>

@@ -73,5 +73,9 @@ namespace MinoVel.Infrastructure.Common
         /// -1 sets all bits of an int, so it falls outside the 0-255 quality byte.
         /// </summary>
         None = -1,
+        /// <summary>
+        /// Нет доступа к значению: ниже любого другого качества.
+        /// </summary>
+        AccessDenined = -2,
     }
 }

@@ -178,6 +178,34 @@ namespace MinoVel.Infrastructure.Tools
         }
 
         /// <summary>
+        /// Приведение значения к типу T: как есть, разбором строки или через IConvertible без учёта
+        /// культуры
+        /// </summary>
+        public static bool TryConvert<T>(this object value, out T result)
+        {
+            if (value is T same)
+            {
+                result = same;
+                return true;
+            }
+            if (value is string s)
+                return TryParseFromString(s, out result);
+
+            result = default(T);
+            if (!(value is IConvertible))
+                return false;
+            try
+            {
+                result = (T)Convert.ChangeType(value, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), CultureInfo.InvariantCulture);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Запись значения строкой: числа и даты без учёта культуры, прочие объекты - JSON
         /// </summary>
         public static string ValToString(this object value)

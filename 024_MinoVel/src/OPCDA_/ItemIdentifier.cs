@@ -449,7 +449,7 @@ namespace MinoVel.OPCDA_
         /// false.
         /// </summary>
         private object      m_value            = null;
-        private Quality     m_quality          = Quality.Unknown;
+        private Quality     m_quality          = Quality.None;
         private bool        m_qualitySpecified = false;
         private DateTime    m_timestamp        = DateTime.MinValue;
         private bool        m_timestampSpecified = false;
@@ -718,49 +718,49 @@ namespace MinoVel.OPCDA_
                     return EDataType.String;
 
                 case VarEnum.VT_ARRAY | VarEnum.VT_I1:
-                    return EDataType.SByteArray;
+                    return EDataType.SByte | EDataType.Array;
 
                 case VarEnum.VT_ARRAY | VarEnum.VT_UI1:
-                    return EDataType.ByteArray;
+                    return EDataType.Byte | EDataType.Array;
 
                 case VarEnum.VT_ARRAY | VarEnum.VT_I2:
-                    return EDataType.Int16Array;
+                    return EDataType.Int16 | EDataType.Array;
 
                 case VarEnum.VT_ARRAY | VarEnum.VT_UI2:
-                    return EDataType.UInt16Array;
+                    return EDataType.UInt16 | EDataType.Array;
 
                 case VarEnum.VT_ARRAY | VarEnum.VT_I4:
-                    return EDataType.Int32Array;
+                    return EDataType.Int32 | EDataType.Array;
 
                 case VarEnum.VT_ARRAY | VarEnum.VT_UI4:
-                    return EDataType.UInt32Array;
+                    return EDataType.UInt32 | EDataType.Array;
 
                 case VarEnum.VT_ARRAY | VarEnum.VT_I8:
-                    return EDataType.Int64Array;
+                    return EDataType.Int64 | EDataType.Array;
 
                 case VarEnum.VT_ARRAY | VarEnum.VT_UI8:
-                    return EDataType.UInt64Array;
+                    return EDataType.UInt64 | EDataType.Array;
 
                 case VarEnum.VT_ARRAY | VarEnum.VT_R4:
-                    return EDataType.SingleArray;
+                    return EDataType.Single | EDataType.Array;
 
                 case VarEnum.VT_ARRAY | VarEnum.VT_R8:
-                    return EDataType.DoubleArray;
+                    return EDataType.Double | EDataType.Array;
 
                 case VarEnum.VT_ARRAY | VarEnum.VT_CY:
-                    return EDataType.DecimalArray;
+                    return EDataType.Decimal | EDataType.Array;
 
                 case VarEnum.VT_ARRAY | VarEnum.VT_BOOL:
-                    return EDataType.BooleanArray;
+                    return EDataType.Boolean | EDataType.Array;
 
                 case VarEnum.VT_ARRAY | VarEnum.VT_DATE:
-                    return EDataType.DateTimeArray;
+                    return EDataType.DateTime | EDataType.Array;
 
                 case VarEnum.VT_ARRAY | VarEnum.VT_BSTR:
-                    return EDataType.StringArray;
+                    return EDataType.String | EDataType.Array;
 
                 case VarEnum.VT_ARRAY | VarEnum.VT_VARIANT:
-                    return EDataType.NoneArray;
+                    return EDataType.None | EDataType.Array;
             }
 
             return EDataType.None;

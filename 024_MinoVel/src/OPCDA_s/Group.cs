@@ -11,6 +11,7 @@ using MinoVel.OPC.Infrastructure;
 using MinoVel.OPCDA_;
 using MinoVel.Entities.Common;
 using MinoVel.Infrastructure.Common;
+using static MinoVel.OPCDA_.ComUtils;
 using PropertyValue = MinoVel.Infrastructure.Common.PropertyValue;
 using MinoVel.Entities.Main;
 using MinoVel.Infrastructure.Value;
@@ -771,7 +772,7 @@ namespace MinoVel.OPCDA_s
                         .Select(i => m_items[phServer[i]].PropertyRef.ReadOnly
                             ? (PropertyValue) null
                             : PropertyValue.Create(m_items[phServer[i]].PropertyRef.Id, (ValueContainer)ValueContainer.Create(pItemValues[i]),
-                                null, Quality.Good))
+                                null, Quality.GOOD))
                         .Where(p => p != null));
 
                     ppErrors = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(int)) * dwCount);
@@ -1123,7 +1124,7 @@ namespace MinoVel.OPCDA_s
                         {
                             // An item with no value is sent as an empty string with Bad quality
                             // and the current UTC time.
-                            value.Quality = Quality.Bad;
+                            value.Quality = Quality.BAD;
                             value.QualitySpecified = true;
                             value.Value = String.Empty;
                             value.Timestamp = DateTime.UtcNow;
@@ -1529,7 +1530,7 @@ namespace MinoVel.OPCDA_s
                             }
                             d.debug(this, "Попытка записать значение $" + String.Join(", ", items.Select(i => ((ValueContainer)ValueContainer.Create(i.Value)).GetString())));
                             //записываем значения. (но их сначала нужно проверить)
-                            OPCServer.Proxy.WriteValues(items.Select(i => PropertyValue.Create(m_items[i.ServerHandle].PropertyRef.Id, (ValueContainer)ValueContainer.Create(i.Value), null, Quality.Good)));
+                            OPCServer.Proxy.WriteValues(items.Select(i => PropertyValue.Create(m_items[i.ServerHandle].PropertyRef.Id, (ValueContainer)ValueContainer.Create(i.Value), null, Quality.GOOD)));
                         }
 
                         if (callback != null)
@@ -1769,7 +1770,7 @@ namespace MinoVel.OPCDA_s
 
                             // masterQuality becomes 1 as soon as any single item is not Good; the
                             // same holds for masterError and any result that is not S_OK.
-                            if (results[ii].Quality != Quality.Good)
+                            if (results[ii].Quality != Quality.GOOD)
                             {
                                 masterQuality = 1;
                             }

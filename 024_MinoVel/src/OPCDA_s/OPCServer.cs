@@ -142,7 +142,7 @@ namespace MinoVel.OPCDA_s
                 OPC.Infrastructure.d.debug(this, "AddGroup Exception");
                 
                 
-                throw CreateException__(MinoVel.OPCDA_.ResultIDs.E_DUPLICATENAME); }
+                throw CreateException(MinoVel.OPCDA_.ResultIDs.E_DUPLICATENAME); }
             Group group = null;
 
             // Создай группу
@@ -272,7 +272,7 @@ namespace MinoVel.OPCDA_s
             else return new ExternalException(e.Message, (int)ResultIDs.E_FAIL);
         }
 
-        public static Exception CreateException__(ResultIDs code)
+        public static Exception CreateException(ResultIDs code)
         {
             // The message is the code written as eight hex digits, and the same value becomes the
             // exception's error code.
@@ -683,7 +683,7 @@ namespace MinoVel.OPCDA_s
                 if (elem != null)
                     szItemID = elem.BrowsePath;
                 else
-                    throw CreateException__(MinoVel.OPCDA_.ResultIDs.E_INVALIDARG);
+                    throw CreateException(MinoVel.OPCDA_.ResultIDs.E_INVALIDARG);
             }
             catch (Exception e)
             {
