@@ -180,7 +180,7 @@ namespace MinoVel.OuterServer
 			// Создаем клиента дерева узлов
 			_treeClient = busManager.CreateTreeClient(Name, ConnectorHandleMessageStrategy.SeparateThread);
 			_treeClient.NodesChanged += OnNodesChanged;
-			_treeClient.SubscribeAll(ENodeContent.Properties); // Подписка на всё
+			_treeClient.SubscribeAll(ENodeContent.Map); // Подписка на всё
 
 			// Запускаем ожидание новых подключений
 			_treeTransport.Start(_treePort);

@@ -5,6 +5,7 @@ using System.Text;
 using System.Net;
 using System.Threading;
 using Common.Interfaces;
+using Messaging;
 
 
 namespace PacketTransport.Transport
@@ -24,7 +25,7 @@ namespace PacketTransport.Transport
         private bool _silence, _active;
         private ManualResetEvent _haveWork = new ManualResetEvent(false);
 
-        private UdpTransport.ETaskState _taskState = UdpTransport.ETaskState.Suspend;
+        private UdpTransport.ETaskState _taskState = UdpTransport.ETaskState.Stopped;
 
         private long _sentPerMomentBytes, _receivedPerMomentBytes;
         private long _sentTotalBytes, _receivedTotalBytes;
@@ -333,6 +334,7 @@ namespace PacketTransport.Transport
         {
             if (_active) return;
             LogEvent("UdpTransport.PacketTransport:Стартует...");
+            _repository.StartMessenger();
             _running.Set();
             _workThread = new Thread(new ThreadStart(Work));
             _workThread.IsBackground = true;

@@ -46,7 +46,7 @@ namespace PacketTransport.Transport
         [field: NonSerialized]
         public event TransportChannelNotify ChannelNotify;
 
-        protected void RaiseChannelNotify(TransportState state)
+        protected void RaiseChannelNotify(EConnectionState state)
         {
             if (ChannelNotify != null)
                 ChannelNotify(state);

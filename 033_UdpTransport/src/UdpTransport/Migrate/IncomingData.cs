@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using PacketTransport.Transport;
 
 namespace UdpTransport.Migrate
 {
@@ -10,5 +11,5 @@ namespace UdpTransport.Migrate
     /// <summary>
     /// Raised with the new state whenever a channel's state changes.
     /// </summary>
-    public delegate void TransportChannelNotify(TransportState state);
+    public delegate void TransportChannelNotify(EConnectionState state);
 }

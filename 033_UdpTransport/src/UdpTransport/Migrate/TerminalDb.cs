@@ -1,0 +1,9 @@
+namespace UdpTransport.Migrate
+{
+    /// <summary>
+    /// Данные терминала, которые возвращает ITerminal.GetTerminalData; ни один член не вызывается.
+    /// </summary>
+    public class TerminalDb
+    {
+    }
+}
