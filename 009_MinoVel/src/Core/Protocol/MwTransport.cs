@@ -371,11 +371,14 @@ namespace MinoVel.Core.Protocol
         public void Dispose()
         {
             // Unhooked first so no gate activation reaches this transport while the manager shuts
-            // down.
-            _gm.GateActivated -= GmGateActivated;
-            
-            _gm.Dispose();
-            _pt.Dispose();
+            // down. A transport that was never started has neither.
+            if (_gm != null)
+            {
+                _gm.GateActivated -= GmGateActivated;
+                _gm.Dispose();
+            }
+            if (_pt != null)
+                _pt.Dispose();
         }
     }
 
