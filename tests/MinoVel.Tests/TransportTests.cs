@@ -25,8 +25,10 @@ namespace MinoVel.Tests
 {
     /// <summary>
     /// The network transport (MwTransport over gates and the UDP packet transport, 009, 012, 033),
-    /// its queues (006) and the outer server (027), on 127.0.0.1.
+    /// its queues (006) and the outer server (027), on 127.0.0.1. They run apart from the other
+    /// collections: started beside them, Mono's assembly loading now and then crashed the test host.
     /// </summary>
+    [Collection(nameof(ArchiveTests))]
     public sealed class TransportTests : IDisposable
     {
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
