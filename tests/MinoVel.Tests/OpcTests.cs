@@ -16,6 +16,11 @@ using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Interfaces;
 using MinoVel.Infrastructure.Security;
 using MinoVel.Infrastructure.Value;
+using MinoVel.Core.Protocol;
+using MinoVel.Infrastructure.Communication;
+using MinoVel.OPC;
+using MinoVel.OPC.Infrastructure;
+using MinoVel.OPC.Stub;
 using MinoVel.OPCUA;
 using MinoVel.Service.SupplierComponent;
 using MinoVel.Templates;
@@ -27,10 +32,11 @@ using Xunit;
 namespace MinoVel.Tests
 {
     /// <summary>
-    /// The OPC UA server (026) started as the node starts it, beside the object tree, the archiver
-    /// (the data bus's server of property values) and the web cache it reads the tree from, with a
-    /// pump node in the object folder of the initial tree. An OPC UA session of the stand-in
-    /// reaches the server on its configured endpoint.
+    /// The OPC UA server (026) and the OPC stub (025) started as the node starts them, beside the
+    /// object tree, the archiver (the data bus's server of property values) and the web cache they
+    /// read the tree from, with a pump node in the object folder of the initial tree. An OPC UA
+    /// session of the stand-in reaches the server on its configured endpoint; transport clients
+    /// reach the stub on its default port.
     /// </summary>
     public sealed class OpcNode : IDisposable
     {
@@ -73,7 +79,7 @@ namespace MinoVel.Tests
             _tree.SendChangeRequest(new NodeDomainOperation(DomainOperation.ParseAdd(_pump), _pump.Id), Guid.Empty);
             Assert.True(Eventually(() => Await(_tree.RequestEntities(new NodesById(ENodeContent.Map, _pump.Id))).GetNodes().Any()));
 
-            Start(options, new Minovel.Archiver.Archiver(), new WebCache(), new OpcUaSupplierComponent());
+            Start(options, new Minovel.Archiver.Archiver(), new WebCache(), new OpcUaSupplierComponent(), new OpcStub());
             Session = null;
             Assert.True(Eventually(() => (Session = TryOpen()) != null), "the OPC UA endpoint did not open");
         }
@@ -220,6 +226,63 @@ namespace MinoVel.Tests
             Assert.Equal(_node.Pressure.Id, sent.PropertyId);
             Assert.Equal(42.0, sent.ValueContainer.GetDouble());
             Assert.Equal(Quality.GOOD, sent.Quality);
+        }
+
+        [Fact]
+        public void StubServesTheTreeAndTheValuesOfSubscribedPropertiesToATransportClient()
+        {
+            var received = new BlockingCollection<TransportMessageReceivedEventArgs>();
+            using (var client = new MwTransport("opc-test-" + Guid.NewGuid().ToString("N"), "stub", false) { QueueCapacity = 100 })
+            {
+                client.MessageReceived += (s, e) => received.Add(e);
+                client.Start();
+                client.ConnectToServer("Stub", "127.0.0.1", 5505);
+
+                client.Send("Stub", new NetworkMessage("GetTree", null));
+                var tree = TransportTests.Next(received, "GetTreeResponse").Data.GetCollection<PropDto>("Properties").ToList();
+                var pressure = tree.Single(p => p.Id == _node.Pressure.Id);
+                Assert.Equal("Давление", pressure.Name);
+                Assert.EndsWith(_node.PumpName.Replace(' ', '_').Replace('.', '_'), pressure.Path);
+                Assert.Equal(EDataType.Double, pressure.DataType);
+                Assert.Contains(tree, p => p.Id == _node.Setpoint.Id);
+
+                client.Send("Stub", new NetworkMessage("Subscribe", new DynamicData("IDList", new[] { _node.Pressure.Id })));
+                var subscribed = TransportTests.Next(received, "SubscribeResponse").Data.GetCollection<PropertyValue>("PropertyValues").Single();
+                Assert.Equal(_node.Pressure.Id, subscribed.PropertyId);
+
+                Send(_node.Pressure, 8.5, Quality.GOOD);
+                PropertyValue changed = null;
+                while (changed?.ValueContainer.GetDouble() != 8.5)
+                    changed = TransportTests.Next(received, "PropertyValueChanged").Data.GetCollection<PropertyValue>("PropertyValues").Single();
+                Assert.Equal(_node.Pressure.Id, changed.PropertyId);
+            }
+        }
+
+        [Fact]
+        public void ProxyBuildsItsCacheFromTheStubAndItsWritesReachTheDataBusWherePermitted()
+        {
+            var cache = new OPCDA_.Cache();
+            var proxy = new OPCProxy(cache);
+            try
+            {
+                var pressure = cache.Items[_node.Pressure.Id].Data;
+                Assert.Equal("Давление", pressure.DisplayName);
+                Assert.NotNull(cache.GetItemID(string.Empty, cache.Items[_node.Pressure.Id].BrowsePath));
+
+                var received = DataBus();
+                proxy.WriteValues(new[]
+                {
+                    PropertyValue.Create(_node.Setpoint.Id, ValueContainer.Create(5.0), DateTime.UtcNow, Quality.GOOD),
+                    PropertyValue.Create(_node.Pressure.Id, ValueContainer.Create(6.0), DateTime.UtcNow, Quality.GOOD)
+                });
+                Assert.True(received.TryTake(out var sent, OpcNode.Timeout));
+                Assert.Equal(_node.Pressure.Id, sent.PropertyId);
+                Assert.Equal(6.0, sent.ValueContainer.GetDouble());
+            }
+            finally
+            {
+                ((IDisposable)proxy).Dispose();
+            }
         }
     }
 }

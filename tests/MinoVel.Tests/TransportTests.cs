@@ -62,7 +62,7 @@ namespace MinoVel.Tests
             return client;
         }
 
-        private static NetworkMessage Next(BlockingCollection<TransportMessageReceivedEventArgs> received, string type)
+        internal static NetworkMessage Next(BlockingCollection<TransportMessageReceivedEventArgs> received, string type)
         {
             TransportMessageReceivedEventArgs e;
             while (received.TryTake(out e, Timeout))
