@@ -115,6 +115,13 @@ namespace MinoVel.Service.Tools.Save
       foreach (var child in nodeTemplate.Children) AddOriginalIds(child);
     }
 
+    private static void AddOriginalIds<T>(IEnumerable<T> items) where T : IHasAttributes
+    {
+      if (items == null) return;
+      foreach (var item in items)
+        if (item.GetOriginalSourceId() == null) item.SetAttributeValue("OriginalSource", item.Id);
+    }
+
     private async Task<IEnumerable<Node>> RequestTempaltes()
     {
       // The object's template is always requested, even when no item is new; Distinct avoids
@@ -151,7 +158,7 @@ namespace MinoVel.Service.Tools.Save
           throw new System.Exception("Не найден шаблон");
 
         _webCache.FindNode(_editResult.OriginalTemplate.ParentId.Value, _user.AccessKeys, out var permResult);
-        if (!permResult.HasFlag(EPermissionType.Add))
+        if (!permResult.HasFlag(EPermissionType.AddChild))
           throw new System.Exception("Нет прав на создание нового шаблона");
       }
       else if (_editResult.IsTmplEdited)
@@ -186,7 +193,7 @@ namespace MinoVel.Service.Tools.Save
 
       // 2. Грузим иерархию по кешу и фильтруем ее
       var updatedHierarchy = NodeHierarchy.CreateHierarchy((await _treeClient.RequestEntities(new[] {
-        new NodeBranch(node.HierarchyPath, ENodeContent.Properties | ENodeContent.SelfOnly | ENodeContent.Children | ENodeContent.Presentations | ENodeContent.Targets | ENodeContent.Panels | ENodeContent.Filters) 
+        new NodeBranch(node.HierarchyPath, ENodeContent.Map | ENodeContent.Map | ENodeContent.Map | ENodeContent.Presentations | ENodeContent.FunctionalBlock | ENodeContent.Presentations | ENodeContent.Map) 
       }).ConfigureAwait(false)).GetNodes(),
         modelId);
 
@@ -217,7 +224,7 @@ namespace MinoVel.Service.Tools.Save
       if (_webCache.FindNode(_idStore.GetId(_editResult.ParentId), _user.AccessKeys, out var permResult) == null)
         throw new System.Exception("Не удалось найти родиетльский элемент в кеше");
 
-      if (!permResult.HasFlag(EPermissionType.Add))
+      if (!permResult.HasFlag(EPermissionType.AddChild))
         throw new System.Exception("Нет прав на добавление объекта");
     }
 
