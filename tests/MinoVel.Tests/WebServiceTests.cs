@@ -59,7 +59,8 @@ namespace MinoVel.Tests
                     { "HttpPort", port.ToString() },
                     { "WebFolder", "web" }
                 };
-                Task.Run(() => _supplier.Start(options)).Wait();
+                // as in StartTests: without the test's synchronization context
+                Task.Run(() => { System.Threading.SynchronizationContext.SetSynchronizationContext(null); _supplier.Start(options); }).Wait();
                 Url = new Uri("http://127.0.0.1:" + port + "/");
                 // The server starts once the identity store has read its node from the tree.
                 using (var client = new HttpClient())
