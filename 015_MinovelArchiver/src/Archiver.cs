@@ -338,7 +338,7 @@ namespace Minovel.Archiver
         private void DoWork()
         {
             _logger.Info("Поток выполнения задач стартовал");
-            while (_work)
+            while (_work || _tasks.Count > 0)
             {
                 _messageEvent.WaitOne();
 

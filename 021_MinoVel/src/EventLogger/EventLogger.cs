@@ -591,7 +591,7 @@ namespace MinoVel.EventLogger
         private void DoWork()
         {
             _logger.Info("Поток выполнения задач стартовал");
-            while (_work)
+            while (_work || _tasks.Count > 0)
             {
                 _msgEvent.WaitOne();
 
