@@ -62,11 +62,16 @@ namespace MinoVel.Tests
                 // as in StartTests: without the test's synchronization context
                 Task.Run(() => { System.Threading.SynchronizationContext.SetSynchronizationContext(null); _supplier.Start(options); }).Wait();
                 Url = new Uri("http://127.0.0.1:" + port + "/");
-                // The server starts once the identity store has read its node from the tree.
-                using (var client = new HttpClient())
+                // The server starts once the identity store has read its node from the tree; the
+                // web cache answers once it has loaded the tree.
+                using (var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }))
                     Assert.True(Eventually(() =>
                     {
-                        try { return Post(client, "auth/Authenticate", "{}").Result != null; }
+                        try
+                        {
+                            return Post(client, "auth/Authenticate", "{\"user\":\"admin\",\"pass\":\"admin1\"}").Result.IsSuccessStatusCode
+                                && Post(client, "tree/GetFullTree", "{}").Result.IsSuccessStatusCode;
+                        }
                         catch (AggregateException) { return false; }
                     }), "the web server did not start");
             }
