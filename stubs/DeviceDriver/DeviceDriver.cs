@@ -24,15 +24,22 @@ namespace DeviceDriver
 
         public void Initialize(NodeHierarchy settings)
         {
+            var added = new List<Guid>();
             lock (_registers)
             {
                 foreach (var prop in settings.GetCollectionData().Where(n => n.Id != settings.Id).SelectMany(n => n.Properties))
                 {
                     if (!_registers.ContainsKey(prop.Id))
+                    {
                         _registers[prop.Id] = prop.Value;
+                        added.Add(prop.Id);
+                    }
                 }
+                // a register subscribed before it existed is read once it exists
+                added = added.Intersect(_subscribed).ToList();
             }
             ChannelChanged?.Invoke(this, new ChannelStateEventArgs { ChannelState = EChannelState.Good });
+            Report(added);
         }
 
         public void SetSources(NodeHierarchy sources)
@@ -40,13 +47,17 @@ namespace DeviceDriver
         }
 
         /// <summary>
-        /// Reads the newly subscribed registers and reports their values.
+        /// Reads the newly subscribed registers that exist and reports their values.
         /// </summary>
         public void SetSubscription(IEnumerable<Guid> subscribedNetVars)
         {
-            var subscribed = subscribedNetVars.ToList();
-            var added = subscribed.Except(_subscribed).ToList();
-            _subscribed = subscribed;
+            List<Guid> added;
+            lock (_registers)
+            {
+                var subscribed = subscribedNetVars.ToList();
+                added = subscribed.Except(_subscribed).Where(_registers.ContainsKey).ToList();
+                _subscribed = subscribed;
+            }
             Report(added);
         }
 

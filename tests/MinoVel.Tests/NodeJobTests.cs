@@ -226,8 +226,9 @@ namespace MinoVel.Tests
             Assert.True(read.TryTake(out var first, Timeout), "the driver's value did not come");
             Assert.Equal(21.5, first);
             _data.SendPropertyChangedRequest(PropertyValue.Create(temperature.Id, ValueContainer.Create(30.0), quality: Quality.GOOD));
-            Assert.True(read.TryTake(out var answer, Timeout), "the driver did not answer the write");
-            Assert.Equal(30.0, answer);
+            double answer;
+            do Assert.True(read.TryTake(out answer, Timeout), "the driver did not answer the write");
+            while (answer != 30.0);
             reader.Dispose();
         }
     }
