@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using MinoVel.Bus;
 using MinoVel.Core.Bus.Common;
 using MinoVel.Core.Bus.Data;
@@ -21,6 +20,7 @@ using MinoVel.Infrastructure.Value;
 using MinoVel.Templates;
 using Unity;
 using Xunit;
+using static MinoVel.Tests.Wait;
 
 namespace MinoVel.Tests
 {
@@ -41,17 +41,7 @@ namespace MinoVel.Tests
     [Collection(nameof(ArchiveTests))]
     public sealed class ArchiveTests : IDisposable
     {
-        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
-        private static readonly string Server = Environment.GetEnvironmentVariable("MINOVEL_PG")
-            ?? "Host=127.0.0.1;Port=5432;Username=minovel;Password=minovel";
-
-        private readonly DynamicData _options = new DynamicData
-        {
-            { "TreeConnectionString", Server + ";Database=Main" },
-            { "DataConnectionString", Server + ";Database=Arch" },
-            { "EventLoggerConnectionString", Server + ";Database=Event" },
-            { "DatabaseServerType", "PostgreSQL" }
-        };
+        private readonly DynamicData _options = TestNode.Options();
         private readonly List<IDisposable> _started = new List<IDisposable>();
         private readonly DateTime _now = Ms(DateTime.UtcNow);
         private UnityContainer _container;
@@ -91,21 +81,7 @@ namespace MinoVel.Tests
 
         private static DateTime Ms(DateTime t) => new DateTime(t.Ticks - t.Ticks % TimeSpan.TicksPerMillisecond, DateTimeKind.Utc);
 
-        private static T Await<T>(Task<T> task)
-        {
-            Assert.True(task.Wait(Timeout), "no answer through the bus");
-            return task.Result;
-        }
-
-        private static void WaitFor(Func<bool> condition)
-        {
-            var until = DateTime.UtcNow + Timeout;
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < until, "not done in time");
-                Thread.Sleep(100);
-            }
-        }
+        private static void WaitFor(Func<bool> condition) => Assert.True(Eventually(condition), "not done in time");
 
         /// <summary>As SupplierCoreBase starts a component.</summary>
         private T Start<T>(T component) where T : ISupplierComponent, IDisposable

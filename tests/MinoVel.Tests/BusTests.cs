@@ -16,6 +16,7 @@ using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Value;
 using Unity;
 using Xunit;
+using static MinoVel.Tests.Wait;
 
 namespace MinoVel.Tests
 {
@@ -34,12 +35,6 @@ namespace MinoVel.Tests
         public void Dispose()
         {
             _container.Dispose();
-        }
-
-        private static T Await<T>(Task<T> task)
-        {
-            Assert.True(task.Wait(Timeout), "no answer through the bus");
-            return task.Result;
         }
 
         private static PropertyValue Value(Guid id, double v)

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using MinoVel.Core.Bus.Common;
 using MinoVel.Core.Bus.Data;
 using MinoVel.Core.Bus.Tree;
@@ -22,6 +20,7 @@ using MinoVel.Templates;
 using MinoVel.Templates.Fb;
 using Unity;
 using Xunit;
+using static MinoVel.Tests.Wait;
 
 namespace MinoVel.Tests
 {
@@ -44,16 +43,9 @@ namespace MinoVel.Tests
 
         public NodeJobTests()
         {
-            var server = Environment.GetEnvironmentVariable("MINOVEL_PG") ?? "Host=127.0.0.1;Port=5432;Username=minovel;Password=minovel";
-            // as in StartTests: without the test's synchronization context
-            Task.Run(() => { SynchronizationContext.SetSynchronizationContext(null); _node.Start(new DynamicData
-            {
-                { "TreeConnectionString", new ConnectionStringSettings("Main", server + ";Database=Main") },
-                { "DataConnectionString", new ConnectionStringSettings("Arch", server + ";Database=Arch") },
-                { "EventLoggerConnectionString", new ConnectionStringSettings("Event", server + ";Database=Event") },
-                { "DatabaseServerType", "PostgreSQL" },
-                { "SupplierId", Guid.NewGuid().ToString() }
-            }); }).Wait();
+            var options = TestNode.Options();
+            options.Add("SupplierId", Guid.NewGuid().ToString());
+            TestNode.Start(_node, options);
             _bus = StartProbe.Container.Resolve<IBusManager>();
             _tree = _bus.CreateTreeClient("test");
             _data = _bus.CreateDataClient("test");
@@ -73,12 +65,6 @@ namespace MinoVel.Tests
             _tree.Dispose();
             _data.Dispose();
             _node.Dispose();
-        }
-
-        private static T Await<T>(Task<T> task)
-        {
-            Assert.True(task.Wait(Timeout), "no answer through the bus");
-            return task.Result;
         }
 
         /// <summary>The next matching value of the property that the node sends on the data bus.</summary>

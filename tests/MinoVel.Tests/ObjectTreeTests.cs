@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using MinoVel.Bus;
 using MinoVel.Core.Bus.Common;
 using MinoVel.Core.Bus.Data;
@@ -25,6 +24,7 @@ using MinoVel.TemplateUpdaterComponent;
 using Unity;
 using Xunit;
 using TreeComponent = MinoVel.ObjectTree.ObjectTree;
+using static MinoVel.Tests.Wait;
 
 namespace MinoVel.Tests
 {
@@ -35,17 +35,8 @@ namespace MinoVel.Tests
     public sealed class ObjectTreeTests : IDisposable
     {
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
-        private static readonly string Server = Environment.GetEnvironmentVariable("MINOVEL_PG")
-            ?? "Host=127.0.0.1;Port=5432;Username=minovel;Password=minovel";
-
         private readonly UnityContainer _container = new UnityContainer();
-        private readonly DynamicData _options = new DynamicData
-        {
-            { "TreeConnectionString", Server + ";Database=Main" },
-            { "DataConnectionString", Server + ";Database=Arch" },
-            { "EventLoggerConnectionString", Server + ";Database=Event" },
-            { "DatabaseServerType", "PostgreSQL" }
-        };
+        private readonly DynamicData _options = TestNode.Options();
         private readonly List<IDisposable> _components = new List<IDisposable>();
         private readonly IBusManager _bus;
         private readonly ITreeClient _client;
@@ -77,24 +68,6 @@ namespace MinoVel.Tests
             component.Initialize(_options, _container);
             _components.Insert(0, component);
             return component;
-        }
-
-        private static T Await<T>(Task<T> task)
-        {
-            Assert.True(task.Wait(Timeout), "no answer through the bus");
-            return task.Result;
-        }
-
-        private static bool Eventually(Func<bool> condition)
-        {
-            var until = DateTime.UtcNow + Timeout;
-            while (!condition())
-            {
-                if (DateTime.UtcNow > until)
-                    return false;
-                Thread.Sleep(100);
-            }
-            return true;
         }
 
         private TreeResponse Request(params TreeRequestItemBase[] items) => Await(_client.RequestEntities(items));

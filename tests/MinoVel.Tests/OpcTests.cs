@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using MinoVel.Bus;
 using MinoVel.Core.Bus.Common;
 using MinoVel.Core.Bus.Tree;
@@ -28,6 +26,7 @@ using Opc.Ua;
 using Opc.Ua.Server;
 using Unity;
 using Xunit;
+using static MinoVel.Tests.Wait;
 
 namespace MinoVel.Tests
 {
@@ -41,9 +40,6 @@ namespace MinoVel.Tests
     public sealed class OpcNode : IDisposable
     {
         public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
-        private static readonly string Server = Environment.GetEnvironmentVariable("MINOVEL_PG")
-            ?? "Host=127.0.0.1;Port=5432;Username=minovel;Password=minovel";
-
         private readonly UnityContainer _container = new UnityContainer();
         private readonly List<ISupplierComponent> _started = new List<ISupplierComponent>();
         private readonly ITreeClient _tree;
@@ -51,13 +47,7 @@ namespace MinoVel.Tests
 
         public OpcNode()
         {
-            var options = new DynamicData
-            {
-                { "TreeConnectionString", Server + ";Database=Main" },
-                { "DataConnectionString", Server + ";Database=Arch" },
-                { "EventLoggerConnectionString", Server + ";Database=Event" },
-                { "DatabaseServerType", "PostgreSQL" }
-            };
+            var options = TestNode.Options();
             new BusRegister().Register(options, _container);
             new TreeRegister().Register(options, _container);
             new NativeTemplates().Register(options, _container);
@@ -128,24 +118,6 @@ namespace MinoVel.Tests
                 component.OnInitializeFinished(_container);
         }
 
-        public static T Await<T>(Task<T> task)
-        {
-            Assert.True(task.Wait(Timeout), "no answer through the bus");
-            return task.Result;
-        }
-
-        public static bool Eventually(Func<bool> condition)
-        {
-            var until = DateTime.UtcNow + Timeout;
-            while (!condition())
-            {
-                if (DateTime.UtcNow > until)
-                    return false;
-                Thread.Sleep(100);
-            }
-            return true;
-        }
-
         public void Dispose()
         {
             _tree.SendChangeRequest(new NodeDomainOperation(DomainOperation.CreateForDelete(_pump), _pump.Id), Guid.Empty);
@@ -209,7 +181,7 @@ namespace MinoVel.Tests
             var value = new Random().NextDouble();
             Send(_node.Pressure, value, quality);
             var variable = Variable(_node.Pressure);
-            Assert.True(OpcNode.Eventually(() => Equals(_node.Session.Read(variable).Value, value)));
+            Assert.True(Eventually(() => Equals(_node.Session.Read(variable).Value, value)));
             Assert.Equal(statusCode, _node.Session.Read(variable).StatusCode.Code);
         }
 

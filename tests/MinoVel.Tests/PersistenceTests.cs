@@ -20,22 +20,11 @@ namespace MinoVel.Tests
     /// </summary>
     public class PersistenceTests
     {
-        // Server and login without the database name, as setup/setup-db.sh reads it.
-        private static readonly string Server = Environment.GetEnvironmentVariable("MINOVEL_PG")
-            ?? "Host=127.0.0.1;Port=5432;Username=minovel;Password=minovel";
-
         private static readonly DateTime T0 = new DateTime(2021, 3, 4, 5, 6, 7, 123, DateTimeKind.Utc);
 
         private static IUnityContainer Register()
         {
-            var server = Server;
-            var options = new DynamicData
-            {
-                { "TreeConnectionString", server + ";Database=Main" },
-                { "DataConnectionString", server + ";Database=Arch" },
-                { "EventLoggerConnectionString", server + ";Database=Event" },
-                { "DatabaseServerType", "PostgreSQL" }
-            };
+            var options = TestNode.Options();
             var container = new UnityContainer();
             new TreeRegister().Register(options, container);
             return container;

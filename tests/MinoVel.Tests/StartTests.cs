@@ -1,8 +1,4 @@
 using System;
-using System.Configuration;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading.Tasks;
 using MinoVel.Core.Bus.Common;
 using MinoVel.Core.Data;
 using MinoVel.Infrastructure.Common;
@@ -20,36 +16,18 @@ namespace MinoVel.Tests
     [Collection(nameof(ArchiveTests))]
     public class StartTests
     {
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         [Fact]
         public void SupplierStartsRegistratorsThenComponents()
         {
-            var server = Environment.GetEnvironmentVariable("MINOVEL_PG") ?? "Host=127.0.0.1;Port=5432;Username=minovel;Password=minovel";
-            var options = new DynamicData
-            {
-                { "TreeConnectionString", new ConnectionStringSettings("Main", server + ";Database=Main") },
-                { "DataConnectionString", new ConnectionStringSettings("Arch", server + ";Database=Arch") },
-                { "EventLoggerConnectionString", new ConnectionStringSettings("Event", server + ";Database=Event") },
-                { "DatabaseServerType", "PostgreSQL" },
-                // The Manager passes the root node of its tree (App.config); the web cache needs it.
-                { "ManagerId", "6f1c2a9e-3b7d-4c55-9a1e-0d2f4b8c7a10" },
-                { "SupplierId", Guid.NewGuid().ToString() },
-                { "HttpPort", FreePort().ToString() }
-            };
+            var options = TestNode.Options();
+            // The Manager passes the root node of its tree (App.config); the web cache needs it.
+            options.Add("ManagerId", "6f1c2a9e-3b7d-4c55-9a1e-0d2f4b8c7a10");
+            options.Add("SupplierId", Guid.NewGuid().ToString());
+            options.Add("HttpPort", TestNode.FreePort().ToString());
 
             using (var supplier = new SupplierCoreBase())
             {
-                // On a pool thread, as the service host runs it, without the test's synchronization
-                // context (Mono flows it into Task.Run): nothing waits for the components' async start.
-                Task.Run(() => { System.Threading.SynchronizationContext.SetSynchronizationContext(null); supplier.Start(options); }).Wait();
+                TestNode.Start(supplier, options);
 
                 Assert.True(StartProbe.Finished);
                 var container = StartProbe.Container;

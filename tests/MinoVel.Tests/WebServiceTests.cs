@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Concurrent;
-using System.Configuration;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -14,6 +12,7 @@ using MinoVel.Suppliers.Core;
 using Newtonsoft.Json.Linq;
 using Unity;
 using Xunit;
+using static MinoVel.Tests.Wait;
 
 namespace MinoVel.Tests
 {
@@ -43,24 +42,13 @@ namespace MinoVel.Tests
 
             public WebNode()
             {
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                var server = Environment.GetEnvironmentVariable("MINOVEL_PG") ?? "Host=127.0.0.1;Port=5432;Username=minovel;Password=minovel";
-                var options = new DynamicData
-                {
-                    { "TreeConnectionString", new ConnectionStringSettings("Main", server + ";Database=Main") },
-                    { "DataConnectionString", new ConnectionStringSettings("Arch", server + ";Database=Arch") },
-                    { "EventLoggerConnectionString", new ConnectionStringSettings("Event", server + ";Database=Event") },
-                    { "DatabaseServerType", "PostgreSQL" },
-                    { "ManagerId", "6f1c2a9e-3b7d-4c55-9a1e-0d2f4b8c7a10" },
-                    { "SupplierId", "0b9e4d2c-8a61-4f3e-b5c7-2e1a9d6f3c84" },
-                    { "HttpPort", port.ToString() },
-                    { "WebFolder", "web" }
-                };
-                // as in StartTests: without the test's synchronization context
-                Task.Run(() => { System.Threading.SynchronizationContext.SetSynchronizationContext(null); _supplier.Start(options); }).Wait();
+                var port = TestNode.FreePort();
+                var options = TestNode.Options();
+                options.Add("ManagerId", "6f1c2a9e-3b7d-4c55-9a1e-0d2f4b8c7a10");
+                options.Add("SupplierId", "0b9e4d2c-8a61-4f3e-b5c7-2e1a9d6f3c84");
+                options.Add("HttpPort", port.ToString());
+                options.Add("WebFolder", "web");
+                TestNode.Start(_supplier, options);
                 Url = new Uri("http://127.0.0.1:" + port + "/");
                 // The server starts once the identity store has read its node from the tree; the
                 // web cache answers once it has loaded the tree.
@@ -99,16 +87,6 @@ namespace MinoVel.Tests
         private HttpResponseMessage WriteTimeout(HttpClient client, string value)
         {
             return _node.Post(client, "data/WriteNewPropertyValue", new JObject { ["PropertyId"] = TimeoutPropId, ["Value"] = value }.ToString()).Result;
-        }
-
-        private static bool Eventually(Func<bool> condition)
-        {
-            for (var i = 0; i < 150; i++)
-            {
-                if (condition()) return true;
-                Thread.Sleep(100);
-            }
-            return false;
         }
 
         [Fact]
