@@ -45,7 +45,7 @@ namespace MinoVel.Tests
 
             var node = tree.Data;
             Assert.Equal(template.Id, node.TemplateId);
-            Assert.Equal("Насос", node.DisplayName);
+            Assert.Null(node.DisplayName);
             Assert.True(node.HasTag("$Pump"));
             var pressure = Assert.Single(node.Properties);
             Assert.NotEqual(pressureId, pressure.Id);
@@ -56,6 +56,24 @@ namespace MinoVel.Tests
             var child = Assert.Single(tree.Children).Data;
             Assert.Equal(node.Id, child.ParentId);
             Assert.Equal("Двигатель", child.DisplayName);
+        }
+
+        [Fact]
+        public void UpdatedNodeKeepsItsOwnNameWhileItsChildFollowsTheTemplate()
+        {
+            var motor = new NodeTemplateInstance { Id = Guid.NewGuid(), DisplayName = "Двигатель" };
+            var template = new NodeTemplate { Id = Guid.NewGuid(), DisplayName = "Насос", Children = new[] { motor } };
+            var tree = TemplateUpdater.CreateNodes(template);
+            tree.Data.DisplayName = "Pump A";
+
+            template.DisplayName = "Насос 2";
+            template.Description = "Центробежный";
+            motor.DisplayName = "Мотор";
+            TemplateUpdater.UpdateNodes(template, tree);
+
+            Assert.Equal("Pump A", tree.Data.DisplayName);
+            Assert.Null(tree.Data.Description);
+            Assert.Equal("Мотор", Assert.Single(tree.Children).Data.DisplayName);
         }
     }
 }

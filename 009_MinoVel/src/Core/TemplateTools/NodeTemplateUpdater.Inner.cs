@@ -9,19 +9,20 @@ namespace MinoVel.Core.TemplateTools
     {
         /// <summary>
         /// Обновляет экземпляр шаблона узла в два прохода: сначала поля, свойства и дочерние
-        /// экземпляры всего дерева, затем задачи, представления и ссылки на свойства.
+        /// экземпляры всего дерева, затем задачи, представления и ссылки на свойства. Корень
+        /// сохраняет свои имя и описание, дочерние экземпляры следуют шаблону.
         /// </summary>
         protected bool OnInnerUpdate(INodeTemplate template, INodeTemplate obj, bool newItem, Guid nodeId)
         {
             _templateInstance = obj;
-            var result = UpdateStructure(template, obj, newItem, nodeId);
+            var result = UpdateStructure(template, obj, newItem, nodeId, nameof(obj.DisplayName), nameof(obj.Description));
             result |= UpdateContent(template, obj, newItem, nodeId);
             return result;
         }
 
-        private bool UpdateStructure(INodeTemplate template, INodeTemplate obj, bool newItem, Guid nodeId)
+        private bool UpdateStructure(INodeTemplate template, INodeTemplate obj, bool newItem, Guid nodeId, params string[] exceptFields)
         {
-            var result = UpdateEntity(template, obj, newItem, nodeId);
+            var result = UpdateEntity(template, obj, newItem, nodeId, exceptFields);
             result |= UpdateCollection(template.PropertyTemplates, obj, n => n.PropertyTemplates, newItem, nodeId, true);
             result |= UpdateCollection(template.Children, obj, n => n.Children, newItem, nodeId, true,
                 (childTemp, child, isNew, id) => UpdateStructure(childTemp, child, isNew, id));

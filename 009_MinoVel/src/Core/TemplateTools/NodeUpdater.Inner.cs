@@ -12,14 +12,15 @@ namespace MinoVel.Core.TemplateTools
         /// <summary>
         /// Обновляет узлы иерархии по шаблону в два прохода: сначала поля, свойства и дочерние
         /// узлы всего дерева, затем задачи, представления и ссылки на свойства, чтобы ссылки
-        /// находили свойства в любом месте дерева.
+        /// находили свойства в любом месте дерева. Корень иерархии сохраняет свои имя и описание,
+        /// дочерние узлы следуют шаблону.
         /// </summary>
         protected bool OnInnerUpdate(INodeTemplate template, NodeHierarchy obj, bool newItem, Guid nodeId, INativeTemplateProvider templateProvider = null)
         {
             _hierarchies.Add(obj);
             try
             {
-                var result = UpdateStructure(template, obj, newItem, nodeId);
+                var result = UpdateStructure(template, obj, newItem, nodeId, nameof(Node.DisplayName), nameof(Node.Description));
                 result |= UpdateContent(template, obj, newItem, nodeId);
                 return result;
             }
@@ -29,10 +30,10 @@ namespace MinoVel.Core.TemplateTools
             }
         }
 
-        private bool UpdateStructure(INodeTemplate template, NodeHierarchy obj, bool newItem, Guid nodeId)
+        private bool UpdateStructure(INodeTemplate template, NodeHierarchy obj, bool newItem, Guid nodeId, params string[] exceptFields)
         {
             var node = obj.Data;
-            var result = UpdateEntity(template, node, newItem, nodeId);
+            var result = UpdateEntity(template, node, newItem, nodeId, exceptFields);
             result |= UpdateCollection(template.PropertyTemplates, node, n => n.Properties, newItem, nodeId, true, UpdateProps);
 
             foreach (var childTemp in template.Children ?? Enumerable.Empty<NodeTemplateInstance>())
