@@ -410,10 +410,6 @@ namespace Minovel.Archiver
             _commanClient.ValuesChanged -= OnChangeCommandValues;
             _commanClient.Dispose();
 
-            // Wakes the worker thread; it then drains the remaining tasks and exits once _work is
-            // false and the list is empty.
-            _messageEvent.Set();
-
             _periodicManager.Stop();
             _periodicManager.SaveValueQueue();
 
@@ -428,6 +424,9 @@ namespace Minovel.Archiver
             // The worker is not background (IsBackground = false), so the process waits for it; it
             // stops only after this flag is cleared and the list runs empty.
             _work = false;
+            // Wakes the worker thread after the flag is cleared; it then drains the remaining tasks
+            // and exits once the list is empty.
+            _messageEvent.Set();
         }
 
         #endregion

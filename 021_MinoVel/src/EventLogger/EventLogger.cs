@@ -642,13 +642,13 @@ namespace MinoVel.EventLogger
             _eventServer.EventsRequested -= OnEventsRequested;
             _eventServer.Dispose();
             // Queues a final save of whatever is still pending. This happens after every bus
-            // handler is detached, so nothing can be added behind it. Set wakes the worker, and
-            // only afterwards is _work cleared.
+            // handler is detached, so nothing can be added behind it. _work is cleared before Set
+            // wakes the worker, so a worker that found the queue empty cannot wait again.
             CreateSaveEventsTask();
 
-            _msgEvent.Set();
-
             _work = false;
+
+            _msgEvent.Set();
         }
     }
 }
