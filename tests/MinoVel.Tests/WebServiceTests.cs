@@ -191,6 +191,17 @@ namespace MinoVel.Tests
         }
 
         [Fact]
+        public void PagesAreServedAndAPathOutOfTheWebFolderIsRefused()
+        {
+            using (var client = new HttpClient())
+            {
+                Assert.Contains("<title>MinoVel: home</title>", client.GetStringAsync(_node.Url).Result);
+                Assert.Contains("<title>MinoVel: node editor</title>", client.GetStringAsync(new Uri(_node.Url, "editNode/any/path")).Result);
+                Assert.Equal(HttpStatusCode.BadRequest, client.GetAsync(new Uri(_node.Url, "main/..%2f..%2fMinoVel.dll")).Result.StatusCode);
+            }
+        }
+
+        [Fact]
         public void WriteRefusesUnknownPropertyAndUnparsableValue()
         {
             using (var client = Login("admin", "admin1", out _))

@@ -48,24 +48,24 @@ namespace MinoVel.Service.Core
 
             // Each path under these prefixes returns the same single-page shell, whatever the rest
             // of the path is.
-            config.Routes.MapHttpRoute("Edit", "editNode/{*nomatter}", new { controller = "Files", action = "GetFile", nomatter = "main/edit/index.html" });
-            config.Routes.MapHttpRoute("Create", "createNode/{*nomatter}", new { controller = "Files", action = "GetFile", nomatter = "main/edit/index.html" });
-            config.Routes.MapHttpRoute("EditPres", "editPres/{*nomatter}", new { controller = "Files", action = "GetFile", nomatter = "main/editpres/index.html" });
-            config.Routes.MapHttpRoute("CreatePres", "createPres/{*nomatter}", new { controller = "Files", action = "GetFile", nomatter = "main/editpres/index.html" });
-            config.Routes.MapHttpRoute("EditTask", "editTask/{*nomatter}", new { controller = "Files", action = "GetFile", nomatter = "main/editTask/index.html" });
-            config.Routes.MapHttpRoute("CreateTask", "createTask/{*nomatter}", new { controller = "Files", action = "GetFile", nomatter = "main/editTask/index.html" });
+            config.Routes.MapHttpRoute("Edit", "editNode/{*nomatter}", new { controller = "Files", action = "GetFile", filePath = "main/edit/index.html" });
+            config.Routes.MapHttpRoute("Create", "createNode/{*nomatter}", new { controller = "Files", action = "GetFile", filePath = "main/edit/index.html" });
+            config.Routes.MapHttpRoute("EditPres", "editPres/{*nomatter}", new { controller = "Files", action = "GetFile", filePath = "main/editpres/index.html" });
+            config.Routes.MapHttpRoute("CreatePres", "createPres/{*nomatter}", new { controller = "Files", action = "GetFile", filePath = "main/editpres/index.html" });
+            config.Routes.MapHttpRoute("EditTask", "editTask/{*nomatter}", new { controller = "Files", action = "GetFile", filePath = "main/editTask/index.html" });
+            config.Routes.MapHttpRoute("CreateTask", "createTask/{*nomatter}", new { controller = "Files", action = "GetFile", filePath = "main/editTask/index.html" });
 
-            config.Routes.MapHttpRoute("dpn", "dpn/{*nomatter}", new { controller = "Files", action = "GetFile", nomatter = "main/dpn/app/index.html" });
+            config.Routes.MapHttpRoute("dpn", "dpn/{*nomatter}", new { controller = "Files", action = "GetFile", filePath = "main/dpn/app/index.html" });
 
-            config.Routes.MapHttpRoute("Main", "", new { controller = "Files", action = "GetFile", nomatter = "main/home/index.html" });
-            config.Routes.MapHttpRoute("Other", "redactor/", new { controller = "Files", action = "GetFile", nomatter = "main/common/redactor/dist/index.html" });
+            config.Routes.MapHttpRoute("Main", "", new { controller = "Files", action = "GetFile", filePath = "main/home/index.html" });
+            config.Routes.MapHttpRoute("Other", "redactor/", new { controller = "Files", action = "GetFile", filePath = "main/common/redactor/dist/index.html" });
 
             // This generic two-segment route is placed after the fixed page routes so that paths
             // like "editNode/x" reach the file handler instead of being read as a controller and
             // action.
             config.Routes.MapHttpRoute("owin.webapi2 rpc style", "{controller}/{action}", null, null);
 
-            config.Routes.MapHttpRoute("Admin", "admin", new { controller = "Files", action = "GetFile", nomatter = "admin.html" });
+            config.Routes.MapHttpRoute("Admin", "admin", new { controller = "Files", action = "GetFile", filePath = "admin.html" });
 
             // This catch-all must stay the last route, because Web API tries routes in the order
             // they are added and this one matches every path.
