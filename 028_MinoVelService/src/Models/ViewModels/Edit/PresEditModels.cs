@@ -120,7 +120,7 @@ namespace MinoVel.Service.Models.ViewModels.Edit
                 IsReport = presInstance.HasTagTemplate("Report"),
                 IsSystem = false,
                 TemplateName = FullNodeEditModel.GetTemplateName(webCache, presTmpls, presInstance.OriginalTemplateId),
-                TemplateUrl = string.Format("Data/GetPresentationTemplate?templateId={0}", presInstance.OriginalTemplateId),
+                TemplateUrl = string.Format("Tree/GetPresentationTemplate?templateId={0}", presInstance.OriginalTemplateId),
                 PresContent = presInstance.Content,
                 PresOrder = presInstance.PresOrder,
                 TemplatedTags = presInstance.TagTemplates != null ? presInstance.TagTemplates.Select(t => t.Name).Distinct() : null,
@@ -179,7 +179,7 @@ namespace MinoVel.Service.Models.ViewModels.Edit
                     CantEditTemplate = true,
                     IsReport = template.HasTagTemplate("Report"),
                     IsSystem = false,
-                    TemplateUrl = string.Format("Data/GetPresentationTemplate?templateId={0}", template.Id),
+                    TemplateUrl = string.Format("Tree/GetPresentationTemplate?templateId={0}", template.Id),
                     PresContent = template.Content,
                     TemplatedTags = template.TagTemplates != null ? template.TagTemplates.Select(t => t.Name) : null,
                     Properties = template.PresentationProperties != null ? template.PresentationProperties.Select(FullPresPropEditModel.CreateForTemplate)
