@@ -25,6 +25,9 @@ namespace MinoVel.Tests
     {
         private const string WebServiceNodeId = "14179a00-18f6-40ba-a652-6756d867533c";
         private const string TimeoutPropId = "661fb825-0b82-421a-bb43-37931e3d6b13";
+        private const string ObjectFolderId = "3c1d0a30-9e88-4ab2-bac1-fcec31444a11";
+        private const string ObjectTemplateId = "52d8010d-81cd-4256-97c9-a1c16115dfbf";
+        private const string ChannelTemplateId = "f4b9a75c-8f22-40f9-bc97-c2deaa0d2bbe";
         private readonly WebNode _node;
 
         public WebServiceTests(WebNode node)
@@ -198,6 +201,100 @@ namespace MinoVel.Tests
                 Assert.Contains("<title>MinoVel: home</title>", client.GetStringAsync(_node.Url).Result);
                 Assert.Contains("<title>MinoVel: node editor</title>", client.GetStringAsync(new Uri(_node.Url, "editNode/any/path")).Result);
                 Assert.Equal(HttpStatusCode.BadRequest, client.GetAsync(new Uri(_node.Url, "main/..%2f..%2fMinoVel.dll")).Result.StatusCode);
+            }
+        }
+
+        private static JObject NewProperty(string name, string type, string value)
+        {
+            var id = Guid.NewGuid();
+            return new JObject { ["Id"] = id, ["TemplateId"] = id, ["IsNew"] = true, ["DisplayName"] = name, ["DataType"] = type, ["Value"] = value, ["TemplatedValue"] = value };
+        }
+
+        /// <summary>
+        /// Saves through the editor a new object under the object folder, made from the native
+        /// object template with a template of its own, and gives its id once the web cache has it.
+        /// </summary>
+        private string SaveNewObject(HttpClient client, params JObject[] properties)
+        {
+            var name = "Насос " + Guid.NewGuid();
+            var model = new JObject
+            {
+                ["Id"] = Guid.NewGuid(), ["IsNew"] = true, ["IsEdited"] = true, ["IsTmplEdited"] = true,
+                ["CreateNewTemplate"] = true, ["NewTemplateName"] = "Насос", ["DisplayName"] = name, ["ParentId"] = ObjectFolderId,
+                ["OriginalTemplateId"] = ObjectTemplateId, ["TemplateId"] = ObjectTemplateId, ["Properties"] = new JArray(properties)
+            };
+            Assert.Equal(HttpStatusCode.OK, _node.Post(client, "edit/SaveNode", model.ToString()).Result.StatusCode);
+            JToken node = null;
+            Assert.True(Eventually(() => (node = JObject.Parse(_node.Post(client, "tree/GetFullTree", "{}").Result.Content.ReadAsStringAsync().Result)
+                .PropertyValues().FirstOrDefault(n => (string)n["DisplayName"] == name)) != null));
+            return (string)node["Id"];
+        }
+
+        private JArray NodeProperties(HttpClient client, string nodeId) =>
+            JArray.Parse(_node.Post(client, "data/GetNodeProperties", "{\"NodeId\":\"" + nodeId + "\"}").Result.Content.ReadAsStringAsync().Result);
+
+        private static JObject AlarmAbove(string name, double limit)
+        {
+            var property = NewProperty(name, "Double", "20");
+            property["IsAlarm"] = true;
+            property["UpperAlarm"] = new JObject { ["Type"] = "CONSTANT", ["Const"] = limit, ["Message"] = "Перегрев", ["NeedAck"] = "AckWithComment" };
+            return property;
+        }
+
+        [Fact]
+        public void ObjectFromTheNativeObjectTemplateIsSavedWithItsNewProperties()
+        {
+            using (var client = Login("admin", "admin1", out _))
+            {
+                var id = SaveNewObject(client, NewProperty("Температура", "Double", "20"), NewProperty("Давление", "Int32", "3"));
+                Assert.True(Eventually(() => NodeProperties(client, id).Count == 2));
+            }
+        }
+
+        [Fact]
+        public void NewChannelFromTheNativeChannelTemplateHasAnEditModel()
+        {
+            using (var client = Login("admin", "admin1", out _))
+            {
+                var answer = client.GetAsync(new Uri(_node.Url, "edit/CreateNodeByTemplate?templateId=" + ChannelTemplateId)).Result;
+                Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+                var model = JObject.Parse(answer.Content.ReadAsStringAsync().Result).PropertyValues().Single();
+                Assert.Contains(model["Properties"], p => (string)p["DisplayName"] == "Логика канала");
+            }
+        }
+
+        [Fact]
+        public void AlarmAboveItsLimitIsListedAndAcknowledged()
+        {
+            using (var client = Login("admin", "admin1", out _))
+            {
+                var id = SaveNewObject(client, AlarmAbove("Температура", 50));
+                string propertyId = null;
+                Assert.True(Eventually(() => (propertyId = (string)NodeProperties(client, id).FirstOrDefault(p => (string)p["DisplayName"] == "Температура")?["Id"]) != null));
+                Assert.Equal(HttpStatusCode.Accepted, _node.Post(client, "data/WriteNewPropertyValue", new JObject { ["PropertyId"] = propertyId, ["Value"] = "60" }.ToString()).Result.StatusCode);
+
+                JToken alarm = null;
+                Assert.True(Eventually(() => (alarm = JArray.Parse(client.GetStringAsync(new Uri(_node.Url, "alarm/GetAlarms")).Result)
+                    .FirstOrDefault(a => a.HasValues && (string)a["NodeId"] == id && (bool)a["IsActive"])) != null));
+                Assert.Equal("Перегрев", (string)alarm["Message"]);
+                var ack = _node.Post(client, "alarm/AckAlarms", new JObject { ["AlarmId"] = alarm["Id"], ["Comment"] = "проверено" }.ToString()).Result;
+                Assert.Equal(HttpStatusCode.OK, ack.StatusCode);
+                Assert.True(Eventually(() => JArray.Parse(client.GetStringAsync(new Uri(_node.Url, "alarm/GetAlarms")).Result)
+                    .Any(a => a.HasValues && (string)a["Id"] == (string)alarm["Id"] && (bool)a["IsAck"])));
+            }
+        }
+
+        [Fact]
+        public void EditModelOfAnObjectWithATaskShowsItsAlarm()
+        {
+            using (var client = Login("admin", "admin1", out _))
+            {
+                var id = SaveNewObject(client, AlarmAbove("Уровень", 80));
+                var answer = client.GetAsync(new Uri(_node.Url, "edit/GetEditModel?nodeId=" + id)).Result;
+                Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+                var level = JObject.Parse(answer.Content.ReadAsStringAsync().Result)[id]["Properties"].Single(p => (string)p["DisplayName"] == "Уровень");
+                Assert.True((bool)level["IsAlarm"]);
+                Assert.Equal(80, (double)level["UpperAlarm"]["Const"]);
             }
         }
 

@@ -121,7 +121,7 @@ namespace MinoVel.Service.Services
 				if (templateObj == null)
 				{
 					var response = await WebService.TreeClient.RequestEntities(cancellationToken,
-						new NodeBranch(cacheObj.HierarchyPath, ENodeContent.Map | ENodeContent.Values | ENodeContent.Security));
+						new NodeBranch(cacheObj.HierarchyPath, ENodeContent.Map | ENodeContent.Values | ENodeContent.FunctionalBlock | ENodeContent.Presentations | ENodeContent.Security));
 
 					etnts = response.Items.SelectMany(i => i.Result).OfType<Node>().ToList();
 					rootItem = etnts.FirstOrDefault(r => r.Id == cacheObj.Id);
@@ -132,7 +132,7 @@ namespace MinoVel.Service.Services
 				{
 					var response = await WebService.TreeClient.RequestEntities(cancellationToken,
 						new NodeTmplRqst(cacheObj.OriginalTemplateId.Value),
-						new NodeBranch(cacheObj.HierarchyPath, ENodeContent.Map | ENodeContent.Values | ENodeContent.Security));
+						new NodeBranch(cacheObj.HierarchyPath, ENodeContent.Map | ENodeContent.Values | ENodeContent.FunctionalBlock | ENodeContent.Presentations | ENodeContent.Security));
 
 					etnts = response.Items.SelectMany(i => i.Result).OfType<Node>().ToList();
 					rootItem = etnts.FirstOrDefault(r => r.Id == cacheObj.Id);

@@ -731,7 +731,7 @@ namespace MinoVel.Service.Tools.Save
         TemplatedTags = new List<TagEditResult> { new TagEditResult { IsNew = true, Name = "$AlarmInstance" } },
         DisplayName = existed.DisplayName + ".Тревога",
         TemplateId = id.ToString(),
-        DataType = EDataType.Int32,
+        DataType = EDataType.Alarm,
         IsArchive = true,
         IsNew = true
       });

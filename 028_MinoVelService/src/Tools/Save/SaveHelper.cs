@@ -112,7 +112,7 @@ namespace MinoVel.Service.Tools.Save
     {
       AddOriginalIds(nodeTemplate.PropertyTemplates);
       AddOriginalIds(nodeTemplate.PresentationTemplates);
-      foreach (var child in nodeTemplate.Children) AddOriginalIds(child);
+      foreach (var child in nodeTemplate.Children ?? Enumerable.Empty<NodeTemplateInstance>()) AddOriginalIds(child);
     }
 
     private static void AddOriginalIds<T>(IEnumerable<T> items) where T : IHasAttributes

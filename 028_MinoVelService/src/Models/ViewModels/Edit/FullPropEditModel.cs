@@ -164,6 +164,8 @@ namespace MinoVel.Service.Models.ViewModels.Edit
         private void InitializeNumAlarmProps(NodeProperty model, Node owner, NodeHierarchy nh, INodeTemplate nodeTemplate,
             INativeTemplateProvider templateProvider, IWebCache webCache, bool innerTemplate)
         {
+            if (nodeTemplate.TaskTemplates == null) return;
+
             var alarmNumTask = templateProvider.GetNumAlarmTask();
             // An alarm is only shown when both a tagged alarm-instance point template and an alarm
             // generator task refer to this point's template id.
@@ -207,6 +209,8 @@ namespace MinoVel.Service.Models.ViewModels.Edit
         private void InitializeBoolAlarmProps(NodeProperty model, Node owner, NodeHierarchy nh, INodeTemplate nodeTemplate,
             INativeTemplateProvider templateProvider, IWebCache webCache, bool innerTemplate)
         {
+            if (nodeTemplate.TaskTemplates == null) return;
+
             var alarmBoolTask = templateProvider.GetBoolAlarmTask();
             var linkedPropTmpl = nodeTemplate.PropertyTemplates
                 .FirstOrDefault(p => p.TagTemplates
