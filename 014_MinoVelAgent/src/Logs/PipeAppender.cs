@@ -6,7 +6,9 @@ namespace MinoVel.Agent.Logs
 {
     public class PipeAppender : AppenderSkeleton
     {
-        public static PipeServer Server = PipeServer.Instance;
+        // Taken at each event, not when log4net makes the appender: the Manager names its pipe
+        // (PipeServer.ComponentId) only after log4net is configured.
+        public static PipeServer Server { get { return PipeServer.Instance; } }
 
         protected override void Append(LoggingEvent loggingEvent)
         {

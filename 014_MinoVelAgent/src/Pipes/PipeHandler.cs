@@ -78,14 +78,30 @@ namespace MinoVel.Agent.Pipes
                         continue;
                     }
                 }
-                if (!WIN32.SomethingToRead(_pipeReceiver))
+                bool somethingToRead;
+                try
+                {
+                    somethingToRead = WIN32.SomethingToRead(_pipeReceiver);
+                }
+                catch (EntryPointNotFoundException)
+                {
+                    // Mono has no PeekNamedPipe: ReadLine below waits for the next line
+                    somethingToRead = true;
+                }
+                if (!somethingToRead)
                 {
                     Thread.Sleep(100);
                     continue;
                 }
                 try
                 {
-                    var msg = JsonHelper.DeserializeObject<KeyValuePair<TransmissionUnitType, object>>( _reader.ReadLine());
+                    var line = _reader.ReadLine();
+                    if (line == null) // the other side has closed the pipe
+                    {
+                        Thread.Sleep(100);
+                        continue;
+                    }
+                    var msg = JsonHelper.DeserializeObject<KeyValuePair<TransmissionUnitType, object>>(line);
                     HandleMessage(msg);
                 }
                 catch (ObjectDisposedException)
@@ -131,6 +147,7 @@ namespace MinoVel.Agent.Pipes
                 try
                 {
                     _writer.WriteLine(msg);
+                    _writer.Flush();
                 }
                 catch (ObjectDisposedException)
                 {
@@ -160,7 +177,7 @@ namespace MinoVel.Agent.Pipes
         protected void DoEnqueueMessage(TransmissionUnitType type, Object obj)
         {
             if (_pipeSender != null && _pipeSender.IsConnected)
-                _messages.Enqueue(JsonHelper.SerializeObject(new KeyValuePair<TransmissionUnitType, object>(type, obj)));
+                _messages.Enqueue(JsonHelper.SerializeObjectDefault(new KeyValuePair<TransmissionUnitType, object>(type, obj)));
         }
 
         protected T GetObject<T>(Object obj)
