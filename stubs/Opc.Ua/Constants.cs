@@ -119,5 +119,6 @@ namespace Opc.Ua
         public const uint BadNodeIdUnknown = 0x80090000;
         public const uint BadNotWritable = 0x800A0000;
         public const uint BadUserAccessDenied = 0x800B0000;
+        public const uint BadTypeMismatch = 0x800C0000;
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Runtime.InteropServices;
 using MinoVel.Bus;
 using MinoVel.Core.Bus.Common;
 using MinoVel.Core.Bus.Tree;
@@ -19,6 +20,8 @@ using MinoVel.Infrastructure.Communication;
 using MinoVel.OPC;
 using MinoVel.OPC.Infrastructure;
 using MinoVel.OPC.Stub;
+using MinoVel.OPCDA_;
+using MinoVel.OPCDA_s;
 using MinoVel.OPCUA;
 using MinoVel.Service.SupplierComponent;
 using MinoVel.Templates;
@@ -192,6 +195,8 @@ namespace MinoVel.Tests
 
             // The setpoint is read-only for the server's groups: refused, nothing is sent.
             Assert.Equal(StatusCodes.BadNotWritable, _node.Session.Write(Variable(_node.Setpoint), 7.0).Code);
+            // A value of another type than the variable's is refused: nothing is sent.
+            Assert.Equal(StatusCodes.BadTypeMismatch, _node.Session.Write(Variable(_node.Pressure), "text").Code);
             Assert.Equal(StatusCodes.Good, _node.Session.Write(Variable(_node.Pressure), 42.0).Code);
 
             Assert.True(received.TryTake(out var sent, OpcNode.Timeout));
@@ -255,6 +260,38 @@ namespace MinoVel.Tests
             {
                 ((IDisposable)proxy).Dispose();
             }
+        }
+
+        [Fact]
+        public void ValueWrittenThroughAnOpcDaGroupReachesTheDataBusInThePropertysType()
+        {
+            var server = new OPCServer();
+            var group = server.AddGroup("write", 0, 0, new GroupState { UpdateRate = 1000 });
+            try
+            {
+                var item = new OPCITEMDEF { szItemID = OPCServer.Cache.Items[_node.Pressure.Id].BrowsePath };
+                group.AddItems(1, new[] { item }, out var results, out _);
+                var received = DataBus();
+                group.Write(1, new[] { Marshal.PtrToStructure<OPCITEMRESULT>(results).hServer }, new object[] { 6.5 }, out _);
+                Assert.True(received.TryTake(out var sent, OpcNode.Timeout));
+                Assert.Equal(6.5, sent.ValueContainer.GetDouble());
+                Assert.Equal(Quality.GOOD, sent.Quality);
+            }
+            finally
+            {
+                server.RemoveGroup(group.ServerHandle, true);
+            }
+        }
+
+        [Fact]
+        public void FlatBrowseGivesItemIdsThatGetItemIdAccepts()
+        {
+            var server = new OPCServer();
+            server.BrowseOPCItemIDs(OPCBROWSETYPE_.OPC_FLAT, "", 0, 0, out var names);
+            var ids = new string[1000];
+            names.Next(ids.Length, ids, out var count);
+            Assert.Contains(OPCServer.Cache.Items[_node.Pressure.Id].BrowsePath, ids);
+            Assert.All(ids.Take(count), id => { server.GetItemID(id, out var itemId); Assert.Equal(id, itemId); });
         }
     }
 }

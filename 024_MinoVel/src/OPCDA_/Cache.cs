@@ -139,7 +139,8 @@ namespace MinoVel.OPCDA_
                     }
                 }
 
-                hits.Add(etmp.Name);
+                // A flat browse gives full item ids, which GetItemID and AddItems take at the root.
+                hits.Add(dwBrowseFilterType == OPCBROWSETYPE_.OPC_FLAT ? etmp.BrowsePath : etmp.Name);
             }
         }
 

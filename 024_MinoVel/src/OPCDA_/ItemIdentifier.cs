@@ -788,6 +788,8 @@ namespace MinoVel.OPCDA_
                 return VarEnum.VT_I8;
             else if (input == TypeCode.UInt64)
                 return VarEnum.VT_UI8;
+            else if (input == TypeCode.Single)
+                return VarEnum.VT_R4;
             else if (input == TypeCode.Double)
                 return VarEnum.VT_R8;
             else if (input == TypeCode.Decimal)

@@ -296,7 +296,7 @@ namespace MinoVel.OPCDA_s
                         {
 
                             // return the canonical type.
-                             result.vtCanonicalDataType = Convert.ToInt16(Type.GetTypeCode(TypeHelper.GetType(item.PropertyRef.DataType)));
+                             result.vtCanonicalDataType = (short)OPCConverter.GetType(Type.GetTypeCode(TypeHelper.GetType(item.PropertyRef.DataType)));
 
                             // этот тег только для чтения или нет
                             result.dwAccessRights = item.PropertyRef.ReadOnly ? (int)OPCACCESSRIGHTS.OPC_READABLE : ((int)OPCACCESSRIGHTS.OPC_READABLE | (int)OPCACCESSRIGHTS.OPC_WRITEABLE);
@@ -771,7 +771,7 @@ namespace MinoVel.OPCDA_s
                         Enumerable.Range(0, dwCount)
                         .Select(i => m_items[phServer[i]].PropertyRef.ReadOnly
                             ? (PropertyValue) null
-                            : PropertyValue.Create(m_items[phServer[i]].PropertyRef.Id, (ValueContainer)ValueContainer.Create(pItemValues[i]),
+                            : PropertyValue.Create(m_items[phServer[i]].PropertyRef.Id, ValueContainer.Parse(pItemValues[i]),
                                 null, Quality.GOOD))
                         .Where(p => p != null));
 
@@ -1530,7 +1530,7 @@ namespace MinoVel.OPCDA_s
                             }
                             d.debug(this, "Попытка записать значение $" + String.Join(", ", items.Select(i => ((ValueContainer)ValueContainer.Create(i.Value)).GetString())));
                             //записываем значения. (но их сначала нужно проверить)
-                            OPCServer.Proxy.WriteValues(items.Select(i => PropertyValue.Create(m_items[i.ServerHandle].PropertyRef.Id, (ValueContainer)ValueContainer.Create(i.Value), null, Quality.GOOD)));
+                            OPCServer.Proxy.WriteValues(items.Select(i => PropertyValue.Create(m_items[i.ServerHandle].PropertyRef.Id, ValueContainer.Parse(i.Value), null, Quality.GOOD)));
                         }
 
                         if (callback != null)
