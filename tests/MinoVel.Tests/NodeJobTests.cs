@@ -124,6 +124,7 @@ namespace MinoVel.Tests
             template.TaskTemplates = new[] { task };
             var node = TemplateUpdater.CreateNodes(template);
             node.Data.ParentId = folder.Id;
+            node.Data.DisplayName = template.DisplayName;
             Save(node.Data);
             return node.Data;
         }

@@ -170,6 +170,7 @@ namespace MinoVel.Tests
             var template = new NativeTemplates().GetUserTempalte();
             var user = TemplateUpdater.CreateNodes(template);
             user.Data.ParentId = _objectFolder.Id;
+            user.Data.DisplayName = "Пользователь";
 
             Save(user.Id, Add(user));
 
@@ -202,6 +203,7 @@ namespace MinoVel.Tests
             Save(template.Id, Add(template));
             var tank = TemplateUpdater.CreateNodes(template);
             tank.Data.ParentId = _objectFolder.Id;
+            tank.Data.DisplayName = "Резервуар 1";
             Save(tank.Id, Add(tank));
 
             var temperature = new NodePropertyTemplate { Id = Guid.NewGuid(), ParentId = template.Id, DisplayName = "Температура", PropertyDataType = EDataType.Double, ValueContainer = ValueContainer.Create(20.0) };

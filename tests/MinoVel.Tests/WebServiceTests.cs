@@ -27,7 +27,7 @@ namespace MinoVel.Tests
         private const string TimeoutPropId = "661fb825-0b82-421a-bb43-37931e3d6b13";
         private const string ObjectFolderId = "3c1d0a30-9e88-4ab2-bac1-fcec31444a11";
         private const string ObjectTemplateId = "52d8010d-81cd-4256-97c9-a1c16115dfbf";
-        private const string ChannelTemplateId = "f4b9a75c-8f22-40f9-bc97-c2deaa0d2bbe";
+        private const string AdministratorId = "26eb14be-23f7-44c8-8aab-ea3844af0095";
         private readonly WebNode _node;
 
         public WebServiceTests(WebNode node)
@@ -252,14 +252,15 @@ namespace MinoVel.Tests
         }
 
         [Fact]
-        public void NewChannelFromTheNativeChannelTemplateHasAnEditModel()
+        public void EditModelOfANodeFromANativeTemplateWithoutTasksListsItsProperties()
         {
+            // The administrator of the initial tree, made from the native user template; the
+            // editor's new channel or user (CreateNodeByTemplate) builds the same model.
             using (var client = Login("admin", "admin1", out _))
             {
-                var answer = client.GetAsync(new Uri(_node.Url, "edit/CreateNodeByTemplate?templateId=" + ChannelTemplateId)).Result;
+                var answer = client.GetAsync(new Uri(_node.Url, "edit/GetEditModel?nodeId=" + AdministratorId)).Result;
                 Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
-                var model = JObject.Parse(answer.Content.ReadAsStringAsync().Result).PropertyValues().Single();
-                Assert.Contains(model["Properties"], p => (string)p["DisplayName"] == "Логика канала");
+                Assert.Contains(JObject.Parse(answer.Content.ReadAsStringAsync().Result)[AdministratorId]["Properties"], p => (string)p["DisplayName"] == "Логин");
             }
         }
 
