@@ -75,28 +75,5 @@ namespace MinoVel.Tests
             Assert.Null(tree.Data.Description);
             Assert.Equal("Мотор", Assert.Single(tree.Children).Data.DisplayName);
         }
-
-        [Fact]
-        public void PresentationAddedToAnObjectGetsItsFieldsBoundToTheObjectsProperties()
-        {
-            var level = new NodePropertyTemplate { Id = Guid.NewGuid(), DisplayName = "Уровень", PropertyDataType = EDataType.Double };
-            var template = new NodeTemplate { Id = Guid.NewGuid(), DisplayName = "Бак", PropertyTemplates = new[] { level } };
-            var scheme = new PresentationTemplate
-            {
-                Id = Guid.NewGuid(), DisplayName = "Схема",
-                PresentationProperties = new[] { new PresentationPropertyTemplate { Id = Guid.NewGuid(), Name = "level", PropType = EPresPropType.Static } }
-            };
-
-            // As the editor's save adds it: an instance of the presentation template whose field
-            // is then bound to the property, and the object built from the template.
-            var pres = TemplateUpdater.CreatePresInstance(scheme, template.Id);
-            Assert.Single(pres.PresentationProperties).NodePropertyId = level.Id;
-            template.PresentationTemplates = new[] { pres };
-            var node = TemplateUpdater.CreateNodes(template).Data;
-
-            var field = Assert.Single(Assert.Single(node.Presentations).Properties);
-            Assert.Equal("level", field.Name);
-            Assert.Equal(Assert.Single(node.Properties).Id, field.NodePropertyId);
-        }
     }
 }

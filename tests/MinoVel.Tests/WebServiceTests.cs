@@ -214,14 +214,15 @@ namespace MinoVel.Tests
         /// Saves through the editor a new object under the object folder, made from the native
         /// object template with a template of its own, and gives its id once the web cache has it.
         /// </summary>
-        private string SaveNewObject(HttpClient client, params JObject[] properties)
+        private string SaveNewObject(HttpClient client, JObject[] properties, JObject presentation = null)
         {
             var name = "Насос " + Guid.NewGuid();
             var model = new JObject
             {
                 ["Id"] = Guid.NewGuid(), ["IsNew"] = true, ["IsEdited"] = true, ["IsTmplEdited"] = true,
                 ["CreateNewTemplate"] = true, ["NewTemplateName"] = "Насос", ["DisplayName"] = name, ["ParentId"] = ObjectFolderId,
-                ["OriginalTemplateId"] = ObjectTemplateId, ["TemplateId"] = ObjectTemplateId, ["Properties"] = new JArray(properties)
+                ["OriginalTemplateId"] = ObjectTemplateId, ["TemplateId"] = ObjectTemplateId, ["Properties"] = new JArray(properties),
+                ["Presentations"] = presentation == null ? new JArray() : new JArray(presentation)
             };
             Assert.Equal(HttpStatusCode.OK, _node.Post(client, "edit/SaveNode", model.ToString()).Result.StatusCode);
             JToken node = null;
@@ -246,7 +247,7 @@ namespace MinoVel.Tests
         {
             using (var client = Login("admin", "admin1", out _))
             {
-                var id = SaveNewObject(client, NewProperty("Температура", "Double", "20"), NewProperty("Давление", "Int32", "3"));
+                var id = SaveNewObject(client, new[] { NewProperty("Температура", "Double", "20"), NewProperty("Давление", "Int32", "3") });
                 Assert.True(Eventually(() => NodeProperties(client, id).Count == 2));
             }
         }
@@ -269,7 +270,7 @@ namespace MinoVel.Tests
         {
             using (var client = Login("admin", "admin1", out _))
             {
-                var id = SaveNewObject(client, AlarmAbove("Температура", 50));
+                var id = SaveNewObject(client, new[] { AlarmAbove("Температура", 50) });
                 string propertyId = null;
                 Assert.True(Eventually(() => (propertyId = (string)NodeProperties(client, id).FirstOrDefault(p => (string)p["DisplayName"] == "Температура")?["Id"]) != null));
                 Assert.Equal(HttpStatusCode.Accepted, _node.Post(client, "data/WriteNewPropertyValue", new JObject { ["PropertyId"] = propertyId, ["Value"] = "60" }.ToString()).Result.StatusCode);
@@ -290,12 +291,40 @@ namespace MinoVel.Tests
         {
             using (var client = Login("admin", "admin1", out _))
             {
-                var id = SaveNewObject(client, AlarmAbove("Уровень", 80));
+                var id = SaveNewObject(client, new[] { AlarmAbove("Уровень", 80) });
                 var answer = client.GetAsync(new Uri(_node.Url, "edit/GetEditModel?nodeId=" + id)).Result;
                 Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
                 var level = JObject.Parse(answer.Content.ReadAsStringAsync().Result)[id]["Properties"].Single(p => (string)p["DisplayName"] == "Уровень");
                 Assert.True((bool)level["IsAlarm"]);
                 Assert.Equal(80, (double)level["UpperAlarm"]["Const"]);
+            }
+        }
+
+        [Fact]
+        public void PresentationAddedToAnObjectGetsItsFieldBoundToTheObjectsProperty()
+        {
+            using (var client = Login("admin", "admin1", out _))
+            {
+                var name = "Схема " + Guid.NewGuid();
+                var fieldId = Guid.NewGuid();
+                var field = new JObject { ["Id"] = fieldId, ["Name"] = "level", ["PropType"] = "Static", ["IsNew"] = true };
+                var pres = new JObject { ["CreateNewTemplate"] = true, ["UpdateTemplate"] = true, ["NewTemplateName"] = name, ["Content"] = "<div>{{level}}</div>", ["Properties"] = new JArray(field) };
+                Assert.Equal(HttpStatusCode.OK, _node.Post(client, "edit/SavePres", pres.ToString()).Result.StatusCode);
+                JToken template = null;
+                Assert.True(Eventually(() => (template = JArray.Parse(client.GetStringAsync(new Uri(_node.Url, "edit/GetPresTemplates")).Result)
+                    .FirstOrDefault(t => (string)t["DisplayName"] == name)) != null));
+
+                var level = NewProperty("Уровень", "Double", "1.5");
+                var binding = new JObject { ["TemplateId"] = fieldId, ["BindChanged"] = true, ["PropertyType"] = "Static", ["PropertyId"] = level["TemplateId"] };
+                var id = SaveNewObject(client, new[] { level }, new JObject
+                {
+                    ["TemplateId"] = Guid.NewGuid(), ["IsNew"] = true, ["OriginalTemplateId"] = template["OriginalTemplateId"], ["DisplayName"] = "Схема", ["Properties"] = new JArray(binding)
+                });
+
+                var node = JObject.Parse(client.GetStringAsync(new Uri(_node.Url, "port/Export?id=" + id)).Result)["Nodes"]["$values"][0];
+                var bound = node["Presentations"]["$values"][0]["Properties"]["$values"].Single();
+                Assert.Equal("level", (string)bound["Name"]);
+                Assert.Equal((string)node["Properties"]["$values"][0]["Id"], (string)bound["NodePropertyId"]);
             }
         }
 
