@@ -202,6 +202,14 @@ namespace MinoVel.Tests
                 Assert.Contains("<title>MinoVel: node editor</title>", client.GetStringAsync(new Uri(_node.Url, "editNode/any/path")).Result);
                 Assert.Equal(HttpStatusCode.BadRequest, client.GetAsync(new Uri(_node.Url, "main/..%2f..%2fMinoVel.dll")).Result.StatusCode);
             }
+
+            // A system tab of the tree (the web server node's properties) names a shipped template.
+            using (var client = Login("admin", "admin1", out _))
+            {
+                var tree = JObject.Parse(_node.Post(client, "tree/GetFullTree", "{}").Result.Content.ReadAsStringAsync().Result);
+                var tab = tree[WebServiceNodeId]["Presentations"].Single(p => (bool)p["IsSystem"] && (string)p["DisplayName"] == "Свойства");
+                Assert.Equal(HttpStatusCode.OK, client.GetAsync(new Uri(_node.Url, (string)tab["TemplateUrl"])).Result.StatusCode);
+            }
         }
 
         private static JObject NewProperty(string name, string type, string value)
