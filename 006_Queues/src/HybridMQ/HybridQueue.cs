@@ -71,6 +71,7 @@ namespace Queues.HybridMQ
                 if (_state == EHybridState.Memory)
                 {
                     _memoryQueue.Dequeue(qty);
+                    _firstWriteTime = null;
                     return;
                 }
                 // Any dequeue stops WriteFile mode; the file is consumed before memory.
