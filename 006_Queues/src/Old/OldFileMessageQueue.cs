@@ -105,6 +105,7 @@ namespace Queues.Old
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -377,6 +378,7 @@ namespace Queues.Old
                     nw.Enqueue(d);
                 }
 
+                nw.Dispose();
                 return true;
             }
 
