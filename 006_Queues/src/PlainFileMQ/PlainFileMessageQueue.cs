@@ -62,8 +62,8 @@ namespace Queues.PlainFileMQ
         }
 
         /// <summary>
-        /// Packing reclaims consumed space before the append. Errors are logged and swallowed, so a
-        /// failed enqueue loses the message silently.
+        /// Packing reclaims consumed space before the append. Errors are logged and rethrown to the
+        /// caller.
         /// </summary>
         public void Enqueue(byte[] data)
         {
@@ -83,6 +83,7 @@ namespace Queues.PlainFileMQ
             catch (Exception e)
             {
                 _log.Error("ошибка при добавлении", e);
+                throw;
             }
         }
 
