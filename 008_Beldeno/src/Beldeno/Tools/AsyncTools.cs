@@ -108,10 +108,10 @@ namespace Beldeno.Tools
             switch (source.Status)
             {
                 case TaskStatus.Faulted:
-                    // The whole AggregateException is forwarded as one inner exception, so
-                    // awaiting the proxy rethrows that AggregateException itself.
+                    // The inner exceptions are forwarded, so awaiting the proxy rethrows the
+                    // original exception.
                     if (source.Exception != null)
-                        proxy.TrySetException(source.Exception);
+                        proxy.TrySetException(source.Exception.InnerExceptions);
                     else
                         proxy.TrySetCanceled();
                     break;
