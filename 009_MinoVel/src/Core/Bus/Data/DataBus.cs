@@ -583,7 +583,10 @@ namespace MinoVel.Core.Bus.Data
                 return rule;
             }
 
-            var props = message.Data.GetCollection<PropertyValue>("Value").ToArray();
+            var propsValue = message.Data.GetCollection<PropertyValue>("Value");
+            if (propsValue == null)
+                return null;
+            var props = propsValue.ToArray();
             foreach (var connection in connections)
             {
                 if (connection == sender)
