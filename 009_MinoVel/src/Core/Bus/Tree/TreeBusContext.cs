@@ -86,14 +86,15 @@ namespace MinoVel.Core.Bus.Tree
         }
 
         /// <summary>
-        /// This also drops the "$all" entry, after which GetSubscribeContext finds nothing to fall
-        /// back to.
+        /// This also drops the "$all" entry and then recreates it empty, so GetSubscribeContext
+        /// still has something to fall back to.
         /// </summary>
         public void RemoveAll()
         {
             lock (_subscribedBranches)
             {
                 _subscribedBranches.Clear();
+                _subscribedBranches.Add(All, new ServerSubscribeContext());
             }
         }
 
