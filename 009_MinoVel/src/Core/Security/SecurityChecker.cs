@@ -137,13 +137,13 @@ namespace MinoVel.Core.Security
                                 break;
                             case "NodeDeleted":
 
-                                if (_securityCache.TryGetValue(change.Node.Id, out comparedItem))
+                                if (_securityCache.TryGetValue(change.NodeId, out comparedItem))
                                 {
                                     RemoveBranch(comparedItem);
                                 }
                                 else
                                 {
-                                    _logger.WarnFormat("Удаляется сущность типа '{0}' с идентификатором '{1}', но в хранилище не нашлась сущность с таким идентификатором. Изменения не будут внесены.", change.Node.GetType().Name, change.Node.Id);
+                                    _logger.WarnFormat("Удаляется сущность типа '{0}' с идентификатором '{1}', но в хранилище не нашлась сущность с таким идентификатором. Изменения не будут внесены.", change.Node == null ? "" : change.Node.GetType().Name, change.NodeId);
                                 }
                                 break;
                             // Any other change type is ignored for the security tree, although
@@ -200,9 +200,11 @@ namespace MinoVel.Core.Security
             if (newNode == null)
                 return;
 
-            // The parent is always null here, so every added node replaces the tree root and
-            // starts with no security parent.
+            // The parent is looked up in the cache by ParentId. A node whose parent is not cached
+            // replaces the tree root and starts with no security parent.
             SecurityTreeItem parent = null;
+            if (newNode.ParentId.HasValue)
+                _securityCache.TryGetValue(newNode.ParentId.Value, out parent);
 
             var sti = new SecurityTreeItem(newNode.Id)
             {
@@ -241,10 +243,13 @@ namespace MinoVel.Core.Security
             Guid guid = Guid.Empty;
             // Returns null when the current thread has no associated user, which callers treat as
             // "deny".
-            if (_threadsOfUsers.TryGetValue(Thread.CurrentThread, out guid))
-                return guid;
-            else
-                return null;
+            lock (_threadsOfUsers)
+            {
+                if (_threadsOfUsers.TryGetValue(Thread.CurrentThread, out guid))
+                    return guid;
+                else
+                    return null;
+            }
         }
 
         private AttributeContainer GetAllowedInternal(AttributeContainer source)
@@ -326,7 +331,7 @@ namespace MinoVel.Core.Security
             conjunction = conjunction.Concat(first).ToList();
 
             var comp = new ACUComparer();
-            var intersection = first.Intersect(second,comp); //группы первого - группы второго и общая часть с объединением флагов
+            var intersection = second.Intersect(first,comp); //группы первого - группы второго и общая часть с объединением флагов
             conjunction = conjunction.Concat(second.Except(first,comp)).ToList(); //добавление второго без его пересечения с первым
             foreach (var acu in intersection)
             {
@@ -467,9 +472,12 @@ namespace MinoVel.Core.Security
         {
             // A thread can be bound to only one user at a time. Binding it again before
             // DisassociateUser throws.
-            if (_threadsOfUsers.ContainsKey(Thread.CurrentThread))
-                throw new InvalidOperationException("Использование системой уже используемого потока!");
-            _threadsOfUsers[Thread.CurrentThread] = userId;
+            lock (_threadsOfUsers)
+            {
+                if (_threadsOfUsers.ContainsKey(Thread.CurrentThread))
+                    throw new InvalidOperationException("Использование системой уже используемого потока!");
+                _threadsOfUsers[Thread.CurrentThread] = userId;
+            }
         }
 
         /// <summary>
@@ -477,7 +485,8 @@ namespace MinoVel.Core.Security
         /// </summary>
         public void DisassociateUser()
         {
-            _threadsOfUsers.Remove(Thread.CurrentThread);
+            lock (_threadsOfUsers)
+                _threadsOfUsers.Remove(Thread.CurrentThread);
         }
         #endregion
 
@@ -590,9 +599,9 @@ namespace MinoVel.Core.Security
 
             var own = GetOwnAccessList(id);
 
-            // Inherited entries are merged in only when IsInherited is false. For an inheriting
+            // Inherited entries are merged in only when IsInherited is true. For a non-inheriting
             // item the own list is returned unchanged.
-            if (!sti.IsInherited)
+            if (sti.IsInherited)
                 return IntersectUsers(own, GetInheritedAccessList(id));
 
             return own;
@@ -844,7 +853,7 @@ namespace MinoVel.Core.Security
             Guid iid = GetIdentity(userName, isGroup);
             ACU acu2 = obj.ACUs.Where(u => u.UserId == iid).FirstOrDefault();
             if (acu2 == null)
-                SetIdentityRights(obj, GetIdentity(userName, isGroup), false, 0, permissions);
+                SetIdentityRights(obj, GetIdentity(userName, isGroup), false, permissions, 0);
             else
             {
                 // Mirror of AddDeny: the allow is limited to the available permissions and the
