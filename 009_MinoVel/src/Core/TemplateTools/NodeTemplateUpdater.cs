@@ -384,11 +384,11 @@ namespace MinoVel.Core.TemplateTools
             {
                 foreach (var childTemp in template.Children)
                 {
-                    // Nothing checks whether a matching child was found here, so source may be
-                    // null when it is passed into the recursive call.
+                    // A template child with no matching child in the instance is skipped.
                     NodeTemplateInstance source = obj.Children.FirstOrDefault(chi => chi.TemplateId == childTemp.Id);
                     
-                    retVal |= OnUpdateBinds(childTemp, source, newItem, nodeId);
+                    if (source != null)
+                        retVal |= OnUpdateBinds(childTemp, source, newItem, nodeId);
                 }
             }
 
