@@ -776,9 +776,9 @@ namespace MinoVel.Core.TemplateTools
                             if (alias == null)
                             {
                                 var newAlias = CreateTemplateInstanceFbAlias(templateAlias, owner, CopyMode.TemplateInstance);
-                                // A newly created alias does not set updated. The change is only
-                                // reported if something else in the pass marks it.
+                                // A newly created alias sets updated, so the change is reported.
                                 aliases.Add(newAlias);
+                                updated = true;
                             }
                             else
                             {
