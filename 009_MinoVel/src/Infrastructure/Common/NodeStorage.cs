@@ -7,8 +7,8 @@ namespace MinoVel.Infrastructure.Common
 {
     /// <summary>
     /// In-memory set of nodes keyed by id, each with the change type from the latest merge. Every
-    /// public member locks _nodes except IsNodeChanged, and the merge passes run under that lock
-    /// only when strict.
+    /// public member locks _nodes except IsNodeChanged, and the node description merge passes run
+    /// under that lock only when strict.
     /// </summary>
     public class NodeStorage
     {
@@ -311,18 +311,21 @@ namespace MinoVel.Infrastructure.Common
             var result = false;
 
             StorageContext storageContext;
-            foreach (var node in change)
+            lock (_nodes)
             {
-                result = true;
-                if (_nodes.TryGetValue(node.Id, out storageContext))
+                foreach (var node in change)
                 {
-                    storageContext.NodeChangeType = "NodeEdited";
-                    storageContext.Node = node;
-                    storageContext.IsEmpty = false;
-                }
-                else
-                {
-                    _nodes.Add(node.Id, new StorageContext(node));
+                    result = true;
+                    if (_nodes.TryGetValue(node.Id, out storageContext))
+                    {
+                        storageContext.NodeChangeType = "NodeEdited";
+                        storageContext.Node = node;
+                        storageContext.IsEmpty = false;
+                    }
+                    else
+                    {
+                        _nodes.Add(node.Id, new StorageContext(node));
+                    }
                 }
             }
             return result;
@@ -337,13 +340,16 @@ namespace MinoVel.Infrastructure.Common
             var result = false;
 
             StorageContext storageContext;
-            foreach (var node in changes)
+            lock (_nodes)
             {
-                if (!_nodes.TryGetValue(node.Id, out storageContext))
+                foreach (var node in changes)
                 {
-                    _nodes.Add(node.Id, new StorageContext(GetEmptyNode(node), true));
+                    if (!_nodes.TryGetValue(node.Id, out storageContext))
+                    {
+                        _nodes.Add(node.Id, new StorageContext(GetEmptyNode(node), true));
+                    }
+                    result = true;
                 }
-                result = true;
             }
             return result;
         }
@@ -381,7 +387,7 @@ namespace MinoVel.Infrastructure.Common
                         {
                             // A placeholder is kept as is when it equals the incoming node, but it
                             // is still marked as non-empty.
-                            if (!storageContext.Node.Equals(node))
+                            if (!storageContext.Node.Equals(node) || storageContext.NodeChangeType == "NodeDeleted")
                             {
                                 storageContext.Node = node;
                                 storageContext.NodeChangeType = "NodeEdited";
