@@ -52,10 +52,9 @@ namespace MinoVel.Entities.Common
                     return false;
                 }
 
-                // Removes every match of each element; any count other than 1 means a duplicate or
-                // a missing item. Example: [a, a] vs [a, a] removes 2 on the first pass, so it
-                // returns false.
-                if(col1.Select(c1 => col2.RemoveAll(c2 => c2.Equals(c1))).ToList().Any(removed => removed != 1))
+                // Removes one match per element of the first list; an element with no remaining
+                // match means a missing item. Example: [a, a] vs [a, a] removes one a per pass.
+                if(col1.Any(c1 => { var i = col2.FindIndex(c2 => c2.Equals(c1)); if (i < 0) return true; col2.RemoveAt(i); return false; }))
                 {
                     return false;
                 }
