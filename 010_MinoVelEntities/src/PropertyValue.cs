@@ -122,7 +122,7 @@ namespace MinoVel.Entities
 
         public override int GetHashCode()
         {
-            int hash = PropertyId.GetHashCode() + CreationTime.GetHashCode() + UpdateTime.GetHashCode();
+            int hash = PropertyId.GetHashCode() + CreationTime.GetHashCode() + Quality.GetHashCode();
             if (Value != null)
             {
                 hash += Value.GetHashCode();
