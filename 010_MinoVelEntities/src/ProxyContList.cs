@@ -74,8 +74,9 @@ namespace MinoVel.Entities
                 return;
             // Throws ArgumentException on a duplicate Id before the cached list is touched, so
             // both stay consistent.
+            var items = GetItems();
             _source.Add(item.Id, item);
-            GetItems().Add(item);
+            items.Add(item);
         }
 
 
@@ -145,9 +146,8 @@ namespace MinoVel.Entities
 
         public int Count
         {
-            // Counted from the store, not the cache, so it reflects items added to the dictionary
-            // by other code as well.
-            get { return _source.Values.OfType<T>().Count(); }
+            // Counted from the cached list so it matches the indexer and the enumerator.
+            get { return GetItems().Count; }
         }
 
         public object SyncRoot
@@ -181,8 +181,9 @@ namespace MinoVel.Entities
         public void Insert(int index, T item)
         {
             // Order matters: a duplicate Id throws here before the list is changed.
+            var items = GetItems();
             _source.Add(item.Id, item);
-            GetItems().Insert(index, item);
+            items.Insert(index, item);
         }
 
         public void RemoveAt(int index)
@@ -208,8 +209,16 @@ namespace MinoVel.Entities
         public T this[int index]
         {
             get { return GetItems()[index]; }
-            // Replaces the element only in the cached list; the store is not updated.
-            set { GetItems()[index] = value; }
+            // Replaces the element in both the cached list and the store.
+            set
+            {
+                var old = GetItems()[index];
+                if (old != null)
+                    _source.Remove(old.Id);
+                if (value != null)
+                    _source.Add(value.Id, value);
+                GetItems()[index] = value;
+            }
         }
 
         #endregion
