@@ -387,7 +387,7 @@ namespace MinoVel.Infrastructure.Common
                 T tmpEnum;
                 // Enum.TryParse is case-sensitive here. It also accepts numeric text, including
                 // numbers with no named member, such as "3".
-                if (TryGetValue(key, out tmp) && Enum.TryParse(tmp.ToString(), out tmpEnum))
+                if (TryGetValue(key, out tmp) && tmp != null && Enum.TryParse(tmp.ToString(), out tmpEnum))
                     return (T)tmpEnum;
                 return null;
             }
