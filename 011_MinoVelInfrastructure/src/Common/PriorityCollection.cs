@@ -62,9 +62,9 @@ namespace MinoVel.Infrastructure.Common
         /// <param name="item">Телекоммуникационный блок, который следует добавить</param>
         public void Add(T item)
         {
-            // The new item goes right after the first node whose priority is lower than its own.
+            // The new item goes right before the first node whose priority is lower than its own.
             // When no node is lower, including equal priorities, it goes at the end. Example: with
-            // priorities 5, 3, 1 in that order, adding 4 gives 5, 3, 4, 1 and adding 0 gives 5, 3,
+            // priorities 5, 3, 1 in that order, adding 4 gives 5, 4, 3, 1 and adding 0 gives 5, 3,
             // 1, 0.
             LinkedListNode<T> nodeAfter = null;
 
@@ -76,7 +76,7 @@ namespace MinoVel.Infrastructure.Common
                 if (item.Priority > node.Value.Priority)
                 {
                     //то телекоммуникационный блок, который следует добавить,
-                    //должен следовать в цепочке за текущим телекоммуникационным блоком
+                    //должен предшествовать в цепочке текущему телекоммуникационному блоку
                     nodeAfter = node;
                     break;
                 }
@@ -85,7 +85,7 @@ namespace MinoVel.Infrastructure.Common
             if (nodeAfter == null)
                 _collection.AddLast(item);
             else
-                _collection.AddAfter(nodeAfter, item);
+                _collection.AddBefore(nodeAfter, item);
         }
 
         /// <summary>
