@@ -17,9 +17,8 @@ namespace MinoVel.Infrastructure.Common
         /// </summary>
         public static bool IsUncertain(this Quality q)
         {
-            // HasFlag is true when all bits of UNCERTAIN are set, whatever other bits are also
-            // present.
-            return q.HasFlag(Quality.UNCERTAIN);
+            // True when the status bits covered by GOOD equal UNCERTAIN exactly.
+            return (q & Quality.GOOD) == Quality.UNCERTAIN;
         }
 
         /// <summary>
@@ -40,9 +39,11 @@ namespace MinoVel.Infrastructure.Common
         {
             var res = "";
             // q keeps only the bits covered by GOOD and picks the main status text. q2 also keeps
-            // the BAD_CONVERT bits and picks the detail text.
+            // the BAD_CONVERT bits (or is the whole read-from-base value) and picks the detail text.
             Quality q = quality & Quality.GOOD;
-            Quality q2 = quality & (Quality.GOOD | Quality.BAD_CONVERT);
+            Quality q2 = quality == Quality.BAD_READ_FROM_BASE
+                ? quality
+                : quality & (Quality.GOOD | Quality.BAD_CONVERT);
 
             // Checked on the full, unmasked value, so it takes precedence over the status
             // branches.
