@@ -1,11 +1,39 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 using MinoVel.Infrastructure.Common;
 
 namespace MinoVel.Core.Tools
 {
     public static class JsonHelper
     {
+        private static readonly KnownTypesBinder TypeBinder = new KnownTypesBinder();
+
+        private sealed class KnownTypesBinder : DefaultSerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = base.BindToType(assemblyName, typeName);
+                if (!IsKnownType(type))
+                    throw new JsonSerializationException("Type not allowed: " + typeName);
+                return type;
+            }
+        }
+
+        private static bool IsKnownType(Type type)
+        {
+            if (type.IsArray)
+                return IsKnownType(type.GetElementType());
+            if (type.IsGenericType && !type.IsGenericTypeDefinition)
+                return IsKnownType(type.GetGenericTypeDefinition()) && type.GetGenericArguments().All(IsKnownType);
+            var ns = type.Namespace ?? string.Empty;
+            return ns.StartsWith("MinoVel", StringComparison.Ordinal)
+                || type.IsPrimitive || type == typeof(object) || type == typeof(string) || type == typeof(decimal)
+                || type == typeof(DateTime) || type == typeof(DateTimeOffset) || type == typeof(TimeSpan) || type == typeof(Guid)
+                || type == typeof(Nullable<>) || type == typeof(List<>) || type == typeof(Dictionary<,>) || type == typeof(HashSet<>);
+        }
         public static T DeserializeObject<T>(this string json)
         {
             if (string.IsNullOrEmpty(json))
@@ -14,6 +42,7 @@ namespace MinoVel.Core.Tools
             return JsonConvert.DeserializeObject<T>(json, new JsonSerializerSettings()
             {
                 TypeNameHandling = TypeNameHandling.All,
+                SerializationBinder = TypeBinder,
                 Converters = new JsonConverter[] { new PropValueJsonConverter(), new ValueJsonConverter() },
             });
         }      
@@ -26,6 +55,7 @@ namespace MinoVel.Core.Tools
             return JsonConvert.DeserializeObject(json, new JsonSerializerSettings()
             {
                 TypeNameHandling = TypeNameHandling.All,
+                SerializationBinder = TypeBinder,
                 Converters = new JsonConverter[] { new PropValueJsonConverter(), new ValueJsonConverter() },
             });
         }        
@@ -37,6 +67,7 @@ namespace MinoVel.Core.Tools
                 result = JsonConvert.DeserializeObject(json, destType, new JsonSerializerSettings()
                 {
                     TypeNameHandling = TypeNameHandling.All,
+                    SerializationBinder = TypeBinder,
                     Converters = new JsonConverter[] { new PropValueJsonConverter(), new ValueJsonConverter() },
                 });
                 return true;
