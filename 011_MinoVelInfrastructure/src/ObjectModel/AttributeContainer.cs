@@ -307,6 +307,7 @@ namespace MinoVel.Infrastructure.ObjectModel
             attribute.SetValue(strVal);
 
             if (!(value is string)) _cache.AddOrUpdate(attribute.Name, value);
+            else _cache.Remove(attribute.Name);
 
             return true;
         }
