@@ -41,6 +41,7 @@ namespace MinoVel.Infrastructure.Tools
             if (dev == null) throw new Exception("Не удалось создать экземпляр типа " + EntityType);
             dev.Id = Id;
             dev.SourceId = SourceId;
+            dev.CreationTime = CreationTime;
             // Attributes are bound to this container's Id. Null Attributes or Items throw here.
             dev.Initialize(Attributes.Select(a => a.ToEntity(Id)));
             foreach (var item in Items) dev.AddItem(item.ToEntity());
