@@ -56,11 +56,11 @@ namespace MinoVel.Infrastructure.Value
 			}
 		}
 
-		public override Boolean CanGetInt64() { return true; }
+		public override Boolean CanGetInt64() { return Value.ToUniversalTime() >= DateTime.FromFileTimeUtc(0); }
 
 		/// <summary>
 		/// ToFileTime first converts the value to UTC, then counts 100-nanosecond ticks from
-		/// 1601-01-01. Dates before that throw, even though CanGetInt64 always says true.
+		/// 1601-01-01. Dates before that throw, and CanGetInt64 says false for them.
 		/// </summary>
 		public override Int64 GetInt64()
 		{
@@ -85,7 +85,7 @@ namespace MinoVel.Infrastructure.Value
 			return Value.Kind != DateTimeKind.Local ? Value.ToString("dd.MM.yyyy HH:mm:ssZ") : Value.ToString("dd.MM.yyyy HH:mm:sszzz");
 		}
 
-		public override Boolean CanGetInt64Array() { return true; }
+		public override Boolean CanGetInt64Array() { return CanGetInt64(); }
 
 		public override Int64[] GetInt64Array()
 		{
