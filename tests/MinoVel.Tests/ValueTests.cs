@@ -17,7 +17,7 @@ namespace MinoVel.Tests
             var values = new ValueContainer[]
             {
                 ValueContainer.Create(-42), ValueContainer.Create(new[] { 1.5, -2.25 }),
-                ValueContainer.Create("текст"), ValueContainer.Create(new short[] { 7, -8 })
+                ValueContainer.Create("текст"), ValueContainer.Create(new short[] { 7, -8 }), ValueContainer.Create(new sbyte[] { -1, 5 })
             };
             foreach (var vc in values)
             {

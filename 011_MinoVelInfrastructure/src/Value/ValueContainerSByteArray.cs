@@ -25,8 +25,7 @@ namespace MinoVel.Infrastructure.Value
         }
 
         /// <summary>
-        /// Negative elements make Convert.ToByte throw OverflowException, so only arrays with no
-        /// negative values convert to bytes.
+        /// Each element keeps its bit pattern, so negative values become bytes above 127.
         /// </summary>
         public override byte[] ConvertValueToBytes()
         {
@@ -34,7 +33,7 @@ namespace MinoVel.Infrastructure.Value
                 return null;
 
             // Each element becomes one byte, so the output has the same length as the array.
-            return this.Value.Select(Convert.ToByte).ToArray();
+            return this.Value.Select(v => unchecked((byte)v)).ToArray();
         }
 
         protected override bool OnSetValue(ValueContainer other)
@@ -56,15 +55,14 @@ namespace MinoVel.Infrastructure.Value
         }
 
         /// <summary>
-        /// Throws OverflowException for any byte above 127, because Convert.ToSByte checks the
-        /// range.
+        /// Each byte keeps its bit pattern, so bytes above 127 become negative values.
         /// </summary>
         public static sbyte[] ConvertValueFromBytes(byte[] bytes)
         {
             if (bytes == null)
                 return null;
 
-            return bytes.Select(Convert.ToSByte).ToArray();
+            return bytes.Select(b => unchecked((sbyte)b)).ToArray();
         }
 
         public override bool CanGetBool()
