@@ -68,7 +68,7 @@ namespace MinoVel.Infrastructure.Value
 		}
 		public override UInt16[] GetUInt16Array()
 		{
-			return this.Value == null ? null : this.Value;
+			return this.Value == null ? null : CommonHelper.CopyObject(this.Value);
 		}
 
 		public override Boolean CanGetString()
