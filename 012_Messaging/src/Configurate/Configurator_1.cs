@@ -50,7 +50,7 @@ namespace Messaging.Configurate
 
         private static GateManager ConfigurateGates(IServer[] srv, IConverter conv, XElement element)
         {
-            var name = element.Attribute("name").Value;
+            var name = (string)element.Attribute("name");
             var man = new GateManager(srv, name ?? "", conv);
             foreach (var gate in element.Descendants("gate"))
             {
