@@ -194,7 +194,7 @@ namespace Messaging.Gates
         public int PackageSize {
             get { return _packSize; }
             set {
-                if (_packSize > 255 || _packSize <= 0) // обязательно иначе отменить
+                if (value > 255 || value <= 0) // обязательно иначе отменить
                     throw new ArgumentException("invalid pack size");
 
                 _log.DebugFormat("Гейт {0} размер пакета изменён на {1}", _name, value);
