@@ -180,7 +180,7 @@ namespace Messaging.Gates
             lock (_dicLocker)
             {
                 Gate g;
-                var t = _dic.TryGetValue(name.ToLower(), out g);
+                var t = _dic.TryGetValue(name, out g) || _dic.TryGetValue(name.ToLower(), out g);
                 if (t) res = g;
                 else res = null;
                 return t;
