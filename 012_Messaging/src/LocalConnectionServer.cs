@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.IO.Pipes;
 
 namespace Messaging
@@ -21,7 +22,18 @@ namespace Messaging
             spipe.BeginWaitForConnection(
                 a =>
                 {
-                    spipe.EndWaitForConnection(a);
+                    try
+                    {
+                        spipe.EndWaitForConnection(a);
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        return;
+                    }
+                    catch (IOException)
+                    {
+                        return;
+                    }
                     DoConnected();
                     spipe.BeginRead(buf, 0, 1024, OnReceive, spipe);
                 }, null);
@@ -29,7 +41,9 @@ namespace Messaging
 
         public override void Stop()
         {
-            ((NamedPipeServerStream)_pipe).Disconnect();
+            NamedPipeServerStream spipe = (NamedPipeServerStream)_pipe;
+            if (spipe.IsConnected)
+                spipe.Disconnect();
             base.Stop();
         }
     }
