@@ -2,6 +2,7 @@
 
 using System;
 using System.Text;
+using System.IO;
 using System.IO.Pipes;
 
 #endregion
@@ -34,7 +35,21 @@ namespace Messaging
         protected void OnReceive(IAsyncResult ar)
         {
             PipeStream localpipe = (PipeStream)ar.AsyncState;
-            var read = localpipe.EndRead(ar);
+            int read;
+            try
+            {
+                read = localpipe.EndRead(ar);
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
+            catch (IOException)
+            {
+                return;
+            }
+            if (read == 0)
+                return;
 
             var data = Encoding.Unicode.GetString(buf, 0, read);
             var end = data.IndexOf('\0');
