@@ -18,17 +18,19 @@ namespace Messaging.TCP
 
         public IChannel this[IPEndPoint point]
         {
-            get { return _ip2Channel[point]; }
+            get { lock (_ip2Channel) return _ip2Channel[point]; }
         }
 
         public IChannel AddChannel(IPEndPoint to)
         {
-            return _ip2Channel[to] = new TcpChannel(this, to);
+            var ch = new TcpChannel(this, to);
+            lock (_ip2Channel) _ip2Channel[to] = ch;
+            return ch;
         }
 
         public void RemoveChannel(IPEndPoint to)
         {
-            _ip2Channel.Remove(to);
+            lock (_ip2Channel) _ip2Channel.Remove(to);
         }
 
         #endregion
@@ -71,8 +73,8 @@ namespace Messaging.TCP
                     var pt = ((IPEndPoint)cl.Client.RemoteEndPoint);
                     _log.InfoFormat("подключен: {0}", pt);
                     var ch = new TcpChannel(this, cl);
-                    _ip2Channel[pt] = ch;
-                    NewChannelCreated(this, new NewChannelArgs(_ip2Channel[pt], null));
+                    lock (_ip2Channel) _ip2Channel[pt] = ch;
+                    NewChannelCreated(this, new NewChannelArgs(ch, null));
                 }
                 catch (Exception e)
                 {
@@ -102,7 +104,9 @@ namespace Messaging.TCP
                 _log.Debug("проверка каналов");
                 try
                 {
-                    foreach (var ch in _ip2Channel.Values)
+                    List<TcpChannel> channels;
+                    lock (_ip2Channel) channels = new List<TcpChannel>(_ip2Channel.Values);
+                    foreach (var ch in channels)
                     {
                         ch.DoWork();
                     }
