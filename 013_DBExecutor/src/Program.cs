@@ -67,7 +67,6 @@ namespace DBExecutor
                         // connection does nothing.
                         conn.Close();
                         Console.WriteLine("NO_CONNECTION e: " + e.ToString());
-                        Console.ReadLine();
                         return NO_CONNECTION;
                     }
                     finally
@@ -102,7 +101,6 @@ namespace DBExecutor
             catch (FileNotFoundException file_q)
             {
                 Console.WriteLine("FileNotFoundException: " + file_q.ToString());
-                Console.ReadLine();
                 return FILE_NOT_FOUND;
             }
             Console.WriteLine(conn_string);
@@ -133,7 +131,6 @@ namespace DBExecutor
                 catch (SqlException e)
                 {
                     Console.WriteLine("in SqlException result: " + e.ToString());
-                    Console.Read();
                     // The SQL Server error number becomes the exit code, so callers must tell it
                     // apart from the negative codes and from OK (0).
                     return e.Number;
