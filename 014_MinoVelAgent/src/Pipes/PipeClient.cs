@@ -45,9 +45,9 @@ namespace MinoVel.Agent.Pipes
                 return;
             foreach (var cInfo in componentInfo)
             {
-                var cvm = MainViewModel.Instance.Components.FirstOrDefault(c => c.ComponentId == cInfo.componentId);
-                RunInBackground(() =>
+                MainViewModel.DoInMainThread(() =>
                 {
+                    var cvm = MainViewModel.Instance.Components.FirstOrDefault(c => c.ComponentId == cInfo.componentId);
                     if (cvm != null)
                     {
                         cvm.Name = cInfo.componentName;
@@ -91,10 +91,10 @@ namespace MinoVel.Agent.Pipes
                 return;
             if (settings == null)
                 return;
-            var cvm = MainViewModel.Instance.Components.FirstOrDefault(c => c.ComponentId == settings.componentId);
             var pref = LogPreference.Instance.Merge(settings.groups, settings.senders, settings.level);
-            RunInBackground(() =>
+            MainViewModel.DoInMainThread(() =>
             {
+                var cvm = MainViewModel.Instance.Components.FirstOrDefault(c => c.ComponentId == settings.componentId);
                 if (cvm != null)
                 {
                     cvm.Preference = pref;
