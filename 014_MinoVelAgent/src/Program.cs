@@ -11,7 +11,6 @@ namespace MinoVel.Agent {
         private static MainWindow _wnd;
         [STAThread]
         public static void Main(string[] args) {
-            MessageBox.Show("ClickMe!");
             var app = new Application();
             // Client mode needs at least three arguments: the mode word, then the two values
             // passed on to the main window.
