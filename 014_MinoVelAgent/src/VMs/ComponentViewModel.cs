@@ -257,9 +257,10 @@ namespace MinoVel.Agent.VMs
                     new Regex(item.KeyWord, RegexOptions.IgnoreCase).IsMatch(sender.Name))
                 {
                     sender.IsSelected = item.Check;
-                    // Each match appends a sender entry to the preference, even when an entry with
-                    // the same name already exists.
-                    Preference.Senders.Add(new ConfigSenderItem { DisplayName = sender.Name, Value = sender.IsSelected});
+                    // A sender entry is appended to the preference only when no entry with the
+                    // same name exists yet.
+                    if (!Preference.Senders.OfType<ConfigSenderItem>().Any(c => c.DisplayName == sender.Name))
+                        Preference.Senders.Add(new ConfigSenderItem { DisplayName = sender.Name, Value = sender.IsSelected});
                     if (MainViewModel.Instance.ServiceMode)
                     {
                         _pipeClient.SendSettings(Preference);
