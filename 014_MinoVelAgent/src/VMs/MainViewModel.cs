@@ -63,14 +63,14 @@ namespace MinoVel.Agent.VMs
         }
 
         /// <summary>
-        /// With a list present the default is simply its first item; otherwise one with an empty id
+        /// With a non-empty list the default is simply its first item; otherwise one with an empty id
         /// is created once and cached.
         /// </summary>
         private ComponentViewModel DefaultComponent 
         {
             get
             {
-                if (_components != null)
+                if (_components != null && _components.Count > 0)
                 {
                     return _components.FirstOrDefault();
                 }
