@@ -30,11 +30,10 @@ namespace MinoVel.Agent.Windows
             MainViewModel.Instance.ServiceMode = clientMode;
 
             InitializeComponent();
-            Initialized += MainWindow_Activated;
+            ContentRendered += MainWindow_Activated;
 
             if (clientMode)
             {
-                MessageBox.Show("Waiting for the summer!");
                 Guid guid;
                 // An unparsable id leaves the guid empty, and it is not rejected.
                 Guid.TryParse(managerId, out guid);
