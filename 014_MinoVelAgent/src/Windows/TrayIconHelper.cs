@@ -69,11 +69,11 @@ namespace MinoVel.Agent.Windows
             var bw = new BackgroundWorker();
             bw.DoWork += (c, d) => 
             {
-                StringBuilder str = new StringBuilder();
+                StringBuilder str = new StringBuilder(cpt.Node.DisplayName.Length + 2);
                 // If no title matches, this is the default handle, and the calls below receive it.
                 var isWindow = wndH.FirstOrDefault(h => 
                     {
-                        return WIN32.GetWindowText(h, str, int.MaxValue) > 0 &&
+                        return WIN32.GetWindowText(h, str, str.Capacity) > 0 &&
                                str.ToString() == cpt.Node.DisplayName;
                     });
 
@@ -131,12 +131,18 @@ namespace MinoVel.Agent.Windows
             _cManager = cManager;
             cManager.ComponentAdded += SupplierAdded;
             cManager.ComponentStateChanged += ComponentManager_ComponentStateChanged;
-            // Clears the loading placeholder. Existing components are not added here; entries
-            // appear only through ComponentAdded.
+            // Clears the loading placeholder. Existing components are added here; later entries
+            // appear through ComponentAdded.
             _suppliersItem.MenuItems.Clear();
 
             if (!cManager.Components.Any())
                 _suppliersItem.MenuItems.Add(_emptyItem);
+            else
+            {
+                _suppliersItem.MenuItems.Add(_loadingItem);
+                foreach (var existing in cManager.Components.OfType<ComponentInfo>())
+                    SupplierAdded(existing);
+            }
         }
 
         /// <summary>
