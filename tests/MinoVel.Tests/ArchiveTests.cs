@@ -239,6 +239,10 @@ namespace MinoVel.Tests
             var sums = Request(client, prop.Id, EPropArchType.SumForPeriod, from, _now, EDiscreteType.Minute, 1);
             Assert.Equal(new[] { Tuple.Create(from.AddMinutes(1), 1.0), Tuple.Create(_now, 5.0) },
                 sums.Select(v => Tuple.Create(v.CreationTime, v.ValueContainer.GetDouble())));
+
+            // a reversed range cannot be sliced: the request is refused, not left unanswered
+            var refused = Assert.Throws<AggregateException>(() => Request(client, prop.Id, EPropArchType.SumForPeriod, _now, from, EDiscreteType.Minute, 1));
+            Assert.IsType<ArgumentException>(refused.GetBaseException());
         }
 
         [Fact]

@@ -71,7 +71,14 @@ namespace Minovel.Archiver.Tasks {
                     throw ex;
                 }
             }
-            _args.SetResponse(ProccessData(data, firstData, lastData, _args, _context));
+            try {
+                _args.SetResponse(ProccessData(data, firstData, lastData, _args, _context));
+            }
+            catch (Exception ex) {
+                execWatch.Stop();
+                _args.SetException(ex);
+                throw;
+            }
             execWatch.Stop();
             log.DebugFormat("Задача запроса архивных данных выполнена за {0} мс.",
                 execWatch.ElapsedMilliseconds);
@@ -200,7 +207,7 @@ namespace Minovel.Archiver.Tasks {
                 mi.AddRange(MergeMaxForPeriod(propertyIds, start, end, otherData, context));
                 mi.AddRange(MergeMinForPeriod(propertyIds, start, end, otherData, context));
 
-                result = mi.GroupBy(v => v.CreationTime).Select(v => v.OrderBy(v1 => v1.CreationTime).FirstOrDefault()).ToList();
+                result = mi.GroupBy(v => new { v.PropertyId, v.CreationTime }).Select(v => v.OrderBy(v1 => v1.CreationTime).FirstOrDefault()).ToList();
             }
             // Archive types with no branch here return an empty sequence, never null.
             return result ?? new PropertyValue[0];
