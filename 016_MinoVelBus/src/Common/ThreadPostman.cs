@@ -39,17 +39,17 @@ namespace MinoVel.Bus.Common
 		{
 			while (_work)
 			{
-				_msgevent.WaitOne();
 				try
 				{
+					_msgevent.WaitOne();
 					MessageDeliveredEventArgs args;
 					lock (_messages)
 					{
 						args = _messages.Count != 0 ? _messages.Dequeue() : null;
+						if (args == null) _msgevent.Reset();
 					}
 					if (args == null)
 					{
-						_msgevent.Reset();
 						continue;
 					}
 					MessageDelivered.Invoke(this, args);
