@@ -138,6 +138,8 @@ namespace MinoVel.Bus.Data
         private IEnumerable<DeliveryRule> GetSubscribeRules(List<DataConnector> connections, IBusConnection sender, IEnumerable<Guid> props, string messageType)
         {
             var servers = new Dictionary<DataConnector, List<Guid>>();
+            if (props == null)
+                return null;
             foreach (var prop in props)
             {
                 if (!connections.Any(c => c.IsSubscribedAll || c.SubscribedProps.ContainsKey(prop)))
@@ -379,15 +381,16 @@ namespace MinoVel.Bus.Data
                 tasks.Add(elementsArgs.Task);
             }
             // Completes only after every partial request has finished. The answers are
-            // concatenated in server order. If any partial task faults or is cancelled, reading
-            // Result throws inside the continuation, and the caller's response is not set here.
+            // concatenated in server order. A partial task that faults or is cancelled
+            // contributes no values, and the caller's response is still set.
             Task.WhenAll(tasks).ContinueWith(t =>
             {
-                var r = t.Result;
+                var r = t.Exception;
                 var res = new List<PropertyValue>();
                 foreach (var task in tasks)
                 {
-                    res.AddRange(task.Result);
+                    if (task.Status == TaskStatus.RanToCompletion)
+                        res.AddRange(task.Result);
                 }
                 commonArgs.SetResponse(res);
             });
@@ -470,14 +473,14 @@ namespace MinoVel.Bus.Data
 
         /// <summary>
         /// On a new publication, it announces the added ids to everyone else and asks the publisher
-        /// to start sending the ids that clients are already subscribed to. A null id list produces
-        /// no rules, so publish-all is never recorded in Server mode.
+        /// to start sending the ids that clients are already subscribed to. A null id list means
+        /// publish-all.
         /// </summary>
         private IEnumerable<DeliveryRule> GetPublishRule(IEnumerable<Guid> props, IEnumerable<IBusConnection> connections, IBusConnection sender)
         {
             List<DeliveryRule> rules = null;
             IEnumerable<Guid> propsForPublish;
-            if (props != null && AddToPublishList(sender as DataConnector, props, out propsForPublish))
+            if (AddToPublishList(sender as DataConnector, props, out propsForPublish))
             {
                 var message = new Message<IEnumerable<Guid>>("Publish", propsForPublish);
                 rules = new List<DeliveryRule>(GetBroadcastSendRule(message, connections, sender));
