@@ -91,6 +91,8 @@ namespace MinoVel.Bus.Event
 			if (connector == null || message == null)
 				return;
 			var args = message.GetArgs<EventsSubscribeArgs>();
+			if (args == null)
+				return;
             var type = args.SubscribeType;
             var ids = args.NodeIds;
 			var context = connector.SubscribeContext;
@@ -114,8 +116,13 @@ namespace MinoVel.Bus.Event
 			if (context.SubscribeType == EEventContent.None)
 				return;
 			if (ids != null) {
+				var hadItems = context.NodeIds.Any();
 				foreach (var id in ids)
 					context.NodeIds.Remove(id);
+				// Removing the last id also resets the type, so the context does not turn back
+				// into subscribe-all.
+				if (hadItems && !context.NodeIds.Any())
+					context.SubscribeType = EEventContent.None;
 			} else {
 				context.NodeIds.Clear();
 				context.SubscribeType = EEventContent.None;
