@@ -71,6 +71,9 @@ namespace MinoVel.Tests
             server.SendChanges(new[] { new NodeChange(first, EChangeType.Edit), new NodeChange(second, EChangeType.Edit) }, Guid.Empty);
             Assert.Equal(first.Id, next());
 
+            // unsubscribing the last node leaves nothing subscribed, not every node
+            client.Unsubscribe(new[] { first.Id });
+            server.SendChanges(new[] { new NodeChange(first, EChangeType.Edit) }, Guid.Empty);
             client.UnsubscribeAll();
             server.SendChanges(new[] { new NodeChange(first, EChangeType.Edit) }, Guid.Empty);
             client.SubscribeNodes(ENodeContent.FullNode, new[] { second.Id });

@@ -181,15 +181,18 @@ namespace MinoVel.Bus.Tree
 
 			// Empty args mean unsubscribe all; this resets the type to None, which also stops all
 			// node change delivery.
-			if (args.Nodes == null && string.IsNullOrEmpty(args.HierarchyPath))
+			if (args == null || (args.Nodes == null && string.IsNullOrEmpty(args.HierarchyPath)))
 			{
 				subscribeContext.NodeIds.Clear();
 				subscribeContext.Branches.Clear();
 				subscribeContext.SubscribeType = ENodeContent.None;
+				return;
 			}
 
-			// Removing the last id or branch without resetting the type turns the context back
-			// into subscribe-all.
+			var hadItems = subscribeContext.NodeIds.Any() || subscribeContext.Branches.Any();
+
+			// Removing the last id or branch also resets the type, so the context does not turn
+			// back into subscribe-all.
 			if (args.Nodes != null)
 			{
 				foreach (var nodeId in args.Nodes)
@@ -201,6 +204,11 @@ namespace MinoVel.Bus.Tree
 			if (!string.IsNullOrEmpty(args.HierarchyPath))
 			{
 				subscribeContext.Branches.Remove(args.HierarchyPath);
+			}
+
+			if (hadItems && !subscribeContext.NodeIds.Any() && !subscribeContext.Branches.Any())
+			{
+				subscribeContext.SubscribeType = ENodeContent.None;
 			}
 		}
 
