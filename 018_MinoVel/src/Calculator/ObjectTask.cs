@@ -192,7 +192,8 @@ namespace MinoVel.Calculator
 
                         if (alias.IsConstant())
                             {
-                                _fbInstance.UpdateConstants(new List<TaskAlias> {alias});
+                                if (_fbInstance != null)
+                                        _fbInstance.UpdateConstants(new List<TaskAlias> {alias});
                                 return false;
                             }
 
