@@ -108,8 +108,14 @@ namespace MinoVel.Calculator
                 if (e.Data.Any(d => d.Operations.Any(o => o.DomainEntity is NodeTask || o.DomainEntity is TaskAlias )))
                 {
                     PauseCalc();
-                    OnModelsChanged(e.Data);
-                    ResumeCalc();
+                    try
+                    {
+                        OnModelsChanged(e.Data);
+                    }
+                    finally
+                    {
+                        ResumeCalc();
+                    }
                 }
 
                 sw.Stop();
@@ -218,9 +224,12 @@ namespace MinoVel.Calculator
                             var newTask = AddTask(nodeTask, change.Node, out toSubscribe);
 
                             // подписка на новые свойства
-                            foreach (Guid propId in toSubscribe)
+                            if (newTask != null && toSubscribe != null)
                             {
-                                newProps.AddOrUpdateCollection(propId, newTask);
+                                foreach (Guid propId in toSubscribe)
+                                {
+                                    newProps.AddOrUpdateCollection(propId, newTask);
+                                }
                             }
                         }
                         else if (operation.OperationType == EChangeType.Delete)
