@@ -80,7 +80,10 @@ namespace MinoVel.Suppliers.Core.Calculator
                                     {
                                         propTasks.Remove(taskId);
                                         if (!propTasks.Any())
+                                            {
+                                                _props.Remove(prop.Key);
                                                 tmpUnusedProps.Add(prop.Key);
+                                            }
                                     }
                             }
 
