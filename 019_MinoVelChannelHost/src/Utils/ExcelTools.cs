@@ -80,7 +80,7 @@ namespace MinoVel.ChannelHost.Utils
                                 // Truncating to i entries drops deeper siblings, leaving only the
                                 // ancestor chain; depth 0 attaches to parentId.
                                 objects = objects.Take(i).ToList();
-                                Guid parentEntityId = i > 0 ? objects.Last().Id : parentId;
+                                Guid parentEntityId = i > 0 && objects.Count > 0 ? objects.Last().Id : parentId;
                                 curObj = new Node { Id = entityId, DisplayName = s[j], Tags = tags, ParentId = parentEntityId };
                                 objects.Add(curObj);
                                 entities.Add(curObj);
@@ -113,7 +113,7 @@ namespace MinoVel.ChannelHost.Utils
                                 string strType;
                                 // Without a DataType attribute the value is treated as Single.
                                 EDataType type = attributes.TryGetValue("DataType", out strType) ? TypeHelper.GetTypeDescriptionFromString(strType) : EDataType.Single;
-                                var value = !string.IsNullOrEmpty(s[j+1]) ? ValueContainer.Parse(s[j + 1], type) : ValueContainer.CreateDefault(type);
+                                var value = j + 1 < s.Length && !string.IsNullOrEmpty(s[j+1]) ? ValueContainer.Parse(s[j + 1], type) : ValueContainer.CreateDefault(type);
                                 curProp = new NodeProperty { Id = entityId, DisplayName = s[j], Tags = tags, Value = PropertyValue.Create(entityId, value), NodeId = entity.Id, DataType = type };
                                 // DataType is removed so it is stored only as the property type,
                                 // not repeated as an attribute.
@@ -127,7 +127,7 @@ namespace MinoVel.ChannelHost.Utils
                         case "Атрибут":
                             // Attribute rows apply to the most recently created property, whatever
                             // their indentation.
-                            if (curProp != null) EntityHelper.SetAttrValue(curProp, s[j], s[j + 1]);
+                            if (curProp != null && j + 1 < s.Length) EntityHelper.SetAttrValue(curProp, s[j], s[j + 1]);
                             break;
                     }
                     // Only the first filled cell of a row is processed.
