@@ -179,8 +179,10 @@ namespace MinoVel.Data.Dapper
         /// <exception cref="UndeterminedMethodOutputDataType">Некорректный тип параметра</exception>
         public IEnumerable<PropertyValue> GetSum(Guid[] propertyIds, DateTime dateStart, DateTime dateEnd, IDbTransaction transaction = null)
         {
-            // Unlike GetData, a null id array throws here, and an empty one produces an IN ()
-            // clause.
+            // Unlike GetData, a null id array throws here; an empty one returns no values.
+            if (!propertyIds.Any())
+                return new List<PropertyValue>();
+
             var query = $@"
                                 SELECT PropertyId, CreationTime, Quality, UpdateTime, UserId, DataType, DataValue FROM PropertyValueArch
                                 WHERE PropertyId in ({string.Join(", ", propertyIds.Select(g => $"'{g.ToString()}'"))}) AND CreationTime>=@DateStart AND CreationTime<=@DateEnd";
@@ -245,44 +247,34 @@ namespace MinoVel.Data.Dapper
 
             if (position == ERecordPosition.Last)
             {
-                // Each column is aggregated separately, so DataValue, Quality and the other fields
-                // may come from different rows than MAX(CreationTime); an empty id list never
+                // The latest row of each item is taken whole; an empty id list never
                 // reaches here.
                 id = $@"
-SELECT PropertyId, 
-  MAX(CreationTime) AS CreationTime,
-  MAX(Quality) AS Quality,
-  MAX(UpdateTime) AS UpdateTime, 
-  MAX(UserId) AS UserId,
-  MAX(DataType) AS DataType,
-  MAX(DataValue) AS DataValue
-  FROM PropertyValueArch
-  WHERE PropertyId IN ({string.Join(", ", propertyIds.Select(g => string.Format("'{0}'", g)))}){period}
-  GROUP BY PropertyId";
+SELECT PropertyId, CreationTime, Quality, UpdateTime, UserId, DataType, DataValue
+  FROM (SELECT PropertyId, CreationTime, Quality, UpdateTime, UserId, DataType, DataValue,
+    ROW_NUMBER() OVER (PARTITION BY PropertyId ORDER BY CreationTime DESC) AS RowNum
+    FROM PropertyValueArch
+    WHERE PropertyId IN ({string.Join(", ", propertyIds.Select(g => string.Format("'{0}'", g)))}){period}) AS Ranked
+  WHERE RowNum = 1";
             }
             else
             {
                 id = $@"
-SELECT PropertyId, 
-  MIN(CreationTime) AS CreationTime,
-  MIN(Quality) AS Quality,
-  MIN(UpdateTime) AS UpdateTime, 
-  MIN(UserId) AS UserId,
-  MIN(DataType) AS DataType,
-  MIN(DataValue) AS DataValue
-  FROM PropertyValueArch
-  WHERE PropertyId IN ({string.Join(", ", propertyIds.Select(g => string.Format("'{0}'", g)))}){period}
-  GROUP BY PropertyId";
+SELECT PropertyId, CreationTime, Quality, UpdateTime, UserId, DataType, DataValue
+  FROM (SELECT PropertyId, CreationTime, Quality, UpdateTime, UserId, DataType, DataValue,
+    ROW_NUMBER() OVER (PARTITION BY PropertyId ORDER BY CreationTime ASC) AS RowNum
+    FROM PropertyValueArch
+    WHERE PropertyId IN ({string.Join(", ", propertyIds.Select(g => string.Format("'{0}'", g)))}){period}) AS Ranked
+  WHERE RowNum = 1";
             }
 
-            // Dates are passed unconverted, unlike the other queries, and the DateTime.Now
-            // fallback is never used because the condition is omitted. The transaction is not
-            // passed to this query.
+            // Dates are converted to UTC as in the other queries, and the DateTime.Now
+            // fallback is never used because the condition is omitted.
             return Connection.Query<ArchiveValue>(id, new
             {
-                DateStart = dateStart ?? DateTime.Now,
-                DateEnd = dateEnd ?? DateTime.Now
-            }).Select(o => o.ToPropertyValue()).ToList();
+                DateStart = (dateStart ?? DateTime.Now).ToUniversalTime(),
+                DateEnd = (dateEnd ?? DateTime.Now).ToUniversalTime()
+            }, transaction).Select(o => o.ToPropertyValue()).ToList();
         }
 
         /// <summary>
@@ -296,6 +288,8 @@ SELECT PropertyId,
         /// <exception cref="UndeterminedMethodOutputDataType">Некорректный тип параметра</exception>
         public IEnumerable<PropertyValue> GetAverage(Guid[] propertyIds, DateTime dateStart, DateTime dateEnd, IDbTransaction transaction = null)
         {
+            if (!propertyIds.Any())
+                return new List<PropertyValue>();
             var query = $@"
                                 SELECT PropertyId, CreationTime, Quality, UpdateTime, UserId, DataType, DataValue FROM PropertyValueArch
                                 WHERE PropertyId in ({string.Join(", ", propertyIds.Select(g => $"'{g.ToString()}'"))}) AND CreationTime>=@DateStart AND CreationTime<=@DateEnd";
