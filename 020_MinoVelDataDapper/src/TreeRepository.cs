@@ -484,27 +484,27 @@ namespace MinoVel.Data.Dapper
         }
 
         /// <summary>
-        /// Upserts each attribute, keyed on SourceId and Name, one statement per item. UpdateTime
-        /// is stored in UTC.
+        /// Upserts each attribute of the node, keyed on SourceId and Name, one statement per item.
+        /// UpdateTime is stored in UTC.
         /// </summary>
-        public void AddAttributes(IEnumerable<AttributeItem> attributes, IDbTransaction transaction = null)
+        public void AddAttributes(IEnumerable<AttributeItem> attributes, Guid nodeId, IDbTransaction transaction = null)
         {
             if (attributes == null)
                 throw new ArgumentNullException(nameof(attributes));
 
-            var attrs = attributes.Select(a => new { SourceId = a.SourceId, Name = a.Name, StringVal = a.StringVal, UpdateTime = a.UpdateTime.ToUniversalTime() });
+            var attrs = attributes.Select(a => new { a.Id, CreationTime = a.CreationTime.ToUniversalTime(), NodeId = nodeId, SourceId = a.SourceId, Name = a.Name, StringVal = a.StringVal, UpdateTime = a.UpdateTime.ToUniversalTime() });
 
             foreach (var a in attrs)
             {
                 _connection.Execute(@"
 IF NOT EXISTS (SELECT * FROM AttributeItem WHERE SourceId=@SourceId AND Name=@Name)
     BEGIN
-        INSERT INTO AttributeItem(SourceId, Name, UpdateTime, StringVal, Int32Val, DoubleVal, DateTimeVal, GuidVal) 
-        VALUES(@SourceId, @Name, @UpdateTime, @StringVal, @Int32Val, @DoubleVal, @DateTimeVal, @GuidVal)
+        INSERT INTO AttributeItem(Id, CreationTime, SourceId, NodeId, Name, UpdateTime, StringVal) 
+        VALUES(@Id, @CreationTime, @SourceId, @NodeId, @Name, @UpdateTime, @StringVal)
     END
 ELSE
     BEGIN
-        UPDATE AttributeItem SET StringVal=@StringVal, Int32Val=@Int32Val, DoubleVal=@DoubleVal, DateTimeVal=@DateTimeVal, GuidVal=@GuidVal, UpdateTime = @UpdateTime
+        UPDATE AttributeItem SET StringVal=@StringVal, UpdateTime = @UpdateTime
         WHERE SourceId = @SourceId AND Name = @Name
     END
 ", a, transaction, commandTimeout:600);
