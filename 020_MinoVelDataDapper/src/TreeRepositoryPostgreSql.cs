@@ -232,27 +232,25 @@ namespace MinoVel.Data.Dapper
         }
 
         /// <summary>
-        /// Writes attributes one command per item with a 600 second timeout. UpdateTime is
-        /// converted to UTC before binding.
+        /// Writes the node's attributes one command per item with a 600 second timeout. UpdateTime
+        /// is converted to UTC before binding.
         /// </summary>
-        public void AddAttributes(IEnumerable<AttributeItem> attributes, IDbTransaction transaction = null)
+        public void AddAttributes(IEnumerable<AttributeItem> attributes, Guid nodeId, IDbTransaction transaction = null)
         {
             if (attributes == null) throw new ArgumentNullException(nameof(attributes));
 
             foreach (
                 var arg in
-                    attributes.Select(a => new { a.SourceId, a.Name, a.StringVal, UpdateTime = a.UpdateTime.ToUniversalTime() }))
+                    attributes.Select(a => new { a.Id, a.CreationTime, NodeId = nodeId, a.SourceId, a.Name, a.StringVal, UpdateTime = a.UpdateTime.ToUniversalTime() }))
                 _connection.Execute($@"
-    IF NOT EXISTS (SELECT * FROM AttributeItem WHERE SourceId=@SourceId AND Name=@Name)
-        BEGIN
-            INSERT INTO AttributeItem(SourceId, Name, UpdateTime, StringVal, Int32Val, DoubleVal, DateTimeVal, GuidVal) 
-            VALUES(@SourceId, @Name, @UpdateTime, @StringVal, @Int32Val, @DoubleVal, @DateTimeVal, @GuidVal)
-        END
-    ELSE
-        BEGIN
-            UPDATE AttributeItem SET StringVal=@StringVal, Int32Val=@Int32Val, DoubleVal=@DoubleVal, DateTimeVal=@DateTimeVal, GuidVal=@GuidVal, UpdateTime = @UpdateTime
-            WHERE SourceId = @SourceId AND Name = @Name
-        END
+    WITH upd AS (
+        UPDATE AttributeItem SET StringVal=@StringVal, UpdateTime = @UpdateTime
+        WHERE SourceId = @SourceId AND Name = @Name
+        RETURNING 1
+    )
+    INSERT INTO AttributeItem(Id, CreationTime, SourceId, NodeId, Name, UpdateTime, StringVal) 
+    SELECT @Id, @CreationTime, @SourceId, @NodeId, @Name, @UpdateTime, @StringVal
+    WHERE NOT EXISTS (SELECT 1 FROM upd)
     ", arg, transaction, commandTimeout: 600);
         }
 
