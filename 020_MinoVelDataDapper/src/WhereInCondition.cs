@@ -52,9 +52,10 @@ namespace MinoVel.Data.Dapper
         /// <returns>Условия WHERE...IN</returns>
         private static string GetWhereCondition(string elements, string fieldName)
         {
-            // Null or empty elements produce an empty string rather than "IN ()", which would be
-            // invalid SQL. Then the query has no filter at all and returns every row.
-            return string.IsNullOrEmpty(elements) ? string.Empty : $" WHERE {fieldName} IN ({elements})";
+            // Null elements produce an empty string, so the query has no filter at all and returns every row.
+            // Empty elements produce a condition that matches no rows rather than "IN ()", which would be invalid SQL.
+            return elements == null ? string.Empty
+                : elements.Length == 0 ? " WHERE 1=0" : $" WHERE {fieldName} IN ({elements})";
         }
     
         /// <summary>
@@ -67,7 +68,7 @@ namespace MinoVel.Data.Dapper
         {
             string result = null;
             // A null sequence leaves the result null, so HasCondition is false. An empty sequence
-            // gives an empty string, so HasCondition is true but no WHERE text is produced.
+            // gives an empty string, so HasCondition is true and the WHERE text matches no rows.
             if (items != null)
             {
                 // Each item is quoted and its single quotes are doubled, so ["a","o'k"] gives

@@ -135,6 +135,9 @@ namespace MinoVel.Tests
             var admin = userNodes.Single(n => n.GetProperty("$Login")?.Value?.ValueContainer.GetString() == "admin");
             Assert.True(admin.HasTag("$User"));
             Assert.StartsWith(users.HierarchyPath, admin.HierarchyPath);
+
+            // an empty id list asks for no node
+            Assert.Empty(Request(new NodesById(ENodeContent.Map, new Guid[0])).GetNodes());
         }
 
         [Fact]
