@@ -76,6 +76,7 @@ namespace MinoVel.ObjectManager
 		private void OnTreeResponse(TreeResponse response)
 		{
 			Node rootNode = null;
+			lock (_cache)
 			foreach (var node in response.GetNodes())
 			{
 				if (node.HasTag("$ObjectFolder"))
@@ -89,7 +90,10 @@ namespace MinoVel.ObjectManager
 			}
 			if (rootNode != null)
 				_treeClient.SubscribeBranch(ENodeContent.Map, rootNode.HierarchyPath);
-			_channelBusServer.PublishProperties(_cache.Keys.ToArray());
+			Guid[] ids;
+			lock (_cache)
+				ids = _cache.Keys.ToArray();
+			_channelBusServer.PublishProperties(ids);
 		}
 
 		private void DataRequested(object sender, ArchiveRequestedArgs e)
