@@ -182,6 +182,22 @@ namespace MinoVel.OPC
         public static extern UInt32 RegCloseKey(
            UInt32 hKey);
 
+        [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
+        private static extern UInt32 RegCreateKeyEx(
+           IntPtr hKey,
+           String lpSubKey,
+           UInt32 Reserved,
+           String lpClass,
+           UInt32 dwOptions,
+           UInt32 samDesired,
+           IntPtr lpSecurityAttributes,
+           out IntPtr phkResult,
+           ref UInt32 lpdwDisposition);
+
+        [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
+        private static extern UInt32 RegCloseKey(
+           IntPtr hKey);
+
         [DllImport("advapi32.dll", CharSet = CharSet.Ansi, BestFitMapping = false, SetLastError = true,
             CallingConvention = CallingConvention.Winapi)]
         private static extern uint RegSetValueEx(IntPtr hKey,
@@ -287,18 +303,18 @@ namespace MinoVel.OPC
 
         private static void CreateRegKey(String key, String valueName, String value)
         {
-            UInt32 hkey;
+            IntPtr hkey;
             UInt32 disposition = 0;
             UInt32 status;
 
             _logger.Info("CreaterRegKey: " + key + "\\" + valueName + "=" + value);
-            status = RegCreateKeyEx(HKEY_CLASSES_ROOT, key, 0, "", REG_OPTION_NON_VOLATILE,
+            status = RegCreateKeyEx(new IntPtr(unchecked((int)HKEY_CLASSES_ROOT)), key, 0, "", REG_OPTION_NON_VOLATILE,
                   KEY_READ | KEY_WRITE, IntPtr.Zero, out hkey, ref disposition);
             _logger.InfoFormat("Status={0}", status);
             if (status == 0)
             {
                 _logger.InfoFormat("Setting value {0} to {1}", valueName, value);
-                status = RegSetValueEx(new IntPtr(hkey), valueName, 0, RegistryValueKind.String, value, value.Length + 1);
+                status = RegSetValueEx(hkey, valueName, 0, RegistryValueKind.String, value, value.Length + 1);
                 _logger.InfoFormat("Status={0}", status);
                 RegCloseKey(hkey);
             }
