@@ -292,6 +292,11 @@ namespace MinoVel.Tests
             names.Next(ids.Length, ids, out var count);
             Assert.Contains(OPCServer.Cache.Items[_node.Pressure.Id].BrowsePath, ids);
             Assert.All(ids.Take(count), id => { server.GetItemID(id, out var itemId); Assert.Equal(id, itemId); });
+
+            // asking for writable items lists the writable property
+            server.BrowseOPCItemIDs(OPCBROWSETYPE_.OPC_FLAT, "", 0, OPCACCESSRIGHTS.OPC_WRITEABLE, out names);
+            names.Next(ids.Length, ids, out count);
+            Assert.Contains(OPCServer.Cache.Items[_node.Pressure.Id].BrowsePath, ids.Take(count));
         }
     }
 }

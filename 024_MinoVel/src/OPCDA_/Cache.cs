@@ -93,7 +93,9 @@ namespace MinoVel.OPCDA_
             }
             else
             {
-                element = _addressSpace.Find(currentPath);
+                element = _addressSpace == null ? null : _addressSpace.Find(currentPath);
+                if (element == null)
+                    return;
                 element.Browse(string.Empty, dwBrowseFilterType == OPCBROWSETYPE_.OPC_FLAT, items);
             }
 
@@ -124,7 +126,7 @@ namespace MinoVel.OPCDA_
                         continue;
                     }
 
-                    if (!((dwAccessRightsFilter & OPCACCESSRIGHTS.OPC_READABLE) == OPCACCESSRIGHTS.OPC_READABLE))
+                    if ((dwAccessRightsFilter & (OPCACCESSRIGHTS.OPC_READABLE | OPCACCESSRIGHTS.OPC_WRITEABLE)) == 0)
                     {
                         continue;
                     }
