@@ -607,7 +607,7 @@ namespace MinoVel.OPCDA_s
             ppUnk = 0;
             try
             {
-                if (_groups.Contains(szName))
+                if (!String.IsNullOrEmpty(szName) && _groups.Contains(szName))
                     throw new ExternalException("E_DUPLICATENAME", -1073479668);
                 GroupState state = new GroupState();
                 state.ClientHandle = hClientGroup;
