@@ -105,13 +105,17 @@ namespace MinoVel.OPC.Stub
         private void OnSendData(object source, ElapsedEventArgs args)
         {
             // Runs on a timer thread while subscribe and unsubscribe take SyncRoot; this method
-            // reads the context without that lock.
-            var keys = _subsribeContext.GetFirstKeys();
+            // copies the context under that lock.
+            List<string> keys;
+            lock (_subsribeContext.SyncRoot)
+                keys = _subsribeContext.GetFirstKeys().ToList();
             if (!keys.Any())
                 return;
             foreach (var opcClientId in keys)
             {
-                var ids = _subsribeContext.GetValuesByFirstKey(opcClientId);
+                List<Guid> ids;
+                lock (_subsribeContext.SyncRoot)
+                    ids = _subsribeContext.GetValuesByFirstKey(opcClientId).ToList();
                 if (!ids.Any())
                     continue;
                 // A value is sent only if it changed within one timer period before the tick; with
