@@ -131,7 +131,7 @@ namespace MinoVel.OPCUA
                 foreach (var writeValue in nodesToWrite)
                 {
                     var foundNode = FindPredefinedNode(writeValue.NodeId, typeof(BaseDataVariableState));
-                    if (foundNode == null)
+                    if (foundNode == null || writeValue.AttributeId != Attributes.Value)
                     {
                         continue;
                     }
@@ -204,7 +204,7 @@ namespace MinoVel.OPCUA
                     // rebuild or move each node.
                     var editNodes = changes.Where(nc => nc.NodeChangeType == EChangeType.Edit)
                         .Select(nc => _cache.FindNode(nc.NodeId, _securityTokens, out var permissions))
-                        .ToList();
+                        .Where(n => n != null).ToList();
                     OnEditNodes(editNodes);
 
                     // Only nodes already published as folders can be deleted; unknown ids are

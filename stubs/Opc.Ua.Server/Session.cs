@@ -70,7 +70,7 @@ namespace Opc.Ua.Server
                 return StatusCodes.BadTypeMismatch;
             var nodesToWrite = new List<WriteValue>
             {
-                new WriteValue { NodeId = nodeId, Value = new DataValue(value, StatusCodes.Good, DateTime.UtcNow) }
+                new WriteValue { NodeId = nodeId, AttributeId = Attributes.Value, Value = new DataValue(value, StatusCodes.Good, DateTime.UtcNow) }
             };
             var errors = new List<ServiceResult> { new ServiceResult(StatusCodes.BadNodeIdUnknown) };
             _server.NodeManager.Write(new OperationContext(this), nodesToWrite, errors);

@@ -24,6 +24,11 @@ namespace Opc.Ua
         public static readonly NodeId Time = 52u;
     }
 
+    public static class Attributes
+    {
+        public const uint Value = 13;
+    }
+
     public static class ReferenceTypes
     {
         public const uint Organizes = 100;

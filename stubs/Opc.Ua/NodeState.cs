@@ -165,6 +165,7 @@ namespace Opc.Ua
     public class WriteValue
     {
         public NodeId NodeId { get; set; }
+        public uint AttributeId { get; set; }
         public DataValue Value { get; set; }
 
         /// <summary>Set by the node manager that took the write, so the others skip it.</summary>
