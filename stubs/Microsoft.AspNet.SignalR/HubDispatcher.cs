@@ -163,9 +163,9 @@ namespace Microsoft.AspNet.SignalR.Infrastructure
             }
         }
 
-        private static bool Authorized(Type hubType, IPrincipal user)
+        private bool Authorized(Type hubType, IPrincipal user)
         {
-            return ((HubPipeline)GlobalHost.HubPipeline).Modules.All(m => m.AuthorizeConnect(hubType, user));
+            return ((HubPipeline)_configuration.Resolver.Resolve<IHubPipeline>()).Modules.All(m => m.AuthorizeConnect(hubType, user));
         }
 
         private static bool SameUser(Connection connection, IPrincipal user)

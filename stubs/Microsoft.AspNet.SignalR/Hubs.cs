@@ -68,8 +68,6 @@ namespace Microsoft.AspNet.SignalR
 
     public static class GlobalHost
     {
-        public static IHubPipeline HubPipeline { get; } = new HubPipeline();
-
         public static IConfigurationManager Configuration { get; } = new DefaultConfigurationManager();
     }
 
@@ -97,13 +95,23 @@ namespace Microsoft.AspNet.SignalR
     }
 
     /// <summary>
-    /// Creates hubs through their public parameterless constructor.
+    /// Holds its own hub pipeline and creates hubs through their public parameterless constructor.
     /// </summary>
     public class DefaultDependencyResolver : IDependencyResolver
     {
+        private readonly IHubPipeline _hubPipeline = new HubPipeline();
+
         public object GetService(Type serviceType)
         {
-            return Activator.CreateInstance(serviceType);
+            return serviceType == typeof(IHubPipeline) ? _hubPipeline : Activator.CreateInstance(serviceType);
+        }
+    }
+
+    public static class DependencyResolverExtensions
+    {
+        public static T Resolve<T>(this IDependencyResolver resolver)
+        {
+            return (T)resolver.GetService(typeof(T));
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Web.Http;
 using log4net;
 using Microsoft.AspNet.SignalR;
+using Microsoft.AspNet.SignalR.Hubs;
 using Microsoft.Owin.Security.Cookies;
 using MinoVel.Service.Interfaces;
 using MinoVel.Service.Services;
@@ -27,7 +28,8 @@ namespace MinoVel.Service.Core
             // already carry the signed-in identity.
             app.UseCookieAuthentication(cookieOptions);
 
-            GlobalHost.HubPipeline.RequireAuthentication();
+            var resolver = new Microsoft.AspNet.SignalR.DefaultDependencyResolver();
+            resolver.Resolve<IHubPipeline>().RequireAuthentication();
 
             // This must be set before MapSignalR. SignalR derives its keep-alive from this value
             // (one third, about 3.3 seconds here) and rejects timeouts under 6 seconds.
@@ -35,7 +37,7 @@ namespace MinoVel.Service.Core
             app.MapSignalR(new HubConfiguration
             {
                 EnableDetailedErrors = false,
-                Resolver = new Microsoft.AspNet.SignalR.DefaultDependencyResolver()
+                Resolver = resolver
             });
 
             var config = new HttpConfiguration();
