@@ -152,6 +152,9 @@ namespace MinoVel.Tests
                 var connectionId = (string)JObject.Parse(connect)["ConnectionId"];
                 var subscribe = _node.Post(client, "data/SubscribeParams", new JObject { ["ConnectionId"] = connectionId, ["NodeId"] = WebServiceNodeId, ["Props"] = new JArray(TimeoutPropId) }.ToString()).Result;
                 Assert.Equal(HttpStatusCode.OK, subscribe.StatusCode);
+                // a node the tree does not hold has nothing to subscribe
+                var unknown = _node.Post(client, "data/SubscribeParams", new JObject { ["ConnectionId"] = connectionId, ["NodeId"] = Guid.NewGuid(), ["Props"] = new JArray(TimeoutPropId) }.ToString()).Result;
+                Assert.Equal("[]", unknown.Content.ReadAsStringAsync().Result);
 
                 Assert.Equal(HttpStatusCode.Accepted, WriteTimeout(client, "23").StatusCode);
 

@@ -59,7 +59,7 @@ namespace MinoVel.Service.Models.Subscribe {
 
     public override IEnumerable<IGrouping<Guid, PropertySubscribeBase>> PrepareSubscribes(IWebCache webCache, ISecurityProvider securityProvider, IUser user, string clientId, out Object response)
     {
-      var props = GetProps(_args, webCache, user);
+      var props = GetProps(_args, webCache, user) ?? new PropCache[0];
 
       // Names are ordered with a numbered string comparer so that numbered display names sort by
       // their numbers.
@@ -73,7 +73,7 @@ namespace MinoVel.Service.Models.Subscribe {
     }
 
     public override IEnumerable<IGrouping<Guid, PropertySubscribeBase>> PrepareSubscribes(IWebCache webCache, ISecurityProvider securityProvider, IUser user, string clientId) {
-      var props = GetProps(_args, webCache, user);
+      var props = GetProps(_args, webCache, user) ?? new PropCache[0];
       return props.GroupBy(p => p.Id, p => new ValueSubscribe(clientId, p.Format));
     }
 
