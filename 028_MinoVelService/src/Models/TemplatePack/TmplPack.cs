@@ -137,10 +137,9 @@ namespace MinoVel.Service.Models.TemplatePack
             }
             var currentPropTmplId = presentation.TemplateId;
             var currentTemplate = _templates.FirstOrDefault();
-            // Unlike the property walk, this loop does not test TemplateId for a value; a
-            // presentation with no template id fails at .Value below unless the first template is
-            // a NodeTemplate.
-            while (currentTemplate != null)
+            // Like the property walk, this loop ends with null once there is no template id to
+            // follow.
+            while (currentTemplate != null && currentPropTmplId.HasValue)
             {
                 if (currentTemplate is NodeTemplate)
                 {
