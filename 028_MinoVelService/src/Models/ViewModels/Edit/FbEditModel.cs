@@ -77,8 +77,8 @@ namespace MinoVel.Service.Models.ViewModels.Edit
 
         /// <summary>
         /// Aliases are sorted by NumberedStringComparer so that, e.g., "In2" comes before "In10".
-        /// FullFbAliasEditModel.Create returns null when fbTemplate.Aliases is null, and OrderBy
-        /// then throws.
+        /// FullFbAliasEditModel.Create returns null when fbTemplate.Aliases is null, which gives no
+        /// aliases.
         /// </summary>
         public static FullFbEditModel Create(FbTemplate fbTemplate, Dictionary<Guid, FbTemplate> templates)
         {
@@ -90,9 +90,9 @@ namespace MinoVel.Service.Models.ViewModels.Edit
                 DisplayName = fbTemplate.DisplayName,
                 SourceCode = fbTemplate.SourceCode,
                 NoInherit = fbTemplate.NoInherit,
-                InputAliases = FullFbAliasEditModel.Create(fbTemplate.Aliases, true, null)
+                InputAliases = (FullFbAliasEditModel.Create(fbTemplate.Aliases, true, null) ?? Enumerable.Empty<FullFbAliasEditModel>())
                 .OrderBy(a => a.DisplayName, new System.NumberedStringComparer()),
-                OutputAliases = FullFbAliasEditModel.Create(fbTemplate.Aliases, false, null)
+                OutputAliases = (FullFbAliasEditModel.Create(fbTemplate.Aliases, false, null) ?? Enumerable.Empty<FullFbAliasEditModel>())
                 .OrderBy(a => a.DisplayName, new System.NumberedStringComparer()),
                 ChildBlocks = FullInnerFbEditModel.Create(fbTemplate.InnerBlocks, templates)
             };
@@ -101,7 +101,7 @@ namespace MinoVel.Service.Models.ViewModels.Edit
         }
 
         /// <summary>
-        /// Same as the overload above, except that NoInherit is not copied here and stays false;
+        /// Same as the overload above, except that
         /// ChildBlocks are resolved from a dictionary of names rather than templates.
         /// </summary>
         public static FullFbEditModel Create(FbTemplate fbTemplate, Dictionary<Guid, string> templates)
@@ -114,9 +114,10 @@ namespace MinoVel.Service.Models.ViewModels.Edit
                 Description = fbTemplate.Description,
                 DisplayName = fbTemplate.DisplayName,
                 SourceCode = fbTemplate.SourceCode,
-                InputAliases = FullFbAliasEditModel.Create(fbTemplate.Aliases, true, null)
+                NoInherit = fbTemplate.NoInherit,
+                InputAliases = (FullFbAliasEditModel.Create(fbTemplate.Aliases, true, null) ?? Enumerable.Empty<FullFbAliasEditModel>())
                 .OrderBy(a => a.DisplayName, new System.NumberedStringComparer()),
-                OutputAliases = FullFbAliasEditModel.Create(fbTemplate.Aliases, false, null)
+                OutputAliases = (FullFbAliasEditModel.Create(fbTemplate.Aliases, false, null) ?? Enumerable.Empty<FullFbAliasEditModel>())
                 .OrderBy(a => a.DisplayName, new System.NumberedStringComparer()),
                 ChildBlocks = FullInnerFbEditModel.Create(fbTemplate.InnerBlocks, templates)
             };
