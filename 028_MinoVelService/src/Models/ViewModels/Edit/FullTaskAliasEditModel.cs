@@ -108,11 +108,13 @@ namespace MinoVel.Service.Models.ViewModels.Edit
         internal static IEnumerable<FullTaskAliasEditModel> CreateFromNode(NodeTaskTemplate taskTemplate, IWebCache cache,
             NodeTask task, NodeHierarchy node, bool isInput, bool innerTemplate = false)
         {
-            if(task == null) throw new System.ArgumentNullException(nameof(task));
             if(taskTemplate == null) throw new System.ArgumentNullException(nameof(taskTemplate));
             // Returns null when the template has no aliases, unlike an empty list; the caller
             // orders the result directly.
             if(taskTemplate.Aliases == null) return null;
+            // With no task, the models are built from the template alone and carry no id.
+            if(task == null)
+                return taskTemplate.Aliases.Where(a => a.IsInput == isInput).Select(a => Create(a)).ToList();
 
             var result = new List<FullTaskAliasEditModel>();
             // ToDictionary throws if two aliases of the same direction share a template id, so a
