@@ -165,11 +165,11 @@ namespace MinoVel.Service.Models.ViewModels.Edit
                 Hidden = !string.IsNullOrEmpty(taskTemplate.GetTmplAttrValueString("PropertyLink")),
                 OriginalTemplateId = taskTemplate.OriginalTemplateId,
                 RunAtEdit = taskTemplate.RunAtEdit,
-                InputAliases = FullTaskAliasEditModel.CreateFromNode(taskTemplate, cache, task,
-                        hier, true, innerTemplate)
+                InputAliases = (FullTaskAliasEditModel.CreateFromNode(taskTemplate, cache, task,
+                        hier, true, innerTemplate) ?? Enumerable.Empty<FullTaskAliasEditModel>())
                     .OrderBy(a => a.DisplayName, new System.NumberedStringComparer(false)),
-                OutputAliases = FullTaskAliasEditModel.CreateFromNode(taskTemplate, cache, task,
-                        hier, false, innerTemplate)
+                OutputAliases = (FullTaskAliasEditModel.CreateFromNode(taskTemplate, cache, task,
+                        hier, false, innerTemplate) ?? Enumerable.Empty<FullTaskAliasEditModel>())
                     .OrderBy(a => a.DisplayName, new System.NumberedStringComparer(false))
             };
         }
