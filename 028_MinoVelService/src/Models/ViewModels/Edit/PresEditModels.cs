@@ -97,9 +97,8 @@ namespace MinoVel.Service.Models.ViewModels.Edit
         public IEnumerable<FullAccessControlModel> AccessControlList { get; set; }
 
         /// <summary>
-        /// Builds the editor view of one view instance on an object. pres may be null for the view
-        /// lookup, but Tags, Properties and the access list read from it, so the caller must supply
-        /// it when the instance has tags or properties.
+        /// Builds the editor view of one view instance on an object. pres may be null when the object
+        /// has no stored view yet; Tags, Properties and the access list then take no values from it.
         /// </summary>
         internal static FullPresEditModel CreateForInline(NodePresentationTemplate presInstance, bool canEditTemplate, NodeHierarchy node, Dictionary<Guid, string> presTmpls, IWebCache webCache, NodePresentation pres, ISecurityProvider securityProvider, bool innerTemplate = false)
         {
@@ -124,10 +123,10 @@ namespace MinoVel.Service.Models.ViewModels.Edit
                 PresContent = presInstance.Content,
                 PresOrder = presInstance.PresOrder,
                 TemplatedTags = presInstance.TagTemplates != null ? presInstance.TagTemplates.Select(t => t.Name).Distinct() : null,
-                Tags = pres.Tags != null ? pres.Tags.Select(t => t.Name).Distinct() : null,
-                Properties = presInstance.PresentationProperties != null ? presInstance.PresentationProperties.Select(p => FullPresPropEditModel.Create(p, pres.Properties.FirstOrDefault(pp => pp.TemplateId == p.Id), node, innerTemplate))
+                Tags = pres != null && pres.Tags != null ? pres.Tags.Select(t => t.Name).Distinct() : null,
+                Properties = presInstance.PresentationProperties != null ? presInstance.PresentationProperties.Select(p => FullPresPropEditModel.Create(p, pres?.Properties?.FirstOrDefault(pp => pp.TemplateId == p.Id), node, innerTemplate))
                     .OrderBy(p => p.Name, new NumberedStringComparer()) : null,
-                AccessControlList = FullAccessControlModel.CreateForNodePresentation(pres, webCache, securityProvider) ?? Array.Empty<FullAccessControlModel>(),
+                AccessControlList = (pres != null ? FullAccessControlModel.CreateForNodePresentation(pres, webCache, securityProvider) : null) ?? Array.Empty<FullAccessControlModel>(),
             };
 
             return result;
@@ -356,15 +355,15 @@ namespace MinoVel.Service.Models.ViewModels.Edit
 
         private void InitStaticProp(NodePresentationPropertyTemplate presProp, NodeHierarchy node)
         {
-            // The guard checks TemplateId, but the lookup below uses NodePropertyId.
-            if (!presProp.TemplateId.HasValue || node.Data.Properties == null)
+            // The guard checks NodePropertyId, which the lookup below uses.
+            if (!presProp.NodePropertyId.HasValue)
             {
                 return;
             }
 
             // Takes the first property across all collection data whose template matches, so
             // duplicates resolve to the earliest one.
-            var property = node.GetCollectionData().SelectMany(n => n.Properties).FirstOrDefault(f => f.TemplateId == presProp.NodePropertyId);
+            var property = node.GetCollectionData().Where(n => n.Properties != null).SelectMany(n => n.Properties).FirstOrDefault(f => f.TemplateId == presProp.NodePropertyId);
             if (property == null)
             {
                 return;
