@@ -74,7 +74,7 @@ namespace MinoVel.Service.Models.ViewModels.Read
                 IsSystem = true,
                 Order = 1002,
                 Values = reports
-                            .Select(r => new { r.DisplayName, id = r.Id, isDaily = r.HasTag("Daily"), url = $"Tree/GetPresentationTemplate?templateId={r.OriginalTemplateId}" })
+                            .Select(r => new { r.DisplayName, id = r.Id, isDaily = r.HasTag("Daily"), url = $"Tree/GetPresentationTemplate?templateId={r.OriginalTemplateId ?? r.Id}" })
                             .OrderBy(v => v.DisplayName, new NumberedStringComparer()).ToArray()
             };
         }
