@@ -244,8 +244,8 @@ namespace MinoVel.Service.Models.ViewModels.Read
             if (node.HasTag("ChannelAddresser"))
             {
                 // Routing takes precedence: an OPC browser is added only when no property carries
-                // the RetranslationDict tag. Properties is not null-checked here.
-                if (node.Properties.Any(p => p.Value.HasTag("RetranslationDict")))
+                // the RetranslationDict tag. A null Properties map counts as carrying no such tag.
+                if (node.Properties != null && node.Properties.Any(p => p.Value.HasTag("RetranslationDict")))
                 {
                     list.Add(PresReadModel.GetRoutePresentationViewModel(node.Id));
                 }
