@@ -69,6 +69,7 @@ namespace MinoVel.Service.Services
 			catch (Exception ex)
 			{
                 Logger.Error("Ошибка при квитировании", ex);
+                return InternalServerError();
 			}
 			return Ok();
 		}
@@ -199,8 +200,8 @@ namespace MinoVel.Service.Services
             catch (Exception ex)
             {
                 Logger.ErrorFormat("Ошибка при получении тревог: {0}", ex);
+                return ex is ArgumentException ? (IHttpActionResult)BadRequest() : InternalServerError();
             }
-            return null;
         }
 
         private IEnumerable<AlarmArchReadModel> CollectAlarmArchs(Dictionary<Guid, object> props, IEnumerable<PropertyValue> rawValues)
@@ -232,7 +233,7 @@ namespace MinoVel.Service.Services
                 // PropertyLink names the property whose value is shown alongside the alarm. A
                 // property whose linked sibling has no cached value produces no rows.
                 var sibPropId = Guid.Parse(prop.GetAttributeStringValue("PropertyLink"));
-                var sibPropValue = node.Properties[sibPropId];
+                var sibPropValue = node.Properties.GetValueOrDefault(sibPropId);
                 if (sibPropValue == null)
                 {
                     continue;
@@ -385,7 +386,7 @@ namespace MinoVel.Service.Services
             res.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
             res.Content.Headers.ContentDisposition = new System.Net.Http.Headers.ContentDispositionHeaderValue("attachment")
             {
-                FileName = "Тревоги с " + args.DateStart.Value.ToString("dd-MM-yyyy HH:mm:ss") + " по " + args.DateEnd.Value.ToString("dd-MM-yyyy HH:mm:ss") + ".xlsx"
+                FileName = "Тревоги с " + (args.DateStart ?? DateTime.MinValue).ToString("dd-MM-yyyy HH:mm:ss") + " по " + (args.DateEnd ?? DateTime.MaxValue).ToString("dd-MM-yyyy HH:mm:ss") + ".xlsx"
             };
             return ResponseMessage(res);
         }
