@@ -414,12 +414,12 @@ namespace MinoVel.Service.Services
             result.Content = new StreamContent(ms);
 
             result.Content.Headers.ContentType = new MediaTypeHeaderValue("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
-            // The file name reads DateStart and DateEnd through Value, so both must have been
-            // supplied for the Excel format; the times shown are as received, not converted to
+            // The file name shows DateStart and DateEnd when supplied, leaving a missing bound
+            // blank; the times shown are as received, not converted to
             // UTC.
             result.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment")
             {
-                FileName = "Архив с " + args.DateStart.Value.ToString("dd-MM-yyyy HH:mm:ss") + " по " + args.DateEnd.Value.ToString("dd-MM-yyyy HH:mm:ss") + ".xlsx"
+                FileName = "Архив с " + args.DateStart?.ToString("dd-MM-yyyy HH:mm:ss") + " по " + args.DateEnd?.ToString("dd-MM-yyyy HH:mm:ss") + ".xlsx"
             };
 
             return ResponseMessage(result);
@@ -519,8 +519,8 @@ namespace MinoVel.Service.Services
             }
             catch (Exception e)
             {
-                Logger.ErrorFormat("Ошибка при получении событий", e);
-                res = null;
+                Logger.Error("Ошибка при получении событий", e);
+                res = e is ArgumentException ? (IHttpActionResult)BadRequest() : InternalServerError();
             }
 
             return res;
