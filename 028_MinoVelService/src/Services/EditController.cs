@@ -52,10 +52,11 @@ namespace MinoVel.Service.Services
 				Logger.Error("Ошибка при сохранении объектов", ex);
 				return InternalServerError(ex);
 			}
-			// DomainOperations is checked for null before sending, but the response below
-			// enumerates it again. A null list therefore still ends in an exception at that point.
-			if (result.DomainOperations != null)
-				WebService.TreeClient.SendChangeRequest(result.DomainOperations.ToArray(), user.Id);
+			// DomainOperations is checked for null before sending, and a null list returns an
+			// empty set of ids.
+			if (result.DomainOperations == null)
+				return Ok(new { Ids = Enumerable.Empty<Guid>() });
+			WebService.TreeClient.SendChangeRequest(result.DomainOperations.ToArray(), user.Id);
 			// Only the ids of nodes that actually have operations are returned to the client.
 			return Ok(new { Ids = result.DomainOperations.Where(ndo => ndo.Operations.Any()).Select(ndo => ndo.NodeId) });
 		}
