@@ -180,7 +180,7 @@ namespace MinoVel.Service.Services
         curPres.Clear();
         curFb.Clear();
         PortController.GetInnerOrigIds(templates.Where(n => n.IsNodeTemplate).SelectMany(n => ((NodeTemplate) n).Children), requested, ni => ((NodeTemplateInstance) ni).Children, curObj);
-        PortController.GetInnerOrigIds(templates.Where(n => n.IsFbTemplate).SelectMany(f => ((FbTemplate) f).InnerBlocks), requested, ni => ((FbTemplateInstance) ni).InnerBlocks, curObj);
+        PortController.GetInnerOrigIds(templates.Where(n => n.IsFbTemplate).SelectMany(f => ((FbTemplate) f).InnerBlocks), requested, ni => ((FbTemplateInstance) ni).InnerBlocks, curFb);
         foreach (Node node in templates)
         {
           loaded.Add(node);
@@ -298,7 +298,8 @@ namespace MinoVel.Service.Services
             throw new Exception("Нет прав на изменения объекта");
           imported.ParentId = new Guid?(parentId);
         }
-        result.Add(new NodeDomainOperation(DomainOperation.ParseAdd((IDomainEntity) imported), imported.Id));
+        if (!exixted.ContainsKey(imported.Id))
+          result.Add(new NodeDomainOperation(DomainOperation.ParseAdd((IDomainEntity) imported), imported.Id));
       }
       return (IEnumerable<NodeDomainOperation>) result;
     }
