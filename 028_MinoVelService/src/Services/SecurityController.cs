@@ -462,7 +462,7 @@ namespace MinoVel.Service.Services
             }
             PropCache userNodeProperty = prop.Value;
 
-            if (!userNodeProperty.IsAllowed(EPermissionType.Read, user.AccessKeys))
+            if (!userNodeProperty.IsAllowed(EPermissionType.Edit, user.AccessKeys))
                 return null;
 
             //Создаем ValueContainer из переданного значения
@@ -528,7 +528,7 @@ namespace MinoVel.Service.Services
                 return StatusCode(HttpStatusCode.Forbidden);
 
             //Проверка прав доступа (проперти)
-            if (groupProp.ReadOnly || !groupProp.IsAllowed(EPermissionType.Read, user.AccessKeys))
+            if (groupProp.ReadOnly || !groupProp.IsAllowed(EPermissionType.Edit, user.AccessKeys))
                 return StatusCode(HttpStatusCode.Forbidden);
 
             //Получение ноды добавляемой группы
@@ -537,7 +537,7 @@ namespace MinoVel.Service.Services
                 return NotFound();
 
             //Получаем значение проперти как стринг
-            var propV = groupProp?.Value.ValueContainer.GetString() ?? string.Empty;
+            var propV = groupProp?.Value?.ValueContainer.GetString() ?? string.Empty;
             if (string.IsNullOrEmpty(propV))
             {
                 //Если значения нет, то добавляем значение как есть
@@ -598,7 +598,7 @@ namespace MinoVel.Service.Services
                 return StatusCode(HttpStatusCode.Forbidden);
 
             //Проверка прав доступа
-            if (groupProp.ReadOnly || !groupProp.IsAllowed(EPermissionType.Read, user.AccessKeys))
+            if (groupProp.ReadOnly || !groupProp.IsAllowed(EPermissionType.Edit, user.AccessKeys))
                 return StatusCode(HttpStatusCode.Forbidden);
 
             //Получение ноды удаляемой группы
@@ -607,7 +607,7 @@ namespace MinoVel.Service.Services
                 return NotFound();
 
             //Получаем значение проперти как стринг
-            var propV = groupProp?.Value.ValueContainer.GetString() ?? string.Empty;
+            var propV = groupProp?.Value?.ValueContainer.GetString() ?? string.Empty;
             if (string.IsNullOrEmpty(propV))
             {
                 //Если значения нет, то ниче не делаем
@@ -764,6 +764,10 @@ namespace MinoVel.Service.Services
                     //Проверяем наличие
                     if (groupNode == null)
                         return StatusCode(HttpStatusCode.NotFound);
+
+                    //Проверяем доступ
+                    if (permissions.HasFlag(EPermissionType.Edit) == false)
+                        return StatusCode(HttpStatusCode.Forbidden);
 
                     //Получаем ноду полностью
                     var gNodeh = await WebService.TreeClient.RequestEntities(
