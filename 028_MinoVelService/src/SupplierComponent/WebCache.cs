@@ -459,7 +459,15 @@ namespace MinoVel.Service.SupplierComponent
             if (groups.Contains(SecurityConstants.AdminGroup))
             {
                 // админу разрешено все
-                return hier.GetCollectionData().Where(h=>!excludeRoot || h != hier.Data).ToList();
+                _treeCacheLocker.EnterReadLock();
+                try
+                {
+                    return hier.GetCollectionData().Where(h=>!excludeRoot || h != hier.Data).ToList();
+                }
+                finally
+                {
+                    _treeCacheLocker.ExitReadLock();
+                }
             }
 
             _treeCacheLocker.EnterReadLock();
@@ -619,7 +627,7 @@ namespace MinoVel.Service.SupplierComponent
                 {
                     continue;
                 }
-                rootHierarchy.GetCollection().First(t => t.Data.Id == item.ParentId)
+                (rootHierarchy.GetCollection().FirstOrDefault(t => t.Data.Id == item.ParentId) ?? rootHierarchy)
                     .AddItem(HierarchyItem<NodeCache>.Create(item, null));
             }
             return rootHierarchy;
