@@ -101,7 +101,16 @@ namespace MinoVel.Service.Tools
 
                 
             if (tempFileName != null)
-                return FileHelper.ReadFile (tempFileName);
+            {
+                try
+                {
+                    return FileHelper.ReadFile (tempFileName);
+                }
+                finally
+                {
+                    File.Delete (tempFileName);
+                }
+            }
             return Encoding.GetEncoding("Windows-1251").GetBytes (result);
         }
 
