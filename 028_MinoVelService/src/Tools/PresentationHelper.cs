@@ -104,7 +104,7 @@ namespace MinoVel.Service.Tools
                                                             .OrderBy(h => h.Data.DisplayName, new NumberedStringComparer())
                                                             .ToArray();
 
-                    props.AddOrUpdateRange(GetDynListOwnProps(infos, propInfos.Key, children)); // properties grouped by subnode path
+                    props.AddOrUpdateRange(GetDynListOwnProps(ownInfos, propInfos.Key, children)); // properties grouped by subnode path
                     
                     var parentInfos = infos.Where(s => s.RelaitiveType == ERelaitiveType.Parent);
 
@@ -166,7 +166,7 @@ namespace MinoVel.Service.Tools
                 return new Dictionary<string, Object>();
 
             string name = prop.Name + ".";
-            var vals = FindPresProps(pres, n, rootTmpl);
+            var vals = FindPresProps(pres, n, rootTmpl ?? source);
 
             var fullNamedProps = ConcatPropNames(name, vals);
             fullNamedProps.Add(name + "TemplateUrl", String.Format("Tree/GetPresentationTemplate?templateId={0}", pres.OriginalTemplateId));
@@ -196,7 +196,7 @@ namespace MinoVel.Service.Tools
                         continue;
 
                     var outerDataKey = String.Format("{0}[{1}].", prop.Name, currNumber);
-                    var c = FindPresProps(pres, n, rootTmpl);
+                    var c = FindPresProps(pres, n, rootTmpl ?? source);
 
                     dynamicProps.AddRange(ConcatPropNames(outerDataKey, c));
                     dynamicProps.Add(outerDataKey + "TemplateUrl", String.Format("Tree/GetPresentationTemplate?templateId={0}", pres.OriginalTemplateId));
