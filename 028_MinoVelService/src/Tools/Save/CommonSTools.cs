@@ -28,7 +28,7 @@ namespace MinoVel.Service.Tools.Save
                 var prop = model.Properties.FirstOrDefault(p =>p.TemplateId == clientId ||p.Id == clientId);
                 if (prop != null) return idStore.GetId(prop.TemplateId);
             }
-            if (model.Object.Data.Properties!=null)
+            if (model.Object != null && model.Object.Data.Properties!=null)
             {
                 // GetId records a new GUID for an unknown id as a side effect, so a missed lookup
                 // still changes the store.
@@ -42,8 +42,8 @@ namespace MinoVel.Service.Tools.Save
         private static FindPropResult FindPropInEditResult(string clientId, NodeEditResult model, IdStore idStore, string nodeCientId = null)
         {
             var inner = String.IsNullOrEmpty(nodeCientId)
-                ? model.FindInnerModel(nodeCientId)
-                : model.FindInnerModel(i => i.Properties.Any(p => p.Id == clientId));
+                ? model.FindInnerModel(i => i.Properties.Any(p => p.Id == clientId))
+                : model.FindInnerModel(nodeCientId);
             if (inner != null)
             {
                 var templateId= inner.TemplateId;
@@ -238,11 +238,11 @@ namespace MinoVel.Service.Tools.Save
                     if (allow != 0 || denied != 0)
                     {
                         controlList.Remove(controlRecord);
+                        resultControlList.Add(controlRecord);
                         if (controlRecord.Allowed != allow || controlRecord.Denied != denied)
                         {
                             controlRecord.Allowed = allow;
                             controlRecord.Denied = denied;
-                            resultControlList.Add(controlRecord);
                             result.Add(new NodeDomainOperation(DomainOperation.CreateForEdit(controlRecord), nodeId));
                         }
                     }
