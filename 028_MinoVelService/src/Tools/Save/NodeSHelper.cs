@@ -315,9 +315,8 @@ namespace MinoVel.Service.Tools.Save
         /// </summary>
         public void UpdateStruct(NodeEditResult nodeEditResult)
         {
-            // Returns only when both are null; if just one is null the loop or lookup below
-            // dereferences it.
-            if (nodeEditResult.Object.Children == null && nodeEditResult.Items == null)
+            // Returns when either is null, since no item could then be matched to a child.
+            if (nodeEditResult.Object.Children == null || nodeEditResult.Items == null)
             {
                 return;
             }
@@ -374,7 +373,7 @@ namespace MinoVel.Service.Tools.Save
         /// </summary>
         public void UpdateInnerStruct(NodeTemplateInstance template, NodeHierarchy innerNode, InnerNodeEditResult innerNodeEditResult)
         {
-            if (innerNode.Children == null && innerNodeEditResult.Items == null)
+            if (innerNode.Children == null || innerNodeEditResult.Items == null)
             {
                 return;
             }
