@@ -95,7 +95,7 @@ namespace MinoVel.Service.Tools.Save
         if (propEditResult.IsDeleted)
         {
           if (existed == null)
-            return;
+            continue;
           _changes.Add(DomainOperation.CreateForDelete(existed));
           propCol.Remove(existed);
           // Deleting a property also queues deletes for every task and property whose PropertyLink
@@ -368,18 +368,23 @@ namespace MinoVel.Service.Tools.Save
           TemplateId = linkedAlarmTask.Id.ToString(),
           IsDeleted = true
         });
-        // The alarm-state property linked to the watched property is deleted along with the task.
-        // It is queued through propResCol so the outer loop processes it.
+        // The alarm-state property linked to the watched property is deleted along with the task,
+        // unless the alarm is recreated below. It is queued through propResCol so the outer loop
+        // processes it.
+        var recreate = propEditResult.IsAlarm && !propEditResult.IsDeleted
+          && (propEditResult.DataType == EDataType.Boolean || propEditResult.DataType.IsNumType());
         var alarmProp = GetAlarmProp(existed, nodeTemplate);
-        if (alarmProp != null)
+        if (alarmProp != null && !recreate)
           propResCol.Add(new PropEditResult()
           {
             TemplateId = alarmProp.Id.ToString(),
             IsDeleted = true
           });
-        // After a delete, no replacement task is created in this pass, even if the property is
-        // still an alarm.
-        return;
+        // After a delete, a replacement task is created in this pass only if the property can
+        // still carry an alarm.
+        if (!recreate)
+          return;
+        linkedAlarmTask = null;
       }
       if (!propEditResult.IsAlarm)
         return;
@@ -1344,6 +1349,8 @@ namespace MinoVel.Service.Tools.Save
         // Items are looked up in the original children. New instances are added to the copy,
         // items, which replaces Children at the end.
         var templateInstance = model.OriginalTemplate.Children.FindItem(_idStore.GetId(item.TemplateId));
+        if (templateInstance == null && (!item.IsNew || item.IsDeleted))
+          continue;
         if (item.IsDeleted)
         {
           items.Remove(templateInstance);
