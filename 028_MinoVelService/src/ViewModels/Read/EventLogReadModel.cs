@@ -66,12 +66,12 @@ namespace MinoVel.Service.ViewModels.Read
 
                 OldValueDataType = eventDesc.OldValue?.DataType,
                 OldValue         = eventDesc.OldValue != null 
-                                   ? ValueReadModel.FormatValue(eventDesc.OldValue, eventDesc.OldValue.DataType, propCache.Format)
+                                   ? ValueReadModel.FormatValue(eventDesc.OldValue, eventDesc.OldValue.DataType, propCache != null ? propCache.Format : default)
                                    : null,
 
                 NewValueDataType = eventDesc.NewValue?.DataType,
                 NewValue         = eventDesc.NewValue  != null ? 
-                                   ValueReadModel.FormatValue(eventDesc.NewValue,  eventDesc.NewValue.DataType, propCache.Format ) 
+                                   ValueReadModel.FormatValue(eventDesc.NewValue,  eventDesc.NewValue.DataType, propCache != null ? propCache.Format : default ) 
                                    : null
             };
 
@@ -137,7 +137,7 @@ namespace MinoVel.Service.ViewModels.Read
                         if (userPermission.HasFlag (EPermissionType.Read) == false)
                             continue;
 
-                        userName = GetUserName (securityProvider.GetUser (userCache.Id));
+                        userName = securityProvider.GetUser (userCache.Id) is IUser foundUser ? GetUserName (foundUser) : "Не определен";
                     }
                 }
 
