@@ -116,17 +116,27 @@ namespace MinoVel.TemplateUpdaterComponent
 					{
 						message = _queue.Dequeue();
 					}
+					else
+					{
+						_eventWaiter.Reset();
+					}
 				}
 				if (message != null)
 				{
-					HandleMessage(message);
+					try
+					{
+						HandleMessage(message);
+					}
+					catch (Exception ex)
+					{
+						_logger.Error("error in HandleMessage", ex);
+					}
 					// Skips the Reset so the next message is tried at once; the event is only
 					// reset after the queue was found empty.
 					continue;
 				}
-				// A Set from OnNodesChanged between the empty check and this Reset is lost until
-				// the next Set arrives.
-				_eventWaiter.Reset();
+				// The Reset is done under the queue lock, so a message enqueued afterwards is
+				// always followed by its own Set.
 			}
 		}
 
