@@ -228,10 +228,13 @@ namespace PacketTransport.Transport
             catch (System.Threading.ThreadAbortException)
             {
             }
-            catch
+            catch (Exception ex)
             {
                 UdpTransport.Migrate.Logger.WriteDebug01(UdpTransport.Migrate.ERegister.All, this,
                     "Критическая ошибка в транспортном уровне!");
+                _log.Error("UdpTransport.PacketTransport:Критическая ошибка в транспортном уровне", ex);
+                _active = false;
+                _taskState = UdpTransport.ETaskState.Stopped;
             }
         }
         #region Work's routines
@@ -370,7 +373,7 @@ namespace PacketTransport.Transport
 
             if (_workThread != null)
             {
-                if (_workThread.ThreadState == ThreadState.Running || _workThread.ThreadState == ThreadState.Background)
+                if (_workThread.IsAlive)
                 {
                     if (!_workThread.Join(1000))
                     {
