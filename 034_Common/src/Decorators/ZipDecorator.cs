@@ -45,7 +45,9 @@ namespace Common.Decorators
                 ms.Position = 0;
                 using (var zip = new GZipStream(ms, CompressionMode.Decompress))
                 {
-                    zip.Read(buffer, 0, buffer.Length);
+                    int total = 0, read;
+                    while (total < buffer.Length && (read = zip.Read(buffer, total, buffer.Length - total)) > 0)
+                        total += read;
                 }
                 return _base.Undecorate(buffer);
             }
