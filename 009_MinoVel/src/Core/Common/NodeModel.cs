@@ -525,9 +525,9 @@ namespace MinoVel.Core.Common
 
                         if (isContain)
                         {
-                            // An unchanged node keeps its current mark, so resending identical
-                            // data reports no edit.
-                            if (!context.Node.Equals(node))
+                            // An unchanged node keeps its current mark unless it was just removed,
+                            // so resending identical data reports no edit.
+                            if (!context.Node.Equals(node) || context.NodeChangeType == MinoVel.Infrastructure.Common.EChangeType.Delete)
                             {
                                 context.Node = node;
                                 context.NodeChangeType = MinoVel.Infrastructure.Common.EChangeType.Edit;
