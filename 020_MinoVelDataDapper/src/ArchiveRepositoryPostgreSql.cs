@@ -88,6 +88,9 @@ namespace MinoVel.Data.Dapper
 
         public IEnumerable<PropertyValue> GetSum(Guid[] propertyIds, DateTime dateStart, DateTime dateEnd, IDbTransaction transaction = null)
         {
+            if (!propertyIds.Any())
+                return new List<PropertyValue>();
+
             string sqlQuery = string.Format(@"
                                 SELECT PropertyId, CreationTime, Quality, UpdateTime, UserId, DataType, DataValue FROM PropertyValueArch
                                 WHERE PropertyId in ({0}) AND CreationTime>=@DateStart AND CreationTime<=@DateEnd",
@@ -132,7 +135,7 @@ namespace MinoVel.Data.Dapper
             {
                 // Runs one query per id. A missing bound is still passed as DateTime.Now, but it
                 // is used only when the matching condition was appended.
-                var v = Connection.Query<ArchiveValue>(sqlQuery, new { DateStart = dateStart ?? DateTime.Now, DateEnd = dateEnd ?? DateTime.Now, PropId = id }, buffered: true)
+                var v = Connection.Query<ArchiveValue>(sqlQuery, new { DateStart = (dateStart ?? DateTime.Now).ToUniversalTime(), DateEnd = (dateEnd ?? DateTime.Now).ToUniversalTime(), PropId = id }, buffered: true)
                     .Select(o => o.ToPropertyValue()).FirstOrDefault();
                 // Ids with no matching row are skipped, so the result can be shorter than the
                 // input and is not aligned by index with it.
@@ -144,6 +147,9 @@ namespace MinoVel.Data.Dapper
 
         public IEnumerable<PropertyValue> GetAverage(Guid[] propertyIds, DateTime dateStart, DateTime dateEnd, IDbTransaction transaction = null)
         {
+            if (!propertyIds.Any())
+                return new List<PropertyValue>();
+
             string sqlQuery = string.Format(@"
                                 SELECT PropertyId, CreationTime, Quality, UpdateTime, UserId, DataType, DataValue FROM PropertyValueArch
                                 WHERE PropertyId in ({0}) AND CreationTime>=@DateStart AND CreationTime<=@DateEnd",
