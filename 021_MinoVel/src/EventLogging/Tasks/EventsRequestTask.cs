@@ -25,8 +25,16 @@ namespace MinoVel.EventLogging.Tasks
             {
                 return;
             }
-            result.AddRange(GetEventLogData(_args.NodeIds, _args.DateStart, _args.DateEnd, repository, _events));
-            _args.SetResponse(result);
+            try
+            {
+                result.AddRange(GetEventLogData(_args.NodeIds, _args.DateStart, _args.DateEnd, repository, _events));
+                _args.SetResponse(result);
+            }
+            catch (System.Exception ex)
+            {
+                // An error is handed to the requester, so it does not wait forever.
+                _args.SetException(ex);
+            }
         }
 
         private static IEnumerable<EventDesc> GetEventLogData(IEnumerable<System.Guid> nodeIds, 
