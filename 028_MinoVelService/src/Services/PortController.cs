@@ -40,14 +40,14 @@ namespace MinoVel.Service.Services
       if (node == null)
         return Request.CreateResponse(HttpStatusCode.NotFound);
       string nodeName = node.DisplayName;
-      if (!permissions.HasFlag((Enum) EPermissionType.Read) || node.Presentations == null)
+      if (!permissions.HasFlag(EPermissionType.Read) || node.Presentations == null)
         return Request.CreateResponse(HttpStatusCode.Forbidden);
       ExportModel model = node.IsTemplate ? await CreateModelForTmpl(cancellationToken, id, node) : await CreateModelForObj(cancellationToken, id, node, currentUser);
       if (model == null)
         return Request.CreateResponse(HttpStatusCode.Forbidden);
-      byte[] bytes = Encoding.UTF8.GetBytes(JsonHelper.SerializeObject((object) model));
+      byte[] bytes = Encoding.UTF8.GetBytes(JsonHelper.SerializeObject(model));
       HttpResponseMessage response = Request.CreateResponse(HttpStatusCode.OK);
-      response.Content = (HttpContent) new ByteArrayContent(bytes);
+      response.Content = new ByteArrayContent(bytes);
       response.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment")
       {
         FileName = nodeName + ".mwn"
@@ -66,25 +66,25 @@ namespace MinoVel.Service.Services
       ExportModel model;
       if (hier == null)
       {
-        model = (ExportModel) null;
+        model = null;
       }
       else
       {
-        TreeResponse response = await WebService.TreeClient.RequestEntities(cancellationToken, (TreeRequestItemBase) new NodesById(ENodeContent.FullNode, (IEnumerable<Guid>) hier.GetCollectionData<NodeCache, HierarchyItem<NodeCache>>().Select(s => s.Id).ToList()));
+        TreeResponse response = await WebService.TreeClient.RequestEntities(cancellationToken, new NodesById(ENodeContent.FullNode, hier.GetCollectionData<NodeCache, HierarchyItem<NodeCache>>().Select(s => s.Id).ToList()));
         if (cancellationToken.IsCancellationRequested)
         {
-          model = (ExportModel) null;
+          model = null;
         }
         else
         {
           List<Node> nodes = response.GetNodes().ToList();
           IEnumerable<Node> templates = await LoadExportTemplates(cancellationToken, nodes.Where(n => n.OriginalTemplateId.HasValue).Select(n => n.OriginalTemplateId.Value), nodes.Where(n => n.Presentations != null).SelectMany(n => n.Presentations).Select(p => p.OriginalTemplateId), nodes.Where(n => n.Tasks != null).SelectMany(n => n.Tasks).Select(t => t.OriginalTemplateId));
           if (cancellationToken.IsCancellationRequested)
-            model = (ExportModel) null;
+            model = null;
           else
             model = new ExportModel()
             {
-              Nodes = (IEnumerable<Node>) nodes,
+              Nodes = nodes,
               RootId = rootId,
               Templates = templates
             };
@@ -98,7 +98,6 @@ namespace MinoVel.Service.Services
       Guid rootId,
       NodeCache node)
     {
-      CancellationToken cancellationToken1 = cancellationToken;
       List<Guid> nodeTmpls;
       if (!node.IsNodeTemplate)
         nodeTmpls = new List<Guid>();
@@ -123,8 +122,8 @@ namespace MinoVel.Service.Services
         {
           node.Id
         };
-      IEnumerable<Node> templates = await LoadExportTemplates(cancellationToken1, (IEnumerable<Guid>) nodeTmpls, (IEnumerable<Guid>) presTmpls, (IEnumerable<Guid>) fbTmpls);
-      return cancellationToken.IsCancellationRequested ? (ExportModel) null : new ExportModel()
+      IEnumerable<Node> templates = await LoadExportTemplates(cancellationToken, nodeTmpls, presTmpls, fbTmpls);
+      return cancellationToken.IsCancellationRequested ? null : new ExportModel()
       {
         RootId = rootId,
         Templates = templates
@@ -169,8 +168,8 @@ namespace MinoVel.Service.Services
       while (curObj.Count + curPres.Count + curFb.Count > 0)
       {
         if (cancellationToken.IsCancellationRequested)
-          return (IEnumerable<Node>) null;
-        List<Node> templates = (await WebService.TreeClient.RequestEntities(cancellationToken, (TreeRequestItemBase) new NodeTmplRqst((IEnumerable<Guid>) curObj), (TreeRequestItemBase) new PresTmplRqst((IEnumerable<Guid>) curPres), (TreeRequestItemBase) new FbTmplRqst((IEnumerable<Guid>) curFb))).GetNodes().Where(n =>
+          return null;
+        List<Node> templates = (await WebService.TreeClient.RequestEntities(cancellationToken, new NodeTmplRqst(curObj), new PresTmplRqst(curPres), new FbTmplRqst(curFb))).GetNodes().Where(n =>
         {
           if (!curObj.Any(id => n.Id == id) && !curPres.Any(id => n.Id == id))
             return curFb.Any(id => n.Id == id);
@@ -179,8 +178,8 @@ namespace MinoVel.Service.Services
         curObj.Clear();
         curPres.Clear();
         curFb.Clear();
-        PortController.GetInnerOrigIds(templates.Where(n => n.IsNodeTemplate).SelectMany(n => ((NodeTemplate) n).Children), requested, ni => ((NodeTemplateInstance) ni).Children, curObj);
-        PortController.GetInnerOrigIds(templates.Where(n => n.IsFbTemplate).SelectMany(f => ((FbTemplate) f).InnerBlocks), requested, ni => ((FbTemplateInstance) ni).InnerBlocks, curFb);
+        GetInnerOrigIds(templates.Where(n => n.IsNodeTemplate).SelectMany(n => ((NodeTemplate) n).Children), requested, ni => ((NodeTemplateInstance) ni).Children, curObj);
+        GetInnerOrigIds(templates.Where(n => n.IsFbTemplate).SelectMany(f => ((FbTemplate) f).InnerBlocks), requested, ni => ((FbTemplateInstance) ni).InnerBlocks, curFb);
         foreach (Node node in templates)
         {
           loaded.Add(node);
@@ -198,14 +197,14 @@ namespace MinoVel.Service.Services
                 }
               }
               if (innerTmpl.TaskTemplates != null)
-                PortController.GetInnerOrigIds(innerTmpl.TaskTemplates, requested, ids: curFb);
+                GetInnerOrigIds(innerTmpl.TaskTemplates, requested, ids: curFb);
               if (innerTmpl.PresentationTemplates != null)
-                PortController.GetInnerOrigIds(innerTmpl.PresentationTemplates, requested, ids: curPres);
+                GetInnerOrigIds(innerTmpl.PresentationTemplates, requested, ids: curPres);
             }
           }
         }
       }
-      return (IEnumerable<Node>) loaded;
+      return loaded;
     }
 
     private static IEnumerable<Guid> GetInnerOrigIds(
@@ -223,42 +222,42 @@ namespace MinoVel.Service.Services
           control.Add(obj.OriginalTemplateId, 1);
           ids.Add(obj.OriginalTemplateId);
           if (getInners != null)
-            PortController.GetInnerOrigIds(getInners(obj), control, getInners, ids);
+            GetInnerOrigIds(getInners(obj), control, getInners, ids);
         }
       }
-      return (IEnumerable<Guid>) ids;
+      return ids;
     }
 
     [AuthorizeWebApi]
     public async Task<IHttpActionResult> Import(ImportModelRequest model)
     {
       if (model == null || model.Files == null || !model.Files.Any() || model.ParentId == Guid.Empty)
-        return (IHttpActionResult) BadRequest();
-      PortController.Logger.Info((object) "Старт импорта");
+        return BadRequest();
+      Logger.Info("Старт импорта");
       IUser user = GetCurrentUser();
       List<NodeDomainOperation> allChanges = new List<NodeDomainOperation>();
       foreach (string base64File in model.Files)
       {
         try
         {
-          ExportModel exportModel = PortController.ConvertImportFile(base64File);
-          PortController.Logger.Info((object) ("Портированиe " + exportModel.GetNodeName()));
+          ExportModel exportModel = ConvertImportFile(base64File);
+          Logger.Info(("Портированиe " + exportModel.GetNodeName()));
           allChanges.AddRange((await ImportModel(exportModel, model.ParentId)));
         }
         catch (Exception ex)
         {
-          PortController.Logger.Error((object) "Ошибка при портировании", ex);
-          return (IHttpActionResult) InternalServerError(ex);
+          Logger.Error("Ошибка при портировании", ex);
+          return InternalServerError(ex);
         }
       }
       if (allChanges.Any())
       {
         WebService.TreeClient.SendChangeRequest(allChanges.ToArray(), user.Id);
-        PortController.Logger.InfoFormat("Отправляем изменения на сервер, количество:{0}", (object) allChanges.Count);
+        Logger.InfoFormat("Отправляем изменения на сервер, количество:{0}", allChanges.Count);
       }
       else
-        PortController.Logger.InfoFormat("Изменений нет");
-      return (IHttpActionResult) Ok();
+        Logger.InfoFormat("Изменений нет");
+      return Ok();
     }
 
     private async Task<IEnumerable<NodeDomainOperation>> ImportModel(
@@ -267,11 +266,11 @@ namespace MinoVel.Service.Services
     {
       List<NodeDomainOperation> result = new List<NodeDomainOperation>();
       if (exportModel == null || exportModel.Nodes == null && exportModel.Templates == null)
-        return (IEnumerable<NodeDomainOperation>) result;
+        return result;
       IUser currentUser = GetCurrentUser();
       result.AddRange(await ImportNodes(exportModel, currentUser, parentId));
       result.AddRange(await ImportTmpls(exportModel, currentUser));
-      return (IEnumerable<NodeDomainOperation>) result;
+      return result;
     }
 
     private async Task<IEnumerable<NodeDomainOperation>> ImportNodes(
@@ -281,9 +280,9 @@ namespace MinoVel.Service.Services
     {
       List<NodeDomainOperation> result = new List<NodeDomainOperation>();
       if (exportModel.Nodes == null)
-        return (IEnumerable<NodeDomainOperation>) result;
+        return result;
       NodeHierarchy modelHiers = NodeHierarchy.CreateHierarchy(exportModel.Nodes, exportModel.RootId);
-      Dictionary<Guid, Node> exixted = (await WebService.TreeClient.RequestEntities((TreeRequestItemBase) new NodesById(ENodeContent.FullNode, (IEnumerable<Guid>) modelHiers.GetCollectionData<Node, NodeHierarchy>().Select(n => n.Id).ToList<Guid>()))).GetNodes().ToDictionary<Node, Guid>((Func<Node, Guid>) (n => n.Id));
+      Dictionary<Guid, Node> exixted = (await WebService.TreeClient.RequestEntities(new NodesById(ENodeContent.FullNode, modelHiers.GetCollectionData<Node, NodeHierarchy>().Select(n => n.Id).ToList<Guid>()))).GetNodes().ToDictionary<Node, Guid>(n => n.Id);
       foreach (Node imported in modelHiers.GetCollectionData<Node, NodeHierarchy>())
       {
         if (exixted.ContainsKey(imported.Id))
@@ -299,9 +298,9 @@ namespace MinoVel.Service.Services
           imported.ParentId = new Guid?(parentId);
         }
         if (!exixted.ContainsKey(imported.Id))
-          result.Add(new NodeDomainOperation(DomainOperation.ParseAdd((IDomainEntity) imported), imported.Id));
+          result.Add(new NodeDomainOperation(DomainOperation.ParseAdd(imported), imported.Id));
       }
-      return (IEnumerable<NodeDomainOperation>) result;
+      return result;
     }
 
     private async Task<IEnumerable<NodeDomainOperation>> ImportTmpls(
@@ -310,7 +309,7 @@ namespace MinoVel.Service.Services
     {
       List<NodeDomainOperation> result = new List<NodeDomainOperation>();
       if (exportModel.Templates == null)
-        return (IEnumerable<NodeDomainOperation>) result;
+        return result;
       bool nodeTmplChecked = false;
       bool fbTmplChecked = false;
       bool presTmplChecked = false;
@@ -318,7 +317,7 @@ namespace MinoVel.Service.Services
       NodeCache fbTmplFld;
       NodeCache presTmplFld;
       FindTmplFolders(currentUser, out objTmplFld, out fbTmplFld, out presTmplFld);
-      Dictionary<Guid, int> nativeTmpls = BaseController.NativeTemplateProvider.GetAllTemplates().ToDictionary<Node, Guid, int>((Func<Node, Guid>) (n => n.Id), (Func<Node, int>) (n => 1));
+      Dictionary<Guid, int> nativeTmpls = BaseController.NativeTemplateProvider.GetAllTemplates().ToDictionary<Node, Guid, int>(n => n.Id, n => 1);
       Dictionary<Guid, Node> existed = await LoadImportTemplate(exportModel);
       foreach (Node imported in this.DistinctTemplates(exportModel.Templates))
       {
@@ -337,7 +336,7 @@ namespace MinoVel.Service.Services
               throw new Exception("Нет прав на добавление шаблона объекта");
             nodeTmplChecked = true;
             imported.ParentId = new Guid?(objTmplFld.Id);
-            result.Add(new NodeDomainOperation(DomainOperation.ParseAdd((IDomainEntity) imported), imported.Id));
+            result.Add(new NodeDomainOperation(DomainOperation.ParseAdd(imported), imported.Id));
           }
           else if (imported.IsPresTemplate)
           {
@@ -345,7 +344,7 @@ namespace MinoVel.Service.Services
               throw new Exception("Нет прав на добавление шаблона презентации");
             presTmplChecked = true;
             imported.ParentId = new Guid?(presTmplFld.Id);
-            result.Add(new NodeDomainOperation(DomainOperation.ParseAdd((IDomainEntity) imported), imported.Id));
+            result.Add(new NodeDomainOperation(DomainOperation.ParseAdd(imported), imported.Id));
           }
           else if (imported.IsFbTemplate)
           {
@@ -353,11 +352,11 @@ namespace MinoVel.Service.Services
               throw new Exception("Нет прав на добавление шаблона объекта");
             fbTmplChecked = true;
             imported.ParentId = new Guid?(fbTmplFld.Id);
-            result.Add(new NodeDomainOperation(DomainOperation.ParseAdd((IDomainEntity) imported), imported.Id));
+            result.Add(new NodeDomainOperation(DomainOperation.ParseAdd(imported), imported.Id));
           }
         }
       }
-      return (IEnumerable<NodeDomainOperation>) result;
+      return result;
     }
 
     private IEnumerable<Node> DistinctTemplates(IEnumerable<Node> templates)
@@ -368,7 +367,7 @@ namespace MinoVel.Service.Services
         if (!tmp.ContainsKey(template.Id))
           tmp.Add(template.Id, template);
       }
-      return (IEnumerable<Node>) tmp.Values;
+      return tmp.Values;
     }
 
     private void FindTmplFolders(
@@ -377,13 +376,13 @@ namespace MinoVel.Service.Services
       out NodeCache fbTmplFld,
       out NodeCache presTmplFld)
     {
-      NodeCache tmplFolder = Enumerable.FirstOrDefault<NodeCache>(WebCache.GetFullTree(user.AccessKeys, true), (Func<NodeCache, bool>) (n => n.HasTag("$TemplateFolder")));
+      NodeCache tmplFolder = Enumerable.FirstOrDefault<NodeCache>(WebCache.GetFullTree(user.AccessKeys, true), n => n.HasTag("$TemplateFolder"));
       if (tmplFolder == null)
         throw new Exception("Нет прав на редактирование шаблонов");
       HierarchyItem<NodeCache> tmplBranch = WebCache.FindBranch(tmplFolder.Id);
-      objTmplFld = Enumerable.FirstOrDefault<NodeCache>(Enumerable.Select<HierarchyItem<NodeCache>, NodeCache>(tmplBranch.Children, (Func<HierarchyItem<NodeCache>, NodeCache>) (c => c.Data)), (Func<NodeCache, bool>) (n => n.HasTag("$TemplateObjFolder")));
-      fbTmplFld = Enumerable.FirstOrDefault<NodeCache>(Enumerable.Select<HierarchyItem<NodeCache>, NodeCache>(tmplBranch.Children, (Func<HierarchyItem<NodeCache>, NodeCache>) (c => c.Data)), (Func<NodeCache, bool>) (n => n.HasTag("$TemplateFbFolder")));
-      presTmplFld = Enumerable.FirstOrDefault<NodeCache>(Enumerable.Select<HierarchyItem<NodeCache>, NodeCache>(tmplBranch.Children, (Func<HierarchyItem<NodeCache>, NodeCache>) (c => c.Data)), (Func<NodeCache, bool>) (n => n.HasTag("$TemplatePresFolder")));
+      objTmplFld = Enumerable.FirstOrDefault<NodeCache>(Enumerable.Select<HierarchyItem<NodeCache>, NodeCache>(tmplBranch.Children, c => c.Data), n => n.HasTag("$TemplateObjFolder"));
+      fbTmplFld = Enumerable.FirstOrDefault<NodeCache>(Enumerable.Select<HierarchyItem<NodeCache>, NodeCache>(tmplBranch.Children, c => c.Data), n => n.HasTag("$TemplateFbFolder"));
+      presTmplFld = Enumerable.FirstOrDefault<NodeCache>(Enumerable.Select<HierarchyItem<NodeCache>, NodeCache>(tmplBranch.Children, c => c.Data), n => n.HasTag("$TemplatePresFolder"));
     }
 
     private async Task<Dictionary<Guid, Node>> LoadImportTemplate(ExportModel exportModel)
@@ -400,19 +399,19 @@ namespace MinoVel.Service.Services
         if (t.IsPresTemplate)
           presTmpls.Add(t.Id);
       }
-      return (await WebService.TreeClient.RequestEntities((TreeRequestItemBase) new NodeTmplRqst((IEnumerable<Guid>) nodeTmpls), (TreeRequestItemBase) new PresTmplRqst((IEnumerable<Guid>) presTmpls), (TreeRequestItemBase) new FbTmplRqst((IEnumerable<Guid>) fbTmpls))).GetNodes().ToDictionary<Node, Guid>((Func<Node, Guid>) (n => n.Id));
+      return (await WebService.TreeClient.RequestEntities(new NodeTmplRqst(nodeTmpls), new PresTmplRqst(presTmpls), new FbTmplRqst(fbTmpls))).GetNodes().ToDictionary<Node, Guid>(n => n.Id);
     }
 
     private NodeDomainOperation GetChanges(Node ported)
     {
-      EntityHelper.RemoveAttr((IHasAttributes) ported, "$TemplateVersion");
-      return new NodeDomainOperation(DomainOperation.CreateForReplace((IDomainEntity) ported), ported.Id);
+      EntityHelper.RemoveAttr(ported, "$TemplateVersion");
+      return new NodeDomainOperation(DomainOperation.CreateForReplace(ported), ported.Id);
     }
 
     private static ExportModel ConvertImportFile(string base64File)
     {
       if (string.IsNullOrEmpty(base64File))
-        return (ExportModel) null;
+        return null;
       int startIndex = base64File.IndexOf(',');
       string str;
       if (startIndex < 0)
@@ -422,7 +421,7 @@ namespace MinoVel.Service.Services
       else
       {
         if (startIndex == base64File.Length - 1)
-          return (ExportModel) null;
+          return null;
         str = base64File.Substring(startIndex + 1);
       }
       return JsonHelper.DeserializeObject<ExportModel>(Encoding.UTF8.GetString(Convert.FromBase64String(str)));
