@@ -372,8 +372,8 @@ namespace MinoVel.Agent.VMs
                                 {
                                     if (chooseSenderGroup.DisplayName != Preference.Groups.DefaultGroup)
                                     {
-                                        // Every accepted dialog appends group entries to the
-                                        // preference again, without removing earlier ones.
+                                        // Every accepted dialog adds the group entries again; the
+                                        // collection is keyed by name, so a saved entry is replaced.
                                         Preference.Groups.Add(new ConfigGroupItem
                                         {
                                             DisplayName = chooseSenderGroup.DisplayName,
