@@ -6,13 +6,13 @@ using System.Text;
 
 namespace MinoVel.OPC.Infrastructure
 {
-    public static class d
+    public static class OpcDebug
     {
         private static object locker = new object(); 
         public static void debug(this object sender, string s, params object[] param)
         {
         }
-        private static void w(object sender, string s)
+        private static void Write(object sender, string s)
         {
         }
         internal static void WriteLogFile(object sender, string s)

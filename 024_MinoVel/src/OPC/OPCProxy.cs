@@ -84,7 +84,7 @@ namespace MinoVel.OPC
                             }
                             catch (Exception exc)
                             {
-                                d.debug(this, $"Какая то ошибка {exc}");
+                                OpcDebug.debug(this, $"Какая то ошибка {exc}");
                             }
                         }
                     })
@@ -102,7 +102,7 @@ namespace MinoVel.OPC
             }
             catch (Exception exc)
             {
-                d.debug(this, $"Какая-то ошибка {exc}");
+                OpcDebug.debug(this, $"Какая-то ошибка {exc}");
             }
         }
 
@@ -125,12 +125,12 @@ namespace MinoVel.OPC
 
                         // Set even when Data is null, so the constructor stops waiting either way.
                         this._evt.Set();
-                        d.debug(this, "tree received");
+                        OpcDebug.debug(this, "tree received");
                         break;
                     case "PropertyValueChanged":
                         if (message.Data == null)
                         {
-                            d.debug(this, "Пришли пустые данные");
+                            OpcDebug.debug(this, "Пришли пустые данные");
                             break;
                         }
 
@@ -138,7 +138,7 @@ namespace MinoVel.OPC
                         // This count is used only for the log line.
                         IEnumerable<PropertyValue> pvc = message.Data.GetCollection<PropertyValue>("PropertyValues");
 
-                        d.debug(this, $"Пришли данные от MinoVel в колличестве {pvc.Count()}");
+                        OpcDebug.debug(this, $"Пришли данные от MinoVel в колличестве {pvc.Count()}");
 
                         break;
                     case "SubscribeResponse":
@@ -147,13 +147,13 @@ namespace MinoVel.OPC
                             this._cache.UpdateCache(message.Data);
                         }
 
-                        d.debug(this, "пришел запрос на подписку");
+                        OpcDebug.debug(this, "пришел запрос на подписку");
                         break;
                 }
             }
             catch (Exception exc)
             {
-                d.debug(this, $"error in message handler {exc}");
+                OpcDebug.debug(this, $"error in message handler {exc}");
             }
         }
 
@@ -165,7 +165,7 @@ namespace MinoVel.OPC
         {
             try
             {
-                d.debug(
+                OpcDebug.debug(
                     this,
                     "Пишем в MinoVel значения "
                     + string.Join(", ", enumerable.Select(p => $"{p.PropertyId}: {p.ValueContainer.GetString()}")));
@@ -177,7 +177,7 @@ namespace MinoVel.OPC
             }
             catch (Exception exc)
             {
-                d.debug(this, $"Какая то ошибка {exc}");
+                OpcDebug.debug(this, $"Какая то ошибка {exc}");
             }
         }
 
@@ -187,7 +187,7 @@ namespace MinoVel.OPC
         /// </summary>
         void IDisposable.Dispose()
         {
-            d.debug(this, "Destroy OPCProxy");
+            OpcDebug.debug(this, "Destroy OPCProxy");
             if (this._channel != null)
             {
                 this._channel.MessageReceived -= this.pr_MessageReceived;
@@ -213,7 +213,7 @@ namespace MinoVel.OPC
             }
             catch (Exception exc)
             {
-                d.debug(this, $"Какая-то ошибка {exc}");
+                OpcDebug.debug(this, $"Какая-то ошибка {exc}");
             }
         }
 
@@ -227,7 +227,7 @@ namespace MinoVel.OPC
             }
             catch (Exception exc)
             {
-                d.debug(this, $"Какая-то ошибка {exc}");
+                OpcDebug.debug(this, $"Какая-то ошибка {exc}");
             }
         }
 
@@ -239,7 +239,7 @@ namespace MinoVel.OPC
             }
             catch (Exception exc)
             {
-                d.debug(this, $"Какая-то ошибка {exc}");
+                OpcDebug.debug(this, $"Какая-то ошибка {exc}");
             }
         }
     }

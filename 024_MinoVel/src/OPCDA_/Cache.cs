@@ -235,7 +235,7 @@ namespace MinoVel.OPCDA_
                 _items[propertyDto.Id] = obj;
             }            
             
-            d.debug(this, "items added to cache, items count=" + _items.Count);
+            OpcDebug.debug(this, "items added to cache, items count=" + _items.Count);
         }
 
         /// <summary>

@@ -38,7 +38,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception ex)
             {
-                d.debug(this, "Enum String: IEnumString.Skip(" + celt + ") finished S_FALSE. (" + ex.Message + ")");
+                OpcDebug.debug(this, "Enum String: IEnumString.Skip(" + celt + ") finished S_FALSE. (" + ex.Message + ")");
                 return ResultIDs.S_FALSE;
             }
         }
@@ -58,7 +58,7 @@ namespace MinoVel.OPCDA_s
                 }
                 catch (Exception ex)
                 {
-                    d.debug(this, "Enum String: IEnumString.Clone(out) error: " + ex.Message);
+                    OpcDebug.debug(this, "Enum String: IEnumString.Clone(out) error: " + ex.Message);
                     ppenum = null;
                     return ResultIDs.E_FAIL;
                 }
@@ -76,7 +76,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception ex)
             {
-                d.debug(this, "Enum String: IEnumString.Reset() finished S_FALSE (" + ex.Message + ")");
+                OpcDebug.debug(this, "Enum String: IEnumString.Reset() finished S_FALSE (" + ex.Message + ")");
                 return ResultIDs.S_FALSE;
             }
         }
@@ -116,7 +116,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception ex)
             {
-                d.debug(this, "Enum String: IEnumString.Next(" + celt + ", " + rgelt + ", out) finished e_fail (" + ex.Message + ")");
+                OpcDebug.debug(this, "Enum String: IEnumString.Next(" + celt + ", " + rgelt + ", out) finished e_fail (" + ex.Message + ")");
                 return ResultIDs.E_FAIL;
             }
         }

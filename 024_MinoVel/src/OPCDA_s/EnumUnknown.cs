@@ -72,7 +72,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception ex)
             {
-                d.debug(this, "Enum Unknown: IEnumUnknown.Next(" + celt + ", out) finished e_fail (" + ex.Message + ")");
+                OpcDebug.debug(this, "Enum Unknown: IEnumUnknown.Next(" + celt + ", out) finished e_fail (" + ex.Message + ")");
                 return ResultIDs.E_FAIL;
             }
         }

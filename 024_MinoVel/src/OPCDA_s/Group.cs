@@ -152,7 +152,7 @@ namespace MinoVel.OPCDA_s
             if (dwCount == 0 || phServer == null)
             {
                
-                d.debug(this, "OPC Group: IOPCItemMgt.SetActiveState(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + bActive.ToString() + ", out) error: E_INVALIDARG.");
+                OpcDebug.debug(this, "OPC Group: IOPCItemMgt.SetActiveState(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + bActive.ToString() + ", out) error: E_INVALIDARG.");
                 throw OPCServer.CreateException(ResultIDs.E_INVALIDARG);
             }
 
@@ -182,7 +182,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                d.debug(this, "OPC Group: IOPCItemMgt.SetActiveState(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + bActive.ToString() + ", out) error: " + e.Message);
+                OpcDebug.debug(this, "OPC Group: IOPCItemMgt.SetActiveState(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + bActive.ToString() + ", out) error: " + e.Message);
                 throw OPCServer.CreateException(e);
             }
         }
@@ -215,7 +215,7 @@ namespace MinoVel.OPCDA_s
 
                 if (dwCount == 0 || pItemArray == null)
                 {
-                    d.debug(this, "OPC Group: IOPCItemMgt.AddItems(" + dwCount.ToString() + ", " + pItemArray?.ToString() + ", out, out) error: ResultIDs.E_INVALIDARG");
+                    OpcDebug.debug(this, "OPC Group: IOPCItemMgt.AddItems(" + dwCount.ToString() + ", " + pItemArray?.ToString() + ", out, out) error: ResultIDs.E_INVALIDARG");
                     throw OPCServer.CreateException(ResultIDs.E_INVALIDARG);
                 }
 
@@ -313,7 +313,7 @@ namespace MinoVel.OPCDA_s
                 }
                 catch (Exception e)
                 {
-                    d.debug(this, "OPC Group: IOPCItemMgt.AddItems(" + dwCount.ToString() + ", " + pItemArray?.ToString() + ", out, out) error: " + e.Message);
+                    OpcDebug.debug(this, "OPC Group: IOPCItemMgt.AddItems(" + dwCount.ToString() + ", " + pItemArray?.ToString() + ", out, out) error: " + e.Message);
                     throw OPCServer.CreateException(e);
                 }
             }
@@ -350,7 +350,7 @@ namespace MinoVel.OPCDA_s
 
             if (dwCount == 0 || phServer == null || phClient == null)
             {
-                d.debug(this, "OPC Group: IOPCItemMgt.SetClientHandles(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + phClient?.ToString() + ", out) started.");
+                OpcDebug.debug(this, "OPC Group: IOPCItemMgt.SetClientHandles(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + phClient?.ToString() + ", out) started.");
 
                 throw OPCServer.CreateException(ResultIDs.E_INVALIDARG);
             }
@@ -380,7 +380,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                d.debug(this, "OPC Group: IOPCItemMgt.SetClientHandles(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + phClient?.ToString() + ", out) error: " + e.Message);
+                OpcDebug.debug(this, "OPC Group: IOPCItemMgt.SetClientHandles(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + phClient?.ToString() + ", out) error: " + e.Message);
                 throw OPCServer.CreateException(e);
             }
         }
@@ -402,7 +402,7 @@ namespace MinoVel.OPCDA_s
 
             if (dwCount == 0 || phServer == null || pRequestedDatatypes == null)
             {                
-                d.debug(this, "OPC Group: IOPCItemMgt.SetDatatypes(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + pRequestedDatatypes?.ToString() + ", out) error: ResultIDs.E_INVALIDARG");
+                OpcDebug.debug(this, "OPC Group: IOPCItemMgt.SetDatatypes(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + pRequestedDatatypes?.ToString() + ", out) error: ResultIDs.E_INVALIDARG");
 
                 throw OPCServer.CreateException(ResultIDs.E_INVALIDARG);
             }
@@ -438,7 +438,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                d.debug(this, "OPC Group: IOPCItemMgt.SetDatatypes(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + pRequestedDatatypes?.ToString() + ", out) error: " + e.Message);
+                OpcDebug.debug(this, "OPC Group: IOPCItemMgt.SetDatatypes(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + pRequestedDatatypes?.ToString() + ", out) error: " + e.Message);
                 throw OPCServer.CreateException(e);
             }
         }
@@ -458,7 +458,7 @@ namespace MinoVel.OPCDA_s
             if (dwCount == 0 || pItemArray == null)
             {
                
-                d.debug(this, "OPC Group: IOPCItemMgt.ValidateItems(" + dwCount.ToString() + ", " + pItemArray?.ToString() + ", " + bBlobUpdate.ToString() + ", out, out) error: E_INVALIDARG.");
+                OpcDebug.debug(this, "OPC Group: IOPCItemMgt.ValidateItems(" + dwCount.ToString() + ", " + pItemArray?.ToString() + ", " + bBlobUpdate.ToString() + ", out, out) error: E_INVALIDARG.");
 
                 throw OPCServer.CreateException(ResultIDs.E_INVALIDARG);
             }
@@ -537,7 +537,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                d.debug(this, "OPC Group: IOPCItemMgt.ValidateItems(" + dwCount.ToString() + ", " + pItemArray?.ToString() + ", " + bBlobUpdate.ToString() + ", out, out) error: " + e.Message);
+                OpcDebug.debug(this, "OPC Group: IOPCItemMgt.ValidateItems(" + dwCount.ToString() + ", " + pItemArray?.ToString() + ", " + bBlobUpdate.ToString() + ", out, out) error: " + e.Message);
 
                 throw OPCServer.CreateException(e);
             }
@@ -551,7 +551,7 @@ namespace MinoVel.OPCDA_s
         public void CreateEnumerator(ref Guid riid, out Object ppUnk)
         {
 
-            d.debug(this, "OPC Group: IOPCItemMgt.CreateEnumerator(ref " + riid.ToString() + ", out) started & error NotImplemented.");
+            OpcDebug.debug(this, "OPC Group: IOPCItemMgt.CreateEnumerator(ref " + riid.ToString() + ", out) started & error NotImplemented.");
 
             throw new COMException("CreateEnumerator is not supported.", unchecked((int)0x80004001));
         }
@@ -569,7 +569,7 @@ namespace MinoVel.OPCDA_s
             if (dwCount == 0 || phServer == null)
             {
      
-                d.debug(this, "OPC Group: IOPCItemMgt.RemoveItems(" + dwCount.ToString() + ", " + phServer?.ToString() + ", out) error: E_INVALIDARG");
+                OpcDebug.debug(this, "OPC Group: IOPCItemMgt.RemoveItems(" + dwCount.ToString() + ", " + phServer?.ToString() + ", out) error: E_INVALIDARG");
 
                 throw OPCServer.CreateException(ResultIDs.E_INVALIDARG);
             }
@@ -609,7 +609,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                d.debug(this, "OPC Group: IOPCItemMgt.RemoveItems(" + dwCount.ToString() + ", " + phServer?.ToString() + ", out) error: " + e.Message);
+                OpcDebug.debug(this, "OPC Group: IOPCItemMgt.RemoveItems(" + dwCount.ToString() + ", " + phServer?.ToString() + ", out) error: " + e.Message);
 
                 throw OPCServer.CreateException(e);
             }
@@ -643,7 +643,7 @@ namespace MinoVel.OPCDA_s
             if (dwCount == 0 || phServer == null)
             {
 
-                d.debug(this, "OPC Group: IOPCSyncIO.Read(" + dwSource.ToString() + ", " + dwCount.ToString() + ", " + phServer?.ToString() + ", out, out) error E_INVALIDARG.");
+                OpcDebug.debug(this, "OPC Group: IOPCSyncIO.Read(" + dwSource.ToString() + ", " + dwCount.ToString() + ", " + phServer?.ToString() + ", out, out) error E_INVALIDARG.");
                 return ResultIDs.E_INVALIDARG;
             }
 
@@ -706,7 +706,7 @@ namespace MinoVel.OPCDA_s
             {
                 
 
-                d.debug(this, "OPC Group: IOPCSyncIO.Read(" + dwSource.ToString() + ", " + dwCount.ToString() + ", " + phServer?.ToString() + ", out, out) error: " + e.Message );
+                OpcDebug.debug(this, "OPC Group: IOPCSyncIO.Read(" + dwSource.ToString() + ", " + dwCount.ToString() + ", " + phServer?.ToString() + ", out, out) error: " + e.Message );
                 return ResultIDs.E_FAIL;
             }
             return ResultIDs.S_OK;
@@ -731,7 +731,7 @@ namespace MinoVel.OPCDA_s
 
             if (dwCount == 0 || phServer == null || pItemValues == null)
             {
-                d.debug(this, "OPC Group: IOPCSyncIO.Write(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + pItemValues?.ToString() + ", out) error E_INVALIDARG.");
+                OpcDebug.debug(this, "OPC Group: IOPCSyncIO.Write(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + pItemValues?.ToString() + ", out) error E_INVALIDARG.");
                 pItemValues = null;
                 ppErrors = IntPtr.Zero;
                 res = ResultIDs.E_INVALIDARG;
@@ -764,7 +764,7 @@ namespace MinoVel.OPCDA_s
                     }
 
                     // Each client value is wrapped in a ValueContainer only to log it as a string.
-                    d.debug(this, "Попытка записать значения " + String.Join(", ", pItemValues.Select(iv => ((ValueContainer)ValueContainer.Create(iv, false)).GetString())));
+                    OpcDebug.debug(this, "Попытка записать значения " + String.Join(", ", pItemValues.Select(iv => ((ValueContainer)ValueContainer.Create(iv, false)).GetString())));
 
                     //записываем значения. (но их сначала нужно проверить)
                     OPCServer.Proxy.WriteValues(
@@ -784,7 +784,7 @@ namespace MinoVel.OPCDA_s
                 }
                 catch (Exception e)
                 {
-                    d.debug(this, "OPC Group: IOPCSyncIO.Write(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + pItemValues?.ToString() + ", out) error: " + e.Message);
+                    OpcDebug.debug(this, "OPC Group: IOPCSyncIO.Write(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + pItemValues?.ToString() + ", out) error: " + e.Message);
                     pItemValues = null;
                     ppErrors = IntPtr.Zero;
                     res = ResultIDs.E_FAIL;
@@ -818,7 +818,7 @@ namespace MinoVel.OPCDA_s
             if (dwCount == 0 || phServer == null)
             {     
 
-                d.debug(this, "OPC Group: IOPCAsyncIO2.Read(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + dwTransactionID.ToString() + ", out, out) error E_INVALIDARG.");
+                OpcDebug.debug(this, "OPC Group: IOPCAsyncIO2.Read(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + dwTransactionID.ToString() + ", out, out) error E_INVALIDARG.");
                 return ResultIDs.E_INVALIDARG;
             }
 
@@ -826,7 +826,7 @@ namespace MinoVel.OPCDA_s
             // through it.
             if (!IsConnected(typeof(IOPCDataCallback).GUID))
             {
-                d.debug(this, "OPC Group: IOPCAsyncIO2.Read(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + dwTransactionID.ToString() + ", out, out) error CONNECT_E_NOCONNECTION.");
+                OpcDebug.debug(this, "OPC Group: IOPCAsyncIO2.Read(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + dwTransactionID.ToString() + ", out, out) error CONNECT_E_NOCONNECTION.");
                 return ResultIDs.CONNECT_E_NOCONNECTION;
             }
 
@@ -870,7 +870,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                d.debug(this, "OPC Group: IOPCAsyncIO2.Read(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + dwTransactionID.ToString() + ", out, out) error: " + e.Message);
+                OpcDebug.debug(this, "OPC Group: IOPCAsyncIO2.Read(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + dwTransactionID.ToString() + ", out, out) error: " + e.Message);
                 return ResultIDs.E_FAIL;
             }
 
@@ -896,13 +896,13 @@ namespace MinoVel.OPCDA_s
         {
             if (dwCount == 0 || phServer == null || pItemValues == null)
             {       
-                d.debug(this, "OPC Group: IOPCAsyncIO2.Write(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + dwTransactionID.ToString() + ", out, out) error E_INVALIDARG.");
+                OpcDebug.debug(this, "OPC Group: IOPCAsyncIO2.Write(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + dwTransactionID.ToString() + ", out, out) error E_INVALIDARG.");
                 throw OPCServer.CreateException(ResultIDs.E_INVALIDARG);
             }
 
             if (!IsConnected(typeof(IOPCDataCallback).GUID))
             {
-                d.debug(this, "OPC Group: IOPCAsyncIO2.Write(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + dwTransactionID.ToString() + ", out, out) error CONNECT_E_NOCONNECTION.");
+                OpcDebug.debug(this, "OPC Group: IOPCAsyncIO2.Write(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + dwTransactionID.ToString() + ", out, out) error CONNECT_E_NOCONNECTION.");
                 throw OPCServer.CreateException(ResultIDs.CONNECT_E_NOCONNECTION);
             }
 
@@ -951,7 +951,7 @@ namespace MinoVel.OPCDA_s
             catch (Exception e)
             {
 
-                d.debug(this, "OPC Group: IOPCAsyncIO2.Write(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + dwTransactionID.ToString() + ", out, out) error: " + e.Message);
+                OpcDebug.debug(this, "OPC Group: IOPCAsyncIO2.Write(" + dwCount.ToString() + ", " + phServer?.ToString() + ", " + dwTransactionID.ToString() + ", out, out) error: " + e.Message);
                 throw OPCServer.CreateException(e);
             }
         }
@@ -965,7 +965,7 @@ namespace MinoVel.OPCDA_s
             if (!IsConnected(typeof(IOPCDataCallback).GUID))
             {
               
-                d.debug(this, "OPC Group: IOPCAsyncIO2.Cancel2(" + dwCancelID.ToString() + ") error CONNECT_E_NOCONNECTION.");
+                OpcDebug.debug(this, "OPC Group: IOPCAsyncIO2.Cancel2(" + dwCancelID.ToString() + ") error CONNECT_E_NOCONNECTION.");
                 throw OPCServer.CreateException(ResultIDs.CONNECT_E_NOCONNECTION);
             }
 
@@ -991,7 +991,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                d.debug(this, "OPC Group: IOPCAsyncIO2.Cancel2(" + dwCancelID.ToString() + ") error: " + e.Message);
+                OpcDebug.debug(this, "OPC Group: IOPCAsyncIO2.Cancel2(" + dwCancelID.ToString() + ") error: " + e.Message);
                 throw OPCServer.CreateException(e);
             }
         }
@@ -1010,7 +1010,7 @@ namespace MinoVel.OPCDA_s
             if (!IsConnected(typeof(IOPCDataCallback).GUID))
             {
 
-                d.debug(this, "OPC Group: IOPCAsyncIO2.Refresh2(" + dwSource.ToString() + ", " + dwTransactionID.ToString() + ", out) error CONNECT_E_NOCONNETION.");
+                OpcDebug.debug(this, "OPC Group: IOPCAsyncIO2.Refresh2(" + dwSource.ToString() + ", " + dwTransactionID.ToString() + ", out) error CONNECT_E_NOCONNETION.");
                 throw OPCServer.CreateException(ResultIDs.CONNECT_E_NOCONNECTION);
             }
             // Refresh requires an active group and at least one active item; otherwise it fails
@@ -1018,7 +1018,7 @@ namespace MinoVel.OPCDA_s
             if (!m_state.Active)
             {
 
-                d.debug(this, "OPC Group: IOPCAsyncIO2.Refresh2(" + dwSource.ToString() + ", " + dwTransactionID.ToString() + ", out) error E_FAIL.");
+                OpcDebug.debug(this, "OPC Group: IOPCAsyncIO2.Refresh2(" + dwSource.ToString() + ", " + dwTransactionID.ToString() + ", out) error E_FAIL.");
                 throw OPCServer.CreateException(ResultIDs.E_FAIL);
             }
 
@@ -1030,7 +1030,7 @@ namespace MinoVel.OPCDA_s
             if (items.Count == 0)
             {
               
-                d.debug(this, "OPC Group: IOPCAsyncIO2.Refresh2(" + dwSource.ToString() + ", " + dwTransactionID.ToString() + ", out) error E_FAIL.");
+                OpcDebug.debug(this, "OPC Group: IOPCAsyncIO2.Refresh2(" + dwSource.ToString() + ", " + dwTransactionID.ToString() + ", out) error E_FAIL.");
                 throw OPCServer.CreateException(ResultIDs.E_FAIL);
             }
 
@@ -1052,7 +1052,7 @@ namespace MinoVel.OPCDA_s
             if (!IsConnected(typeof(IOPCDataCallback).GUID))
             {
                
-                d.debug(this, "OPC Group: IOPCAsyncIO2.SetEnable(" + bEnable.ToString() + ") error CONNECT_E_NOCONNECTION.");
+                OpcDebug.debug(this, "OPC Group: IOPCAsyncIO2.SetEnable(" + bEnable.ToString() + ") error CONNECT_E_NOCONNECTION.");
                 throw OPCServer.CreateException(ResultIDs.CONNECT_E_NOCONNECTION);
             }
 
@@ -1065,7 +1065,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                d.debug(this, "OPC Group: IOPCAsyncIO2.SetEnable(" + bEnable.ToString() + ") error: " + e.Message);
+                OpcDebug.debug(this, "OPC Group: IOPCAsyncIO2.SetEnable(" + bEnable.ToString() + ") error: " + e.Message);
                 throw OPCServer.CreateException(e);
             }
         }
@@ -1141,7 +1141,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                d.debug(this, String.Format("Какая-то ошибка {0}", e));
+                OpcDebug.debug(this, String.Format("Какая-то ошибка {0}", e));
                 var message = e.Message;
             }
         }
@@ -1155,7 +1155,7 @@ namespace MinoVel.OPCDA_s
             if (!IsConnected(typeof(IOPCDataCallback).GUID))
             {
 
-                d.debug(this, "OPC Group: IOPCAsyncIO2.GetEnable(out) error CONNECT_E_NOCONNETION.");
+                OpcDebug.debug(this, "OPC Group: IOPCAsyncIO2.GetEnable(out) error CONNECT_E_NOCONNETION.");
                 throw OPCServer.CreateException(ResultIDs.CONNECT_E_NOCONNECTION);
             }
 
@@ -1166,7 +1166,7 @@ namespace MinoVel.OPCDA_s
             catch (Exception e)
             {
 
-                d.debug(this, "OPC Group: IOPCAsyncIO2.GetEnable(out) error: " + e.Message);
+                OpcDebug.debug(this, "OPC Group: IOPCAsyncIO2.GetEnable(out) error: " + e.Message);
                 throw OPCServer.CreateException(e);
             }
         }
@@ -1213,7 +1213,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                d.debug(this, "OPC Group: IOPCGroupStateMgt.GetState(out, out, out, out, out, out, out, out) error: " + e.Message);
+                OpcDebug.debug(this, "OPC Group: IOPCGroupStateMgt.GetState(out, out, out, out, out, out, out, out) error: " + e.Message);
                 throw OPCServer.CreateException(e);
             }
         }
@@ -1232,7 +1232,7 @@ namespace MinoVel.OPCDA_s
             if (m_state == null)
             {
 
-                d.debug(this, "Ошибочка CloneGroup");
+                OpcDebug.debug(this, "Ошибочка CloneGroup");
                 throw OPCServer.CreateException(ResultIDs.E_FAIL);
             }
 
@@ -1268,11 +1268,11 @@ namespace MinoVel.OPCDA_s
                     catch (Exception ex)
                     {
 
-                        d.debug(this, String.Format("Ошибочка {0}", ex));
+                        OpcDebug.debug(this, String.Format("Ошибочка {0}", ex));
                     }
                 }
 
-                d.debug(this, "OPC Group: IOPCGroupStateMgt.CloneGroup(" + szName + ", ref " + riid.ToString() + ", out) error: " + e.Message);
+                OpcDebug.debug(this, "OPC Group: IOPCGroupStateMgt.CloneGroup(" + szName + ", ref " + riid.ToString() + ", out) error: " + e.Message);
                 throw OPCServer.CreateException(e);
             }
         }
@@ -1290,7 +1290,7 @@ namespace MinoVel.OPCDA_s
             if (error != ResultIDs.S_OK)
             {
 
-                d.debug(this, "OPC Group: IOPCGroupStateMgt.SetName(" + szName + ") error: " + error.ToString());
+                OpcDebug.debug(this, "OPC Group: IOPCGroupStateMgt.SetName(" + szName + ") error: " + error.ToString());
                 throw OPCServer.CreateException(error);
             }
 
@@ -1321,7 +1321,7 @@ namespace MinoVel.OPCDA_s
                 if (m_state == null)
                 {
 
-                    d.debug(this, "Ошибочка SetState");
+                    OpcDebug.debug(this, "Ошибочка SetState");
                     throw OPCServer.CreateException(ResultIDs.E_FAIL);
                 }
 
@@ -1369,7 +1369,7 @@ namespace MinoVel.OPCDA_s
             catch (Exception e)
             {              
 
-                d.debug(this, "OPC Group: IOPCGroupStateMgt.SetState(" + pRequestedUpdateRate.ToString() + ", out, " + pActive.ToString() + ", " + pTimeBias.ToString() + ", " + pPercentDeadband.ToString() + ", " + pLCID.ToString() + ", " + phClientGroup.ToString() + ") error: " + e.Message);
+                OpcDebug.debug(this, "OPC Group: IOPCGroupStateMgt.SetState(" + pRequestedUpdateRate.ToString() + ", out, " + pActive.ToString() + ", " + pTimeBias.ToString() + ", " + pPercentDeadband.ToString() + ", " + pLCID.ToString() + ", " + phClientGroup.ToString() + ") error: " + e.Message);
                 throw OPCServer.CreateException(e);
             }
         }
@@ -1465,7 +1465,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                d.debug(this, String.Format("Ошибка {0}", e));
+                OpcDebug.debug(this, String.Format("Ошибка {0}", e));
                 var message = e.Message;
             }
         }
@@ -1528,7 +1528,7 @@ namespace MinoVel.OPCDA_s
                                     results[ii].ResultID = ResultIDs.S_FALSE;
                                 }
                             }
-                            d.debug(this, "Попытка записать значение $" + String.Join(", ", items.Select(i => ((ValueContainer)ValueContainer.Create(i.Value)).GetString())));
+                            OpcDebug.debug(this, "Попытка записать значение $" + String.Join(", ", items.Select(i => ((ValueContainer)ValueContainer.Create(i.Value)).GetString())));
                             //записываем значения. (но их сначала нужно проверить)
                             OPCServer.Proxy.WriteValues(items.Select(i => PropertyValue.Create(m_items[i.ServerHandle].PropertyRef.Id, ValueContainer.Parse(i.Value), null, Quality.GOOD)));
                         }
@@ -1544,7 +1544,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                d.debug(this, string.Format("Ошибка OnWrite {0}", e));
+                OpcDebug.debug(this, string.Format("Ошибка OnWrite {0}", e));
                 var message = e.Message;
             }
         }
@@ -1582,7 +1582,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                d.debug(this, String.Format("Какая-то ошибка {0}", e));
+                OpcDebug.debug(this, String.Format("Какая-то ошибка {0}", e));
             }
         }
 
@@ -1596,7 +1596,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                d.debug(this, String.Format("Какая-то ошибка {0}", e));
+                OpcDebug.debug(this, String.Format("Какая-то ошибка {0}", e));
             }
         }
 
@@ -1676,7 +1676,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                d.debug(this, String.Format("Какая-то ошибка {0}", e));
+                OpcDebug.debug(this, String.Format("Какая-то ошибка {0}", e));
                 var message = e.Message;
             }
         }
@@ -1823,7 +1823,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                d.debug(this, String.Format("Какая-то ошибка {0}", e));
+                OpcDebug.debug(this, String.Format("Какая-то ошибка {0}", e));
                 var message = e.Message;
             }
         }

@@ -56,7 +56,7 @@ namespace MinoVel.OPCDA_s
         ~OPCServer()
 
         {
-            OPC.Infrastructure.d.debug(this, "destroing OPCServer");
+            OPC.Infrastructure.OpcDebug.debug(this, "destroing OPCServer");
 
             
             // Paired with the Increment at the end of the constructor. A constructor that throws
@@ -113,7 +113,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                OPC.Infrastructure.d.debug(this, "Exception in OPCServer.Create: " + e.Message);
+                OPC.Infrastructure.OpcDebug.debug(this, "Exception in OPCServer.Create: " + e.Message);
                 throw;
             }
             Interlocked.Increment(ref _counter);
@@ -139,7 +139,7 @@ namespace MinoVel.OPCDA_s
             // провейряем корректность имени группы
             if (_groups.Contains(name))
             { 
-                OPC.Infrastructure.d.debug(this, "AddGroup Exception");
+                OPC.Infrastructure.OpcDebug.debug(this, "AddGroup Exception");
                 
                 
                 throw CreateException(MinoVel.OPCDA_.ResultIDs.E_DUPLICATENAME); }
@@ -157,7 +157,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                OPC.Infrastructure.d.debug(this, string.Format("Ошибка при создании группы {0}", e));
+                OPC.Infrastructure.OpcDebug.debug(this, string.Format("Ошибка при создании группы {0}", e));
             }
           
             // If the Group constructor or the insert throws, the error is only logged and null is
@@ -380,7 +380,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                OPC.Infrastructure.d.debug(this, "OPC Server: IOPCCommon.SetLocaleID(" + dwLcid + ") error:" + e.Message);
+                OPC.Infrastructure.OpcDebug.debug(this, "OPC Server: IOPCCommon.SetLocaleID(" + dwLcid + ") error:" + e.Message);
                 throw CreateException(e);
             }
         }
@@ -391,7 +391,7 @@ namespace MinoVel.OPCDA_s
                 pdwLcid = _lcid;
             }
             catch (Exception e)
-            { OPC.Infrastructure.d.debug(this, "OPC Server: IOPCCommon.GetLocaleID(out) error:" + e.Message);
+            { OPC.Infrastructure.OpcDebug.debug(this, "OPC Server: IOPCCommon.GetLocaleID(out) error:" + e.Message);
                 throw CreateException(e); }
         }
 
@@ -412,7 +412,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                OPC.Infrastructure.d.debug(this, "OPC Server: IOPCCommon.QueryAvailableLocaleIDs(out, out) error:" + e.Message);
+                OPC.Infrastructure.OpcDebug.debug(this, "OPC Server: IOPCCommon.QueryAvailableLocaleIDs(out, out) error:" + e.Message);
                 throw CreateException(e);
             }
         }
@@ -423,7 +423,7 @@ namespace MinoVel.OPCDA_s
             { ppString = GetErrorMessage(dwError); }
             catch (Exception e)
             {
-                OPC.Infrastructure.d.debug(this, "OPC Server: IOPCCommon.GetErrorString(" + dwError.ToString() + ", out) error:" + e.Message);
+                OPC.Infrastructure.OpcDebug.debug(this, "OPC Server: IOPCCommon.GetErrorString(" + dwError.ToString() + ", out) error:" + e.Message);
                 throw CreateException(e);
             }
         }
@@ -452,7 +452,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                OPC.Infrastructure.d.debug(this, "OPC Server: IOPCServer.GetGroupByName(" + szName + ", ref " + riid.ToString() + ", out) error:" + e.Message);
+                OPC.Infrastructure.OpcDebug.debug(this, "OPC Server: IOPCServer.GetGroupByName(" + szName + ", ref " + riid.ToString() + ", out) error:" + e.Message);
                 throw CreateException(e);
             }
         }
@@ -465,7 +465,7 @@ namespace MinoVel.OPCDA_s
             { ppString = GetErrorMessage(dwError); }
             catch (Exception e)
             {
-                OPC.Infrastructure.d.debug(this, "OPC Server: IOPCServer.GetErrorString(" + dwError.ToString() + ", " + dwLocale.ToString() + ", out) error:" + e.Message);
+                OPC.Infrastructure.OpcDebug.debug(this, "OPC Server: IOPCServer.GetErrorString(" + dwError.ToString() + ", " + dwLocale.ToString() + ", out) error:" + e.Message);
                 throw CreateException(e);
             }
         }
@@ -492,7 +492,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                OPC.Infrastructure.d.debug(this, "OPC Server: IOPCServer.RemoveGroup(" + hServerGroup.ToString() + ", " + bForce.ToString() + ") error:" + e.Message);
+                OPC.Infrastructure.OpcDebug.debug(this, "OPC Server: IOPCServer.RemoveGroup(" + hServerGroup.ToString() + ", " + bForce.ToString() + ") error:" + e.Message);
                 throw CreateException(e);
             }
         }
@@ -547,7 +547,7 @@ namespace MinoVel.OPCDA_s
                 }
                 catch (Exception e)
                 {
-                    OPC.Infrastructure.d.debug(this, "OPC Server: IOPCServer.CreateGroupEnumerator(" + dwScope.ToString() + ", ref " + riid.ToString() + ", out) error: " + e.Message);
+                    OPC.Infrastructure.OpcDebug.debug(this, "OPC Server: IOPCServer.CreateGroupEnumerator(" + dwScope.ToString() + ", ref " + riid.ToString() + ", out) error: " + e.Message);
                     throw CreateException(e);
                 }
             }
@@ -585,7 +585,7 @@ namespace MinoVel.OPCDA_s
                 ppServerStatus = Marshal.AllocCoTaskMem(Marshal.SizeOf(status.GetType()));
                 if (ppServerStatus == IntPtr.Zero) throw new OutOfMemoryException();
                 Marshal.StructureToPtr(status, (IntPtr)ppServerStatus, false);
-                OPC.Infrastructure.d.debug(this, "OPC Server: IOPCServer.GetStatus(out) finished.");
+                OPC.Infrastructure.OpcDebug.debug(this, "OPC Server: IOPCServer.GetStatus(out) finished.");
                 
             }
             catch (Exception e)
@@ -593,7 +593,7 @@ namespace MinoVel.OPCDA_s
                 // Errors here are logged and not rethrown. The out pointer stays IntPtr.Zero
                 // unless the allocation succeeded, so a caller may get a null status with no
                 // error.
-                OPC.Infrastructure.d.debug(this, string.Format("Какая-то ошибка {0}", e));
+                OPC.Infrastructure.OpcDebug.debug(this, string.Format("Какая-то ошибка {0}", e));
             }
         }
 
@@ -651,7 +651,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                OPC.Infrastructure.d.debug(this, "OPC Server: IOPCServer.AddGroup(" + szName + ", " + bActive.ToString() + ", " + dwRequestedUpdateRate.ToString() + ", " +
+                OPC.Infrastructure.OpcDebug.debug(this, "OPC Server: IOPCServer.AddGroup(" + szName + ", " + bActive.ToString() + ", " + dwRequestedUpdateRate.ToString() + ", " +
                hClientGroup.ToString() + ", " + (pTimeBias != null ? pTimeBias.ToString() : null) + ", " + (pPercentDeadband != null ? pPercentDeadband.ToString() : null) + ", " + dwLCID.ToString() + ", out, out, ref " + riid.ToString() + ", out) error:" + e.Message);
                 throw CreateException(e);
             }
@@ -687,14 +687,14 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                OPC.Infrastructure.d.debug(this, "OPC Server: IOPCBrowseServerAddressSpace.GetItemID(" + szItemDataID + ", out) error:" + e.Message);
+                OPC.Infrastructure.OpcDebug.debug(this, "OPC Server: IOPCBrowseServerAddressSpace.GetItemID(" + szItemDataID + ", out) error:" + e.Message);
                 throw CreateException(e);
             }
         }
 
         public ResultIDs BrowseAccessPaths(string szItemID, out IEnumString ppIEnumString)
         {
-            OPC.Infrastructure.d.debug(this, "OPC Server: IOPCBrowseServerAddressSpace.BrowseAccessPaths(" + szItemID + ", out) started & error ResultIDs.E_NOTIMPL.");
+            OPC.Infrastructure.OpcDebug.debug(this, "OPC Server: IOPCBrowseServerAddressSpace.BrowseAccessPaths(" + szItemID + ", out) started & error ResultIDs.E_NOTIMPL.");
             throw new ExternalException("BrowseAccessPaths", -2147467263);
 
         }
@@ -773,7 +773,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                OPC.Infrastructure.d.debug(this, "OPC Server: IOPCBrowseServerAddressSpace.ChangeBrowsePosition(" + dwBrowseDirection.ToString() + ", " + szString + ") error:" + e.Message);
+                OPC.Infrastructure.OpcDebug.debug(this, "OPC Server: IOPCBrowseServerAddressSpace.ChangeBrowsePosition(" + dwBrowseDirection.ToString() + ", " + szString + ") error:" + e.Message);
                 // Unexpected errors are logged and returned as E_FAIL instead of being thrown,
                 // unlike most of the other interface methods.
                 return ResultIDs.E_FAIL;
@@ -802,7 +802,7 @@ namespace MinoVel.OPCDA_s
             }
             catch (Exception e)
             {
-                OPC.Infrastructure.d.debug(this, "OPC Server: IOPCBrowseServerAddressSpace.BrowseOPCItemIDs(" + dwBrowseFilterType.ToString() + ", " + szFilterCriteria + ", " +
+                OPC.Infrastructure.OpcDebug.debug(this, "OPC Server: IOPCBrowseServerAddressSpace.BrowseOPCItemIDs(" + dwBrowseFilterType.ToString() + ", " + szFilterCriteria + ", " +
                   vtDataTypeFilter.ToString() + ", " + dwAccessRightsFilter.ToString() + ", out) error:" + e.Message);
                 // On failure the enumerator is null and E_FAIL is returned; nothing is thrown.
                 ppIEnumString = null;
@@ -815,19 +815,19 @@ namespace MinoVel.OPCDA_s
 
         public ResultIDs LookupItemIDs(string szItemID, int dwCount, int[] pdwPropertyIDs, out IntPtr ppszNewItemIDs, out IntPtr ppErrors)
         {
-            OPC.Infrastructure.d.debug(this, "OPC Server: IOPCItemProperties.LookupItemIDs(" + szItemID + ", " + dwCount.ToString() + ", " + pdwPropertyIDs + ", out, out) started & error NotImplemented.");
+            OPC.Infrastructure.OpcDebug.debug(this, "OPC Server: IOPCItemProperties.LookupItemIDs(" + szItemID + ", " + dwCount.ToString() + ", " + pdwPropertyIDs + ", out, out) started & error NotImplemented.");
             throw new ExternalException("LookupItemIDs", -2147467263);
         }
 
         public void QueryAvailableProperties(string szItemID, out int pdwCount, out IntPtr ppPropertyIDs, out IntPtr ppDescriptions, out IntPtr ppvtDataTypes)
         {
-            OPC.Infrastructure.d.debug(this, "OPC Server: IOPCItemProperties.QueryAvailableProperties(" + szItemID + ", out, out, out, out) started & error NotImplemented.");
+            OPC.Infrastructure.OpcDebug.debug(this, "OPC Server: IOPCItemProperties.QueryAvailableProperties(" + szItemID + ", out, out, out, out) started & error NotImplemented.");
             throw new ExternalException("QueryAvailableProperties", -2147467263);
         }
 
         public ResultIDs GetItemProperties(string szItemID, int dwCount, int[] pdwPropertyIDs, out IntPtr ppvData, out IntPtr ppErrors)
         {
-            OPC.Infrastructure.d.debug(this, "OPC Server: IOPCItemProperties.GetItemProperties(" + szItemID + ", " + dwCount.ToString() + ", " + pdwPropertyIDs + ", out, out) started & error NotImplemented.");
+            OPC.Infrastructure.OpcDebug.debug(this, "OPC Server: IOPCItemProperties.GetItemProperties(" + szItemID + ", " + dwCount.ToString() + ", " + pdwPropertyIDs + ", out, out) started & error NotImplemented.");
             throw new ExternalException("GetItemProperties", -2147467263);
         }
 
@@ -844,7 +844,7 @@ namespace MinoVel.OPCDA_s
 
         public void Dispose()
         {
-            OPC.Infrastructure.d.debug(this, "OPCServer disposing.");
+            OPC.Infrastructure.OpcDebug.debug(this, "OPCServer disposing.");
             // Unsubscribes every item in the shared cache, including items other server instances
             // may still be using.
             Proxy.Unsubscribe(Cache.Items.Values.Select(x => x.Data.Id).ToList());
