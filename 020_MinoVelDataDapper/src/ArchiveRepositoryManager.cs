@@ -53,7 +53,7 @@ namespace MinoVel.Data.Dapper
             return new ArchiveRepository(connection);
         }
 
-        protected override void Dispose(bool someShit)
+        protected override void Dispose(bool disposing)
         {}
     }
 }

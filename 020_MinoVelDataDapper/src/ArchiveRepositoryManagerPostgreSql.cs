@@ -75,6 +75,6 @@ CREATE TRIGGER PropertyValueArch_IgnoreDup
         /// <summary>
         /// No resources of its own to release.
         /// </summary>
-        protected override void Dispose(bool someShit) { }
+        protected override void Dispose(bool disposing) { }
     }
 }

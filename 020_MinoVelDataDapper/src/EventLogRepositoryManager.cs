@@ -56,7 +56,7 @@ namespace MinoVel.Data.Dapper
         /// <summary>
         /// Nothing is released here; each repository disposes its own connection.
         /// </summary>
-        protected override void Dispose(bool someShit)
+        protected override void Dispose(bool disposing)
         {
         }
     }

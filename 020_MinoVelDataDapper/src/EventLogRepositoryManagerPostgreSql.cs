@@ -71,7 +71,7 @@ CREATE TRIGGER EventLog_IgnoreDup
         /// <summary>
         /// Overridden as empty, so this class adds no cleanup of its own on dispose.
         /// </summary>
-        protected override void Dispose(bool someShit)
+        protected override void Dispose(bool disposing)
         { }
     }
 }

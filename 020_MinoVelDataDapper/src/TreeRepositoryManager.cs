@@ -996,7 +996,7 @@ END
             return new TreeRepository(connection);
         }
 
-        protected override void Dispose(bool someShit)
+        protected override void Dispose(bool disposing)
         {
         }
     }

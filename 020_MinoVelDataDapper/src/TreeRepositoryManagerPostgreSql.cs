@@ -1013,7 +1013,7 @@ CREATE TRIGGER PresentationPropertyTemplate_INSERT
         /// Nothing is freed here because this class holds no resources of its own beyond those the
         /// base class keeps.
         /// </summary>
-        protected override void Dispose(bool someShit)
+        protected override void Dispose(bool disposing)
         {
         }
     }

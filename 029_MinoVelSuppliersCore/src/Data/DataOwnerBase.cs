@@ -13,7 +13,7 @@ namespace MinoVel.Suppliers.Core.Data
         /// Derived classes free their own resources here; the base holds nothing that needs
         /// release.
         /// </summary>
-        protected abstract void Dispose(bool someShit);
+        protected abstract void Dispose(bool disposing);
 
         /// <summary>
         /// Реализация Idisposeble.
