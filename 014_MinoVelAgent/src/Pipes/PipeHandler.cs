@@ -226,7 +226,7 @@ namespace MinoVel.Agent.Pipes
             catch
             {
             }
-            KillThatBitch();
+            AbortSenderThread();
 
             if (_senderThread != null && _senderThread.ThreadState != ThreadState.Stopped && _senderThread.ThreadState != ThreadState.Aborted)
             {
@@ -245,7 +245,7 @@ namespace MinoVel.Agent.Pipes
         }
 
         [SecurityPermission(SecurityAction.Demand, ControlThread = true)]
-        private void KillThatBitch()
+        private void AbortSenderThread()
         {
             if (_senderThread != null)
             {
