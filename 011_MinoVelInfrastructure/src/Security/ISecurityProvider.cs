@@ -25,14 +25,13 @@ namespace MinoVel.Infrastructure.Security
         /// </summary>
         IUser GetUser(Guid userId);
         /// <summary>
-        /// The parameter is named userId but the method returns a user group; see implementations
-        /// for which id it takes.
+        /// Returns the user group with this id, or null.
         /// </summary>
-        IUserGroup GetUserGroup(Guid userId);
+        IUserGroup GetUserGroup(Guid groupId);
         /// <summary>
-        /// Takes a group id despite the method's name.
+        /// Whether a user with this id is known.
         /// </summary>
-        bool ContainsUser(Guid groupId);
+        bool ContainsUser(Guid userId);
         /// <summary>
         /// Returns every user group, in the same way GetUsers returns every user.
         /// </summary>
