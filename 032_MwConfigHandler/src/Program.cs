@@ -7,7 +7,7 @@ namespace MwConfigHandler
     class Program
     {
         public static int OK = 0;
-        public static int NOT_CONF_FILE_NOT_FOUND = 1;
+        public static int CONF_FILE_NOT_FOUND = 1;
         public static string confPath = @"..\..\..\MinoVel.Manager.exe.Config";
         public static int CONF_PATH_IND = 0;
         public static int MAIN_C_S_IND = 1;
@@ -36,7 +36,7 @@ namespace MwConfigHandler
             }
             catch (FileNotFoundException)
             {
-                return NOT_CONF_FILE_NOT_FOUND;
+                return CONF_FILE_NOT_FOUND;
             }
             
             XmlDocument text_xml = new XmlDocument();
