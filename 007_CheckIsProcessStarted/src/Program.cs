@@ -6,24 +6,24 @@ namespace CheckIsProcessStarted
     {
         static int Main(string[] args)
         {
-            // Despite its name, this holds the exit code: 1 if any match, else 0.
-            int idOfProcess = 0;
+            // 1 if any match, else 0.
+            int exitCode = 0;
             if (args.Length == 0)
             {
-                return idOfProcess;
+                return exitCode;
             }
             // Matches the name without the ".exe" extension; only processes on the local machine
             // are checked.
             var processes = Process.GetProcessesByName(args[0]);
             if (processes.Length != 0)
             {
-                idOfProcess = 1;
+                exitCode = 1;
             }
             else
             {
-                idOfProcess = 0;
+                exitCode = 0;
             }
-            return idOfProcess;
+            return exitCode;
         }   
     }
 }
