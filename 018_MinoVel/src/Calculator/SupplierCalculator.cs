@@ -516,7 +516,7 @@ namespace MinoVel.Calculator
                         _calcStopwatch.Restart();
 
                         Dictionary<Guid, List<PropertyValue>> allInputs;
-                        int arg1;
+                        int taskCnt;
                         lock (_eventQueueLocker)
                         {
                             allInputs = _eventQueue;
@@ -524,7 +524,7 @@ namespace MinoVel.Calculator
                         }
 
                         // по этим входам пересчитываем на этом такте
-                        var allOutputs = CalcTasks(allInputs, out arg1);
+                        var allOutputs = CalcTasks(allInputs, out taskCnt);
 
                         _calcStopwatch.Stop();
 
@@ -532,7 +532,7 @@ namespace MinoVel.Calculator
 
                         _computedVal += allOutputs.Count;
 
-                        CollectStatistic(calcTime, arg1);
+                        CollectStatistic(calcTime, taskCnt);
 
                         if (allOutputs.Any() )
                         {
