@@ -68,9 +68,9 @@ namespace MinoVel.Service.Services
     /// <summary>
     /// The wrapper older clients expect around an answer.
     /// </summary>
-    public class aa<T>
+    public class DataEnvelope<T>
     {
-        public aa(T data)
+        public DataEnvelope(T data)
         {
             Data = data;
         }

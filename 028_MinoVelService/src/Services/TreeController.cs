@@ -51,10 +51,10 @@ namespace MinoVel.Service.Services
                     dic.Add(item.Id, item);
                 }
 
-                // Older clients expect the dictionary wrapped in an aa object; newer ones get it
+                // Older clients expect the dictionary wrapped in a DataEnvelope; newer ones get it
                 // bare.
                 if (args.OldClient)
-                    return Json(new aa<Dictionary<Guid, ReadNodeViewModel>>(dic));
+                    return Json(new DataEnvelope<Dictionary<Guid, ReadNodeViewModel>>(dic));
                 return Json(dic);
             }
             catch (Exception e)
