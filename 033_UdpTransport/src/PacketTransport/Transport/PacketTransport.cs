@@ -159,9 +159,9 @@ namespace PacketTransport.Transport
                 #region Преподнести сокету, каналам, маршрутизатору
                 lock (_mapLocker)
                 {
-                    foreach (PacketTransportChannel znl in _connectionsMap.Values)
+                    foreach (PacketTransportChannel channel in _connectionsMap.Values)
                     {
-                        znl.TryConnect();
+                        channel.TryConnect();
                     }
                 }
                 #endregion
@@ -183,9 +183,9 @@ namespace PacketTransport.Transport
 
                     lock (_mapLocker)
                     {
-                        foreach (PacketTransportChannel znl in _connectionsMap.Values)
+                        foreach (PacketTransportChannel channel in _connectionsMap.Values)
                         {
-                            znl.Work();
+                            channel.Work();
                         }
 
                         #region Delete closed channels
