@@ -40,19 +40,19 @@ namespace Common.Interfaces.Impl
 
         public IEnumerable<object> Select(Predicate<IMessageQueueObject> f)
         {
-            IList<object> irg = new List<object>();
+            IList<object> result = new List<object>();
             foreach (var t in _q.Select(x => f.Invoke(new MessageQueueObject(_conv.Deserialize(x.Data), x.AddedTime))))
             {
                 try
                 {
-                    irg.Add(_conv.Deserialize(t));
+                    result.Add(_conv.Deserialize(t));
                 }
                 catch
                 {
-                    irg.Add(null);
+                    result.Add(null);
                 }
             }
-            return irg;
+            return result;
         }
 
         public void Dequeue(int qty)
