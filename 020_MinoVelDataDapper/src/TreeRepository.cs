@@ -69,7 +69,7 @@ namespace MinoVel.Data.Dapper
         /// </summary>
         public void Save_node_json(string type, int value, bool rewrite)
         {
-            int To_Zero_Value(int param)
+            int ApplyChange(int param)
             {
                 if (rewrite)
                 {
@@ -97,13 +97,13 @@ namespace MinoVel.Data.Dapper
                 switch (type)
                 {
                     case "node":
-                        data_param.nodes = To_Zero_Value(data_param.nodes);
+                        data_param.nodes = ApplyChange(data_param.nodes);
                         break;
                     case "task":
-                        data_param.tasks = To_Zero_Value(data_param.tasks);
+                        data_param.tasks = ApplyChange(data_param.tasks);
                         break;
                     case "pres":
-                        data_param.press = To_Zero_Value(data_param.press);
+                        data_param.press = ApplyChange(data_param.press);
                         break;
                 }
 
