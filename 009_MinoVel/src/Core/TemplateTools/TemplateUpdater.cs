@@ -275,7 +275,7 @@ namespace MinoVel.Core.TemplateTools
         public Dictionary<Guid, List<DomainOperation>> Operations => _operations;
         public abstract bool CanUpdate(IHasId template);
 
-        public abstract bool Update(IHasId template, object obj, bool onlyCreate, Guid nodeId, INativeTemplateProvider templateProvider = null);
+        public abstract bool Update(IHasId template, object obj, bool newItem, Guid nodeId, INativeTemplateProvider templateProvider = null);
 
         #region static
 
