@@ -47,7 +47,7 @@ namespace Minovel.Archiver.Tasks {
                 return;
             }
             IEnumerable<PropertyValue> data, firstData, lastData;
-            Stopwatch execWatch11 = Stopwatch.StartNew();
+            Stopwatch queryWatch = Stopwatch.StartNew();
             using (var transaction = (repository).BeginTransaction()) {
                 try {
                     log.Debug("Запрос данных из архивной базы");
@@ -58,12 +58,12 @@ namespace Minovel.Archiver.Tasks {
                     firstData = repository.GetOneForPeriod(firstPropertyIds, _args.DateStart, null, ERecordPosition.First, transaction);
                     lastData = repository.GetOneForPeriod(lastPropertyIds, null, _args.DateEnd, ERecordPosition.Last, transaction);
                     transaction.Commit();
-                    execWatch11.Stop();
-                    log.DebugFormat("Данные запрошены за {0} мс.", execWatch11.ElapsedMilliseconds);
+                    queryWatch.Stop();
+                    log.DebugFormat("Данные запрошены за {0} мс.", queryWatch.ElapsedMilliseconds);
                 }
                 catch (Exception ex) {
                     execWatch.Stop();
-                    execWatch11.Stop();
+                    queryWatch.Stop();
                     // The exception is stored on the args before the rollback and rethrow, so the
                     // requester gets the error as well.
                     _args.SetException(ex);
