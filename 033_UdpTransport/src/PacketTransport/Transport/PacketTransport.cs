@@ -230,7 +230,7 @@ namespace PacketTransport.Transport
             }
             catch (Exception ex)
             {
-                UdpTransport.Migrate.Logger.WriteDebug01(UdpTransport.Migrate.ERegister.All, this,
+                UdpTransport.Migrate.Logger.WriteDebug(UdpTransport.Migrate.ERegister.All, this,
                     "Критическая ошибка в транспортном уровне!");
                 _log.Error("UdpTransport.PacketTransport:Критическая ошибка в транспортном уровне", ex);
                 _active = false;

@@ -20,7 +20,7 @@ namespace UdpTransport.Migrate
             Log.ErrorFormat("{0}: {1}", sender, msg);
         }
 
-        public static void WriteDebug01(ERegister register, object sender, string msg)
+        public static void WriteDebug(ERegister register, object sender, string msg)
         {
             Log.DebugFormat("{0}: {1}", sender, msg);
         }
