@@ -1725,13 +1725,13 @@ namespace MinoVel.Service.Tools.Save
       }
       if (alarmEditResult.Message != alarmMessage.DefaultValue || String.IsNullOrEmpty(alarmMessage.DefaultValue))
       {
-        var message1 = alarmEditResult.Message;
-        if (String.IsNullOrEmpty(message1))
-          message1 = defaultMessage;
+        var message = alarmEditResult.Message;
+        if (String.IsNullOrEmpty(message))
+          message = defaultMessage;
         legColEditResult.Add(new TaskAliasEditResult
         {
           TemplateId = alarmMessage.Id.ToString(),
-          DefaultValue = message1,
+          DefaultValue = message,
           IsTemplateBinding = true,
           BindChanged = true
         });
