@@ -52,21 +52,21 @@ namespace MinoVel.Templates
         {
             // Each input leg receives its default from the dictionary keyed by its alias;
             // defaultValues must not be null.
-            string str1;
+            string blockBadInitText;
             // A missing key or an unparsable string falls back to the same defaults as the
             // parameterless constructor.
-            _blockBadInit = new InputFbLeg<bool>(AliasBlockBadInit, this, defaultValues.TryGetValue(AliasBlockBadInit, out str1) ? ValueContainer.Parse(str1, EDataType.Boolean, true) ?? ValueContainer.Create(true, true) : ValueContainer.Create(true, true));
-            string str2;
+            _blockBadInit = new InputFbLeg<bool>(AliasBlockBadInit, this, defaultValues.TryGetValue(AliasBlockBadInit, out blockBadInitText) ? ValueContainer.Parse(blockBadInitText, EDataType.Boolean, true) ?? ValueContainer.Create(true, true) : ValueContainer.Create(true, true));
+            string propInText;
             // Object-typed legs are parsed as strings, so a configured default arrives as text.
-            _propIn = new InputFbLeg<object>(AliasPropIn, this, defaultValues.TryGetValue(AliasPropIn, out str2) ? ValueContainer.Parse(str2, EDataType.String, true) ?? ValueContainer.Create((object)null, true) : ValueContainer.Create((object)null, true));
-            string str3;
-            _propOut = new OutputFbLeg<object>(AliasPropOut, this, defaultValues.TryGetValue(AliasPropOut, out str3) ? ValueContainer.Parse(str3, EDataType.String, true) ?? ValueContainer.Create((object)null, true) : ValueContainer.Create((object)null, true));
-            string str4;
-            _channelIn = new InputFbLeg<object>(AliasChannelIn, this, defaultValues.TryGetValue(AliasChannelIn, out str4) ? ValueContainer.Parse(str4, EDataType.String, true) ?? ValueContainer.Create((object)null, true) : ValueContainer.Create((object)null, true));
-            string str5;
-            _channelOut = new OutputFbLeg<object>(AliasChannelOut, this, defaultValues.TryGetValue(AliasChannelOut, out str5) ? ValueContainer.Parse(str5, EDataType.String, true) ?? ValueContainer.Create((object)null, true) : ValueContainer.Create((object)null, true));
-            string str6;
-            _lifeTime = new InputFbLeg<UInt32>(AliasLifeTime, this, defaultValues.TryGetValue(AliasLifeTime, out str6) ? ValueContainer.Parse(str6, EDataType.UInt32, true) ?? ValueContainer.Create((UInt32) 0, true) : ValueContainer.Create((UInt32) 0, true));
+            _propIn = new InputFbLeg<object>(AliasPropIn, this, defaultValues.TryGetValue(AliasPropIn, out propInText) ? ValueContainer.Parse(propInText, EDataType.String, true) ?? ValueContainer.Create((object)null, true) : ValueContainer.Create((object)null, true));
+            string propOutText;
+            _propOut = new OutputFbLeg<object>(AliasPropOut, this, defaultValues.TryGetValue(AliasPropOut, out propOutText) ? ValueContainer.Parse(propOutText, EDataType.String, true) ?? ValueContainer.Create((object)null, true) : ValueContainer.Create((object)null, true));
+            string channelInText;
+            _channelIn = new InputFbLeg<object>(AliasChannelIn, this, defaultValues.TryGetValue(AliasChannelIn, out channelInText) ? ValueContainer.Parse(channelInText, EDataType.String, true) ?? ValueContainer.Create((object)null, true) : ValueContainer.Create((object)null, true));
+            string channelOutText;
+            _channelOut = new OutputFbLeg<object>(AliasChannelOut, this, defaultValues.TryGetValue(AliasChannelOut, out channelOutText) ? ValueContainer.Parse(channelOutText, EDataType.String, true) ?? ValueContainer.Create((object)null, true) : ValueContainer.Create((object)null, true));
+            string lifeTimeText;
+            _lifeTime = new InputFbLeg<UInt32>(AliasLifeTime, this, defaultValues.TryGetValue(AliasLifeTime, out lifeTimeText) ? ValueContainer.Parse(lifeTimeText, EDataType.UInt32, true) ?? ValueContainer.Create((UInt32) 0, true) : ValueContainer.Create((UInt32) 0, true));
         }
 
         #region Inputs
