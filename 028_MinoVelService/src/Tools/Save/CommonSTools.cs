@@ -67,7 +67,7 @@ namespace MinoVel.Service.Tools.Save
             if (model.Object == null)
                 return null;
             IEnumerable<NodeProperty> props = null;
-            var pm = idStore.GetId(clientId);
+            var propId = idStore.GetId(clientId);
             var mid = idStore.GetId(model.Id);
 
             Node foundInner;
@@ -81,7 +81,7 @@ namespace MinoVel.Service.Tools.Save
             else
             {
                 foundInner = model.Object.GetCollectionData().Where(t => t.Id != mid).FirstOrDefault(t => t.Properties != null 
-                    && t.Properties.Any(p =>p.TemplateId == pm || p.Id == pm));
+                    && t.Properties.Any(p =>p.TemplateId == propId || p.Id == propId));
             }
 
             if (foundInner != null)
@@ -89,7 +89,7 @@ namespace MinoVel.Service.Tools.Save
 
             if (props != null)
             {
-                var found = props.FirstOrDefault(p => p.TemplateId == pm);
+                var found = props.FirstOrDefault(p => p.TemplateId == propId);
                 if (found != null)
                     if (found.TemplateId != null)
                         return new FindPropResult {PropId = (Guid) found.TemplateId, NodeId = foundInner.Id};
