@@ -16,7 +16,7 @@ namespace MinoVel.Suppliers.Core.Data
         protected abstract void Dispose(bool disposing);
 
         /// <summary>
-        /// Реализация Idisposeble.
+        /// Реализация IDisposable.
         /// </summary>
         public void Dispose()
         {
