@@ -95,11 +95,11 @@ namespace MinoVel.Core.TemplateTools
         {
             // The template is passed with setTempaltId false, so only OriginalTemplateId is set on
             // the instance, not TemplateId.
-            var r = Updater.CreateEntity<INodeTemplate, NodeTemplateInstance>((INodeTemplate)template, false, id ?? Guid.NewGuid());
+            var r = Updater.CreateEntity<INodeTemplate, NodeTemplateInstance>(template, false, id ?? Guid.NewGuid());
             r.ParentId = parentId;
             // nodeId here is the parent, so any operations are grouped under the parent node
             // rather than under the new instance.
-            Update<INodeTemplate, INodeTemplate>((INodeTemplate)template, r, parentId, true);
+            Update<INodeTemplate, INodeTemplate>(template, r, parentId, true);
             return r;
         }
 
@@ -108,8 +108,8 @@ namespace MinoVel.Core.TemplateTools
         /// </summary>
         public static NodeTemplate CreateNodeTemplate(NodeTemplate template)
         {
-            var res = Updater.CreateEntity<INodeTemplate, NodeTemplate>((INodeTemplate)template, true);
-            ((Node)res).ParentId = ((Node)template).ParentId;
+            var res = Updater.CreateEntity<INodeTemplate, NodeTemplate>(template, true);
+            res.ParentId = template.ParentId;
             Update<INodeTemplate, INodeTemplate>(template, res, res.Id, true);
             return res;
         }
