@@ -974,16 +974,16 @@ namespace MinoVel.Service.SupplierComponent
         public void Dispose()
         {
             _treeClient.NodesChanged -= OnNodesChanged;
-            ((IDisposable)_treeClient).Dispose();
+            _treeClient.Dispose();
 
             _dataClient.ValuesChanged -= OnDataChanged;
-            ((IDisposable)_dataClient).Dispose();
+            _dataClient.Dispose();
 
             _commandClient.ValuesChanged -= OnDataChanged;
-            ((IDisposable)_commandClient).Dispose();
+            _commandClient.Dispose();
 
             _stateClient.ValuesChanged -= OnDataChanged;
-            ((IDisposable)_stateClient).Dispose();
+            _stateClient.Dispose();
         }
     }
 }
