@@ -206,7 +206,7 @@ namespace MinoVel.Data.Dapper
             {
                 // Each result is stamped with the current UTC time and with the lowest quality in
                 // its group.
-                list.Add(PropertyValue.Create(group.Key, (ValueContainer)ValueContainer.Create(group.Select(g => g.ValueContainer.GetDouble()).Sum(), false),
+                list.Add(PropertyValue.Create(group.Key, ValueContainer.Create(group.Select(g => g.ValueContainer.GetDouble()).Sum(), false),
                     DateTime.UtcNow, group.Select(g => g.Quality).Min()));
             }
 
@@ -310,7 +310,7 @@ SELECT PropertyId, CreationTime, Quality, UpdateTime, UserId, DataType, DataValu
                                         .GroupBy(o => o.PropertyId))
             {
                 // Arithmetic mean over numeric values: values 2, 4 and 9 give 15 / 3 = 5.
-                list.Add(PropertyValue.Create(group.Key, (ValueContainer)ValueContainer.Create(group.Select(g => g.ValueContainer.GetDouble()).Sum()/group.Count(), false),
+                list.Add(PropertyValue.Create(group.Key, ValueContainer.Create(group.Select(g => g.ValueContainer.GetDouble()).Sum()/group.Count(), false),
                     DateTime.UtcNow, group.Select(g => g.Quality).Min()));
             }
 
