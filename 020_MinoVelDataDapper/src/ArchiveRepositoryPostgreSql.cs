@@ -107,7 +107,7 @@ namespace MinoVel.Data.Dapper
                 // It carries the worst (minimum) quality of its group, so one bad sample marks the
                 // whole sum.
                 resultValues.Add(PropertyValue.Create(group.Key,
-                                    (ValueContainer)ValueContainer.Create(group.Select(g => g.ValueContainer.GetDouble()).Sum()),
+                                    ValueContainer.Create(group.Select(g => g.ValueContainer.GetDouble()).Sum()),
                                     DateTime.UtcNow,
                                     group.Select(g => g.Quality).Min())
                                 );
@@ -164,7 +164,7 @@ namespace MinoVel.Data.Dapper
             foreach (var group in archives.Where(o => o.DataType.IsNumType()).Select(o => o.ToPropertyValue()).GroupBy(o => o.PropertyId))
             {
                 resultValues.Add(PropertyValue.Create(group.Key,
-                                    (ValueContainer)ValueContainer.Create(group.Select(g => g.ValueContainer.GetDouble()).Sum() / group.Count()),
+                                    ValueContainer.Create(group.Select(g => g.ValueContainer.GetDouble()).Sum() / group.Count()),
                                     DateTime.UtcNow,
                                     group.Select(g => g.Quality).Min())
                                 );
