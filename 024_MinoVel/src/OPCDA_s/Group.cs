@@ -764,13 +764,13 @@ namespace MinoVel.OPCDA_s
                     }
 
                     // Each client value is wrapped in a ValueContainer only to log it as a string.
-                    OpcDebug.debug(this, "Попытка записать значения " + String.Join(", ", pItemValues.Select(iv => ((ValueContainer)ValueContainer.Create(iv, false)).GetString())));
+                    OpcDebug.debug(this, "Попытка записать значения " + String.Join(", ", pItemValues.Select(iv => ValueContainer.Create(iv, false).GetString())));
 
                     //записываем значения. (но их сначала нужно проверить)
                     OPCServer.Proxy.WriteValues(
                         Enumerable.Range(0, dwCount)
                         .Select(i => m_items[phServer[i]].PropertyRef.ReadOnly
-                            ? (PropertyValue) null
+                            ? null
                             : PropertyValue.Create(m_items[phServer[i]].PropertyRef.Id, ValueContainer.Parse(pItemValues[i]),
                                 null, Quality.GOOD))
                         .Where(p => p != null));
@@ -1528,7 +1528,7 @@ namespace MinoVel.OPCDA_s
                                     results[ii].ResultID = ResultIDs.S_FALSE;
                                 }
                             }
-                            OpcDebug.debug(this, "Попытка записать значение $" + String.Join(", ", items.Select(i => ((ValueContainer)ValueContainer.Create(i.Value)).GetString())));
+                            OpcDebug.debug(this, "Попытка записать значение $" + String.Join(", ", items.Select(i => ValueContainer.Create(i.Value).GetString())));
                             //записываем значения. (но их сначала нужно проверить)
                             OPCServer.Proxy.WriteValues(items.Select(i => PropertyValue.Create(m_items[i.ServerHandle].PropertyRef.Id, ValueContainer.Parse(i.Value), null, Quality.GOOD)));
                         }
