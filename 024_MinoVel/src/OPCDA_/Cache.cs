@@ -211,7 +211,7 @@ namespace MinoVel.OPCDA_
             {
                 // The Bad-quality null value is written before the node is detached. An Item still
                 // holding this NodeProperty then sees it go bad instead of keeping its last value.
-                p.Data.Value = PropertyValue.Create(p.Data.Id, (ValueContainer)ValueContainer.Create((object)null), DateTime.UtcNow,
+                p.Data.Value = PropertyValue.Create(p.Data.Id, ValueContainer.Create((object)null), DateTime.UtcNow,
                     Quality.BAD);
                 _items.Remove(p.Data.Id);
                 p.Remove();
