@@ -567,7 +567,7 @@ namespace MinoVel.OPCDA_s
                 status.wMajorVersion = (short)_wMajorVersion;
                 status.wMinorVersion = (short)_wMinorVersion;
                 status.eServerState = _currentState;
-                status.dwBandWidth = (int)100;
+                status.dwBandWidth = 100;
                 status.ftStartTime = OPCConverter.ToFT(_srvStarted);
                 status.dwGroupCount = _groups.Count;
                 // The last-update time is filled in only after a client update has been recorded;
@@ -584,7 +584,7 @@ namespace MinoVel.OPCDA_s
                 // and must free it.
                 ppServerStatus = Marshal.AllocCoTaskMem(Marshal.SizeOf(status.GetType()));
                 if (ppServerStatus == IntPtr.Zero) throw new OutOfMemoryException();
-                Marshal.StructureToPtr(status, (IntPtr)ppServerStatus, false);
+                Marshal.StructureToPtr(status, ppServerStatus, false);
                 OPC.Infrastructure.OpcDebug.debug(this, "OPC Server: IOPCServer.GetStatus(out) finished.");
                 
             }
