@@ -60,19 +60,19 @@ namespace MinoVel.Templates.Fb
         {
             // Every input starts at 0 with best quality. An input that never receives data then
             // adds nothing to the sum and never pulls down the output quality.
-            In01 = new InputFbLeg<int>("In01", this, Infrastructure.Value.ValueContainer.Create((int)0, true)) { Quality = Quality.Best, Value = (int)0 };
-            In02 = new InputFbLeg<int>("In02", this, Infrastructure.Value.ValueContainer.Create((int)0, true)) { Quality = Quality.Best, Value = (int)0 };
-            In03 = new InputFbLeg<int>("In03", this, Infrastructure.Value.ValueContainer.Create((int)0, true)) { Quality = Quality.Best, Value = (int)0 };
-            In04 = new InputFbLeg<int>("In04", this, Infrastructure.Value.ValueContainer.Create((int)0, true)) { Quality = Quality.Best, Value = (int)0 };
-            In05 = new InputFbLeg<int>("In05", this, Infrastructure.Value.ValueContainer.Create((int)0, true)) { Quality = Quality.Best, Value = (int)0 };
-            In06 = new InputFbLeg<int>("In06", this, Infrastructure.Value.ValueContainer.Create((int)0, true)) { Quality = Quality.Best, Value = (int)0 };
-            In07 = new InputFbLeg<int>("In07", this, Infrastructure.Value.ValueContainer.Create((int)0, true)) { Quality = Quality.Best, Value = (int)0 };
-            In08 = new InputFbLeg<int>("In08", this, Infrastructure.Value.ValueContainer.Create((int)0, true)) { Quality = Quality.Best, Value = (int)0 };
-            In09 = new InputFbLeg<int>("In09", this, Infrastructure.Value.ValueContainer.Create((int)0, true)) { Quality = Quality.Best, Value = (int)0 };
-            In10 = new InputFbLeg<int>("In10", this, Infrastructure.Value.ValueContainer.Create((int)0, true)) { Quality = Quality.Best, Value = (int)0 };
+            In01 = new InputFbLeg<int>("In01", this, Infrastructure.Value.ValueContainer.Create(0, true)) { Quality = Quality.Best, Value = 0 };
+            In02 = new InputFbLeg<int>("In02", this, Infrastructure.Value.ValueContainer.Create(0, true)) { Quality = Quality.Best, Value = 0 };
+            In03 = new InputFbLeg<int>("In03", this, Infrastructure.Value.ValueContainer.Create(0, true)) { Quality = Quality.Best, Value = 0 };
+            In04 = new InputFbLeg<int>("In04", this, Infrastructure.Value.ValueContainer.Create(0, true)) { Quality = Quality.Best, Value = 0 };
+            In05 = new InputFbLeg<int>("In05", this, Infrastructure.Value.ValueContainer.Create(0, true)) { Quality = Quality.Best, Value = 0 };
+            In06 = new InputFbLeg<int>("In06", this, Infrastructure.Value.ValueContainer.Create(0, true)) { Quality = Quality.Best, Value = 0 };
+            In07 = new InputFbLeg<int>("In07", this, Infrastructure.Value.ValueContainer.Create(0, true)) { Quality = Quality.Best, Value = 0 };
+            In08 = new InputFbLeg<int>("In08", this, Infrastructure.Value.ValueContainer.Create(0, true)) { Quality = Quality.Best, Value = 0 };
+            In09 = new InputFbLeg<int>("In09", this, Infrastructure.Value.ValueContainer.Create(0, true)) { Quality = Quality.Best, Value = 0 };
+            In10 = new InputFbLeg<int>("In10", this, Infrastructure.Value.ValueContainer.Create(0, true)) { Quality = Quality.Best, Value = 0 };
             // The output starts at the same neutral state as the inputs, 0 with best quality,
             // until the first execution overwrites it.
-            Summ = new OutputFbLeg<int>("Summ", this, Infrastructure.Value.ValueContainer.Create(0, true)) { Quality = Quality.Best, Value = (int)0 };
+            Summ = new OutputFbLeg<int>("Summ", this, Infrastructure.Value.ValueContainer.Create(0, true)) { Quality = Quality.Best, Value = 0 };
         }
     }
 }
