@@ -107,7 +107,7 @@ namespace MinoVel.Templates.Fb
             {
                 //Если тревога изменилась, а остальные входы нет
                 bool isOtherInputsNotDirty = this.Inputs
-                    .Where(i => (object)i != (object)this.AlarmState)
+                    .Where(i => i != this.AlarmState)
                     .All(i => i.IsDirty == false);
 
                 if(isOtherInputsNotDirty)
