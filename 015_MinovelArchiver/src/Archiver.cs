@@ -453,7 +453,7 @@ namespace Minovel.Archiver
 
         public void AddProp(PropertyModel model)
         {
-            ((IDictionary<Guid, PropertyModel>)_properties).AddOrUpdate(model.Id, model);
+            _properties.AddOrUpdate(model.Id, model);
         }
 
         /// <summary>
