@@ -364,7 +364,7 @@ namespace {0}
             if (fbTemplate is FbTemplateInstance)
                 return GetClassName(fbTemplate as FbTemplateInstance, templateProvider);
             else
-                return "cn_" + ((IHasId)fbTemplate).Id.ToString("N");
+                return "cn_" + fbTemplate.Id.ToString("N");
         }
 
         private static string GetClassName(FbTemplateInstance fbHierarchy, INativeTemplateProvider templateProvider)
