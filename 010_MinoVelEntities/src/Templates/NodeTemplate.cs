@@ -100,7 +100,7 @@ namespace MinoVel.Entities.Templates
     private Dictionary<string, Guid> CollectIds(INodeTemplate copy, Dictionary<string, Guid> dictionary = null)
     {
       if (dictionary == null) { dictionary = new Dictionary<string, Guid>(); }
-      var list = new List<IHasAttributes> { (IHasAttributes)copy };
+      var list = new List<IHasAttributes> { copy };
       var attributedItems = list.Concat(copy.PropertyTemplates ?? Enumerable.Empty<IHasAttributes>()).Concat(copy.PresentationTemplates ?? Enumerable.Empty<IHasAttributes>());
       foreach (var item in attributedItems)
       {
