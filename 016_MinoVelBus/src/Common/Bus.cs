@@ -112,7 +112,7 @@ namespace MinoVel.Bus.Common
 				catch (Exception e)
 				{
 					if (mc != null && mc.Message != null)
-						_logger.Error(string.Format("Ошибка при обработке сообщения {0} от подключения {1}", mc.Message.Type, mc.Sender == null ? "Unknown" : (string)mc.Sender.DisplayName), e);
+						_logger.Error(string.Format("Ошибка при обработке сообщения {0} от подключения {1}", mc.Message.Type, mc.Sender == null ? "Unknown" : mc.Sender.DisplayName), e);
 					else
 						_logger.Error("Ошибка при обработке сообщения", e);
 				}
