@@ -245,7 +245,7 @@ namespace MinoVel.ObjectTree
                 CreateSaveValueTask();
                 // The wait is never shorter than MIN_DATA_SAVE. An interval of 0 gives 300000 ms,
                 // and 600000 gives 600000 ms.
-                Thread.Sleep((int)Math.Max(MIN_DATA_SAVE, _dataSaveInterval));
+                Thread.Sleep(Math.Max(MIN_DATA_SAVE, _dataSaveInterval));
             }
             _logger.Info("Поток сохранения данных завершен");
         }
