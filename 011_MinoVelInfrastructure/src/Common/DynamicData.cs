@@ -120,7 +120,7 @@ namespace MinoVel.Infrastructure.Common
 
             if (tmp is int)
             {
-                return (long)(int)tmp;
+                return (int)tmp;
             }
 
             if (tmp is long)
@@ -155,7 +155,7 @@ namespace MinoVel.Infrastructure.Common
             // which uses the current culture's decimal separator.
             if (tmp is int)
             {
-                return (double)(int)tmp;
+                return (int)tmp;
             }
 
             if (tmp is double)
@@ -388,7 +388,7 @@ namespace MinoVel.Infrastructure.Common
                 // Enum.TryParse is case-sensitive here. It also accepts numeric text, including
                 // numbers with no named member, such as "3".
                 if (TryGetValue(key, out tmp) && tmp != null && Enum.TryParse(tmp.ToString(), out tmpEnum))
-                    return (T)tmpEnum;
+                    return tmpEnum;
                 return null;
             }
             // The struct constraint cannot require an enum, so T is checked at run time.
