@@ -281,7 +281,7 @@ namespace MinoVel.Infrastructure.Value
 
         public override long[] GetInt64Array()
         {
-            return Value == null ? null : Value.Select(b => b ? (long)1 : (long)0).ToArray();
+            return Value == null ? null : Value.Select(b => b ? 1L : 0L).ToArray();
         }
 
         //UInt64Array
@@ -292,7 +292,7 @@ namespace MinoVel.Infrastructure.Value
 
         public override ulong[] GetUInt64Array()
         {
-            return Value == null ? null : Value.Select(b => b ? (ulong)1 : (ulong)0).ToArray();
+            return Value == null ? null : Value.Select(b => b ? 1UL : 0UL).ToArray();
         }
 
         //SingleArray
@@ -303,7 +303,7 @@ namespace MinoVel.Infrastructure.Value
 
         public override float[] GetSingleArray()
         {
-            return Value == null ? null : Value.Select(b => b ? (float)1 : (float)0).ToArray() ;
+            return Value == null ? null : Value.Select(b => b ? 1f : 0f).ToArray() ;
         }
 
         //DoubleArray
@@ -314,7 +314,7 @@ namespace MinoVel.Infrastructure.Value
 
         public override double[] GetDoubleArray()
         {
-            return Value == null ? null : Value.Select(b => b ? (double)1 : (double)0).ToArray();
+            return Value == null ? null : Value.Select(b => b ? 1d : 0d).ToArray();
         }
 
         //DecimalArray
@@ -325,7 +325,7 @@ namespace MinoVel.Infrastructure.Value
 
         public override decimal[] GetDecimalArray()
         {
-            return Value == null ? null : Value.Select(b => b ? (decimal)1 : (decimal)0).ToArray();
+            return Value == null ? null : Value.Select(b => b ? 1m : 0m).ToArray();
         }
     }
 }
