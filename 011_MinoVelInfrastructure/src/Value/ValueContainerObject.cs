@@ -287,14 +287,14 @@ namespace MinoVel.Infrastructure.Value
 
         public override decimal GetDecimal()
         {
-            if (Value is byte) return (decimal)(byte)Value;
-            if (Value is sbyte) return (decimal)(sbyte)Value;
-            if (Value is ushort) return (decimal)(ushort)Value;
-            if (Value is short) return (decimal)(short)Value;
-            if (Value is int) return (decimal)(int)Value;
-            if (Value is uint) return (decimal)(uint)Value;
-            if (Value is long) return (decimal)(long)Value;
-            if (Value is ulong) return (decimal)(ulong)Value;
+            if (Value is byte) return (byte)Value;
+            if (Value is sbyte) return (sbyte)Value;
+            if (Value is ushort) return (ushort)Value;
+            if (Value is short) return (short)Value;
+            if (Value is int) return (int)Value;
+            if (Value is uint) return (uint)Value;
+            if (Value is long) return (long)Value;
+            if (Value is ulong) return (ulong)Value;
             // Decimal conversion of a float or double throws OverflowException for NaN, infinity
             // or magnitudes beyond decimal's range.
             if (Value is float) return (decimal)(float)Value;
