@@ -146,7 +146,7 @@ namespace MinoVel.Infrastructure.Value
 		/// </summary>
 		public override Single GetSingle()
 		{
-			return (Single)this.Value;
+			return this.Value;
 		}
 
 		public override Boolean CanGetDouble()
@@ -167,7 +167,7 @@ namespace MinoVel.Infrastructure.Value
 		/// </summary>
 		public override Decimal GetDecimal()
 		{
-			return (Decimal)this.Value;
+			return this.Value;
 		}
 
 		/// <summary>
