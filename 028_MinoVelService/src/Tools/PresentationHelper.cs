@@ -229,7 +229,7 @@ namespace MinoVel.Service.Tools
             {
                 HierarchyItem<NodeCache> currentChild = childrens[i];
                 var innerKey = String.Format("{0}[{1}]", objectName, i);
-                dynamicProps.Add(innerKey + ".$object", PresentationHelper.GetObjectDesc(currentChild.Data));
+                dynamicProps.Add(innerKey + ".$object", GetObjectDesc(currentChild.Data));
 
                 foreach (var prop in props)
                 {
@@ -239,7 +239,7 @@ namespace MinoVel.Service.Tools
                        // Properties must be non-null for a child that has the tag.
                        var propVal = currentChild.Data.Properties.Values.FirstOrDefault(t => t.HasTag(prop.PropertySource));
                        if (propVal != null)
-                           dynamicProps.Add(String.Format("{0}.{1}", innerKey, prop.Name), PresentationHelper.GetPropDesc(propVal, prop.PropArchType));
+                           dynamicProps.Add(String.Format("{0}.{1}", innerKey, prop.Name), GetPropDesc(propVal, prop.PropArchType));
                    }
                 }
             }
@@ -271,7 +271,7 @@ namespace MinoVel.Service.Tools
                         {
                             var propVal = foundParent.Properties.Values.FirstOrDefault(d => d.HasTag(p.PropertySource));
                             if (propVal != null)
-                                dynamicProps.Add(String.Format("{0}.{1}", innerKey, p.Name), PresentationHelper.GetPropDesc(propVal, p.PropArchType));
+                                dynamicProps.Add(String.Format("{0}.{1}", innerKey, p.Name), GetPropDesc(propVal, p.PropArchType));
                         }
                     }
                 }
