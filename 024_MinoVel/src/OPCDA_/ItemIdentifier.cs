@@ -881,7 +881,7 @@ namespace MinoVel.OPCDA_
 
                         for (int ii = 0; ii < array.Length; ii++)
                         {
-                            array.SetValue(OPCConverter.Clone(array.GetValue(ii)), ii);
+                            array.SetValue(Clone(array.GetValue(ii)), ii);
                         }
 
                         return array;
