@@ -854,7 +854,7 @@ namespace MinoVel.Infrastructure.Value
             vc = null;
             try
             {
-                vc = ValueContainer.Parse(bytes, dataType, changeable: changeable);
+                vc = Parse(bytes, dataType, changeable: changeable);
             }
             catch
             {
