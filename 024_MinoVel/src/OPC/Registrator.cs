@@ -155,7 +155,7 @@ namespace MinoVel.OPC
         private static string GetShortPath(string longPath)
         {
             StringBuilder shortNameF = new StringBuilder(255);
-            Registrator.GetShortPathName(longPath, shortNameF, 255);
+            GetShortPathName(longPath, shortNameF, 255);
             return shortNameF.ToString();
         }
 
