@@ -767,12 +767,11 @@ namespace MinoVel.Service.Tools.Save
         IsTemplateBinding = true,
         PropertyBindId = propId.ToString()
       });
-      var taskAliasResults = taskAliasEditResults;
       // Threshold, acknowledgement and message are set only for an active binding. Otherwise the
       // template defaults stay.
       if (propEditResult.BoolAlarm != null && propEditResult.BoolAlarm.Type != EBindingTypes.NO_BINDING)
       {
-        taskAliasResults.Add(new TaskAliasEditResult
+        taskAliasEditResults.Add(new TaskAliasEditResult
         {
           TemplateId = aliasTreshold.Id.ToString(),
           BindChanged = true,
@@ -780,14 +779,14 @@ namespace MinoVel.Service.Tools.Save
           PropertyBindId = propEditResult.BoolAlarm.Bind,
           DefaultValue = (propEditResult.BoolAlarm.Const.GetValueOrDefault() == true) ? "1" : "0",
         });
-        taskAliasResults.Add(new TaskAliasEditResult
+        taskAliasEditResults.Add(new TaskAliasEditResult
         {
           TemplateId = aliasNeedAck.Id.ToString(),
           BindChanged = true,
           IsTemplateBinding = true,
           DefaultValue = ((byte)propEditResult.BoolAlarm.NeedAck).ToString(),
         });
-        taskAliasResults.Add(new TaskAliasEditResult
+        taskAliasEditResults.Add(new TaskAliasEditResult
         {
           TemplateId = aliasMessage.Id.ToString(),
           BindChanged = true,
@@ -806,7 +805,7 @@ namespace MinoVel.Service.Tools.Save
         OriginalTemplate = _alarmBoolTask,
         OriginalTemplateId = _alarmBoolTask.Id,
         TemplateId = Guid.NewGuid().ToString(),
-        InputAliases = taskAliasResults,
+        InputAliases = taskAliasEditResults,
         OutputAliases = new[]
         {
           new TaskAliasEditResult
@@ -856,16 +855,15 @@ namespace MinoVel.Service.Tools.Save
         IsTemplateBinding = true,
         PropertyBindId = propId.ToString()
       });
-      var taskAliasResults = taskAliasEditResults;
       // All four legs are always emitted. Inactive legs still get Enable set to "0", so a new task
       // never relies on template defaults for enabling.
-      CreateNumAlarmTaskLegs(propEditResult.UpperAlarm, taskAliasResults, aliasMaxAlarm, aliasMaxAlarmEnable, aliasMaxAlarmMessage, aliasMaxAlarmNeedAck,
+      CreateNumAlarmTaskLegs(propEditResult.UpperAlarm, taskAliasEditResults, aliasMaxAlarm, aliasMaxAlarmEnable, aliasMaxAlarmMessage, aliasMaxAlarmNeedAck,
           $"Параметр '{propEditResult.DisplayName}' вышел за верхнюю аварийную уставку");
-      CreateNumAlarmTaskLegs(propEditResult.LowerAlarm, taskAliasResults, aliasMinAlarm, aliasMinAlarmEnable, aliasMinAlarmMessage, aliasMinAlarmNeedAck,
+      CreateNumAlarmTaskLegs(propEditResult.LowerAlarm, taskAliasEditResults, aliasMinAlarm, aliasMinAlarmEnable, aliasMinAlarmMessage, aliasMinAlarmNeedAck,
           $"Параметр '{propEditResult.DisplayName}' вышел за нижнюю аварийную уставку");
-      CreateNumAlarmTaskLegs(propEditResult.UpperWarn, taskAliasResults, aliasMaxWarn, aliasMaxWarnEnable, aliasMaxWarnMessage, aliasMaxWarnNeedAck,
+      CreateNumAlarmTaskLegs(propEditResult.UpperWarn, taskAliasEditResults, aliasMaxWarn, aliasMaxWarnEnable, aliasMaxWarnMessage, aliasMaxWarnNeedAck,
           $"Параметр '{propEditResult.DisplayName}' вышел за верхнюю предупредительную уставку");
-      CreateNumAlarmTaskLegs(propEditResult.LowerWarn, taskAliasResults, aliasMinWarn, aliasMinWarnEnable, aliasMinWarnMessage, aliasMinWarnNeedAck,
+      CreateNumAlarmTaskLegs(propEditResult.LowerWarn, taskAliasEditResults, aliasMinWarn, aliasMinWarnEnable, aliasMinWarnMessage, aliasMinWarnNeedAck,
         $"Параметр '{propEditResult.DisplayName}' вышел за нижнюю предупредительную уставку");
       var taskEditResult = new TaskEditResult()
       {
@@ -876,7 +874,7 @@ namespace MinoVel.Service.Tools.Save
         OriginalTemplate = _alarmNumTask,
         OriginalTemplateId = _alarmNumTask.Id,
         TemplateId = Guid.NewGuid().ToString(),
-        InputAliases = taskAliasResults,
+        InputAliases = taskAliasEditResults,
         OutputAliases = new[]
         {
           new TaskAliasEditResult
@@ -1422,8 +1420,7 @@ namespace MinoVel.Service.Tools.Save
       {
         foreach (var item in model.Items)
         {
-          var itemInner = item;
-          var itid = _idStore.GetId(itemInner.TemplateId);
+          var itid = _idStore.GetId(item.TemplateId);
           var childTemplate = exist.Children.FirstOrDefault(c => c.Id == itid);
           if (childTemplate != null)
           {
