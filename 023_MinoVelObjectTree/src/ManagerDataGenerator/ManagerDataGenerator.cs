@@ -589,8 +589,7 @@ namespace MinoVel.ObjectTree.ManagerDataGenerator
                         if (!string.IsNullOrEmpty(fbAliasDesc.ObjectName))
                         {
 
-                            var desc = fbAliasDesc;
-                            var propTemplate = parent.FindTemplate(n => n.DisplayName == desc.ObjectName);
+                            var propTemplate = parent.FindTemplate(n => n.DisplayName == fbAliasDesc.ObjectName);
 
                             // The continue skips the rest of this alias, so its DefaultValue is
                             // not applied either.
