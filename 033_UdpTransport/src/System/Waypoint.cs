@@ -36,12 +36,11 @@ namespace System
                     connection = new Dictionary<string, int>();
                     Stats.Add(thread, connection);
                 }
-                Dictionary<string, int> connthr = connection;
                 string tt = (sender == null ? "" : sender.GetHashCode().ToString("X8") + ".") + name;
                 int count;
-                if (!connthr.TryGetValue(tt, out count))
+                if (!connection.TryGetValue(tt, out count))
                 { count = 0; };
-                connthr[tt] = count = count + 1;
+                connection[tt] = count = count + 1;
                 return count;
             }
         }
