@@ -5,7 +5,7 @@ namespace UdpTransport.PacketTransport.Packets
     sealed class CloseConnectionPacket : BasePacket
     {
         public CloseConnectionPacket()
-            : base(0, 8)
+            : base(0, Consts.M_CloseConnection)
         {
 
         }

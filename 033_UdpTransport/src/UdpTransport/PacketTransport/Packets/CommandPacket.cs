@@ -9,7 +9,7 @@ namespace UdpTransport.PacketTransport.Packets
         /// truncated length.
         /// </summary>
         public CommandPacket(byte[] data)
-            : base((ushort)data.Length, 127)
+            : base((ushort)data.Length, Consts.M_Command)
         {
             WriteArrayIntoPacket(data, 0);
         }

@@ -9,7 +9,7 @@ namespace UdpTransport.PacketTransport.Packets
         /// numbers give 9 + 2*4 = 17 bytes.
         /// </summary>
         public ConfirmPacket(int[] currentReceivePackets, int totalReceivePackets, int ID)
-            : base((ushort)(9 + currentReceivePackets.Length * 4), 129)
+            : base((ushort)(9 + currentReceivePackets.Length * 4), Consts.M_Confirm)
         {
             // The count is stored in one byte, so more than 255 current numbers would wrap the
             // count.

@@ -9,7 +9,7 @@ namespace UdpTransport.PacketTransport.Packets
         /// The config bytes are copied unchanged as the whole payload.
         /// </summary>
         public CreateChannelPacket(byte[] config)
-            : base((ushort)config.Length, 6)
+            : base((ushort)config.Length, Consts.M_CreateChannel)
         {
             WriteArrayIntoPacket(config, 0);
         }
