@@ -190,12 +190,12 @@ namespace MinoVel.Infrastructure.Common
         public const string FirstName = "FirstName";
 
         /// <summary>
-        /// GeoCoordX positional property type. MW-614
+        /// GeoCoordX positional property type.
         /// </summary>
         public const string GeoCoordX = "$GeoCoordX";
 
         /// <summary>
-        /// GeoCoordY positional property type. MW-614
+        /// GeoCoordY positional property type.
         /// </summary>
         public const string GeoCoordY = "$GeoCoordY";
 
@@ -302,12 +302,12 @@ namespace MinoVel.Infrastructure.Common
         public const string Path = "Path";
 
         /// <summary>
-        /// $Patronymic свойство [MW-229] [FullName + Position]
+        /// $Patronymic свойство [FullName + Position]
         /// </summary>
         public const string Patronymic = "$Patronymic";
 
         /// <summary>
-        /// $PhoneNumber свойство [MW-229] [FullName + Position]
+        /// $PhoneNumber свойство [FullName + Position]
         /// </summary>
         public const string PhoneNumber = "$PhoneNumber";
 
@@ -414,7 +414,7 @@ namespace MinoVel.Infrastructure.Common
         public const string SuccessCount = "SuccessCount";
 
         /// <summary>
-        /// Фамилия пользователя свойство [MW-229]
+        /// Фамилия пользователя свойство
         /// </summary>
         public const string Surname = "$Surname";
 
@@ -431,7 +431,7 @@ namespace MinoVel.Infrastructure.Common
         public const string Priority = "Priority";
 
         /// <summary>
-        /// $Position свойство [MW-229] [FullName + Position]
+        /// $Position свойство [FullName + Position]
         /// </summary>
         public const string Position = "$Position";
 
@@ -487,7 +487,6 @@ namespace MinoVel.Infrastructure.Common
         /// </summary>
         public const string QueueLength = "QueueLength";
 
-        // MW-690 +
         public const int UpperAlarmLevel = 902;
         /// <summary>
         /// Numeric alarm level codes, not name strings: the 900s are alarm levels, the 700s warning
@@ -496,6 +495,5 @@ namespace MinoVel.Infrastructure.Common
         public const int LowerAlarmLevel = 901;
         public const int UpperWarnLevel = 702;
         public const int LowerWarnLevel = 701;
-        // MW-690 -
     }
 }
