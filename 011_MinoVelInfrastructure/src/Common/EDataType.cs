@@ -3,7 +3,7 @@ using System;
 namespace MinoVel.Infrastructure.Common
 {
     /// <summary>
-    /// Перечисление, определяющее типы данных [MW-230]
+    /// Перечисление, определяющее типы данных
     /// </summary>
     /// <remarks>используется в cs</remarks>
     [Flags]
