@@ -809,7 +809,7 @@ namespace MinoVel.Core.TemplateTools
 
                 hasChanges |= TemplateInstanceHelper.UpdateProperty(property, existingProp, true);
 
-                // иногда еще бывает что шаблон перезаписывает (bug 72412):
+                // иногда еще бывает что шаблон перезаписывает:
                 if (existingProp.TemplateId != templatedProp.Id)
                 {
                     existingProp.TemplateId = templatedProp.Id;
