@@ -193,7 +193,7 @@ namespace MinoVel.Service.Tools.Save
 
       // 2. Грузим иерархию по кешу и фильтруем ее
       var updatedHierarchy = NodeHierarchy.CreateHierarchy((await _treeClient.RequestEntities(new[] {
-        new NodeBranch(node.HierarchyPath, ENodeContent.Map | ENodeContent.Map | ENodeContent.Map | ENodeContent.Presentations | ENodeContent.FunctionalBlock | ENodeContent.Presentations | ENodeContent.Map) 
+        new NodeBranch(node.HierarchyPath, ENodeContent.Map | ENodeContent.Presentations | ENodeContent.FunctionalBlock) 
       }).ConfigureAwait(false)).GetNodes(),
         modelId);
 
