@@ -243,30 +243,15 @@ namespace MinoVel.Data.Dapper
                 period = period + " AND CreationTime <= @DateEnd";
             }
 
-            string id = "";
-
-            if (position == ERecordPosition.Last)
-            {
-                // The latest row of each item is taken whole; an empty id list never
-                // reaches here.
-                id = $@"
+            // The first or latest row of each item is taken whole; an empty id list never
+            // reaches here.
+            var id = $@"
 SELECT PropertyId, CreationTime, Quality, UpdateTime, UserId, DataType, DataValue
   FROM (SELECT PropertyId, CreationTime, Quality, UpdateTime, UserId, DataType, DataValue,
-    ROW_NUMBER() OVER (PARTITION BY PropertyId ORDER BY CreationTime DESC) AS RowNum
+    ROW_NUMBER() OVER (PARTITION BY PropertyId ORDER BY CreationTime {(position == ERecordPosition.Last ? "DESC" : "ASC")}) AS RowNum
     FROM PropertyValueArch
     WHERE PropertyId IN ({string.Join(", ", propertyIds.Select(g => string.Format("'{0}'", g)))}){period}) AS Ranked
   WHERE RowNum = 1";
-            }
-            else
-            {
-                id = $@"
-SELECT PropertyId, CreationTime, Quality, UpdateTime, UserId, DataType, DataValue
-  FROM (SELECT PropertyId, CreationTime, Quality, UpdateTime, UserId, DataType, DataValue,
-    ROW_NUMBER() OVER (PARTITION BY PropertyId ORDER BY CreationTime ASC) AS RowNum
-    FROM PropertyValueArch
-    WHERE PropertyId IN ({string.Join(", ", propertyIds.Select(g => string.Format("'{0}'", g)))}){period}) AS Ranked
-  WHERE RowNum = 1";
-            }
 
             // Dates are converted to UTC as in the other queries, and the DateTime.Now
             // fallback is never used because the condition is omitted.
