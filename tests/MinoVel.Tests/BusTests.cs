@@ -111,6 +111,8 @@ namespace MinoVel.Tests
                 DateTime.UtcNow.AddHours(-1), DateTime.UtcNow, CancellationToken.None));
 
             Assert.Equal(id, values.Single().PropertyId);
+            Assert.True(_bus.CreateDataClient("client").RequestArchive(new[] { new RequestArchiveItem { PropertyId = id } },
+                DateTime.UtcNow.AddHours(-1), DateTime.UtcNow, new CancellationToken(true)).IsCanceled);
         }
 
         [Fact]

@@ -20,16 +20,15 @@ namespace MinoVel.Core.Bus.Common
         protected AsyncRequest(CancellationToken? cancellationToken = null, SetResponseStrategy setResponseStrategy = SetResponseStrategy.NewThread)
         {
             _setResponseStrategy = setResponseStrategy;
+            _taskSource = new TaskCompletionSource<TResult>();
 
             if (cancellationToken != null)
             {
                 _cancellationToken = cancellationToken;
                 // Cancelling the token cancels Task. If the token is already cancelled, the
-                // callback runs at once, before _taskSource is assigned below.
+                // callback runs at once.
                 _cancellationToken.Value.Register(OnCanceled);
             }
-            
-            _taskSource = new TaskCompletionSource<TResult>();
         }
 
         void OnCanceled()
