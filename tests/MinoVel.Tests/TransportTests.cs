@@ -90,6 +90,8 @@ namespace MinoVel.Tests
 
             client.Send("Server", new NetworkMessage("Question", new DynamicData("Text", text)));
             client.ConnectToServer("Server", "127.0.0.1", port);
+            // A transport that was not started has nothing to connect with, and no error.
+            Started(new MwTransport("idle" + _run, "main")).ConnectToServer("Server", "127.0.0.1", port);
 
             Assert.True(atServer.TryTake(out var question, Timeout), "nothing reached the server");
             Assert.Equal("client" + _run, question.ServerId);

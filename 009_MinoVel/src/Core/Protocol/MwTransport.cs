@@ -241,7 +241,8 @@ namespace MinoVel.Core.Protocol
 
         public void ConnectToServer(string serverId, string address, int port)
         {
-            if (string.IsNullOrEmpty(serverId))
+            // Before Start, or after a failed Start, _gm is null; returning here avoids using it.
+            if (string.IsNullOrEmpty(serverId) || !_isStarted)
                 return;
 
             var id = serverId.ToLower();
