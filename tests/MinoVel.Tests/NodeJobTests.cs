@@ -157,10 +157,12 @@ namespace MinoVel.Tests
         {
             var block = new FbTemplate
             {
-                Id = Guid.NewGuid(), DisplayName = "Удвоение", SourceCode = "Out.Value = In.Value * 2; Out.Quality = In.Quality;", InnerBlocks = new FbTemplateInstance[0],
+                Id = Guid.NewGuid(), DisplayName = "Удвоение", SourceCode = "Out.Value = In.Value * 2 + Path.Value.Length; Out.Quality = In.Quality;", InnerBlocks = new FbTemplateInstance[0],
                 Aliases = new[]
                 {
                     new FbAliasTemplate { Id = Guid.NewGuid(), NameInternal = "In", DisplayName = "Вход", IsInput = true, DataType = EDataType.Int32 },
+                    // a default that a string literal of the compiled block must keep as it is (5 characters)
+                    new FbAliasTemplate { Id = Guid.NewGuid(), NameInternal = "Path", DisplayName = "Путь", IsInput = true, DataType = EDataType.String, DefaultValue = "\"C:\\\"" },
                     new FbAliasTemplate { Id = Guid.NewGuid(), NameInternal = "Out", DisplayName = "Выход", DataType = EDataType.Int32 }
                 }
             };
@@ -168,7 +170,7 @@ namespace MinoVel.Tests
                 output = Property("Выход", EDataType.Int32, ValueContainer.Create(0));
             var node = AddObject(block, new[] { input, output }, ("In", input), ("Out", output));
 
-            WriteUntil(PropertyOf(node, "Выход"), v => v.ValueContainer.GetInt32() == 42, (PropertyOf(node, "Вход"), ValueContainer.Create(21)));
+            WriteUntil(PropertyOf(node, "Выход"), v => v.ValueContainer.GetInt32() == 47, (PropertyOf(node, "Вход"), ValueContainer.Create(21)));
         }
 
         [Fact]

@@ -187,7 +187,7 @@ namespace MinoVel.Core.Tools
         {
             if (!string.IsNullOrEmpty(alias.DefaultValue))
             {
-                return "" + "ValueContainer.Parse(\"" + alias.DefaultValue +"\", (EDataType)" + (int)alias.DataType + ", true) ?? ValueContainer.CreateDefault((EDataType)" + (int)alias.DataType + ", true)";
+                return "" + "ValueContainer.Parse(@\"" + alias.DefaultValue.Replace("\"", "\"\"") +"\", (EDataType)" + (int)alias.DataType + ", true) ?? ValueContainer.CreateDefault((EDataType)" + (int)alias.DataType + ", true)";
             }
             return "" + "ValueContainer.CreateDefault((EDataType)" + (int)alias.DataType + ", true)";
         }
@@ -196,7 +196,7 @@ namespace MinoVel.Core.Tools
         {
             var defs = fbi.Aliases.Where(a => !string.IsNullOrEmpty(a.DefaultValue));
             if (!defs.Any()) return string.Empty;
-            return "new Dictionary<string, string>(){" + string.Join(", ", defs.Select(a => "{\"" + GetAliasName(a) + "\", \"" + a.DefaultValue + "\"}")) +
+            return "new Dictionary<string, string>(){" + string.Join(", ", defs.Select(a => "{\"" + GetAliasName(a) + "\", @\"" + a.DefaultValue.Replace("\"", "\"\"") + "\"}")) +
                    "}";
         }
 
