@@ -42,6 +42,7 @@ namespace MinoVel.Tests
             };
 
             var tree = TemplateUpdater.CreateNodes(template);
+            Assert.Single(new[] { template, (NodeTemplate)template.Clone() }.Distinct());
 
             var node = tree.Data;
             Assert.Equal(template.Id, node.TemplateId);

@@ -137,12 +137,11 @@ namespace MinoVel.Entities.Common
         }
 
         /// <summary>
-        /// Hash stays reference-based, so two entities that compare Equal can still hash
-        /// differently.
+        /// Entities that compare Equal have the same Id, so they hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Id.GetHashCode();
         }
 
         public virtual object Clone()
