@@ -858,7 +858,7 @@ ELSE
             if (type == typeof(char) || type == typeof(char?))
                 return "NVARCHAR(1)";
             if (type == typeof(decimal) || type == typeof(decimal?))
-                return "DECIMAL";
+                return "DECIMAL(38,18)";
             if (type == typeof(float) || type == typeof(float?))
                 return "FLOAT";
             if (type == typeof(double) || type == typeof(double?))
