@@ -42,7 +42,7 @@ namespace MinoVel.CalcController
         {
             // Only public types that implement IFbFunction are returned; call LoadLibrary first,
             // otherwise _funcAssembly is null.
-            return _funcAssembly.GetTypes().Where(t => t.IsPublic && typeof(IFbFunction).IsAssignableFrom(t));
+            return _funcAssembly.GetTypes().Where(t => t.IsPublic && typeof(IFbFunction).IsAssignableFrom(t)).ToArray();
         }
     }
 
