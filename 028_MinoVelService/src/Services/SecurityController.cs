@@ -123,6 +123,7 @@ namespace MinoVel.Service.Services
         /// <param name="args">ValidateLoginArgs</param>
         /// <returns>бул если да, то пара верная, инаце false</returns>
         /// <exception cref="HttpResponseException">HttpResponseException</exception>
+        [AuthorizeWebApi]
         [HttpPost]
         public IHttpActionResult ValidateLogin(ValidateLoginArgs args)
         {
