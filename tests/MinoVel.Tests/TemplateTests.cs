@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using MinoVel.Core.Common;
 using MinoVel.Core.TemplateTools;
 using MinoVel.Entities;
 using MinoVel.Entities.Common;
@@ -75,6 +76,25 @@ namespace MinoVel.Tests
             Assert.Equal("Pump A", tree.Data.DisplayName);
             Assert.Null(tree.Data.Description);
             Assert.Equal("Мотор", Assert.Single(tree.Children).Data.DisplayName);
+        }
+
+        [Fact]
+        public void LinkSetByHandOnAFieldWhoseTemplateLinkDoesNotResolveIsKept()
+        {
+            var field = new NodePresentationPropertyTemplate { Id = Guid.NewGuid(), Name = "link", PropType = EPresPropType.SinglePresLink, LinkedNodeId = Guid.NewGuid(), NodePresentationId = Guid.NewGuid() };
+            var template = new NodeTemplate { Id = Guid.NewGuid(), DisplayName = "Насос", PresentationTemplates = new[] { new NodePresentationTemplate { Id = Guid.NewGuid(), DisplayName = "Схема", PresentationProperties = new[] { field } } } };
+            var tree = TemplateUpdater.CreateNodes(template);
+            var link = Assert.Single(Assert.Single(tree.Data.Presentations).Properties);
+            Assert.False(link.IsTemplatedLink);
+            Guid nodeId = Guid.NewGuid(), presId = Guid.NewGuid();
+            link.LinkedNodeId = nodeId;
+            link.NodePresentationId = presId;
+
+            var changes = TemplateUpdater.UpdateNodes(template, tree);
+
+            Assert.Equal(nodeId, link.LinkedNodeId);
+            Assert.Equal(presId, link.NodePresentationId);
+            Assert.DoesNotContain(changes?.Values.SelectMany(o => o) ?? Enumerable.Empty<DomainOperation>(), o => o.DomainEntity == link);
         }
     }
 }

@@ -282,7 +282,9 @@ namespace MinoVel.Core.TemplateTools
             }
             else
             {
-                // A link counts as templated only when both node and presentation resolve.
+                // A link counts as templated only when both node and presentation resolve. If
+                // either is missing, a templated link is cleared, while a link set by hand
+                // (IsTemplatedLink false) is left untouched.
                 if (newLinkedNodeId != null && newPresId != null)
                 {
                     if (source.LinkedNodeId != newLinkedNodeId)
@@ -303,7 +305,7 @@ namespace MinoVel.Core.TemplateTools
                         result = true;
                     }
                 }
-                else
+                else if (source.IsTemplatedLink)
                 {
                     source.IsTemplatedLink = false;
                     source.LinkedNodeId = null;
