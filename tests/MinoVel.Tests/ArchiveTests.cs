@@ -209,6 +209,29 @@ namespace MinoVel.Tests
         }
 
         [Fact]
+        public void TubeFilterSetUpWithALimitOfZeroWorksOnceTheLimitIsSet()
+        {
+            var prop = AddProperty(p =>
+            {
+                p.ArchFilterType = EArchFilter.AbsoluteTube;
+                p.TubeLimit = 0;
+            });
+            var client = StartArchiver(prop.Id);
+            _tree.SendChangeRequest(new NodeDomainOperation(new[] { prop.SetAttrValue("TubeLimit", 1.0) }, prop.NodeId), Guid.Empty);
+
+            // Values half a unit apart pass until the archiver has the limit, then stay in the tube.
+            var sent = 0;
+            WaitFor(() =>
+            {
+                var time = _now.AddMinutes(-30).AddSeconds(++sent);
+                client.SendPropertyChangedRequest(new[] { Value(prop.Id, 10 + sent % 2 * 0.5, time) });
+                return Request(client, prop.Id, EPropArchType.Archive, _now.AddHours(-1), _now).Max(v => v.CreationTime) < time;
+            });
+            client.SendPropertyChangedRequest(new[] { Value(prop.Id, 12, _now.AddMinutes(-10)) });
+            Assert.Equal(12.0, Request(client, prop.Id, EPropArchType.Archive, _now.AddHours(-1), _now).OrderBy(v => v.CreationTime).Last().ValueContainer.GetDouble());
+        }
+
+        [Fact]
         public void ValueOfAnotherTypeIsConvertedToThePropertysType()
         {
             var prop = AddProperty();

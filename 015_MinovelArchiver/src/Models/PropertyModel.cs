@@ -17,6 +17,7 @@ namespace Minovel.Archiver.Models
         private PropertyValue _lastValue;
         private EDataType _dataType;
         private EArchFilter _filter;
+        private EArchFilter _configuredFilter;
         private double _limit;
         private int _defaultJitterTime;
         private int? _jitterTime;
@@ -35,9 +36,9 @@ namespace Minovel.Archiver.Models
             _dataType = nodeProperty.DataType;
             // A missing filter type means None (Timeout), which passes a value only when its creation
             // time differs from the last passed one.
-            _filter = nodeProperty.ArchFilterType ?? EArchFilter.None;
+            _configuredFilter = nodeProperty.ArchFilterType ?? EArchFilter.None;
             _limit = nodeProperty.TubeLimit ?? 0;
-            _filter = NormalizeFilter(_filter, _dataType, _limit);
+            _filter = NormalizeFilter(_configuredFilter, _dataType, _limit);
             _jitterTime = nodeProperty.JitterDuration;
             ArchPeriod = nodeProperty.ArchPeriod;
 
@@ -231,17 +232,17 @@ namespace Minovel.Archiver.Models
                 var isParseSucc = TypeHelper.TryParseEnum<EArchFilter>(ai.StringVal, out var arcFilterTypeVal);
                 // An unparsable filter name falls back to None (Timeout), then is normalized like at
                 // setup.
-                _filter = isParseSucc ? arcFilterTypeVal : EArchFilter.None;
-                _filter = NormalizeFilter(_filter, _dataType, _limit);
+                _configuredFilter = isParseSucc ? arcFilterTypeVal : EArchFilter.None;
+                _filter = NormalizeFilter(_configuredFilter, _dataType, _limit);
             }
             
             if (ai.Name == "TubeLimit")
             {
                 var isParseSucc = TypeHelper.TryParseFromString<double>(ai.StringVal, out var tubeLimitVal);
                 _limit = isParseSucc ? tubeLimitVal : 0;
-                // Changing the limit renormalizes the current filter; a limit of 0 turns a
-                // deadband filter into plain value change.
-                _filter = NormalizeFilter(_filter, _dataType, _limit);
+                // Changing the limit renormalizes the configured filter; a limit of 0 turns a
+                // deadband filter into plain value change until a nonzero limit brings it back.
+                _filter = NormalizeFilter(_configuredFilter, _dataType, _limit);
             }
             
             if (ai.Name == "JitterDuration")
