@@ -18,8 +18,9 @@ namespace MinoVel.Templates.Fb
     public class BoolAlarmTask : NativeTask
     {
         /// <summary>
-        /// Set after every run that ends past the dirty check, so the next change seen only on
-        /// AlarmState is taken as the echo of this task's own output and skipped once.
+        /// Set after every run that ends past the dirty check, except one that leaves the active
+        /// state unchanged and writes nothing, so the next change seen only on AlarmState is taken
+        /// as the echo of this task's own output and skipped once.
         /// </summary>
         private bool selfRequested;
 
@@ -172,10 +173,9 @@ namespace MinoVel.Templates.Fb
 
 
                 // An unchanged active state writes nothing, so the alarm time of the current
-                // instance is kept.
+                // instance is kept and no echo is awaited.
                 if (this.AlarmState.Value.IsActive == needAlarm)
                 {
-                    selfRequested = true;
                     isAckRequest = false;
                     return;
                 }

@@ -230,7 +230,8 @@ namespace MinoVel.Templates.Fb
 				return;
 			}
 
-			// Установка нового состояния тревоги
+			// Установка нового состояния тревоги; an alarm already active at this priority is
+			// left as it is, nothing is written and so no echo is awaited.
 			if (!AlarmState.Value.IsActive)
 			{
 				Alarm.Value = newAlarm;
@@ -239,11 +240,11 @@ namespace MinoVel.Templates.Fb
 				Alarm.CreationTime = Alarm.Value.AlarmTime;
 				Alarm.Quality = Quality.GOOD;
 				Alarm.Value.IsActive = true;
-			}
 
-			// Запрос на перезапись флагов
-			selfRequested = true;
-			ackRequest = false;
+				// Запрос на перезапись флагов
+				selfRequested = true;
+				ackRequest = false;
+			}
 		}
 
 		private void SetNewAlarmPriority(AlarmInstance newAlarm)
