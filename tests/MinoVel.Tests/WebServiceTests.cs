@@ -7,8 +7,14 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using MinoVel.Core.Bus.Common;
+using MinoVel.Core.Common;
+using MinoVel.Core.TemplateTools;
+using MinoVel.Entities;
+using MinoVel.Entities.Common;
 using MinoVel.Infrastructure.Common;
+using MinoVel.Infrastructure.Security;
 using MinoVel.Suppliers.Core;
+using MinoVel.Templates;
 using Newtonsoft.Json.Linq;
 using Unity;
 using Xunit;
@@ -107,6 +113,32 @@ namespace MinoVel.Tests
             Login("admin", "wrong", out var refused).Dispose();
             Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
             Assert.False(refused.Headers.Contains("Set-Cookie"));
+        }
+
+        [Fact]
+        public void DeletedUserNoLongerResolves()
+        {
+            var security = StartProbe.Container.Resolve<ISecurityProvider>();
+            var templates = new NativeTemplates();
+            var removed = false;
+            security.UserRemoved += (s, e) => removed = true;
+            using (var tree = _node.Bus.CreateTreeClient("web test"))
+            {
+                var user = TemplateUpdater.CreateNodes(templates.GetUserTempalte()).Data;
+                user.ParentId = Await(tree.RequestNodes(ENodeContent.Map, false, "$UserFolder")).GetNodes().Single().Id;
+                var login = user.DisplayName = "user " + user.Id;
+                user.SetPropertyValue("$Login", login);
+                var group = TemplateUpdater.CreateNodes(templates.GetUserGroupTemplate()).Data;
+                group.DisplayName = "group " + group.Id;
+                group.ParentId = Await(tree.RequestNodes(ENodeContent.Map, false, "$UserGroupFolder")).GetNodes().Single().Id;
+                tree.SendChangeRequest(new[] { new NodeDomainOperation(DomainOperation.ParseAdd(group), group.Id), new NodeDomainOperation(DomainOperation.ParseAdd(user), user.Id) }, Guid.Empty);
+                Assert.True(Eventually(() => security.GetUser(login) != null && security.GetUserGroup(group.Id) != null));
+
+                // deleted in one request: the group, saved first, comes first in the pushed change
+                tree.SendChangeRequest(new[] { new NodeDomainOperation(DomainOperation.CreateForDelete(group), group.Id), new NodeDomainOperation(DomainOperation.CreateForDelete(user), user.Id) }, Guid.Empty);
+                Assert.True(Eventually(() => security.GetUserGroup(group.Id) == null && !security.ContainsUser(user.Id) && removed));
+                Assert.Null(security.GetUser(login));
+            }
         }
 
         [Fact]

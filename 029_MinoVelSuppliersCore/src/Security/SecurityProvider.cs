@@ -203,9 +203,13 @@ namespace MinoVel.Suppliers.Core.Security
 						foreach (var user in _users)
 							user.Value.NeedSetGroups = true;
 
-						// This return ends the whole batch, so changes that follow a deleted group
-						// are not applied.
-						return;
+						continue;
+					}
+
+					if (change.NodeChangeType == EChangeType.Delete && _users.Remove(change.NodeId))
+					{
+						UserRemoved?.Invoke(this, EventArgs.Empty);
+						continue;
 					}
 
 					if ((change.NodeChangeType == EChangeType.Add ||
