@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -13,6 +14,7 @@ using MinoVel.Entities;
 using MinoVel.Entities.Common;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Security;
+using MinoVel.Infrastructure.Value;
 using MinoVel.Suppliers.Core;
 using MinoVel.Templates;
 using Newtonsoft.Json.Linq;
@@ -198,6 +200,22 @@ namespace MinoVel.Tests
                     return notify != null;
                 }));
                 Assert.Equal("eventHub", (string)notify["H"]);
+
+                // a value older than the kept one is not pushed, the newer one after it is
+                var pushed = new List<string>();
+                using (var data = _node.Bus.CreateDataClient("web test"))
+                {
+                    var old = DateTime.UtcNow.AddHours(-1);
+                    data.SendPropertyChangedRequest(PropertyValue.Create(Guid.Parse(TimeoutPropId), ValueContainer.Create(29), old, updateTime: old));
+                    data.SendPropertyChangedRequest(PropertyValue.Create(Guid.Parse(TimeoutPropId), ValueContainer.Create(31)));
+                    Assert.True(Eventually(() =>
+                    {
+                        var poll = JObject.Parse(client.GetStringAsync(new Uri(_node.Url, "signalr/poll?connectionToken=" + connectionId)).Result);
+                        pushed.AddRange(poll["M"].Where(m => (string)m["M"] == "addNotify" && (string)m["A"][0]["PropertyId"] == TimeoutPropId).Select(m => (string)m["A"][0]["Value"]));
+                        return pushed.Contains("31");
+                    }));
+                }
+                Assert.DoesNotContain("29", pushed);
             }
         }
 

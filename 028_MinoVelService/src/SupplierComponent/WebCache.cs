@@ -149,7 +149,7 @@ namespace MinoVel.Service.SupplierComponent
                 _treeCacheLocker.ExitReadLock();
             }
 
-            OnValuesChanged(e);
+            OnValuesChanged(new ValuesChangedArgs(actual));
         }
 
 
