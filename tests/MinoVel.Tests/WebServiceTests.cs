@@ -8,10 +8,12 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using MinoVel.Core.Bus.Common;
+using MinoVel.Core.Bus.Tree.TreeProtocol;
 using MinoVel.Core.Common;
 using MinoVel.Core.TemplateTools;
 using MinoVel.Entities;
 using MinoVel.Entities.Common;
+using MinoVel.Entities.Templates;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Security;
 using MinoVel.Infrastructure.Value;
@@ -358,6 +360,22 @@ namespace MinoVel.Tests
                 var level = JObject.Parse(answer.Content.ReadAsStringAsync().Result)[id]["Properties"].Single(p => (string)p["DisplayName"] == "Уровень");
                 Assert.True((bool)level["IsAlarm"]);
                 Assert.Equal(80, (double)level["UpperAlarm"]["Const"]);
+
+                // an enable default of the template that is not a bool leaves the limit off
+                using (var tree = _node.Bus.CreateTreeClient("web test"))
+                {
+                    var templateId = Await(tree.RequestEntities(new NodesById(ENodeContent.Map, Guid.Parse(id)))).GetNodes().Single().OriginalTemplateId.Value;
+                    var template = Await(tree.RequestEntities(new NodeTmplRqst(templateId))).GetNodes().OfType<NodeTemplate>().Single();
+                    var enable = template.TaskTemplates.SelectMany(t => t.Aliases).Single(a => a.NameInternal == "MaxAlarmEnable");
+                    enable.DefaultValue = "да";
+                    tree.SendChangeRequest(new NodeDomainOperation(DomainOperation.CreateForEdit(enable), template.Id), Guid.Empty);
+                }
+                Assert.True(Eventually(() =>
+                {
+                    answer = client.GetAsync(new Uri(_node.Url, "edit/GetEditModel?nodeId=" + id)).Result;
+                    return answer.StatusCode == HttpStatusCode.OK && (int)JObject.Parse(answer.Content.ReadAsStringAsync().Result)[id]["Properties"]
+                        .Single(p => (string)p["DisplayName"] == "Уровень")["UpperAlarm"]["Type"] == 0; // NO_BINDING
+                }));
             }
         }
 

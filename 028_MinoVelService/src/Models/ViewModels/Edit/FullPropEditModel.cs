@@ -319,9 +319,8 @@ namespace MinoVel.Service.Models.ViewModels.Edit
         private static bool IsTrueDefaultValue(NodeTaskAliasTemplate aliasTemp)
         {
             var defVal = aliasTemp?.DefaultValue;
-            // A non-null default that does not parse as a bool must not reach GetBool, since Parse
-            // may return null.
-            if (defVal != null && ValueContainer.Parse(aliasTemp.DefaultValue, EDataType.Boolean).GetBool())
+            // A default that does not parse as a bool (Parse returns null) counts as false.
+            if (defVal != null && ValueContainer.Parse(aliasTemp.DefaultValue, EDataType.Boolean)?.GetBool() == true)
                 return true;
             else
                 return false;
