@@ -17,6 +17,7 @@ using MinoVel.Entities.Main;
 using MinoVel.Entities.Templates;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Hierarchy;
+using MinoVel.Infrastructure.Security;
 using MinoVel.Infrastructure.Value;
 using MinoVel.ObjectManager;
 using MinoVel.Templates;
@@ -135,6 +136,12 @@ namespace MinoVel.Tests
             var admin = userNodes.Single(n => n.GetProperty("$Login")?.Value?.ValueContainer.GetString() == "admin");
             Assert.True(admin.HasTag("$User"));
             Assert.StartsWith(users.HierarchyPath, admin.HierarchyPath);
+
+            // the web, OPC and outer servers lie in the components folder, hidden from the common group
+            var components = all.Single(n => n.HasTag("ComponentFolder"));
+            Assert.Equal(new[] { components.Id, components.Id, components.Id },
+                all.Where(n => n.HasTag("$WebService") || n.HasTag("OpcServer") || n.HasTag("OuterServer")).Select(n => n.ParentId.Value));
+            Assert.Contains(Load(components.Id).AccessControlList, r => r.GroupId == SecurityConstants.CommonGroup && r.Denied == EPermissionType.Read);
 
             // an empty id list asks for no node
             Assert.Empty(Request(new NodesById(ENodeContent.Map, new Guid[0])).GetNodes());

@@ -117,7 +117,7 @@ namespace MinoVel.ObjectTree.ManagerDataGenerator
             CreateNodeByTemplate("Архиватор", GetSystemTemplate("$SettingArch"), null, null, serverNode.Id);
 
             //items
-            var compoNodeItems = node.GetCollection().First(c => c.Data.HasTag("$ServerFolder"));
+            var compoNodeItems = node.GetCollection().First(c => c.Data.HasTag("ComponentFolder"));
             var compoNodeItemsVal = compoNodeItems.Data;
             compoNodeItemsVal.AccessControlList = new List<AccessControlRecord> {
                 new AccessControlRecord {
