@@ -283,6 +283,48 @@ namespace MinoVel.Tests
             }
         }
 
+        /// <summary>Records the completions an OPC DA group sends to its advised client.</summary>
+        private sealed class DataCallback : IOPCDataCallback
+        {
+            public readonly BlockingCollection<Tuple<object[], int[]>> Reads = new BlockingCollection<Tuple<object[], int[]>>();
+            public readonly BlockingCollection<int[]> Writes = new BlockingCollection<int[]>();
+
+            public void OnDataChange(int dwTransid, int hGroup, int hrMasterquality, int hrMastererror, int dwCount, int[] phClientItems,
+                object[] pvValues, short[] pwQualities, System.Runtime.InteropServices.ComTypes.FILETIME[] pftTimeStamps, int[] pErrors) { }
+
+            public void OnReadComplete(int dwTransid, int hGroup, int hrMasterquality, int hrMastererror, int dwCount, int[] phClientItems,
+                object[] pvValues, short[] pwQualities, System.Runtime.InteropServices.ComTypes.FILETIME[] pftTimeStamps, int[] pErrors) =>
+                Reads.Add(Tuple.Create(pvValues, pErrors));
+
+            public void OnWriteComplete(int dwTransid, int hGroup, int hrMastererr, int dwCount, int[] pClienthandles, int[] pErrors) =>
+                Writes.Add(pErrors);
+        }
+
+        [Fact]
+        public void AsyncReadAndWriteWithAnInvalidHandleCompleteWithTheGoodItemsAndThatHandlesError()
+        {
+            var server = new OPCServer();
+            var group = server.AddGroup("async", 0, 0, new GroupState { UpdateRate = 1000 });
+            var callback = new DataCallback();
+            group.Advise(typeof(IOPCDataCallback).GUID, callback);
+            try
+            {
+                var item = new OPCITEMDEF { szItemID = OPCServer.Cache.Items[_node.Pressure.Id].BrowsePath };
+                group.AddItems(1, new[] { item }, out var results, out _);
+                var handles = new[] { Marshal.PtrToStructure<OPCITEMRESULT>(results).hServer, -1 };
+                var errors = new[] { (int)ResultIDs.S_OK, (int)ResultIDs.E_INVALIDHANDLE };
+
+                group.Read(2, handles, 7, out _, out _);
+                Assert.True(callback.Reads.TryTake(out var read, OpcNode.Timeout));
+                Assert.IsType<double>(read.Item1[0]);
+                Assert.Equal(errors, read.Item2);
+            }
+            finally
+            {
+                server.RemoveGroup(group.ServerHandle, true);
+            }
+        }
+
         [Fact]
         public void FlatBrowseGivesItemIdsThatGetItemIdAccepts()
         {

@@ -1422,6 +1422,7 @@ namespace MinoVel.OPCDA_s
                         if (item == null)
                         {
                             result.ResultID = ResultIDs.E_INVALIDHANDLE;
+                            results[ii] = result;
                             continue;
                         }
 
@@ -1750,9 +1751,9 @@ namespace MinoVel.OPCDA_s
                         for (int ii = 0; ii < results.Length; ii++)
                         {
                             clientHandles[ii] = results[ii].ClientHandle;
-                            // Each result's server handle must still be in m_items. Single throws
-                            // otherwise, and the outer catch then drops the whole batch.
-                            var item_type = m_items.Single(mi => mi.Key == results[ii].ServerHandle).Value.ActualType;
+                            // A result whose server handle is not in m_items (an invalid handle)
+                            // is sent with its value unconverted.
+                            var item_type = m_items[results[ii].ServerHandle]?.ActualType;
                             try
                             {
                                 // A value that cannot be converted to the item's type is sent as
