@@ -271,11 +271,17 @@ namespace MinoVel.Tests
             {
                 var item = new OPCITEMDEF { szItemID = OPCServer.Cache.Items[_node.Pressure.Id].BrowsePath };
                 group.AddItems(1, new[] { item }, out var results, out _);
+                var handle = Marshal.PtrToStructure<OPCITEMRESULT>(results).hServer;
                 var received = DataBus();
-                group.Write(1, new[] { Marshal.PtrToStructure<OPCITEMRESULT>(results).hServer }, new object[] { 6.5 }, out _);
+                group.Write(1, new[] { handle }, new object[] { 6.5 }, out _);
                 Assert.True(received.TryTake(out var sent, OpcNode.Timeout));
                 Assert.Equal(6.5, sent.ValueContainer.GetDouble());
                 Assert.Equal(Quality.GOOD, sent.Quality);
+
+                // an invalid handle beside it fails only its own slot
+                Assert.Equal(ResultIDs.S_FALSE, group.Write(2, new[] { handle, -1 }, new object[] { 7.5, 1.0 }, out _));
+                Assert.True(received.TryTake(out sent, OpcNode.Timeout));
+                Assert.Equal(7.5, sent.ValueContainer.GetDouble());
             }
             finally
             {
@@ -318,6 +324,13 @@ namespace MinoVel.Tests
                 Assert.True(callback.Reads.TryTake(out var read, OpcNode.Timeout));
                 Assert.IsType<double>(read.Item1[0]);
                 Assert.Equal(errors, read.Item2);
+
+                var received = DataBus();
+                group.Write(2, handles, new object[] { 4.5, 1.0 }, 8, out _, out _);
+                Assert.True(callback.Writes.TryTake(out var written, OpcNode.Timeout));
+                Assert.Equal(errors, written);
+                Assert.True(received.TryTake(out var sent, OpcNode.Timeout));
+                Assert.Equal(4.5, sent.ValueContainer.GetDouble());
             }
             finally
             {

@@ -748,8 +748,8 @@ namespace MinoVel.OPCDA_s
 
                         if (item != null)
                         {
-                            // Read-only items get E_FAIL here and are left out of the write batch
-                            // below by the null and Where filter.
+                            // Read-only items get E_FAIL here and, like invalid handles, are left
+                            // out of the write batch below by the null and Where filter.
                             if (!item.PropertyRef.ReadOnly)
                                 errors[ii] = (int)ResultIDs.S_OK;
                             else
@@ -769,7 +769,7 @@ namespace MinoVel.OPCDA_s
                     //записываем значения. (но их сначала нужно проверить)
                     OPCServer.Proxy.WriteValues(
                         Enumerable.Range(0, dwCount)
-                        .Select(i => m_items[phServer[i]].PropertyRef.ReadOnly
+                        .Select(i => (m_items[phServer[i]]?.PropertyRef.ReadOnly ?? true)
                             ? null
                             : PropertyValue.Create(m_items[phServer[i]].PropertyRef.Id, ValueContainer.Parse(pItemValues[i]),
                                 null, Quality.GOOD))
@@ -924,8 +924,8 @@ namespace MinoVel.OPCDA_s
                     }
                     else
                     {
-                        // Invalid handles leave a null entry in items. The write batch still
-                        // includes that slot.
+                        // Invalid handles leave a null entry in items. OnWrite reports
+                        // E_INVALIDHANDLE for that slot and writes the other items.
                         errors[ii] = (int)ResultIDs.E_INVALIDHANDLE;
                     }
                 }
@@ -1511,7 +1511,7 @@ namespace MinoVel.OPCDA_s
                         {
                             for (int ii = 0; ii < results.Length; ii++)
                             {
-                                Item curtag = m_items[items[ii].ServerHandle];
+                                Item curtag = items[ii] == null ? null : m_items[items[ii].ServerHandle];
 
                                 if (curtag == null)
                                 {
@@ -1529,9 +1529,9 @@ namespace MinoVel.OPCDA_s
                                     results[ii].ResultID = ResultIDs.S_FALSE;
                                 }
                             }
-                            OpcDebug.debug(this, "Попытка записать значение $" + String.Join(", ", items.Select(i => ValueContainer.Create(i.Value).GetString())));
+                            OpcDebug.debug(this, "Попытка записать значение $" + String.Join(", ", items.Where(i => i != null).Select(i => ValueContainer.Create(i.Value).GetString())));
                             //записываем значения. (но их сначала нужно проверить)
-                            OPCServer.Proxy.WriteValues(items.Select(i => PropertyValue.Create(m_items[i.ServerHandle].PropertyRef.Id, ValueContainer.Parse(i.Value), null, Quality.GOOD)));
+                            OPCServer.Proxy.WriteValues(items.Where((i, ii) => results[ii].ResultID == ResultIDs.S_OK).Select(i => PropertyValue.Create(m_items[i.ServerHandle].PropertyRef.Id, ValueContainer.Parse(i.Value), null, Quality.GOOD)));
                         }
 
                         if (callback != null)
