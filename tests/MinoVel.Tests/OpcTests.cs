@@ -339,6 +339,27 @@ namespace MinoVel.Tests
         }
 
         [Fact]
+        public void DisposingOneOpcDaServerKeepsTheItemsOfAnotherUpdating()
+        {
+            var server = new OPCServer();
+            var group = server.AddGroup("kept", 0, 0, new GroupState { UpdateRate = 1000 });
+            try
+            {
+                var item = new OPCITEMDEF { szItemID = OPCServer.Cache.Items[_node.Pressure.Id].BrowsePath };
+                group.AddItems(1, new[] { item }, out var results, out _);
+                new OPCServer().Dispose();
+
+                // a value written after the other server's disposal still comes back to this one
+                group.Write(1, new[] { Marshal.PtrToStructure<OPCITEMRESULT>(results).hServer }, new object[] { 0.75 }, out _);
+                Assert.True(Eventually(() => Equals(OPCServer.Cache.Items[_node.Pressure.Id].Data.Value?.ValueContainer.GetObject(), 0.75)));
+            }
+            finally
+            {
+                server.RemoveGroup(group.ServerHandle, true);
+            }
+        }
+
+        [Fact]
         public void FlatBrowseGivesItemIdsThatGetItemIdAccepts()
         {
             var server = new OPCServer();

@@ -1837,6 +1837,14 @@ namespace MinoVel.OPCDA_s
             // This stops GroupCycle after its current sleep.
             m_state.removed = true;
         }
+
+        /// <summary>
+        /// The property IDs of the group's items, which the group subscribed through the proxy.
+        /// </summary>
+        internal List<Guid> PropertyIds()
+        {
+            return m_items.ValuesToList().Select(i => i.PropertyRef.Id).ToList();
+        }
         #endregion
 
         #region Private Members

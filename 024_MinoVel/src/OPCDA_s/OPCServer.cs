@@ -478,10 +478,12 @@ namespace MinoVel.OPCDA_s
                 {
                     if (grp.ServerHandle == hServerGroup)
                     {
-                        // The group is marked removed before it leaves the table. The method
-                        // returns right after removing it, so the enumeration over _groups.Values
-                        // is never resumed after the table changes.
+                        // The group is marked removed, and its items' subscriptions released,
+                        // before it leaves the table. The method returns right after removing
+                        // it, so the enumeration over _groups.Values is never resumed after the
+                        // table changes.
                         grp.SetRemoved();
+                        Proxy.Unsubscribe(grp.PropertyIds());
                         _groups.Remove(grp.Name);
                         return;
                     }
@@ -845,9 +847,9 @@ namespace MinoVel.OPCDA_s
         public void Dispose()
         {
             OPC.Infrastructure.OpcDebug.debug(this, "OPCServer disposing.");
-            // Unsubscribes every item in the shared cache, including items other server instances
-            // may still be using.
-            Proxy.Unsubscribe(Cache.Items.Values.Select(x => x.Data.Id).ToList());
+            // Unsubscribes only the items of this instance's groups. The proxy counts subscribers
+            // per item, so items other server instances still use stay subscribed.
+            Proxy.Unsubscribe(_groups.Values.Cast<Group>().SelectMany(g => g.PropertyIds()).ToList());
         }
     }
 
