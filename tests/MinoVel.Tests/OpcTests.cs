@@ -339,7 +339,7 @@ namespace MinoVel.Tests
         }
 
         [Fact]
-        public void DisposingOneOpcDaServerKeepsTheItemsOfAnotherUpdating()
+        public void ItemsOfAClonedGroupKeepUpdatingWhenItsSourceIsRemovedAndAnotherServerDisposed()
         {
             var server = new OPCServer();
             var group = server.AddGroup("kept", 0, 0, new GroupState { UpdateRate = 1000 });
@@ -347,9 +347,13 @@ namespace MinoVel.Tests
             {
                 var item = new OPCITEMDEF { szItemID = OPCServer.Cache.Items[_node.Pressure.Id].BrowsePath };
                 group.AddItems(1, new[] { item }, out var results, out _);
+                var iid = typeof(IOPCItemMgt).GUID;
+                group.CloneGroup("clone", ref iid, out var clone);
+                server.RemoveGroup(group.ServerHandle, true);
+                group = (Group)clone;
                 new OPCServer().Dispose();
 
-                // a value written after the other server's disposal still comes back to this one
+                // a value written through the clone after that still comes back to this server
                 group.Write(1, new[] { Marshal.PtrToStructure<OPCITEMRESULT>(results).hServer }, new object[] { 0.75 }, out _);
                 Assert.True(Eventually(() => Equals(OPCServer.Cache.Items[_node.Pressure.Id].Data.Value?.ValueContainer.GetObject(), 0.75)));
             }

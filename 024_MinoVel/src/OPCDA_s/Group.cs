@@ -1248,10 +1248,11 @@ namespace MinoVel.OPCDA_s
                 foreach (Item item in m_items.ValuesToList())
                 {
                     Item clone = (Item)item.Clone();
-                    // Cloned items keep their server handles and are added directly, with no new
-                    // subscription.
+                    // Cloned items keep their server handles and are added directly; the clone
+                    // subscribes their properties below, as AddItems does.
                     group.m_items.Add(clone.ServerHandle, clone);
                 }
+                OPCServer.Proxy.Subscribe(group.PropertyIds());
 
                 ppUnk = group;
             }
