@@ -364,6 +364,19 @@ namespace MinoVel.Tests
         }
 
         [Fact]
+        public void AddGroupRaisesTheRequestedUpdateRateToTheMinimumOnly()
+        {
+            var server = new OPCServer();
+            var iid = typeof(IOPCItemMgt).GUID;
+            server.AddGroup("slow", true, 1000, 0, null, null, 0, out var slow, out var revised, ref iid, out _);
+            server.RemoveGroup(slow, true);
+            Assert.Equal(1000, revised);
+            server.AddGroup("fast", true, 0, 0, null, null, 0, out var fast, out revised, ref iid, out _);
+            server.RemoveGroup(fast, true);
+            Assert.Equal(Group.MinUpdateRate, revised);
+        }
+
+        [Fact]
         public void FlatBrowseGivesItemIdsThatGetItemIdAccepts()
         {
             var server = new OPCServer();

@@ -616,10 +616,10 @@ namespace MinoVel.OPCDA_s
                 state.Active = bActive;
                 state.Deadband = 0.0f;
                 state.KeepAlive = 0;
-                // The revised rate is the smaller of 100 and the requested rate, so any request
-                // above 100 comes back as 100 and smaller requests pass through unchanged; the
-                // caller receives this value in pRevisedUpdateRate.
-                state.UpdateRate = Math.Min(100, dwRequestedUpdateRate);
+                // As in Group.SetState, the requested rate is raised to at least
+                // Group.MinUpdateRate, so 0 becomes 100 and 1000 stays 1000; the caller receives
+                // this value in pRevisedUpdateRate.
+                state.UpdateRate = Math.Max(Group.MinUpdateRate, dwRequestedUpdateRate);
                 if (pPercentDeadband != null)
                 {
                     // Only the first deadband entry is read; the array is treated as an optional
