@@ -857,7 +857,10 @@ namespace MinoVel.OPCDA_s
                     transaction = new Transaction(dwTransactionID, pdwCancelID);
                     // The request is registered before the work is queued, so OnRead always finds
                     // its callback unless the request was cancelled.
-                    m_requests.Add(transaction, new ReadCompleteEventHandler(OnReadComplete));
+                    lock (locker)
+                    {
+                        m_requests.Add(transaction, new ReadCompleteEventHandler(OnReadComplete));
+                    }
                     ThreadPool.QueueUserWorkItem(new WaitCallback(OnRead), new object[] { transaction, items });
                 }
 
@@ -971,18 +974,21 @@ namespace MinoVel.OPCDA_s
 
             try
             {
-                IDictionaryEnumerator enumerator = m_requests.GetEnumerator();
-
-                while (enumerator.MoveNext())
+                lock (locker)
                 {
-                    Transaction next = (Transaction)enumerator.Key;
+                    IDictionaryEnumerator enumerator = m_requests.GetEnumerator();
 
-                    // Cancel2 matches on the cancel ID returned to the client. Removing the entry
-                    // makes a later OnRead or OnWrite find no callback and skip the transaction.
-                    if (next.Handle.Equals(dwCancelID))
+                    while (enumerator.MoveNext())
                     {
-                        m_requests.Remove(next);
-                        return;
+                        Transaction next = (Transaction)enumerator.Key;
+
+                        // Cancel2 matches on the cancel ID returned to the client. Removing the entry
+                        // makes a later OnRead or OnWrite find no callback and skip the transaction.
+                        if (next.Handle.Equals(dwCancelID))
+                        {
+                            m_requests.Remove(next);
+                            return;
+                        }
                     }
                 }
 
@@ -1038,7 +1044,10 @@ namespace MinoVel.OPCDA_s
 
             // A refresh is registered with the data-change handler, so OnRead reports it through
             // OnDataChange instead of OnReadComplete.
-            m_requests.Add(transaction, m_dataChanged);
+            lock (locker)
+            {
+                m_requests.Add(transaction, m_dataChanged);
+            }
             ThreadPool.QueueUserWorkItem(new WaitCallback(OnRead), new object[] { transaction, items.ToArray(typeof(Item)) });
             
         }
