@@ -157,10 +157,11 @@ namespace MinoVel.Tests
         {
             var block = new FbTemplate
             {
-                Id = Guid.NewGuid(), DisplayName = "Удвоение", SourceCode = "Out.Value = In.Value * 2 + Path.Value.Length; Out.Quality = In.Quality;", InnerBlocks = new FbTemplateInstance[0],
+                // display names with quotes, which the compiled block's attributes must keep
+                Id = Guid.NewGuid(), DisplayName = "Удвоение \"x2\"", SourceCode = "Out.Value = In.Value * 2 + Path.Value.Length; Out.Quality = In.Quality;", InnerBlocks = new FbTemplateInstance[0],
                 Aliases = new[]
                 {
-                    new FbAliasTemplate { Id = Guid.NewGuid(), NameInternal = "In", DisplayName = "Вход", IsInput = true, DataType = EDataType.Int32 },
+                    new FbAliasTemplate { Id = Guid.NewGuid(), NameInternal = "In", DisplayName = "Вход \"A\"", IsInput = true, DataType = EDataType.Int32 },
                     // a default that a string literal of the compiled block must keep as it is (5 characters)
                     new FbAliasTemplate { Id = Guid.NewGuid(), NameInternal = "Path", DisplayName = "Путь", IsInput = true, DataType = EDataType.String, DefaultValue = "\"C:\\\"" },
                     new FbAliasTemplate { Id = Guid.NewGuid(), NameInternal = "Out", DisplayName = "Выход", DataType = EDataType.Int32 }

@@ -99,10 +99,10 @@ namespace MinoVel.Core.Tools
             string inputsCode = string.Empty;
             if (inputs.Any())
             {
-                var inputProperties = inputs.Select(i => string.Format(@"		[DisplayName(""{2}"")]
+                var inputProperties = inputs.Select(i => string.Format(@"		[DisplayName(@""{2}"")]
 		[Id(""{3}"")]
 		public readonly InputFbLeg<{0}> {1};
-", TypeHelper.GetType(i.DataType).Name, GetAliasName(i), i.DisplayName, i.Id));
+", TypeHelper.GetType(i.DataType).Name, GetAliasName(i), i.DisplayName?.Replace("\"", "\"\""), i.Id));
                 inputsCode = string.Join(Environment.NewLine, inputProperties);
             }
 
@@ -110,11 +110,11 @@ namespace MinoVel.Core.Tools
             string outputsCode = string.Empty;
             if (outputs.Any())
             {
-                var outputProperties = outputs.Select(i => string.Format(@"		[DisplayName(""{2}"")]
+                var outputProperties = outputs.Select(i => string.Format(@"		[DisplayName(@""{2}"")]
 	
 [Id(""{3}"")]
 		public readonly OutputFbLeg<{0}> {1};
-", TypeHelper.GetType(i.DataType).Name, GetAliasName(i), i.DisplayName, i.Id));
+", TypeHelper.GetType(i.DataType).Name, GetAliasName(i), i.DisplayName?.Replace("\"", "\"\""), i.Id));
                 outputsCode = string.Join(Environment.NewLine, outputProperties);
             }
 
@@ -138,7 +138,7 @@ namespace MinoVel.Core.Tools
             if (fbHierarchy.InnerBlocks.Any())
             {
                 legsInit += string.Join(Environment.NewLine, fbHierarchy.InnerBlocks.Select(h => string.Format("			{1} = new {0}({3});" + Environment.NewLine +
-                    @"			{1}.Name = ""{2}"";", GetClassName(h, templateProvider), GetFbinstanceName(h), h.DisplayName, GetDefValsDictionaryCode(h))));
+                    @"			{1}.Name = @""{2}"";", GetClassName(h, templateProvider), GetFbinstanceName(h), h.DisplayName?.Replace("\"", "\"\""), GetDefValsDictionaryCode(h))));
             }
             return legsInit;
         }
@@ -291,7 +291,7 @@ using MinoVel.Infrastructure.Value;
 using MinoVel.Templates;
 namespace {0} 
 {{
-	[DisplayName(""{1}"")] 
+	[DisplayName(@""{1}"")] 
 	{2} class {3}:FbInstanceBase 
 	{{
 		protected override void OnExecute() 
@@ -317,7 +317,7 @@ namespace {0}
 		}} 
 	}} 
 }} 
-", namespc, fbTemplate.DisplayName, visibility, GetClassName(fbTemplate, templateProvider), properties, innerFb, executionFuncCode, initFunc, legsInit, paramLegsInit);
+", namespc, fbTemplate.DisplayName?.Replace("\"", "\"\""), visibility, GetClassName(fbTemplate, templateProvider), properties, innerFb, executionFuncCode, initFunc, legsInit, paramLegsInit);
             return code;
         }
 
