@@ -221,6 +221,7 @@ namespace MinoVel.Templates
 				},
 				new NodePropertyTemplate
 				{
+					Id = new Guid ("{D0CCF619-AE4A-4755-9B00-EED60B45EC75}"),
 					DisplayName = "Счётчик событий",
 					PropertyDataType = EDataType.Int32,
 					ValueContainer = ValueContainer.Create(0),

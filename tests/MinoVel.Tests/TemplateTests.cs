@@ -7,6 +7,7 @@ using MinoVel.Entities.Common;
 using MinoVel.Entities.Templates;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Value;
+using MinoVel.Templates;
 using Xunit;
 
 namespace MinoVel.Tests
@@ -58,6 +59,16 @@ namespace MinoVel.Tests
             var child = Assert.Single(tree.Children).Data;
             Assert.Equal(node.Id, child.ParentId);
             Assert.Equal("Двигатель", child.DisplayName);
+        }
+
+        [Fact]
+        public void ChannelMadeFromTheChannelBaseTemplateLinksEachPropertyToItsOwnTemplateProperty()
+        {
+            var template = new NativeTemplates().GetChannelBaseTemplate();
+            var links = TemplateUpdater.CreateNodes(template).Data.Properties.Select(p => p.TemplateId.Value).ToList();
+
+            Assert.Equal(template.PropertyTemplates.Select(p => p.Id).OrderBy(i => i), links.OrderBy(i => i));
+            Assert.DoesNotContain(Guid.Empty, links);
         }
 
         [Fact]
