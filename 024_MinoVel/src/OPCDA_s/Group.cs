@@ -940,8 +940,11 @@ namespace MinoVel.OPCDA_s
                 Transaction transaction = new Transaction(dwTransactionID, pdwCancelID);
                 // The request is registered before it is enqueued, so OnWrite can resolve its
                 // callback.
-                m_requests.Add(transaction, new WriteCompleteEventHandler(OnWriteComplete));
-                m_writeQueue.Enqueue(new Object[] { transaction, items });
+                lock (locker)
+                {
+                    m_requests.Add(transaction, new WriteCompleteEventHandler(OnWriteComplete));
+                    m_writeQueue.Enqueue(new Object[] { transaction, items });
+                }
                 ThreadPool.QueueUserWorkItem(new WaitCallback(OnWrite));
 
                 ppErrors = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(int)) * errors.Length);
@@ -1492,15 +1495,20 @@ namespace MinoVel.OPCDA_s
                     IdentifiedResult[] results = null;
                     WriteCompleteEventHandler callback = null;
 
-                    if (m_writeQueue.Count == 0)
-                    {
-                        break;
-                    }
+                    object[] parameters;
 
                     // The queue is drained by whichever pool thread gets here first. Each queued
                     // Write schedules an OnWrite, so later threads may find the queue already
                     // empty and exit.
-                    object[] parameters = (object[])m_writeQueue.Dequeue();
+                    lock (locker)
+                    {
+                        if (m_writeQueue.Count == 0)
+                        {
+                            break;
+                        }
+
+                        parameters = (object[])m_writeQueue.Dequeue();
+                    }
 
                     if (parameters != null)
                     {
