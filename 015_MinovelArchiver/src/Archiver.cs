@@ -359,12 +359,12 @@ namespace Minovel.Archiver
                     }
                 }
 
-                // A repository is taken for each task and disposed after it, even when Execute
-                // throws.
-                using var currentRepo = GetRepository();
-
                 try
                 {
+                    // A repository is taken for each task and disposed after it, even when Execute
+                    // throws; a failure to take it is logged as the task's failure.
+                    using var currentRepo = GetRepository();
+
                     archiveTask.Execute(currentRepo, _logger);
 
                     // A task may return without throwing yet not be Finished; that is only logged,

@@ -170,6 +170,37 @@ namespace MinoVel.Tests
             Assert.Equal(2.0, Stored(prop.Id).Single().ValueContainer.GetDouble());
         }
 
+        /// <summary>Gives no repository the first time, as with the database out of reach.</summary>
+        private sealed class OutOfReachOnce : IRepositoryManager<IArchiveRepository>
+        {
+            private readonly IRepositoryManager<IArchiveRepository> _manager;
+            public volatile bool Failed;
+
+            public OutOfReachOnce(IRepositoryManager<IArchiveRepository> manager) => _manager = manager;
+
+            public IArchiveRepository GetRepository()
+            {
+                if (Failed)
+                    return _manager.GetRepository();
+                Failed = true;
+                throw new InvalidOperationException("database out of reach");
+            }
+
+            public void Dispose() { }
+        }
+
+        [Fact]
+        public void ArchiverGoesOnAfterTheDatabaseWasOutOfReachOnce()
+        {
+            var prop = AddProperty();
+            var manager = new OutOfReachOnce(_container.Resolve<IRepositoryManager<IArchiveRepository>>());
+            _container.RegisterInstance<IRepositoryManager<IArchiveRepository>>(manager);
+            Start(new Minovel.Archiver.Archiver());
+            WaitFor(() => manager.Failed);
+
+            Assert.Empty(Request(_bus.CreateDataClient("client"), prop.Id, EPropArchType.Archive, _now.AddHours(-1), _now));
+        }
+
         [Fact]
         public void LoginEventIsSavedAndReturnedForItsNode()
         {
