@@ -441,13 +441,14 @@ namespace Minovel.Archiver
         public IDictionary<Guid, PropertyModel> Properties => _properties;
 
         /// <summary>
-        /// Returns a snapshot and swaps in a new bag; a value added to the old bag between ToArray
-        /// and the swap is not in the returned array.
+        /// Takes the queued values out of the bag one by one; a value added meanwhile is either
+        /// taken now or stays for the next call.
         /// </summary>
         public IEnumerable<PropertyValue> ClearAndGetQueue()
         {
-            var array = _propQueue.ToArray();
-            _propQueue = new ConcurrentBag<PropertyValue>();
+            var array = new List<PropertyValue>();
+            while (_propQueue.TryTake(out var value))
+                array.Add(value);
             return array;
         }
 

@@ -157,6 +157,26 @@ namespace MinoVel.Tests
         }
 
         [Fact]
+        public void ValuesQueuedWhileTheQueueIsTakenForSavingAreKept()
+        {
+            // the archiver's queue (internal) filled from the bus's thread while the save takes it
+            var type = typeof(Minovel.Archiver.Archiver).Assembly.GetType("Minovel.Archiver.Context");
+            var queue = Activator.CreateInstance(type, true);
+            Func<IEnumerable<PropertyValue>> take = () => (IEnumerable<PropertyValue>)type.GetMethod("ClearAndGetQueue").Invoke(queue, null);
+            const int sent = 100000;
+            var writer = new Thread(() =>
+            {
+                for (var i = 0; i < sent; i++)
+                    type.GetMethod("EnqeueValues").Invoke(queue, new object[] { new List<PropertyValue> { Value(Guid.Empty, i, _now) } });
+            });
+            writer.Start();
+            var taken = 0;
+            while (writer.IsAlive)
+                taken += take().Count();
+            Assert.Equal(sent, taken + take().Count());
+        }
+
+        [Fact]
         public void RecordsOlderThanTheRetentionArePurged()
         {
             // The initial tree keeps archives for 30 days.
