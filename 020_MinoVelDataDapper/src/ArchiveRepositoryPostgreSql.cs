@@ -34,8 +34,7 @@ namespace MinoVel.Data.Dapper
         }
         /// <summary>
         /// Bulk-loads values with the PostgreSQL COPY protocol through PostgreSQLCopyHelper. A null
-        /// sequence is a no-op. Errors are logged and swallowed, so the caller never learns that a
-        /// batch was lost.
+        /// sequence is a no-op. Errors are logged and rethrown, so the caller rolls the batch back.
         /// </summary>
         public void SaveArchiveValues(IEnumerable<PropertyValue> values, IDbTransaction transaction = null)
         {
@@ -63,6 +62,7 @@ namespace MinoVel.Data.Dapper
             catch (Exception ex)
             {
                 _logger.Error("Ошибка при сохранении архивов", ex);
+                throw;
             }
         }
 

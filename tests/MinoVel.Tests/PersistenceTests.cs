@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
+using Dapper;
 using MinoVel.Core.Bus.Tree.TreeProtocol;
 using MinoVel.Core.Common;
 using MinoVel.Core.Data;
@@ -9,6 +11,7 @@ using MinoVel.Entities.Common;
 using MinoVel.Entities.Main;
 using MinoVel.Infrastructure.Common;
 using MinoVel.Infrastructure.Value;
+using Npgsql;
 using Unity;
 using Xunit;
 
@@ -54,6 +57,13 @@ namespace MinoVel.Tests
                 }
                 tx.Commit();
             }
+        }
+
+        /// <summary>Ends the connection's session on the server, as a lost connection.</summary>
+        private static void Cut(IDbConnection connection)
+        {
+            using (var admin = new NpgsqlConnection(TestNode.Server + ";Database=Main"))
+                admin.Execute("SELECT pg_terminate_backend(@Pid, 10000)", new { Pid = ((NpgsqlConnection)connection).ProcessID });
         }
 
         private static Dictionary<Guid, Node> Load(ITreeRepository repo, params Node[] nodes) =>
@@ -215,6 +225,10 @@ namespace MinoVel.Tests
 
                 Assert.Equal(4, repo.DropArchivesById(new[] { p }));
                 Assert.Empty(repo.GetData(new[] { p }, T0, T0.AddSeconds(3)));
+
+                // a lost connection fails the copy, so the caller does not take the batch as saved
+                Cut(((ArchiveRepositoryPostgreSql)repo).Connection);
+                Assert.ThrowsAny<Exception>(() => repo.SaveArchiveValues(values));
             }
         }
 
