@@ -286,9 +286,10 @@ DO UPDATE SET
             }
             catch (Exception ex)
             {
-                // Errors are logged and swallowed, so the caller does not learn that values were
-                // not saved. Note that the values sequence is enumerated again for the count.
+                // Errors are logged and rethrown, as in the SQL Server repository, so the caller
+                // rolls back. Note that the values sequence is enumerated again for the count.
                 _logger.Error("Ошибка при сохранении значений, колличество " + values.Count().ToString(), ex);
+                throw;
             }
             sw.Stop();
 

@@ -184,6 +184,10 @@ namespace MinoVel.Tests
                 Assert.Equal(T0.AddMinutes(1), value.CreationTime);
                 Assert.Equal(DateTimeKind.Utc, value.CreationTime.Kind);
                 Assert.Equal(T0.AddMinutes(2), value.UpdateTime);
+
+                // a lost connection fails the upsert, so the caller does not take the value as saved
+                Cut(((TreeRepositoryPostgreSql)repo).Connection);
+                Assert.ThrowsAny<Exception>(() => repo.SaveValues(new[] { PropertyValue.Create(prop.Id, ValueContainer.Create(3.5), T0) }));
             }
         }
 
