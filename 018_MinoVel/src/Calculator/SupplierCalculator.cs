@@ -343,7 +343,7 @@ namespace MinoVel.Calculator
             Unsubscribe(oldProps);
 
             // подписка на значения
-            LoadValues(newProps);
+            LoadValues(newProps).Wait();
         }
 
         /// <summary>
