@@ -145,9 +145,17 @@ namespace MinoVel.Suppliers.Core.Security
 				_logger.FatalFormat("Не удалось загрузить папку с пользователями");
 			}
 
-			// The initial load runs without the lock, and Add throws on a duplicate id, for
-			// example a node already added by a concurrent change event.
-			OnNodesLoaded(answer);
+			// The initial load takes the write lock, because values of the properties it subscribes
+			// arrive on the data client's thread while it still adds users and groups.
+			_locker.EnterWriteLock();
+			try
+			{
+				OnNodesLoaded(answer);
+			}
+			finally
+			{
+				_locker.ExitWriteLock();
+			}
 
 			var rootFolder = answer.FirstOrDefault(n => n.HasTag("$UserFolder"));
 			if (rootFolder != null)
