@@ -341,33 +341,42 @@ namespace MinoVel.Suppliers.Core.Security
 				return null;
 
 			_locker.EnterReadLock();
+			try
+			{
+				// Login lookup is case-insensitive under the current culture's lowercase rules; an
+				// empty or null login always returns null.
+				string toLower = login.ToLower();
+				var result = _users.Values.FirstOrDefault(u => !string.IsNullOrEmpty(u.Login) && u.Login.ToLower() == toLower);
 
-			// Login lookup is case-insensitive under the current culture's lowercase rules; an
-			// empty or null login always returns null.
-			string toLower = login.ToLower();
-			var result = _users.Values.FirstOrDefault(u => !string.IsNullOrEmpty(u.Login) && u.Login.ToLower() == toLower);
-			// The lock is not in try/finally here; an exception in the lookup would leave the read
-			// lock held.
-			_locker.ExitReadLock();
+				// Group recalculation reads the groups, so it runs under the lock too.
+				if (result != null)
+					ActualUser(result);
 
-			// Group recalculation runs outside the lock, so it can overlap with a group change.
-			if (result != null)
-				ActualUser(result);
-
-			return result;
+				return result;
+			}
+			finally
+			{
+				_locker.ExitReadLock();
+			}
 		}
 
 		/// <see cref="ISecurityProvider.GetUser(Guid)"/>
 		public IUser GetUser(Guid userId)
 		{
 			_locker.EnterReadLock();
-			var result = _users.GetValueOrDefault(userId);
-			_locker.ExitReadLock();
+			try
+			{
+				var result = _users.GetValueOrDefault(userId);
 
-			if (result != null)
-				ActualUser(result);
+				if (result != null)
+					ActualUser(result);
 
-			return result;
+				return result;
+			}
+			finally
+			{
+				_locker.ExitReadLock();
+			}
 		}
 
 		/// <see cref="ISecurityProvider.ContainsUser"/>
