@@ -332,6 +332,25 @@ namespace MinoVel.Tests
             WaitFor(() => !Stored(prop.Id).Any());
         }
 
+        private IEnumerable<EventDesc> Events(Guid nodeId) =>
+            Await(_bus.CreateEventClient("client").RequireEvents(new[] { nodeId }, _now.AddHours(-1), _now.AddHours(1), CancellationToken.None));
+
+        [Fact]
+        public void SiblingsRemovedTogetherAreLoggedOnceEachForTheirParent()
+        {
+            var parent = AddProperty().NodeId;
+            Start(new EventLogger.EventLogger());
+            var children = new[] { "Насос 1", "Насос 2" }.Select(n => new Node { Id = Guid.NewGuid(), DisplayName = n, ParentId = parent }).ToArray();
+            _tree.SendChangeRequest(children.Select(c => new NodeDomainOperation(DomainOperation.ParseAdd(c), c.Id)).ToArray(), Guid.Empty);
+            WaitFor(() => children.All(c => Load(c.Id) != null));
+            Assert.Empty(Events(parent));
+
+            _tree.SendChangeRequest(children.Select(c => new NodeDomainOperation(new[] { DomainOperation.CreateForDelete(c) }, c.Id)).ToArray(), Guid.NewGuid());
+
+            WaitFor(() => Events(parent).Any());
+            Assert.Equal(children.Select(c => c.Id.ToString()).OrderBy(d => d), Events(parent).Select(e => e.Description).OrderBy(d => d));
+        }
+
         [Fact]
         public void ValueChangedByAUserIsLoggedForItsNode()
         {

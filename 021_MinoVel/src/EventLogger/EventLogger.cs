@@ -369,7 +369,8 @@ namespace MinoVel.EventLogger
             {
                 var parentId = ch.Node.ParentId;
 
-                if (!changes.Any(c => c.NodeId == parentId))
+                // A parent with several removed children gets one entry, which lists them all.
+                if (!changes.Any(c => c.NodeId == parentId) && !res.Any(r => r.Item1 == parentId.Value))
                 {
                     var allChilds = FindAllChilds(parentId.Value, changes);
 
