@@ -352,6 +352,27 @@ namespace MinoVel.Tests
         }
 
         [Fact]
+        public void AlarmAcknowledgedOnANodeCreatedAfterTheStartIsLogged()
+        {
+            Start(new EventLogger.EventLogger());
+            Assert.Empty(Events(Guid.NewGuid()));
+            var link = Guid.NewGuid();
+            var userId = Guid.NewGuid();
+            var node = new Node { Id = Guid.NewGuid(), DisplayName = "Насос", ParentId = AddProperty().NodeId };
+            var alarm = new NodeProperty { Id = Guid.NewGuid(), NodeId = node.Id, DisplayName = "Авария", DataType = EDataType.Alarm };
+            alarm.SetAttributeValue("PropertyLink", link);
+            node.Properties = new List<NodeProperty> { alarm };
+            _tree.SendChangeRequest(new NodeDomainOperation(DomainOperation.ParseAdd(node), node.Id), userId);
+            WaitFor(() => Events(node.Id).Any());
+
+            _bus.CreateCommandServer("web").SendProperties(new[] { PropertyValue.Create(alarm.Id,
+                ValueContainer.Create(new AlarmInstance { UserId = userId, AckTime = _now, Message = "Авария" }), _now, userId: userId) });
+
+            WaitFor(() => Events(node.Id).Any(e => e.EventType == EEventLogType.AlarmAck));
+            Assert.Equal(link, Events(node.Id).Single(e => e.EventType == EEventLogType.AlarmAck).PropertyId);
+        }
+
+        [Fact]
         public void ValueChangedByAUserIsLoggedForItsNode()
         {
             var prop = AddProperty();

@@ -308,6 +308,12 @@ namespace MinoVel.EventLogger
                             // Added and changed nodes overwrite any existing mapping, unlike the
                             // initial load, which fails on duplicates.
                             _props.AddOrUpdate(property.Id, nodeChange.Node.Id);
+
+                            var link = property.GetAttrValue<Guid>("PropertyLink");
+                            if (link != null && link != Guid.Empty)
+                            {
+                                _linkedProps.AddOrUpdate(property.Id, link.Value);
+                            }
                         }
                     }
                 }
