@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using log4net;
 using log4net.Config;
+using log4net.Core;
+using MinoVel.Agent.Config;
 using MinoVel.Agent.Pipes;
 using Xunit;
 
@@ -46,6 +48,15 @@ namespace MinoVel.Tests
                 log.Info("to the agent");
                 Assert.True(Wait.Eventually(() => client.Log.logMessage == "to the agent"));
                 Assert.Equal("Probe", client.Log.logSender);
+                // The other way: the Agent's settings reach the Manager's preferences (saved in
+                // the test's config, so a level other than the saved one) once connected.
+                var level = LogPreference.Instance.Level == Level.Warn.Value ? Level.Error.Value : Level.Warn.Value;
+                var settings = new LogPreference { Level = level };
+                Assert.True(Wait.Eventually(() =>
+                {
+                    client.SendSettings(settings);
+                    return LogPreference.Instance.Level == level;
+                }));
             }
             finally
             {

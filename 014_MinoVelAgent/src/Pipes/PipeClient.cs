@@ -18,6 +18,7 @@ namespace MinoVel.Agent.Pipes
         {
             _componentId = componentId;
             StartConnectionProcess();
+            StartListenProcess();
         }
 
         protected override void HandleMessage(TransmissionUnitName msg)

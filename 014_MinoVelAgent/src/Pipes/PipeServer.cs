@@ -21,6 +21,7 @@ namespace MinoVel.Agent.Pipes
         {
             _inst = this;
             StartListenProcess();
+            StartConnectionProcess();
         }
 
         protected override void HandleMessage(TransmissionUnitName msg)
