@@ -22,7 +22,8 @@ namespace Messaging
 
         public void Write(string msg)
         {
-            var data = Encoding.Unicode.GetBytes(msg);
+            // '\0' ends each message, so the reading side can split the byte stream into messages
+            var data = Encoding.Unicode.GetBytes(msg + '\0');
             _pipe.Write(data, 0, data.Length);
             DoWriteCompleted();
         }
@@ -51,13 +52,17 @@ namespace Messaging
             if (read == 0)
                 return;
 
-            var data = Encoding.Unicode.GetString(buf, 0, read);
-            var end = data.IndexOf('\0');
+            // a read may hold part of a message (even half a character) or several messages
+            _received.Append(_chars, 0, _decoder.GetChars(buf, 0, read, _chars, 0));
+            var data = _received.ToString();
+            var end = data.LastIndexOf('\0');
             if (end >= 0)
-                data = data.Substring(0, end);
-
-            if (Received != null)
-                DoReceived(data);
+            {
+                _received.Remove(0, end + 1);
+                foreach (var message in data.Substring(0, end).Split('\0'))
+                    if (Received != null)
+                        DoReceived(message);
+            }
 
             localpipe.BeginRead(buf, 0, 1024, OnReceive, localpipe);
         }
@@ -78,5 +83,8 @@ namespace Messaging
         }
 
         protected byte[] buf = new byte[1024];
+        private readonly char[] _chars = new char[1024];
+        private readonly Decoder _decoder = Encoding.Unicode.GetDecoder();
+        private readonly StringBuilder _received = new StringBuilder();
     }
 }

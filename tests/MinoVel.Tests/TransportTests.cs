@@ -15,6 +15,7 @@ using MinoVel.Infrastructure.Communication;
 using MinoVel.Infrastructure.Interfaces;
 using MinoVel.Infrastructure.Value;
 using MinoVel.OuterServer.Models;
+using Messaging;
 using Queues;
 using Queues.HybridMQ;
 using Queues.PlainFileMQ;
@@ -98,6 +99,34 @@ namespace MinoVel.Tests
             Assert.Equal(text, question.Message.Data.GetString("Text"));
             Assert.Equal(text, Next(atClient, "Answer").Data.GetString("Text"));
             Assert.True(client.Connected("server"));
+        }
+
+        [Fact]
+        public void LocalPipeGivesOneEventForEachMessage()
+        {
+            var server = new LocalConnectionServer("pipe" + _run);
+            var client = new LocalConnectionClient("pipe" + _run);
+            var received = new BlockingCollection<string>();
+            server.Received += (s, e) => received.Add(e.Message);
+            server.Start();
+            client.Start();
+            try
+            {
+                // Longer than one read of the pipe, and a second message right after it.
+                var text = string.Concat(Enumerable.Repeat("Сообщение ", 100));
+                client.Write(text);
+                client.Write("второе");
+
+                Assert.True(received.TryTake(out var first, Timeout), "nothing reached the server");
+                Assert.Equal(text, first);
+                Assert.True(received.TryTake(out var second, Timeout), "no second message");
+                Assert.Equal("второе", second);
+            }
+            finally
+            {
+                client.Stop();
+                server.Stop();
+            }
         }
 
         [Fact]
