@@ -18,6 +18,7 @@ using MinoVel.OuterServer.Models;
 using Messaging;
 using Queues;
 using Queues.HybridMQ;
+using Queues.Old;
 using Queues.PlainFileMQ;
 using Unity;
 using Xunit;
@@ -151,6 +152,14 @@ namespace MinoVel.Tests
             }
             using (var file = new PlainFileMessageQueue(name))
                 Assert.Equal(0, file.MessageCount);
+        }
+
+        [Fact]
+        public void OldFileQueueWhoseFileIsHeldElsewhereFailsToOpen()
+        {
+            var name = "old-" + _run;
+            using (new OldFileMessageQueue(name))
+                Assert.ThrowsAny<IOException>(() => new OldFileMessageQueue(name));
         }
 
         [Fact]

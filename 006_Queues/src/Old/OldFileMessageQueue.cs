@@ -35,7 +35,7 @@ namespace Queues.Old
         }
         /// <summary>
         /// An existing file without the marker is reset to an empty header, which makes its old
-        /// content unreachable. Any error leaves _f null.
+        /// content unreachable. Any error closes the file and is thrown to the caller.
         /// </summary>
         private void SetFolder(string qName)
         {
@@ -76,7 +76,8 @@ namespace Queues.Old
             }
             catch (Exception)
             {
-                _f = null;
+                _f?.Dispose();
+                throw;
             }
         }
 
