@@ -380,6 +380,28 @@ namespace MinoVel.Tests
         }
 
         [Fact]
+        public void EditModelOfAnObjectWithoutItsAlarmTasksShowsNoAlarm()
+        {
+            using (var client = Login("admin", "admin1", out _))
+            {
+                var id = SaveNewObject(client, new[] { AlarmAbove("Уровень", 80) });
+
+                // the object loses its alarm tasks, which its template still holds
+                using (var tree = _node.Bus.CreateTreeClient("web test"))
+                {
+                    var node = Await(tree.RequestEntities(new NodesById(ENodeContent.Map | ENodeContent.FunctionalBlock, Guid.Parse(id)))).GetNodes().Single();
+                    tree.SendChangeRequest(new NodeDomainOperation(node.Tasks.Select(DomainOperation.CreateForDelete).ToArray(), node.Id), Guid.Empty);
+                }
+                Assert.True(Eventually(() =>
+                {
+                    var answer = client.GetAsync(new Uri(_node.Url, "edit/GetEditModel?nodeId=" + id)).Result;
+                    return answer.StatusCode == HttpStatusCode.OK && !(bool)JObject.Parse(answer.Content.ReadAsStringAsync().Result)[id]["Properties"]
+                        .Single(p => (string)p["DisplayName"] == "Уровень")["IsAlarm"];
+                }));
+            }
+        }
+
+        [Fact]
         public void PresentationAddedToAnObjectGetsItsFieldBoundToTheObjectsProperty()
         {
             using (var client = Login("admin", "admin1", out _))

@@ -174,9 +174,8 @@ namespace MinoVel.Service.Models.ViewModels.Edit
             if (alarmGeneratorTask == null || linkedPropTmpl == null)
                 return;
 
-            // First throws when the owner lacks the alarm task, so the null check below never
-            // fires; owner must also be non-null here, unlike in InitializeBind.
-            var nodeTask = owner.Tasks.First(t => t.TemplateId == alarmGeneratorTask.Id);
+            // An owner without a task created from the alarm template shows no alarm.
+            var nodeTask = owner.Tasks.FirstOrDefault(t => t.TemplateId == alarmGeneratorTask.Id);
             if (nodeTask == null) return;
 
             IsAlarm = true;
