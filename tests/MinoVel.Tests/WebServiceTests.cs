@@ -426,6 +426,11 @@ namespace MinoVel.Tests
                 var bound = node["Presentations"]["$values"][0]["Properties"]["$values"].Single();
                 Assert.Equal("level", (string)bound["Name"]);
                 Assert.Equal((string)node["Properties"]["$values"][0]["Id"], (string)bound["NodePropertyId"]);
+
+                // the administrator may edit the object's template, so its view is not locked
+                var model = JObject.Parse(client.GetStringAsync(new Uri(_node.Url, "edit/GetEditModel?nodeId=" + id)).Result)[id];
+                Assert.True((bool)model["CanEditTemplate"]);
+                Assert.False((bool)model["Presentations"].Single()["CantEditTemplate"]);
             }
         }
 

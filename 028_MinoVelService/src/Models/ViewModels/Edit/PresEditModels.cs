@@ -107,13 +107,12 @@ namespace MinoVel.Service.Models.ViewModels.Edit
                 throw new ArgumentNullException("presInstance");
             }
 
-            // CantEditTemplate takes canEditTemplate as passed, without negation.
             var result = new FullPresEditModel
             {
                 DisplayName = presInstance.DisplayName,
                 TemplateId = presInstance.Id.ToString(),
                 OriginalTemplateId = presInstance.OriginalTemplateId,
-                CantEditTemplate = canEditTemplate,
+                CantEditTemplate = !canEditTemplate,
                 IsDefault = presInstance.IsDefault,
                 IsHidden = presInstance.IsHidden,
                 IsReport = presInstance.HasTagTemplate("Report"),
