@@ -384,7 +384,10 @@ namespace MinoVel.Tests
         {
             using (var client = Login("admin", "admin1", out _))
             {
-                var id = SaveNewObject(client, new[] { AlarmAbove("Уровень", 80) });
+                var flag = NewProperty("Авария", "Boolean", "false");
+                flag["IsAlarm"] = true;
+                flag["BoolAlarm"] = new JObject { ["Type"] = "CONSTANT", ["Const"] = true, ["Message"] = "Авария" };
+                var id = SaveNewObject(client, new[] { AlarmAbove("Уровень", 80), flag });
 
                 // the object loses its alarm tasks, which its template still holds
                 using (var tree = _node.Bus.CreateTreeClient("web test"))
@@ -395,8 +398,8 @@ namespace MinoVel.Tests
                 Assert.True(Eventually(() =>
                 {
                     var answer = client.GetAsync(new Uri(_node.Url, "edit/GetEditModel?nodeId=" + id)).Result;
-                    return answer.StatusCode == HttpStatusCode.OK && !(bool)JObject.Parse(answer.Content.ReadAsStringAsync().Result)[id]["Properties"]
-                        .Single(p => (string)p["DisplayName"] == "Уровень")["IsAlarm"];
+                    var properties = answer.StatusCode == HttpStatusCode.OK ? JObject.Parse(answer.Content.ReadAsStringAsync().Result)[id]["Properties"] : null;
+                    return properties != null && new[] { "Уровень", "Авария" }.All(n => !(bool)properties.Single(p => (string)p["DisplayName"] == n)["IsAlarm"]);
                 }));
             }
         }

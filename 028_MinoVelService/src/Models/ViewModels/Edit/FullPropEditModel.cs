@@ -219,7 +219,7 @@ namespace MinoVel.Service.Models.ViewModels.Edit
             if (alarmGeneratorTask == null || linkedPropTmpl == null)
                 return;
 
-            var nodeTask = owner.Tasks.First(t => t.TemplateId == alarmGeneratorTask.Id);
+            var nodeTask = owner.Tasks.FirstOrDefault(t => t.TemplateId == alarmGeneratorTask.Id);
             if (nodeTask == null) return;
 
             IsAlarm = true;
