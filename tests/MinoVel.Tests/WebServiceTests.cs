@@ -380,16 +380,18 @@ namespace MinoVel.Tests
         }
 
         [Fact]
-        public void EditModelOfAnObjectWithoutItsAlarmTasksShowsNoAlarm()
+        public void EditModelOfAnObjectWithoutTheTasksOfItsTemplateIsBuilt()
         {
             using (var client = Login("admin", "admin1", out _))
             {
                 var flag = NewProperty("Авария", "Boolean", "false");
                 flag["IsAlarm"] = true;
                 flag["BoolAlarm"] = new JObject { ["Type"] = "CONSTANT", ["Const"] = true, ["Message"] = "Авария" };
-                var id = SaveNewObject(client, new[] { AlarmAbove("Уровень", 80), flag });
+                var flow = NewProperty("Расход", "Double", "1");
+                flow["LinkRequared"] = true;
+                var id = SaveNewObject(client, new[] { AlarmAbove("Уровень", 80), flag, flow });
 
-                // the object loses its alarm tasks, which its template still holds
+                // the object loses its alarm and link tasks, which its template still holds
                 using (var tree = _node.Bus.CreateTreeClient("web test"))
                 {
                     var node = Await(tree.RequestEntities(new NodesById(ENodeContent.Map | ENodeContent.FunctionalBlock, Guid.Parse(id)))).GetNodes().Single();
@@ -399,7 +401,8 @@ namespace MinoVel.Tests
                 {
                     var answer = client.GetAsync(new Uri(_node.Url, "edit/GetEditModel?nodeId=" + id)).Result;
                     var properties = answer.StatusCode == HttpStatusCode.OK ? JObject.Parse(answer.Content.ReadAsStringAsync().Result)[id]["Properties"] : null;
-                    return properties != null && new[] { "Уровень", "Авария" }.All(n => !(bool)properties.Single(p => (string)p["DisplayName"] == n)["IsAlarm"]);
+                    return properties != null && new[] { "Уровень", "Авария" }.All(n => !(bool)properties.Single(p => (string)p["DisplayName"] == n)["IsAlarm"])
+                        && (bool)properties.Single(p => (string)p["DisplayName"] == "Расход")["LinkRequared"];
                 }));
             }
         }

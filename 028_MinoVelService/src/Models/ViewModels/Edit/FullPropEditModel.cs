@@ -133,9 +133,8 @@ namespace MinoVel.Service.Models.ViewModels.Edit
             LinkRequared = true;
             if(owner == null || owner.Tasks == null) return;
 
-            // First throws when the owner has tasks but none created from the linked template;
-            // only a null task list is tolerated.
-            var task = owner.Tasks.First(t => t.TemplateId == linkedTask.Id);
+            var task = owner.Tasks.FirstOrDefault(t => t.TemplateId == linkedTask.Id);
+            if (task == null) return;
             var aliasCI = task.Aliases.First(a => a.NameInternal == "ChannelIn");
             var aliasCO = task.Aliases.First(a => a.NameInternal == "ChannelOut");
             var alsId = aliasCI.PropertyId ?? aliasCO.PropertyId;
